@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Components;
+
+namespace VisualNavigator.Services;
+
+/// <summary>
+/// Arguments for opening an alert popup next to the dot element for a row.
+/// </summary>
+public record ShowAlertPopupArgs(
+    ElementReference DotRef,
+    List<AlertDetail> Details,
+    DynamicRow AnchorRow);
