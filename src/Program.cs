@@ -118,7 +118,7 @@ public class Program
         {
             authBuilder.AddOpenIdConnect(options =>
             {
-                options.Authority = $"https://login.microsoftonline.com/{tenantId}/v2.0";
+                options.Authority = $"{builder.Configuration["Entra:Instance"] ?? "https://login.microsoftonline.com/"}{tenantId}/v2.0";
                 options.ClientId = clientId;
                 options.ClientSecret = clientSecret;
                 options.ResponseType = "code";

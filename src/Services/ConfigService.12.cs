@@ -110,6 +110,7 @@ namespace VisualNavigator.Services
             return (fieldless, revisionDistinct);
         }
 
+#if LEGACY_MODEL
         public async Task<Dictionary<string, int>> GetRevisionKeysByNameAsync(int templateKey, int levelKey, List<string> recordKeys)
         {
             using var db = CreateContext();
@@ -129,5 +130,6 @@ namespace VisualNavigator.Services
                 .Where(r => recordKeys.Contains(r.Padded))
                 .ToDictionary(r => r.Padded, r => r.RevisionKey);
         }
+#endif
     }
 }

@@ -26,7 +26,7 @@ namespace VisualNavigator.Services
         /// <summary>
         /// Fast non-transactional probe for tile notes count by record key within a template+level scope.
         /// </summary>
-        private async Task<Dictionary<string, int>> GetNoteCountsByRecordKeysAsync(
+        public async Task<Dictionary<string, int>> GetNoteCountsByRecordKeysAsync(
             int templateKey,
             int levelKey,
             List<string> recordKeys)
@@ -54,7 +54,7 @@ namespace VisualNavigator.Services
             return rows.ToDictionary(x => x.RecordKey, x => x.Count);
         }
 
-        private async Task<UserLiveness> GetUserLivenessAsync(int userKey)
+        internal async Task<UserLiveness> GetUserLivenessAsync(int userKey)
         {
             var cacheKey = UserLivenessCacheKey(userKey);
             // A cached entry is only reused for UserLivenessTtl, so a newly disabled or locked

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Caching.Memory;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Data;
 

@@ -112,6 +112,7 @@ public partial class ConfigService
         if (tmpl != null) db.DashboardTemplates.Remove(tmpl);
     }
 
+#if LEGACY_MODEL
     /// <summary>
     /// Returns active datasets, sorted by name ignoring case. Admins and callers without a user key
     /// get every active dataset. Everyone else gets datasets open to all users or granted to one of
@@ -157,4 +158,5 @@ public partial class ConfigService
             .OrderBy(d => d.DatasetName, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
+#endif
 }

@@ -308,7 +308,7 @@ public partial class ConfigService
             setting.LicenceGraceState = CreateGraceState(setting.InstallId, setting.InstalledAtUtc);
             db.AppSettings.Add(setting);
             await db.SaveChangesAsync();
-            return new InstallState(setting.InstallId, setting.InstalledAtUtc, setting.InstalledAtUtc.AddDays(GracePeriodDays), IsTrusted: true);
+            return new InstallState(setting.InstallId, setting.InstalledAtUtc, setting.InstalledAtUtc.AddDays(GracePeriodDays), IsGraceStateTrusted: true);
         }
 
         if (string.IsNullOrWhiteSpace(setting.InstallId))

@@ -348,8 +348,8 @@ public partial class DynamicDataService
                 {
                     // Newer model: structured checks → per-row evaluation.
                     await ComputeAnalysisCheckDotsAsync(
-                        templateKey, template, dc, currentLevel, allLevels, levelIndex,
-                        aggLevel, aggLevelIndex, config, checks, result, parentFkConditions);
+                        dc, currentLevel, allLevels, levelIndex, checks, config,
+                        aggLevel, aggLevelIndex, template, result, parentFkConditions);
                 }
                 else if (!string.IsNullOrEmpty(config.Value1FieldName) && !string.IsNullOrEmpty(config.Value2FieldName))
                 {
@@ -361,8 +361,8 @@ public partial class DynamicDataService
                     if (!chainSameSource)
                     {
                         await ComputeLegacyKeyedAggregateDotsCrossSourceAsync(
-                            templateKey, template, currentLevel, allLevels, levelIndex,
-                            aggLevel, aggLevelIndex, rowKeys, config, result);
+                            levelIndex, aggLevelIndex, rowKeys, template, currentLevel,
+                            allLevels, templateKey, aggLevel, config, result);
                         // This moves on to the next config; the same-source query below is not
                         // attempted.
                         continue;

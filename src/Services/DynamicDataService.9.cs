@@ -22,9 +22,9 @@ namespace VisualNavigator.Services
             ConfigLevelKeyedAggregate config,
             DynamicLevel aggLevel,
             int aggLevelIndex,
-            DynamicTemplate template,
+            ConfigDashboardTemplate template,
             Dictionary<string, TileState> result,
-            Dictionary<string, string>? parentFkConditions)
+            IReadOnlyList<ParentFkCondition> parentFkConditions)
         {
             string Esc(string name) => dc.Esc(name);
             var paramPrefix = dc.ParamPrefix;
@@ -216,7 +216,7 @@ namespace VisualNavigator.Services
                         var fieldAlias2 = $"col{colIndex++}";
                         colAliases[fieldAliasKey] = fieldAlias2;
                         var fieldBLevel = allLevels.FirstOrDefault(l => l.Level.LevelKey == check.FieldBLevelKey);
-                        var expr = ResolveFieldExpression(check.FieldBName, fieldBLevel?.ComputedFields ?? Array.Empty<ConfigLevelComputedField>(), fieldAlias, Esc);
+                        var expr = ResolveFieldExpression(check.FieldBName, fieldBLevel?.ComputedFields ?? new(), fieldAlias, Esc);
                         extraSelects.Add($"{expr} AS {Esc(fieldAlias2)}");
                     }
                 }
@@ -240,7 +240,7 @@ namespace VisualNavigator.Services
                     var alias = $"col{colIndex++}";
                     colAliases[rfSlotKey] = alias;
                     var rfLevel = allLevels.FirstOrDefault(l => l.Level.LevelKey == rf.LevelKey);
-                    var expr = ResolveFieldExpression(rf.FieldName, rfLevel?.ComputedFields ?? Array.Empty<ConfigLevelComputedField>(), rfAlias, Esc);
+                    var expr = ResolveFieldExpression(rf.FieldName, rfLevel?.ComputedFields ?? new(), rfAlias, Esc);
                     extraSelects.Add($"{expr} AS {Esc(alias)}");
                 }
             }

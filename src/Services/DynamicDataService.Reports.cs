@@ -379,6 +379,8 @@ public partial class DynamicDataService
         var accumulators        = new Dictionary<string, IndicatorReportAccumulator>();
         // Pending ancestor report values for intermediate levels
         var pendingAncestorValues = new Dictionary<string, Dictionary<int, string>>();
+        void AccumulateRecord(string topPk, string curPk, string curName, DynamicRow row, int rowLevelIdx, List<ConfigIndicatorReportField> ownFields) =>
+            FinalizeAggregate(topPk, curPk, curName, row, rowLevelIdx, ownFields, topNameByPk, topReportValuesByPk, pendingAncestorValues, indicatorsInScope, accumulators);
 
         // Level-0 indicators: emit record immediately
         if (levelIndex == 0)

@@ -178,9 +178,9 @@ public partial class DynamicDataService
                         // the descendant rows, bucketed per current row.
                         foreach (var indicator in indicators)
                         {
-                            var walkedValues = await WalkDescendantValuesAsync(
-                                templateKey, template, currentLevel, allLevels, levelIndex,
-                                indicatorLevelIdx, rowKeys, indicator.FieldName);
+                            var walkedValues = await LoadSourceChildValuesAsync(
+                                template, currentLevel, indicatorLevelIdx, levelIndex,
+                                rowKeys, indicator.FieldName, allLevels, templateKey);
 
                             // The walk runs before the colour check, so an indicator with no
                             // colour still costs a full descendant walk. It only contributes to

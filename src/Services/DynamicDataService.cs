@@ -97,9 +97,9 @@ public partial class DynamicDataService
             if (commonDs == null)
             {
                 // Not all levels share one DataSource — walk level-by-level instead.
-                var walkedValues = await WalkDescendantValuesAsync(
-                    templateKey, template, currentLevel, allLevels,
-                    levelIndex, sourceLevelIndex, rowKeys, aggregate.FieldName);
+                var walkedValues = await LoadSourceChildValuesAsync(
+                    template, currentLevel, sourceLevelIndex, levelIndex,
+                    rowKeys, aggregate.FieldName, allLevels, templateKey);
 
                 foreach (var (primaryKeyValue, values) in walkedValues)
                     result[primaryKeyValue] = AggregateValues(values, aggregate.AggregationType);
@@ -263,9 +263,9 @@ public partial class DynamicDataService
             if (commonDs == null)
             {
                 // Not all levels in the chain share one DataSource — walk level-by-level.
-                var walkedValues = await WalkDescendantValuesAsync(
-                    templateKey, template, currentLevel, allLevels,
-                    levelIndex, sourceLevelIndex, rowKeys, measure.FieldName);
+                var walkedValues = await LoadSourceChildValuesAsync(
+                    template, currentLevel, sourceLevelIndex, levelIndex,
+                    rowKeys, measure.FieldName, allLevels, templateKey);
 
                 foreach (var (primaryKeyValue, values) in walkedValues)
                     result[primaryKeyValue] = AggregateValues(values, measure.AggregationType);

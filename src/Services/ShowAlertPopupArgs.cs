@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components;
+using VisualNavigator.ConfigModels;
 
 namespace VisualNavigator.Services;
 

@@ -1,3 +1,5 @@
+using VisualNavigator.ConfigModels;
+
 namespace VisualNavigator.Services;
 
 /// <summary>

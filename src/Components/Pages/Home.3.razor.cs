@@ -169,10 +169,10 @@ namespace VisualNavigator.Components.Pages
 
 		// ── search indicator filter ───────────────────────────────────────
 
-		private List<(int key, string desc, string color)> GetDistinctIndicatorEntries() =>
+		private List<(int IndicatorKey, string Color, string Label)> GetDistinctIndicatorEntries() =>
 			rowAlertDots.Values
 				.SelectMany(state => state.AllActiveIndicators)
-				.GroupBy(ind => ind.key)
+				.GroupBy(ind => ind.ValueKey)
 				.Select(g => g.First())
 				.OrderBy(ind => ind.Item3)
 				.ToList();

@@ -9,8 +9,6 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Components.Pages;
 
-[Authorize]
-[Route("/")]
 public partial class Home : ComponentBase, IDisposable
 {
     private async Task NavigateToAlertDetail(AlertDetail detail)

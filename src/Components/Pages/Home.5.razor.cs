@@ -46,7 +46,7 @@ namespace VisualNavigator.Components.Pages
             // level reloads.
             isLoading = true;
             StateHasChanged();
-            await LoadCurrentLevel(resetScroll: false);
+            await LoadCurrentLevel(skipRowLoad: false);
             isLoading = false;
             StateHasChanged();
         }

@@ -317,7 +317,7 @@ namespace VisualNavigator.Components.Pages
                     .ToList();
                 if (tileKeys.Any())
                 {
-                    noteCounts = await ConfigService.GetTileNoteCountsAsync(
+                    noteCounts = await ConfigService.GetNoteCountsByRecordKeysAsync(
                         TemplateState.CurrentTemplate.TemplateKey, effectiveLevel.Level.LevelKey, tileKeys);
                 }
 

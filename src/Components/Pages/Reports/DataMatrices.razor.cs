@@ -160,7 +160,7 @@ public partial class DataMatrices : ComponentBase
             var allSnapshots = await ConfigService.GetSnapshotDefinitionsAsync();
             // Only snapshots that have been captured at least once are offered.
             snapshots = allSnapshots.Where(s => s.LastCapturedAt.HasValue).ToList();
-            workbookDatasets = await ConfigService.GetAccessibleDatasetsAsync(currentUserKey, true);
+            workbookDatasets = await ConfigService.GetAccessibleHistoryDatasetsBulkAsync(currentUserKey, true);
         }
 
         isLoading = false;

@@ -168,7 +168,7 @@ public partial class TrendGraph
         // deleting other people's searches.
         currentUserIsAdmin = AuthState.IsAdmin || AuthState.IsPowerUser;
         currentUserKey = user?.UserKey ?? 0;
-        datasets = await ConfigService.GetAccessibleDatasetsAsync(user?.UserKey, currentUserIsAdmin);
+        datasets = await ConfigService.GetAccessibleHistoryDatasetsBulkAsync(user?.UserKey, currentUserIsAdmin);
         savedSearches = await ConfigService.GetAccessibleSavedSearchesAsync(user?.UserKey, currentUserIsAdmin);
         // Snapshot sources are offered to admins only, and only those captured at least once.
         if (currentUserIsAdmin)
@@ -1053,7 +1053,7 @@ private async Task LoadChartJs()
             if (!window._chartJsLoaded) {
                 window._chartJsLoaded = true;
                 var s = document.createElement('script');
-                s.src = 'https://cdnjs.cloudflare.com/ajax/libs/Chart.js/4.4.1/chart.umd.min.js';
+                s.src = 'lib/chart.js/dist/chart.umd.js';
                 s.onload = function() { window._chartJsReady = true; };
                 document.head.appendChild(s);
             }
