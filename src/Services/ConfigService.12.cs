@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Authorization;
 using System.Security.Claims;
 using VisualNavigator.Auth;
-using VisualNavigator.Components.Admin;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Data;
 

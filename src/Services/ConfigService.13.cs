@@ -15,7 +15,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Primitives;
 using Npgsql;
 using Oracle.ManagedDataAccess.Client;
-using VisualNavigator.Authentication;
 using VisualNavigator.Data;
 using VisualNavigator.ConfigModels;
 

@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Data;
-using VisualNavigator.DataSourceDrivers;
 
 namespace VisualNavigator.Services;
 

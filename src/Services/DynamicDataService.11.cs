@@ -9,7 +9,6 @@ using Microsoft.Data.SqlClient;
 using Npgsql;
 using Oracle.ManagedDataAccess.Client;
 using VisualNavigator.ConfigModels;
-using VisualNavigator.ConfigModels.Enums;
 
 namespace VisualNavigator.Services;
 

@@ -8,7 +8,6 @@ using Npgsql;
 using Oracle.ManagedDataAccess.Client;
 
 using VisualNavigator.ConfigModels;
-using VisualNavigator.Services.Infrastructure;
 
 namespace VisualNavigator.Services;
 

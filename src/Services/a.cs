@@ -135,7 +135,7 @@ public class SnapshotExecutionService
         }
         catch (Exception ex)
         {
-            _errorLog.Log("SnapshotExecution", ex, capturedBy: capturedBy);
+            _errorLog.Log("SnapshotExecution", ex, username: capturedBy);
             // Every failure is reported in the result rather than thrown, so callers must check
             // Success.
             result.Error = ex.Message;

@@ -156,6 +156,8 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         builder.AddMarkupContent(50, "\r\n\r\n");
         builder.AddMarkupContent(51, ErrorUiMarkup);
+        builder.OpenComponent<VisualNavigator.Components.Pages.SessionTimeoutHandler>(52);
+        builder.CloseComponent();
     }
 
     /// <summary>

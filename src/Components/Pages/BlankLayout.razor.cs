@@ -6,9 +6,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using VisualNavigator.Auth;
-using VisualNavigator.Configuration;
 using VisualNavigator.Data;
-using VisualNavigator.Models;
 using VisualNavigator.Services;
 namespace VisualNavigator.Components.Pages
 {

@@ -6,7 +6,6 @@ using Microsoft.JSInterop;
 using System.Globalization;
 using System.Text;
 using VisualNavigator.ConfigModels;
-using VisualNavigator.Extensions;
 using VisualNavigator.Services;
 using Filter = VisualNavigator.ConfigModels.ConfigLevelFilter;
 

@@ -215,7 +215,7 @@ namespace VisualNavigator.Components.Pages.Admin{
                 deletingDataset = null;
                 affectedTemplateNames = new();
             }catch (Exception ex){
-                ErrorLog.Log("Dataloads", ex, actor: AuthState.CurrentUser?.Username);
+                ErrorLog.Log("Dataloads", ex, username: AuthState.CurrentUser?.Username);
                 deleteError = "Delete failed: " + ex.Message;
             }finally{
                 isDeleting = false;
@@ -265,7 +265,7 @@ namespace VisualNavigator.Components.Pages.Admin{
                 Navigation.NavigateTo($"/admin/templates/{templateKey}/levels");
             }
             catch (Exception ex) {
-                ErrorLog.Log("Dataloads", ex, actor: AuthState.CurrentUser?.Username);
+                ErrorLog.Log("Dataloads", ex, username: AuthState.CurrentUser?.Username);
                 generateError = "Generation failed: " + ex.Message;
                 isGenerating = false;
             }
