@@ -614,7 +614,7 @@ public class Program
             await ctx.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
             audit.Log("LOGIN_SUCCESS", upn, "Entra ID login (post-registration)", ipAddress);
             return Results.Redirect("/");
-        }).RequireRateLimiting("AccountEndpoints");
+        }).RequireRateLimiting("AccountEndpoints").WithOrder(-1); // the page of the same path takes POSTs too: this endpoint wins
 
         app.MapPost("/account/logout", async (HttpContext ctx, AuditService audit, IAntiforgery antiforgery) =>
         {

@@ -16,7 +16,7 @@ public sealed partial class Engine
     public partial Session Open(string database)
     {
         if (string.IsNullOrWhiteSpace(database)) database = "master";
-        var path = Path.Combine(_folder, string.Concat(database.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)) + ".db");
+        var path = Path.Combine(_folder, string.Concat(database.ToLowerInvariant().Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)) + ".db");
         lock (_ready)
         {
             if (_ready.Add(database) && !File.Exists(path))
@@ -53,7 +53,6 @@ public sealed partial class Session
     int _tran; long _rowcount; bool _fmtOnly; long _schemaVer = -1;
     Dictionary<string, TableInfo> _cat = new(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<string> _schemas = new(StringComparer.OrdinalIgnoreCase);
-    readonly Dictionary<string, Param> _vars = new(StringComparer.OrdinalIgnoreCase);
 
     internal Session(string database, string path)
     {
@@ -164,11 +163,11 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
             var p = t.Parts; return p.Length == 1 ? "dbo." + p[0] : p[^2] + "." + p[^1];
         }, true);
         _c.CreateFunction("__newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-        _c.CreateFunction("ceiling", (double? x) => x == null ? null : Math.Ceiling(x.Value), true);
-        _c.CreateFunction("floor", (double? x) => x == null ? null : Math.Floor(x.Value), true);
-        _c.CreateFunction("power", (double? x, double? y) => x == null || y == null ? null : Math.Pow(x.Value, y.Value), true);
-        _c.CreateFunction("sqrt", (double? x) => x == null ? null : Math.Sqrt(x.Value), true);
-        _c.CreateFunction("square", (double? x) => x == null ? null : x.Value * x.Value, true);
+        _c.CreateFunction<double?, double?>("ceiling", x => x == null ? null : Math.Ceiling(x.Value), true);
+        _c.CreateFunction<double?, double?>("floor", x => x == null ? null : Math.Floor(x.Value), true);
+        _c.CreateFunction<double?, double?, double?>("power", (x, y) => x == null || y == null ? null : Math.Pow(x.Value, y.Value), true);
+        _c.CreateFunction<double?, double?>("sqrt", x => x == null ? null : Math.Sqrt(x.Value), true);
+        _c.CreateFunction<double?, double?>("square", x => x == null ? null : x.Value * x.Value, true);
     }
 
     // catalog cache, reloaded whenever any connection changed the SQLite schema
@@ -251,7 +250,7 @@ VALUES (@t, @n, @o, @ty, @dt, @cl, @np, @ns, @nu, @id, @pk, @df, @ml, (SELECT sy
     public partial void Begin() { if (_tran++ == 0) Raw("BEGIN IMMEDIATE"); }
     public partial void Commit() { if (_tran > 0 && --_tran == 0) Raw("COMMIT"); }
     public partial void Rollback() { if (_tran > 0) { _tran = 0; Raw("ROLLBACK"); Catalog(true); } }
-    public partial void Reset() { Rollback(); _vars.Clear(); _fmtOnly = false; _rowcount = 0; }
+    public partial void Reset() { Rollback(); _fmtOnly = false; _rowcount = 0; }
     public partial void Dispose() { try { Rollback(); } catch (SqliteException) { } _c.Dispose(); }
 
     public partial IReadOnlyList<Column> TableColumns(string table)
@@ -302,6 +301,12 @@ VALUES (@t, @n, @o, @ty, @dt, @cl, @np, @ns, @nu, @id, @pk, @df, @ml, (SELECT sy
         var m = e.Message;
         int num = m.Contains("UNIQUE constraint") ? 2627 : m.Contains("NOT NULL constraint") ? 515 : m.Contains("FOREIGN KEY") ? 547 : m.Contains("no such table") ? 208
             : m.Contains("no such column") ? 207 : m.Contains("syntax error") ? 102 : m.Contains("database is locked") || m.Contains("busy") ? 1205 : 50000;
-        return new SqlServerError(num, m.Replace("SQLite Error", "Error"));
+        var q = m.IndexOf('\''); var inner = q >= 0 ? m[(q + 1)..].TrimEnd('.', '\'') : m; var what = inner[(inner.LastIndexOf(':') + 1)..].Trim();
+        return new SqlServerError(num, num switch
+        {
+            208 => $"Invalid object name '{what}'.", 207 => $"Invalid column name '{what[(what.LastIndexOf('.') + 1)..]}'.",
+            2627 => $"Violation of UNIQUE KEY constraint. Cannot insert duplicate key ({what}).", 515 => $"Cannot insert the value NULL into column '{what}'; column does not allow nulls.",
+            547 => "The statement conflicted with a FOREIGN KEY constraint.", _ => inner
+        });
     }
 }

@@ -99,7 +99,7 @@ static class Types
             case decimal d: return (double)d;
             case float f: return (double)f;
             case double: return v;
-            case DateTime dt: return dt.ToString(DtFormat, Inv);
+            case DateTime dt: return (t?.Kind == SqlKind.Date ? dt.Date : dt).ToString(DtFormat, Inv);
             case DateTimeOffset o: return o.ToString(DtFormat + " zzz", Inv);
             case TimeSpan ts: return ts.ToString("hh\\:mm\\:ss\\.fffffff", Inv);
             case Guid g: return g.ToString().ToUpperInvariant();

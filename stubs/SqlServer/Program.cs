@@ -27,6 +27,7 @@ int spid = 50;
 while (true)
 {
     var client = listener.AcceptTcpClient();
+    client.NoDelay = true;
     var id = (ushort)Interlocked.Increment(ref spid);
     new Thread(() => new TdsConnection(client, engine, cert, id).Run()) { IsBackground = true }.Start();
 }

@@ -18,6 +18,7 @@ sealed class TdsConnection(TcpClient client, Engine engine, X509Certificate2 cer
     long tranId;
     bool toldTran;
     string bulkTable = "";
+    readonly List<(int Ordinal, Param P)> outputs = [];
 
     public void Run()
     {
@@ -46,8 +47,7 @@ sealed class TdsConnection(TcpClient client, Engine engine, X509Certificate2 cer
         do
         {
             int n = Math.Min(packetSize - 8, data.Length - off);
-            while (t < w.Text.Count && w.Text[t].End <= off + n) t++;
-            if (Environment.GetEnvironmentVariable("NOFIX") == null && t < w.Text.Count && w.Text[t].Start < off + n && (off + n - w.Text[t].Start) % 2 == 1) n--;
+            if (t < w.Breaks.Count && w.Breaks[t] < off + n) n = w.Breaks[t++] - off;
             var p = new byte[n + 8];
             p[0] = 4; p[1] = (byte)(off + n == data.Length ? 1 : 0); p[2] = (byte)((n + 8) >> 8); p[3] = (byte)(n + 8);
             p[4] = (byte)(spid >> 8); p[5] = (byte)spid; p[6] = ++packetId;
@@ -101,7 +101,7 @@ sealed class TdsConnection(TcpClient client, Engine engine, X509Certificate2 cer
     void Request()
     {
         var (type, status, d) = Read();
-        var w = new TdsWriter();
+        var w = new TdsWriter { Payload = packetSize - 8 };
         if ((status & 0x18) != 0) { session!.Reset(); toldTran = session.InTransaction; w.EnvChange(18, [], []); }
         switch (type)
         {
@@ -146,20 +146,33 @@ sealed class TdsConnection(TcpClient client, Engine engine, X509Certificate2 cer
                 ps.Add(new(name.Length == 0 || name[0] == '@' ? name : "@" + name, ti.Type, r.Value(ti), (flags & 1) != 0));
             }
             more = r.More; if (more) r.U8();
-            Exec(w, () => proc.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase)
-                ? session!.Execute((string)ps[0].Value!, ps.Skip(2).ToList())
-                : session!.Execute($"EXEC {proc} " + string.Join(", ", ps.Select(x => $"{x.Name} = {x.Name}")), ps), true, more, false);
+            Exec(w, () =>
+            {
+                if (!proc.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase))
+                    return session!.Execute($"EXEC {proc} " + string.Join(", ", ps.Select(x => $"{x.Name} = {x.Name}")), ps);
+                var sql = (string)ps[0].Value!; var args = ps.Skip(2).ToList();
+                // An output parameter set by "SET @p = expression" (as SqlClient asks for @@TRANCOUNT) is returned as RETURNVALUE.
+                if (Regex.Match(sql, @"^\s*set\s+(@\w+)\s*=\s*(.+?)[\s;]*$", RegexOptions.IgnoreCase | RegexOptions.Singleline) is { Success: true } set
+                    && ps.FindIndex(x => x.IsOutput && x.Name.Equals(set.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) is var o and >= 0)
+                {
+                    var rs = session!.Execute("SELECT " + set.Groups[2].Value, args);
+                    outputs.Add((o, ps[o] with { Value = rs.OfType<RowSet>().First().Rows.FirstOrDefault()?[0] }));
+                    return [];
+                }
+                return session!.Execute(sql, args);
+            }, true, more, false);
         }
     }
 
     void Tm(TdsWriter w, byte[] d)
     {
-        var r = new TdsReader(d, Headers(d)); int req = r.U16();
+        var r = new TdsReader(d, Headers(d)); int req = r.U16(); // 5 begin, 7 commit, 8 rollback, 9 save
+        string name = req is 7 or 8 or 9 ? Encoding.Unicode.GetString(r.Bytes(r.U8())) : "";
         Exec(w, () =>
         {
-            if (req == 5) session!.Begin();
-            else if (req is 7 or 8 && r.BVarChar().Length == 0) { if (req == 7) session!.Commit(); else session!.Rollback(); }
-            return []; // savepoints (save, rollback to a name) are accepted without effect
+            if (req is 8 or 9 && name.Length > 0) return session!.Execute($"{(req == 8 ? "ROLLBACK" : "SAVE")} TRANSACTION [{name.Replace("]", "]]")}]", []);
+            if (req == 5) session!.Begin(); else if (req == 7) session!.Commit(); else if (req == 8) session!.Rollback();
+            return [];
         }, false, false, req == 7);
     }
 
@@ -195,7 +208,9 @@ sealed class TdsConnection(TcpClient client, Engine engine, X509Certificate2 cer
             else if (rs[i] is Affected a) w.Done(rpc ? 0xFF : 0xFD, st, 0xC3, a.Count);
         }
         if (err != null) w.Message(0xAA, err.Number, 1, 16, err.Message);
-        if (rpc) { if (err == null) { w.U8(0x79); w.I32(0); } w.Done(0xFE, (more ? 1 : 0) | (err != null ? 2 : 0), 0, 0); }
+        if (rpc && err == null) { w.U8(0x79); w.I32(0); foreach (var (o, p) in outputs) w.ReturnValue(o, p); }
+        outputs.Clear();
+        if (rpc) { w.Done(0xFE, (more ? 1 : 0) | (err != null ? 2 : 0), 0, 0); }
         else if (err != null) w.Done(0xFD, more ? 3 : 2, 0, 0);
         else if (rs.Count == 0) w.Done(0xFD, more ? 1 : 0, 0, 0);
     }

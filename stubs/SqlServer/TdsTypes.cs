@@ -11,12 +11,11 @@ namespace SqlServerStandIn;
 readonly record struct Ti(byte Tds, int Len, byte Prec = 0, byte Scale = 0, bool Fixed = false)
 {
     public static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34]; // SQL_Latin1_General_CP1_CI_AS
-    static int DecLen(int p) => p <= 9 ? 5 : p <= 19 ? 9 : p <= 28 ? 13 : 17;
 
     public static Ti From(SqlType t) => t.Kind switch
     {
         Bit => new(0x68, 1), TinyInt => new(0x26, 1), SmallInt => new(0x26, 2), Int => new(0x26, 4), BigInt => new(0x26, 8),
-        SqlKind.Decimal => new(0x6A, DecLen(t.Precision), t.Precision, t.Scale), Float => new(0x6D, 8), Real => new(0x6D, 4),
+        SqlKind.Decimal => new(0x6A, 17, t.Precision, t.Scale), Float => new(0x6D, 8), Real => new(0x6D, 4),
         Money => new(0x6E, 8), SqlKind.DateTime => new(0x6F, 8), DateTime2 => new(0x2A, 0, 0, t.Scale), Date => new(0x28, 3),
         Time => new(0x29, 0, 0, t.Scale), SqlKind.DateTimeOffset => new(0x2B, 0, 0, t.Scale), UniqueIdentifier => new(0x24, 16),
         VarBinary => new(0xA5, t.Length < 0 ? 0xFFFF : t.Length),
@@ -126,7 +125,9 @@ sealed class TdsReader(byte[] d, int pos)
 sealed class TdsWriter
 {
     readonly MemoryStream m = new();
-    public readonly List<(int Start, int End)> Text = []; // UTF-16 data: packets must not end inside a character
+    public int Payload = int.MaxValue; // packet size less header: each PLP chunk is kept inside one packet
+    public readonly List<int> Breaks = []; // where a packet ends early
+    long packetStart;
     public byte[] ToArray() => m.ToArray();
     public void U8(int v) => m.WriteByte((byte)v);
     public void U16(int v) { U8(v); U8(v >> 8); }
@@ -139,6 +140,7 @@ sealed class TdsWriter
     public void EnvChange(int type, byte[] nv, byte[] ov) { U8(0xE3); U16(3 + nv.Length + ov.Length); U8(type); U8(nv.Length); Bytes(nv); U8(ov.Length); Bytes(ov); }
     public void Message(int token, int number, int state, int cls, string text)
     {
+        if (text.Length > 4000) text = text[..4000];
         U8(token); U16(14 + 2 * text.Length); I32(number); U8(state); U8(cls); U16(text.Length); Bytes(Encoding.Unicode.GetBytes(text));
         U8(0); U8(0); I32(1);
     }
@@ -150,20 +152,30 @@ sealed class TdsWriter
         U8(0x81); U16(tis.Length);
         for (int i = 0; i < tis.Length; i++)
         {
-            var t = tis[i];
-            I32(0); U16((r.Columns[i].Nullable ? 1 : 0) | 8); U8(t.Tds);
-            switch (t.Tds)
-            {
-                case 0x6A: U8(t.Len); U8(t.Prec); U8(t.Scale); break;
-                case 0x29 or 0x2A or 0x2B: U8(t.Scale); break;
-                case 0x28: break;
-                case 0xA5: U16(t.Len); break;
-                case 0xE7: U16(t.Len); Bytes(Ti.Collation); break;
-                default: U8(t.Len); break;
-            }
-            BVarChar(r.Columns[i].Name);
+            I32(0); U16((r.Columns[i].Nullable ? 1 : 0) | 8); TypeInfo(tis[i]);
+            BVarChar(r.Columns[i].Name.Length > 128 ? r.Columns[i].Name[..128] : r.Columns[i].Name);
         }
         foreach (var row in r.Rows) { U8(0xD1); for (int i = 0; i < tis.Length; i++) Value(tis[i], row[i]); }
+    }
+
+    void TypeInfo(Ti t)
+    {
+        U8(t.Tds);
+        switch (t.Tds)
+        {
+            case 0x6A: U8(t.Len); U8(t.Prec); U8(t.Scale); break;
+            case 0x29 or 0x2A or 0x2B: U8(t.Scale); break;
+            case 0x28: break;
+            case 0xA5: U16(t.Len); break;
+            case 0xE7: U16(t.Len); Bytes(Ti.Collation); break;
+            default: U8(t.Len); break;
+        }
+    }
+
+    public void ReturnValue(int ordinal, Param p)
+    {
+        var t = Ti.From(Ti.Fit(p.Type, [[p.Value]], 0));
+        U8(0xAC); U16(ordinal); BVarChar(p.Name); U8(1); I32(0); U16(1); TypeInfo(t); Value(t, p.Value);
     }
 
     void Value(Ti t, object? v)
@@ -173,9 +185,19 @@ sealed class TdsWriter
         if (t.Tds is 0xA5 or 0xE7)
         {
             byte[]? b = v == null ? null : t.Tds == 0xA5 ? (byte[])v : Encoding.Unicode.GetBytes(v as string ?? Convert.ToString(v, inv)!);
-            if (t.Len != 0xFFFF) { U16(b?.Length ?? 0xFFFF); Chunk(t, b); }
+            if (t.Len != 0xFFFF) { U16(b?.Length ?? 0xFFFF); Bytes(b); }
             else if (b == null) I64(-1);
-            else { I64(b.Length); for (int o = 0, n; o < b.Length; o += n) { n = Math.Min(b.Length - o, 4000); I32(n); Chunk(t, b.AsSpan(o, n)); } I32(0); }
+            else
+            {
+                I64(b.Length);
+                for (int o = 0, n; o < b.Length; o += n)
+                {
+                    while (m.Position - packetStart >= Payload) packetStart += Payload;
+                    if (Payload - (m.Position - packetStart) < 6) { Breaks.Add((int)m.Position); packetStart = m.Position; }
+                    n = (int)Math.Min(b.Length - o, (Payload - (m.Position - packetStart) - 4) & ~1); I32(n); Bytes(b.AsSpan(o, n));
+                }
+                I32(0);
+            }
             return;
         }
         if (v == null) { U8(0); return; }
@@ -204,12 +226,6 @@ sealed class TdsWriter
                 var o = v switch { DateTimeOffset dto => dto, DateTime odt => new System.DateTimeOffset(System.DateTime.SpecifyKind(odt, DateTimeKind.Utc)), _ => System.DateTimeOffset.Parse(v.ToString()!, inv) };
                 U8(Ti.TimeLen(t.Scale) + 5); Time(o.UtcDateTime.TimeOfDay, t.Scale); Date(o.UtcDateTime); U16((int)o.Offset.TotalMinutes); break;
         }
-    }
-
-    void Chunk(Ti t, ReadOnlySpan<byte> b)
-    {
-        if (t.Tds == 0xE7) Text.Add(((int)m.Position, (int)m.Position + b.Length));
-        Bytes(b);
     }
 
     static DateTime AsDateTime(object v) => v switch

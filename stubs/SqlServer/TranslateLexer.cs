@@ -106,7 +106,7 @@ static class Lexer
 
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase) {
         "SELECT","INSERT","UPDATE","DELETE","MERGE","SET","DECLARE","IF","ELSE","BEGIN","END","CREATE","ALTER","DROP","TRUNCATE","EXEC","EXECUTE",
-        "PRINT","USE","COMMIT","ROLLBACK","WHILE","RETURN","GO","WITH" };
+        "PRINT","USE","COMMIT","ROLLBACK","WHILE","RETURN","GO","WITH","SAVE" };
 
     public static List<Stmt> Parse(List<Tok> ts)
     {
@@ -120,9 +120,10 @@ static class Lexer
         while (i < ts.Count && ts[i].IsOp(";")) i++;
         if (i >= ts.Count) return null;
         var k = ts[i].U;
-        if (k == "IF")
+        if (k is "IF" or "WHILE")
         {
-            i++; var st = new Stmt { Kind = "IF", Cond = Take(ts, ref i, "IF") };
+            i++; var st = new Stmt { Kind = k, Cond = Take(ts, ref i, "IF") };
+            if (k == "WHILE") { st.Then = ParseStmt(ts, ref i); return st; }
             st.Then = ParseStmt(ts, ref i);
             while (i < ts.Count && ts[i].IsOp(";")) i++;
             if (i < ts.Count && ts[i].Is("ELSE")) { i++; st.Else = ParseStmt(ts, ref i); }

@@ -10,7 +10,7 @@ public class SetupTests(FreshInstallFixture app)
     public async Task FirstVisitGoesToSetup_WeakPasswordIsRefused_ThenSetupSetsTheAdminPassword()
     {
         var client = app.NewClient();
-        var first = await client.GetAsync("/");
+        var first = await client.GetAsync("/login");
         Assert.Equal(HttpStatusCode.Redirect, first.StatusCode);
         Assert.Equal("/setup", first.Headers.Location?.OriginalString);
 
