@@ -247,9 +247,10 @@ VALUES (@t, @n, @o, @ty, @dt, @cl, @np, @ns, @nu, @id, @pk, @df, @ml, (SELECT sy
 
     public partial string Database => _db;
     public partial bool InTransaction => _tran > 0;
-    public partial void Begin() { if (_tran++ == 0) Raw("BEGIN IMMEDIATE"); }
-    public partial void Commit() { if (_tran > 0 && --_tran == 0) Raw("COMMIT"); }
-    public partial void Rollback() { if (_tran > 0) { _tran = 0; Raw("ROLLBACK"); Catalog(true); } }
+    public partial void Begin() { try { if (_tran == 0) Raw("BEGIN IMMEDIATE"); _tran++; } catch (SqliteException e) { throw Err(e); } }
+    bool SqliteTx => SQLitePCL.raw.sqlite3_get_autocommit(_c.Handle) == 0; // SQLite may have ended the transaction itself after an error
+    public partial void Commit() { if (_tran > 0 && --_tran == 0 && SqliteTx) Raw("COMMIT"); }
+    public partial void Rollback() { if (_tran > 0) { _tran = 0; if (SqliteTx) Raw("ROLLBACK"); Catalog(true); } }
     public partial void Reset() { Rollback(); _fmtOnly = false; _rowcount = 0; }
     public partial void Dispose() { try { Rollback(); } catch (SqliteException) { } _c.Dispose(); }
 

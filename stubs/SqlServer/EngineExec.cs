@@ -16,7 +16,7 @@ public sealed partial class Session
             foreach (var st in Lexer.Parse(Lexer.Lex(sql))) Run(st, res);
         }
         catch (SqliteException e) { throw Err(e); }
-        catch (Exception e) when (e is not SqlServerError) { if (Environment.GetEnvironmentVariable("STANDIN_DEBUG") != null) Console.Error.WriteLine(e); throw new SqlServerError(50000, e.Message); }
+        catch (Exception e) when (e is not SqlServerError) { Console.Error.WriteLine($"stand-in engine: {e}"); throw new SqlServerError(50000, e.Message); }
         return res;
     }
 
@@ -273,13 +273,13 @@ public sealed partial class Session
             int j = a; if (ts[j].Is("CONSTRAINT")) j += 2;
             if (ts[j].Is("PRIMARY") || ts[j].Is("UNIQUE") || ts[j].Is("FOREIGN") || ts[j].Is("CHECK"))
             {
-                var k = Find(ts, j, b, "CLUSTERED", "NONCLUSTERED"); int cp = j; while (cp < b && !ts[cp].IsOp("(")) cp++;
+                int cp = j; while (cp < b && !ts[cp].IsOp("(")) cp++;
                 if (ts[j].Is("CHECK") || cp >= b) continue;
                 var cols = Split(ts, cp + 1, Match(ts, cp)).Select(x => ts[x.a].Parts[^1]).ToList();
                 if (ts[j].Is("PRIMARY")) pk.AddRange(cols);
                 else if (ts[j].Is("UNIQUE")) extra.Add($"UNIQUE ({string.Join(", ", cols.Select(Q))})");
                 else extra.Add(ForeignKey(ts, Match(ts, cp) + 1, b, cols));
-                _ = k; continue;
+                continue;
             }
             var (col, def, colPk, fk) = ColumnDef(ts, a, b, ctx);
             t.Cols.Add(col); defs.Add(def); if (colPk) pk.Add(col.Name); if (fk != null) extra.Add(fk);

@@ -77,7 +77,7 @@ static class Lexer
             bool ident = t.K == TK.Name || (t.K == TK.Word && !Keywords.Contains(t.U));
             bool startsDot = t.IsOp(".") && k + 1 < r.Count && (r[k + 1].K == TK.Name || r[k + 1].IsOp(".") || r[k + 1].K == TK.Word) && (o.Count == 0 || o[^1].K is TK.Word or TK.Op && !o[^1].IsOp(")"));
             if (!ident && !startsDot) { o.Add(t); continue; }
-            var parts = new List<string>(); bool first = true; bool anyName = t.K == TK.Name;
+            var parts = new List<string>(); bool anyName = t.K == TK.Name;
             if (startsDot) { parts.Add(""); k--; }
             else parts.Add(t.T);
             while (k + 1 < r.Count && r[k + 1].IsOp("."))
@@ -86,9 +86,7 @@ static class Lexer
                 if (nx != null && (nx.K == TK.Name || nx.K == TK.Word || nx.IsOp("*"))) { parts.Add(nx.T); k += 2; anyName = true; }
                 else if (nx != null && nx.IsOp(".")) { parts.Add(""); k++; anyName = true; }
                 else break;
-                first = false;
             }
-            _ = first;
             if (parts.Count == 1 && !anyName) o.Add(t);
             else o.Add(new Tok(TK.Name, parts[^1], [.. parts]));
         }

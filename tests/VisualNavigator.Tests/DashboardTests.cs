@@ -1,0 +1,179 @@
+using AngleSharp.Dom;
+using ClosedXML.Excel;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using VisualNavigator.Components.Pages;
+using VisualNavigator.Services;
+
+namespace VisualNavigator.Tests;
+
+/// <summary>J10–J13: dashboard tiles, drill-down, filters, list view with Excel export, record detail with notes.</summary>
+[Collection("app")]
+public class DashboardTests(AppFixture app)
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    /// <summary>A page context showing the seeded template, as if picked in the template picker.</summary>
+    async Task<(PageContext, Seed)> OnSeedAsync()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        var ctx = new PageContext(app);
+        ctx.Get<TemplateStateService>().SetTemplate((await ctx.Get<ConfigService>().GetTemplateAsync(seed.TemplateKey))!);
+        return (ctx, seed);
+    }
+
+    static IReadOnlyList<IElement> Tiles(IRenderedComponent<Home> page) => page.FindAll(".tile-container .tile");
+
+    static IRenderedComponent<Home> RenderHome(PageContext ctx, int tiles)
+    {
+        var page = ctx.Render<Home>();
+        page.WaitForAssertion(() => Assert.Equal(tiles, Tiles(page).Count), Wait);
+        return page;
+    }
+
+    static void Click(IRenderedComponent<Home> page, string text, int tilesAfter)
+    {
+        Tiles(page).First(t => t.TextContent.Contains(text)).Click();
+        page.WaitForAssertion(() => Assert.Equal(tilesAfter, Tiles(page).Count), Wait);
+    }
+
+    static string Texts(IRenderedComponent<Home> page) => string.Join("|", Tiles(page).Select(t => t.TextContent));
+
+    [Fact]
+    public async Task HomeShowsRegionTilesDrillsDownToStoresAndOpensAStoreDetail()
+    {
+        var (ctx, seed) = await OnSeedAsync();
+        using var _ = ctx;
+        var page = RenderHome(ctx, 2);
+        Assert.Contains("North", Texts(page));
+        Assert.Contains("South", Texts(page));
+        Click(page, "North", 2);
+        Assert.Contains("Alpha", Texts(page));
+        Assert.Contains("Bravo", Texts(page));
+        Assert.DoesNotContain("Charlie", Texts(page));
+        Assert.Contains("North", page.Find(".breadcrumb-bar").TextContent);
+        // A store is the last level and has a detail layout: its tile opens the record.
+        Tiles(page).First(t => t.TextContent.Contains("Bravo")).Click();
+        page.WaitForAssertion(() => Assert.EndsWith($"/detail/{seed.TemplateKey}/{seed.StoreLevelKey}/2",
+            ctx.Services.GetRequiredService<NavigationManager>().Uri), Wait);
+    }
+
+    [Fact]
+    public async Task RegionTileCarriesTheAlertOfItsLowSalesStoreAndClosedStoreIsMarked()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = RenderHome(ctx, 2);
+        // Rolled up: North holds Bravo (sales 250.50 < 1000) so its tile has an alert dot; South does not.
+        page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("North")).QuerySelector(".tile-dot-alert")), Wait);
+        Assert.Null(Tiles(page).First(t => t.TextContent.Contains("South")).QuerySelector(".tile-dot-alert"));
+        Click(page, "North", 2);
+        // The closed store gets the indicator stripe; filtering on the indicator leaves only it.
+        page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("Bravo")).QuerySelector(".tile-indicator-segment")), Wait);
+        Assert.Null(Tiles(page).First(t => t.TextContent.Contains("Alpha")).QuerySelector(".tile-indicator-segment"));
+        page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Indicators")).Click();
+        page.Find(".ind-filter-btn").Click();
+        page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+        Assert.Contains("Bravo", Texts(page));
+    }
+
+    [Fact]
+    public async Task DropdownFilterNarrowsTilesAndSavedFilterValuesComeBackUntilCleared()
+    {
+        var (ctx, seed) = await OnSeedAsync();
+        var cfg = ctx.Get<ConfigService>();
+        var admin = (await cfg.GetUserAsync("admin"))!;
+        try
+        {
+            using (ctx)
+            {
+                var page = RenderHome(ctx, 2);
+                page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).Click();
+                var select = page.Find(".filter-item select");
+                Assert.Equal(["", "North", "South"], select.QuerySelectorAll("option").Select(o => o.GetAttribute("value")));
+                select.Change("South");
+                page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+                Assert.Contains("South", Texts(page));
+                page.Find(".filter-actions-btn").Click();
+                page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Save Filter Values")).Click();
+            }
+            // A new visit starts with the saved filter applied.
+            var (ctx2, _) = await OnSeedAsync();
+            using (ctx2)
+            {
+                var page = RenderHome(ctx2, 1);
+                Assert.Contains("South", Texts(page));
+                page.Find(".filter-actions-btn").Click();
+                page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Clear Saved Values")).Click();
+            }
+            var (ctx3, _) = await OnSeedAsync();
+            using (ctx3) RenderHome(ctx3, 2);
+        }
+        finally { await cfg.ClearUserFilterPreferencesAsync(admin.UserKey, seed.TemplateKey); }
+    }
+
+    [Fact]
+    public async Task BooleanFilterOnStoresKeepsOnlyOpenThenOnlyClosedStores()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = RenderHome(ctx, 2);
+        Click(page, "North", 2);
+        page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).Click();
+        page.Find(".bool-toggle").Click();
+        page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+        Assert.Contains("Alpha", Texts(page));
+        page.Find(".bool-toggle").Click();
+        page.WaitForAssertion(() => Assert.Contains("Bravo", Texts(page)), Wait);
+        Assert.Equal(1, Tiles(page).Count);
+    }
+
+    [Fact]
+    public async Task ListViewShowsStoresAndExportsThemToExcel()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = RenderHome(ctx, 2);
+        Click(page, "North", 2);
+        var topBar = ctx.Render(ctx.Get<TopBarService>().Controls!);
+        topBar.Find("button[title='Switch to list view']").Click();
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tr.report-row").Count), Wait);
+        Assert.Equal(["Name", "Sales", "IsOpen", "OpenedOn"], page.FindAll(".report-grid th").Select(h => h.TextContent.Trim()).Where(t => t != ""));
+        Assert.Contains("Bravo", page.Find(".report-grid").TextContent);
+
+        page.Find(".lv-export-btn").Click();
+        var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
+        Assert.Equal($"Store-{DateTime.Now:yyyy-MM-dd}.xlsx", call.Arguments[2]);
+        using var wb = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!)));
+        var ws = wb.Worksheet("Store");
+        Assert.Equal("Name", ws.Cell(1, 1).GetString());
+        var rows = Enumerable.Range(2, 2).ToDictionary(r => ws.Cell(r, 1).GetString(), r => ws.Cell(r, 2).GetValue<decimal>());
+        Assert.Equal(new Dictionary<string, decimal> { ["Alpha"] = 1500m, ["Bravo"] = 250.5m }, rows);
+        Assert.True(ws.Cell(4, 1).IsEmpty());
+    }
+
+    [Fact]
+    public async Task DetailViewShowsTheRecordWithItsRegionAndKeepsANewNote()
+    {
+        var (ctx, seed) = await OnSeedAsync();
+        using var __ = ctx;
+        var note = $"t-dash note {Guid.NewGuid():N}";
+        var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "2"));
+        page.WaitForAssertion(() => Assert.Contains("Store facts", page.Markup), Wait);
+        var facts = page.FindAll(".dv-field-cell").ToDictionary(c => c.QuerySelector(".dv-field-label")!.TextContent.Trim(), c => c.QuerySelector(".dv-field-value")!.TextContent.Trim());
+        Assert.Equal("Bravo", facts["Store name"]);
+        Assert.Equal("North", facts["Region name"]);
+        Assert.Contains("250", facts["Sales"]);
+
+        page.Find("textarea.dv-note-textarea").Input(note);
+        page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").Click();
+        page.WaitForAssertion(() => Assert.Contains(note, page.Find(".dv-note-text").TextContent), Wait);
+        await using var conn = new SqlConnection(app.ConfigConnection);
+        await conn.OpenAsync();
+        var cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.Config_TileNotes WHERE NoteText = @n AND RecordKey = '2' AND LevelKey = @l", conn);
+        cmd.Parameters.AddWithValue("@n", note);
+        cmd.Parameters.AddWithValue("@l", seed.StoreLevelKey);
+        Assert.Equal(1, (int)(await cmd.ExecuteScalarAsync())!);
+    }
+}

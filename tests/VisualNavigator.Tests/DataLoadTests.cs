@@ -1,0 +1,210 @@
+using ClosedXML.Excel;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Data.SqlClient;
+using VisualNavigator.Components.Pages.Admin;
+using VisualNavigator.ConfigModels;
+using VisualNavigator.Services;
+
+namespace VisualNavigator.Tests;
+
+/// <summary>J46–J50: datasets, workbook upload, schema review and load, structure, history, delete.</summary>
+[Collection("app")]
+public class DataLoadTests(AppFixture app)
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    /// <summary>A filled-in template: the Header registry names one root sheet, Customers, with the given rows.</summary>
+    static byte[] Workbook(string code, (string Cust, int Qty, decimal Amount)[] rows, string? extraColumn = null)
+    {
+        using var wb = new XLWorkbook();
+        var h = wb.Worksheets.Add("Header");
+        h.Cell("B4").Value = code;
+        h.Cell("B5").Value = "Sales";
+        h.Cell("A9").Value = "Customers";
+        h.Cell("B9").Value = "Customers";
+        var s = wb.Worksheets.Add("Customers");
+        string[] headers = extraColumn == null ? ["CustCode", "Qty", "Amount", "Since"] : ["CustCode", "Qty", "Amount", "Since", extraColumn];
+        for (var c = 0; c < headers.Length; c++) s.Cell(1, c + 1).Value = headers[c];
+        for (var r = 0; r < rows.Length; r++)
+        {
+            s.Cell(r + 2, 1).Value = rows[r].Cust;
+            s.Cell(r + 2, 2).Value = rows[r].Qty;
+            s.Cell(r + 2, 3).Value = rows[r].Amount;
+            s.Cell(r + 2, 4).Value = new DateTime(2026, 1, r + 1);
+        }
+        using var ms = new MemoryStream();
+        wb.SaveAs(ms);
+        return ms.ToArray();
+    }
+
+    async Task<ConfigDataLoadDataset> NewDatasetAsync(PageContext ctx, string name)
+    {
+        var config = ctx.Get<ConfigService>();
+        var code = await config.GenerateDatasetCodeAsync();
+        var key = await config.CreateDatasetAsync(new ConfigDataLoadDataset { DatasetCode = code, Name = name, CreatedByUserKey = 1 });
+        return (await config.GetDatasetAsync(key))!;
+    }
+
+    /// <summary>Upload page: picks the file and presses Validate &amp; Continue.</summary>
+    static IRenderedComponent<DataLoadUpload> Upload(PageContext ctx, int key, byte[] file)
+    {
+        var page = ctx.Render<DataLoadUpload>(p => p.Add(x => x.DatasetKey, key));
+        page.WaitForAssertion(() => page.FindComponent<InputFile>(), Wait);
+        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(file, "data.xlsx"));
+        page.Find("button.admin-btn").Click();
+        return page;
+    }
+
+    /// <summary>Upload (confirming the re-upload of an Active dataset) and load, in a circuit of its own.</summary>
+    async Task LoadAsync(int key, byte[] file)
+    {
+        using var ctx = new PageContext(app);
+        var active = (await ctx.Get<ConfigService>().GetDatasetAsync(key))!.Status == "Active";
+        var up = Upload(ctx, key, file);
+        if (active)
+        {
+            up.WaitForAssertion(() => Assert.Contains("Confirm &amp; Continue to Review", up.Markup), Wait);
+            up.Find("button.admin-btn").Click();
+        }
+        up.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", up.Markup), Wait);
+        ReviewAndLoad(ctx, key);
+    }
+
+    /// <summary>Review page: confirms the inferred schema and loads.</summary>
+    static IRenderedComponent<DataLoadReview> ReviewAndLoad(PageContext ctx, int key)
+    {
+        var page = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, key));
+        page.WaitForAssertion(() => Assert.Contains("Confirm &amp; Load Data", page.Markup), Wait);
+        page.Find(".dl-review-actions button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("Data loaded successfully.", page.Markup), Wait);
+        return page;
+    }
+
+    async Task<object?> UserDataScalarAsync(string sql)
+    {
+        await using var conn = new SqlConnection(app.UserDataConnection);
+        await conn.OpenAsync();
+        await using var cmd = new SqlCommand(sql, conn);
+        return await cmd.ExecuteScalarAsync();
+    }
+
+    [Fact]
+    public async Task NewDataset_EmptyNameIsRefused_ThenCreatesTheDatasetAndDownloadsItsTemplate()
+    {
+        using var ctx = new PageContext(app);
+        var page = ctx.Render<DataLoadNew>();
+        page.WaitForAssertion(() => page.Find("button.admin-btn"), Wait);
+        page.Find("button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("Please enter a dataset name.", page.Markup), Wait);
+
+        page.Find("input[type=text]").Change("tdata new dataset");
+        page.Find("button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("created successfully.", page.Markup), Wait);
+
+        var ds = (await ctx.Get<ConfigService>().GetAllDatasetsAsync()).Single(d => d.Name == "tdata new dataset");
+        Assert.Contains($"Dataset {ds.DatasetCode} created successfully.", page.Find(".dl-success-banner").TextContent);
+        Assert.NotNull(ds.TemplateIssuedDate);
+        var download = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
+        Assert.Equal($"{ds.DatasetCode}_Template.xlsx", download.Arguments[2]);
+        using var wb = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)download.Arguments[0]!)));
+        Assert.Equal(ds.DatasetCode, wb.Worksheet("Header").Cell("B4").GetString());
+        Assert.Equal("tdata new dataset", wb.Worksheet("Header").Cell("B5").GetString());
+    }
+
+    [Fact]
+    public async Task UploadReviewAndLoad_WritesTheTableAndConfig_ReuploadArchivesToHistory_StructureListsTypes()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata load");
+        var config = ctx.Get<ConfigService>();
+        var table = $"{ds.DatasetCode}_Customers";
+
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 3, 12.50m), ("C002", 5, 7.25m)]));
+        upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
+        Assert.Equal("PendingReview", (await config.GetDatasetAsync(ds.DatasetKey))!.Status);
+
+        ReviewAndLoad(ctx, ds.DatasetKey);
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
+        Assert.Equal(12.5m, await UserDataScalarAsync($"SELECT Amount FROM dbo.[{table}] WHERE CustCode = 'C001'"));
+        Assert.Equal(5, Convert.ToInt32(await UserDataScalarAsync($"SELECT Qty FROM dbo.[{table}] WHERE CustCode = 'C002'")));
+        var loaded = (await config.GetDatasetAsync(ds.DatasetKey))!;
+        Assert.Equal("Active", loaded.Status);
+        Assert.NotNull(loaded.DataSourceKey);
+        var sheet = Assert.Single(await config.GetSheetsForDatasetAsync(ds.DatasetKey));
+        Assert.Equal(table, sheet.PhysicalTableName);
+        Assert.Equal(["Text", "Integer", "Decimal", "Date"],
+            (await config.GetColumnsForDatasetAsync(ds.DatasetKey)).OrderBy(c => c.ColumnOrder).Select(c => c.DataType));
+        Assert.Equal(2, Assert.Single(await config.GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount);
+
+        // Second upload of an Active dataset: confirm, then the old rows go to {table}_History as revision 1.
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 4, 20.5m), ("C002", 6, 8m), ("C003", 1, 1m)]));
+        Assert.Equal(3, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History] WHERE _RevisionNumber = 1"));
+        Assert.Equal(12.5m, await UserDataScalarAsync($"SELECT Amount FROM dbo.[{table}_History] WHERE CustCode = 'C001'"));
+        Assert.Equal([2, 1], (await config.GetRevisionsForDatasetAsync(ds.DatasetKey)).Select(r => r.RevisionNumber).OrderDescending());
+
+        var structure = ctx.Render<DataLoadStructure>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
+        structure.WaitForAssertion(() => Assert.Contains("dbo." + table, structure.Markup), Wait);
+        Assert.Contains("DECIMAL(18,4) NULL", structure.Markup);
+        Assert.Contains("DATE NULL", structure.Markup);
+    }
+
+    [Fact]
+    public async Task Upload_WorkbookOfAnotherDataset_IsRefused()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata wrong id");
+        var page = Upload(ctx, ds.DatasetKey, Workbook("DS-OTHER", [("C001", 1, 1m)]));
+        page.WaitForAssertion(() => Assert.Contains(
+            $"The Dataset ID in the workbook (DS-OTHER) does not match the expected ID ({ds.DatasetCode}).", page.Markup), Wait);
+        Assert.Equal("TemplateIssued", (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!.Status);
+    }
+
+    [Fact]
+    public async Task Reupload_WithAnAddedColumn_ShowsTheStructureMismatch()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata mismatch");
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
+
+        var page = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)], extraColumn: "Region"));
+        page.WaitForAssertion(() => Assert.Contains("Structure mismatch detected.", page.Markup), Wait);
+        Assert.Contains("Sheet 'Customers': new column 'Region' not in approved schema.", page.Markup);
+        Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey));
+    }
+
+    [Fact]
+    public async Task DataLoadsList_ShowsHistory_DeletesARevisionAndThenTheDatasetWithItsTables()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata list");
+        var table = $"{ds.DatasetCode}_Customers";
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 2, 2m), ("C002", 3, 3m)]));
+
+        var page = ctx.Render<Dataloads>();
+        page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
+        var row = page.FindAll("tbody tr").First(r => r.TextContent.Contains(ds.DatasetCode));
+        Assert.Contains("Active", row.TextContent);
+        row.QuerySelectorAll("button").First(b => b.TextContent.Trim() == "History").Click();
+        page.WaitForAssertion(() => Assert.Contains("dl-history-table", page.Markup), Wait);
+        var revRows = page.FindAll(".dl-history-table tbody tr");
+        Assert.Equal(2, revRows.Count);
+        Assert.Contains("current", revRows.Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "2").TextContent);
+
+        // Revision 1 (not current) is deleted with its history rows.
+        page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "1")
+            .QuerySelector("button")!.Click();
+        page.WaitForAssertion(() => page.Find(".admin-modal button.admin-btn-danger").Click(), Wait);
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".dl-history-table tbody tr")), Wait);
+        Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History]"));
+
+        page.FindAll("tbody tr").First(r => r.TextContent.Contains(ds.DatasetCode))
+            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Delete").Click();
+        page.WaitForAssertion(() => Assert.Contains("Confirm Delete", page.Markup), Wait);
+        page.Find(".admin-modal button.admin-btn-danger").Click();
+        page.WaitForAssertion(() => Assert.DoesNotContain(ds.DatasetCode, page.Markup), Wait);
+        Assert.Null(await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey));
+        Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM sys.tables WHERE name LIKE '{ds.DatasetCode}%'"));
+    }
+}

@@ -1,0 +1,452 @@
+using System.Text.Json;
+using AngleSharp.Dom;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using VisualNavigator.Components.Pages.Admin;
+using VisualNavigator.ConfigModels;
+using VisualNavigator.Services;
+
+namespace VisualNavigator.Tests;
+
+/// <summary>The dashboard designer pages (J31–J45) on templates of their own over the seeded data source.</summary>
+[Collection("app")]
+public class DesignerTests(AppFixture app) : IDisposable
+{
+    readonly IServiceScope scope = app.Factory.Services.CreateScope();
+    ConfigService Cfg => scope.ServiceProvider.GetRequiredService<ConfigService>();
+    public void Dispose() => scope.Dispose();
+
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    /// <summary>A template on the seeded source: Region (1) → Store (2), with the fields the pickers offer.</summary>
+    async Task<(int T, int Region, int Store)> TemplateAsync(string name, bool levels = true)
+    {
+        var seed = await TestData.EnsureAsync(app);
+        using var scope = app.Factory.Services.CreateScope();
+        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        var t = new ConfigDashboardTemplate { Name = name, DataSourceKey = seed.DataSourceKey, CreatedByUserKey = (await cfg.GetUserAsync("admin"))!.UserKey, CreatedDate = DateTime.Now };
+        await cfg.SaveTemplateAsync(t);
+        if (!levels) return (t.TemplateKey, 0, 0);
+        var region = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Region", DisplayName = "Region", LevelOrder = 1, PrimaryKeyField = "RegionId", DefaultFieldDisplayStyle = "twocol" };
+        var store = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Store", DisplayName = "Store", LevelOrder = 2, PrimaryKeyField = "StoreId", DefaultFieldDisplayStyle = "twocol" };
+        await cfg.SaveTemplateLevelAsync(region);
+        await cfg.SaveTemplateLevelAsync(store);
+        var order = 0;
+        foreach (var (l, f) in new[] { (region, "Name"), (store, "Name"), (store, "Sales"), (store, "OpenedOn") })
+            await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = l.LevelKey, FieldName = f, DisplayName = f, ShowOnTile = true, FieldOrder = ++order });
+        return (t.TemplateKey, region.LevelKey, store.LevelKey);
+    }
+
+    static IRenderedComponent<T> Open<T>(PageContext ctx, Action<ComponentParameterCollectionBuilder<T>> ps) where T : IComponent
+    {
+        var page = ctx.Render(ps);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Loading...", page.Markup), Wait);
+        return page;
+    }
+
+    static IElement Button<T>(IRenderedComponent<T> p, string text) where T : IComponent =>
+        p.FindAll("button").First(b => b.TextContent.Trim() == text);
+
+    /// <summary>The first select that offers the value.</summary>
+    static IElement Select<T>(IRenderedComponent<T> p, string value, int skip = 0) where T : IComponent =>
+        p.FindAll("select").Where(s => Options(s).Contains(value)).Skip(skip).First();
+
+    static string[] Options(IElement select) => select.QuerySelectorAll("option").Select(o => o.GetAttribute("value") ?? "").ToArray();
+
+    static IElement Input<T>(IRenderedComponent<T> p, string placeholder) where T : IComponent => p.Find($"input[placeholder='{placeholder}']");
+
+    static string Error<T>(IRenderedComponent<T> p) where T : IComponent => string.Join(" ", p.FindAll(".login-error").Select(e => e.TextContent.Trim()));
+
+    static Task Click<T>(IRenderedComponent<T> p, string text) where T : IComponent => Button(p, text).ClickAsync(new());
+
+    [Fact] // J31
+    public async Task LevelsPageAddsALevelOnATableOfTheSourceWithItsDetectedKey()
+    {
+        var (t, _, _) = await TemplateAsync("DZ Levels", levels: false);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await Click(page, "+ Add Level");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a display name.", Error(page));
+        await Input(page, "e.g. Projects").ChangeAsync("Regions");
+        Assert.Contains("dbo.Store", Options(Select(page, "dbo.Region")));
+        await Select(page, "dbo.Region").ChangeAsync("dbo.Region");
+        Assert.Contains("Primary key: RegionId", page.Find(".admin-modal").TextContent);
+        await Click(page, "Save");
+
+        var level = Assert.Single(await ctx.Get<ConfigService>().GetTemplateLevelsAsync(t));
+        Assert.Equal(("dbo", "Region", "RegionId", 1, (int?)null), (level.SchemaName, level.TableName, level.PrimaryKeyField, level.LevelOrder, level.DataSourceKey));
+        Assert.Contains("Regions", page.Find("table").TextContent);
+    }
+
+    [Fact] // J31: no primary key in the catalogue → the designer picks one from the columns
+    public async Task LevelOnATableWithoutPrimaryKeyTakesTheKeyPickedByHand()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        await using (var conn = new SqlConnection(app.DataSourceConnection(seed.Database)))
+        {
+            await conn.OpenAsync();
+            await new SqlCommand("CREATE TABLE dbo.DzVisit (VisitId INT NOT NULL, StoreId INT NOT NULL, VisitedOn DATE NULL)", conn).ExecuteNonQueryAsync();
+        }
+        var (t, _, _) = await TemplateAsync("DZ Keyless", levels: false);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await Click(page, "+ Add Level");
+        await Input(page, "e.g. Projects").ChangeAsync("Visits");
+        await Select(page, "dbo.DzVisit").ChangeAsync("dbo.DzVisit");
+        Assert.Contains("No primary key detected", page.Markup);
+        Assert.Equal(["", "VisitId", "StoreId", "VisitedOn"], Options(Select(page, "VisitId")));
+        await Click(page, "Save");
+        Assert.Equal("Please select a primary key field.", Error(page));
+        await Select(page, "VisitId").ChangeAsync("VisitId");
+        await Click(page, "Save");
+
+        var level = Assert.Single(await ctx.Get<ConfigService>().GetTemplateLevelsAsync(t));
+        Assert.Equal(("DzVisit", "VisitId"), (level.TableName, level.PrimaryKeyField));
+    }
+
+    [Fact] // J32
+    public async Task FieldsPageImportsNewColumnsAndValidationFlagsAFieldTheTableLacks()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Fields");
+        var cfg = Cfg;
+        await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = store, FieldName = "Retired", DisplayName = "Retired", FieldOrder = 9 });
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "⬇ Import Fields from Table");
+        Assert.Contains("✓ Imported 3 new field(s).", page.Markup);
+        var added = (await cfg.GetLevelFieldsAsync(store)).Where(f => f.FieldOrder > 9).OrderBy(f => f.FieldOrder).ToList();
+        Assert.Equal(["StoreId", "RegionId", "IsOpen"], added.Select(f => f.FieldName));
+        Assert.All(added, f => Assert.True(f.ShowOnTile && f.ShowInList && !f.ShowOnTooltip));
+        Assert.Equal("Store ID", added[0].DisplayName);
+
+        await Click(page, "✓ Validate Fields");
+        page.WaitForAssertion(() => Assert.Contains("1 field not found in dbo.Store:", Error(page)), Wait);
+        await page.Find(".login-error li button").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("✓ All fields validated", page.Markup), Wait);
+        Assert.DoesNotContain(await cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
+    }
+
+    [Fact] // J33
+    public async Task JoinsPageSuggestsColumnsOfTheSameNameAndTypeAndSavesTheTickedOnes()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Joins");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelJoins>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Join");
+        Assert.Contains("2 matching columns detected", page.Markup);
+        await Click(page, "Configure manually instead");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a parent field expression.", Error(page));
+        await Click(page, "Cancel");
+
+        await Click(page, "+ Add Join");
+        await page.FindAll(".join-suggestion-check-row").Single(r => r.TextContent.Contains("Name")).QuerySelector("input")!.ChangeAsync(false);
+        await Click(page, "Add 1 Join");
+
+        var join = Assert.Single(await ctx.Get<ConfigService>().GetLevelRelationshipsAsync(store));
+        Assert.Equal(("RegionId", "RegionId", 1), (join.ParentFieldExpression, join.ChildFieldExpression, join.JoinOrder));
+        Assert.Contains("RegionId", page.Find("table").TextContent);
+    }
+
+    [Fact] // J34
+    public async Task FiltersPageTakesItsTypeFromTheColumnTypeAndRefusesTheSameFieldTwice()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Filters");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelFilters>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Filter");
+        Assert.Contains("Sales (decimal)", Select(page, "Sales").TextContent);
+        await Select(page, "Sales").ChangeAsync("Sales");
+        await Click(page, "Save");
+        var filter = Assert.Single(await ctx.Get<ConfigService>().GetLevelFiltersAsync(store));
+        Assert.Equal(("Sales", "Sales", "NumericRange", 1), (filter.FieldName, filter.DisplayName, filter.FilterType, filter.FilterOrder));
+
+        await Click(page, "+ Add Filter");
+        await Select(page, "Sales").ChangeAsync("Sales");
+        await Click(page, "Save");
+        Assert.Equal("Sales is already configured as a filter.", Error(page));
+        Assert.Single(await ctx.Get<ConfigService>().GetLevelFiltersAsync(store));
+    }
+
+    [Fact] // J35
+    public async Task IndicatorsPageOffersOnlyBitColumnsAndSavesTheIndicatorAndAReportField()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Indicators");
+        var cfg = Cfg;
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelIndicators>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Indicator");
+        Assert.Equal(["", "IsOpen"], Options(Select(page, "IsOpen")));
+        await Select(page, "IsOpen").ChangeAsync("IsOpen");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a display name.", Error(page));
+        await Input(page, "e.g. Blocked").ChangeAsync("Closed");
+        await page.FindAll("input[type=radio]")[1].ChangeAsync(true);
+        await Click(page, "Save");
+        var ind = Assert.Single(await cfg.GetFieldIndicatorsAsync(store));
+        Assert.Equal(("IsOpen", "Closed", false, 1), (ind.FieldName, ind.DisplayName, ind.FireOnTrue, ind.Priority));
+
+        await Select(page, $"{store}:Name").ChangeAsync($"{store}:Name");
+        await page.Find("button[title='Add this field']").ClickAsync(new());
+        var rf = Assert.Single(await cfg.GetIndicatorReportFieldsAsync(store));
+        Assert.Equal((store, "Name"), (rf.SourceLevelKey, rf.FieldName));
+    }
+
+    [Fact] // J36
+    public async Task AggregatesPageRefusesASumOfAColumnTheParentLevelAlsoHasAndSavesAnAverage()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Aggregates");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelAggregates>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Aggregate");
+        Assert.Equal(["", "StoreId", "RegionId", "Sales"], Options(Select(page, "Sales")));
+        await Select(page, "RegionId").ChangeAsync("RegionId");
+        await Select(page, "Sum").ChangeAsync("Sum");
+        Assert.StartsWith("RegionId exists at higher levels in this template", Error(page));
+        Assert.DoesNotContain("RegionId", Options(Select(page, "Sales")));
+
+        await Select(page, "Sales").ChangeAsync("Sales");
+        await Input(page, "e.g. Progress").ChangeAsync("Total sales");
+        await Click(page, "Save");
+        var agg = Assert.Single(await ctx.Get<ConfigService>().GetLevelAggregatesAsync(store));
+        Assert.Equal(("Sales", "Total sales", "Sum", true), (agg.FieldName, agg.DisplayName, agg.AggregationType, agg.ShowAsFill));
+    }
+
+    [Fact] // J37
+    public async Task AnalysisBuilderSavesAFixedValueCheckOnANumericField()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Analysis");
+        var cfg = Cfg;
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelKeyedAggregates>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Analysis");
+        await Input(page, "e.g. Project Date Check").ChangeAsync("Big sales");
+        await Select(page, "OpenedOn").ChangeAsync("OpenedOn");
+        Assert.Contains(page.FindAll("button"), b => b.TextContent.Trim() == "Today's date");
+        await Select(page, "Sales").ChangeAsync("Sales");
+        await Click(page, "Fixed value");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a fixed value for all checks.", Error(page));
+        var value = Input(page, "e.g. 50");
+        Assert.Equal("number", value.GetAttribute("type"));
+        await value.ChangeAsync("500");
+        await Click(page, "Save");
+
+        Assert.Contains("1 check", page.Find("table").TextContent);
+        var ka = Assert.Single(await cfg.GetLevelKeyedAggregatesAsync(store));
+        var check = Assert.Single(await cfg.GetAnalysisChecksAsync(ka.KeyedAggregateKey));
+        Assert.Equal(("Big sales", "Sales", store, "fixed", "500", "Value2ExceedsValue1"),
+            (ka.DisplayName, check.FieldAName, check.FieldALevelKey, check.FieldBType, check.FixedValue, check.AlertCondition));
+    }
+
+    [Fact] // J38
+    public async Task ComputedFieldsPageOffersTheColumnsValuesForAConditionAndChecksAFixedNumber()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Computed");
+        using var ctx = new PageContext(app);
+        var page = Open<LevelComputedFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Computed Field");
+        await Input(page, "e.g. Total Value").ChangeAsync("Double sales");
+        await Select(page, "col:Sales").ChangeAsync("col:Sales");
+        await Select(page, "fixed").ChangeAsync("fixed");
+        await Input(page, "e.g. 100").ChangeAsync("two");
+        await Click(page, "Save");
+        Assert.Equal("Fixed value must be a valid number.", Error(page));
+        await Click(page, "Cancel");
+
+        await Click(page, "+ Add Conditional Field");
+        await Input(page, "e.g. Labour Cost").ChangeAsync("Bravo sales");
+        await Select(page, "Name").ChangeAsync("Name");
+        Assert.Equal(["", "Alpha", "Bravo", "Charlie"], Options(Select(page, "Bravo")));
+        await Select(page, "Bravo").ChangeAsync("Bravo");
+        await Select(page, "col:Sales").ChangeAsync("col:Sales");
+        await Click(page, "Save");
+
+        var cf = Assert.Single(await ctx.Get<ConfigService>().GetLevelComputedFieldsAsync(store));
+        Assert.Equal(("conditional", "Name", "Bravo", "Sales", "Bravo sales"), (cf.FieldType, cf.ConditionField, cf.ConditionValue, cf.FieldA, cf.DisplayName));
+        Assert.Contains("Bravo sales", page.Find("table").TextContent);
+    }
+
+    [Fact] // J39
+    public async Task SideStructuresPageLinksATableToTheLevelByColumnsFromBothTables()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Side");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelSideStructures>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region));
+        await Click(page, "+ Add Side Structure");
+        page.WaitForAssertion(() => Select(page, "dbo.Store"), Wait);
+        await Input(page, "e.g. Materials").ChangeAsync("Stores");
+        await Click(page, "Save");
+        Assert.Equal("Please select a table.", Error(page));
+        await Select(page, "dbo.Store").ChangeAsync("dbo.Store");
+        await Select(page, "StoreId").ChangeAsync("RegionId");             // link field on Store
+        Assert.DoesNotContain("StoreId", Options(Select(page, "RegionId", skip: 1)));
+        await Select(page, "RegionId", skip: 1).ChangeAsync("RegionId");   // match field on Region
+        await Click(page, "Save");
+
+        var ss = Assert.Single(await ctx.Get<ConfigService>().GetLevelSideStructuresAsync(region));
+        Assert.Equal(("Stores", "Store", "RegionId", "RegionId"), (ss.DisplayName, ss.TableName, ss.ParentLinkField, ss.ParentKeyField));
+    }
+
+    async Task<int> SideStructureAsync(int region)
+    {
+        var ss = new ConfigLevelSideStructure { LevelKey = region, DisplayName = "Stores", TableName = "Store", ParentLinkField = "RegionId", ParentKeyField = "RegionId" };
+        await Cfg.SaveSideStructureAsync(ss);
+        return ss.SideStructureKey;
+    }
+
+    [Fact] // J40
+    public async Task SideStructureJoinsPageSavesAJoinToAnotherTable()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Side joins");
+        var ss = await SideStructureAsync(region);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelSideStructureJoins>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region).Add(p => p.SideStructureKey, ss));
+        await Click(page, "+ Add Join");
+        await Click(page, "Save");
+        Assert.Equal("Please select a join table.", Error(page));
+        await Select(page, "dbo.Region").ChangeAsync("dbo.Region");
+        await Select(page, "StoreId").ChangeAsync("RegionId");            // on the side structure's table
+        await Select(page, "RegionId", skip: 1).ChangeAsync("RegionId");  // on the joined table
+        await Click(page, "Save");
+
+        var join = Assert.Single(await ctx.Get<ConfigService>().GetSideStructureJoinsAsync(ss));
+        Assert.Equal(("Region", "RegionId", "RegionId", 1), (join.JoinTableName, join.ParentExpression, join.ChildExpression, join.JoinOrder));
+        Assert.Contains("dbo.Region", page.Find("table").TextContent);
+    }
+
+    [Fact] // J41
+    public async Task SideStructureFieldsPageImportsTheTablesColumnsAndThoseOfAJoinedTable()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Side fields");
+        var ss = await SideStructureAsync(region);
+        var cfg = Cfg;
+        var join = new ConfigLevelSideStructureJoin { SideStructureKey = ss, JoinTableName = "Region", ParentExpression = "RegionId", ChildExpression = "RegionId" };
+        await cfg.SaveSideStructureJoinAsync(join);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelSideStructureFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region).Add(p => p.SideStructureKey, ss));
+        await Click(page, "⬇ Import Fields from Table");
+        Assert.Contains("6 fields imported successfully.", page.Markup);
+        await Click(page, "⬇ Import Fields from Joined Table");
+        await Select(page, join.SideJoinKey.ToString()).ChangeAsync(join.SideJoinKey.ToString());
+        page.WaitForAssertion(() => Assert.Contains("2 column(s) available", page.Markup), Wait);
+        await Click(page, "Import");
+        Assert.Contains("2 fields imported from Region.", page.Markup);
+
+        var fields = (await cfg.GetSideStructureFieldsAsync(ss)).OrderBy(f => f.FieldOrder).ToList();
+        Assert.Equal(["StoreId", "RegionId", "Name", "Sales", "IsOpen", "OpenedOn", "RegionId", "Name"], fields.Select(f => f.FieldName));
+        Assert.Equal([null, null, null, null, null, null, "Region", "Region"], fields.Select(f => f.SourceTableName));
+    }
+
+    [Fact] // J42
+    public async Task DetailLayoutPageAddsASectionWithAFieldOfTheParentLevel()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Detail");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelDetailLayout>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Section");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a section title.", Error(page));
+        await Input(page, "e.g. General Info").ChangeAsync("General");
+        await Click(page, "Save");
+        await Click(page, "+ Field");
+        await Select(page, region.ToString()).ChangeAsync(region.ToString());
+        Assert.Equal(["", "RegionId", "Name"], Options(Select(page, "Name")));
+        await Select(page, "Name").ChangeAsync("Name");
+        await Click(page, "Save");
+
+        var section = Assert.Single(await ctx.Get<ConfigService>().GetLevelDetailSectionsAsync(store));
+        var field = Assert.Single(section.Fields);
+        Assert.Equal(("General", region, "Name", "Name", 1, 100), (section.SectionTitle, field.SourceLevelKey, field.FieldName, field.DisplayName, field.RowNumber, field.ColumnWidthPercent));
+        Assert.Contains("General", page.Markup);
+    }
+
+    [Fact] // J43: a second fill measure replaces the first once the designer confirms
+    public async Task MeasuresPageReplacesTheFillMeasureOnConfirmation()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Measures");
+        var cfg = Cfg;
+        var first = new ConfigTemplateMeasure { TemplateKey = t, SourceLevelKey = store, FieldName = "Sales", DisplayName = "Avg sales", AggregationType = "Average", ShowAsFill = true, MeasureOrder = 1 };
+        await cfg.SaveTemplateMeasureAsync(first);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateMeasures>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await Click(page, "+ Add Measure");
+        await Click(page, "Save");
+        Assert.Equal("Please select a field.", Error(page));
+        Assert.Equal(["", "StoreId", "RegionId", "Sales", "IsOpen"], Options(Select(page, "Sales")));
+        await Select(page, "Sales").ChangeAsync("Sales");
+        await Input(page, "e.g. Total Cost").ChangeAsync("Sales fill");
+        await page.Find("#showFill").ChangeAsync(true);
+        await Click(page, "Save");
+        Assert.Contains("\"Store — Avg sales\" is currently set as the fill measure.", page.FindAll(".admin-modal").Last().TextContent);
+        await Click(page, "Yes, Replace");
+
+        var measures = await cfg.GetTemplateMeasuresAsync(t);
+        Assert.Equal([("Avg sales", false), ("Sales fill", true)], measures.OrderBy(m => m.MeasureKey).Select(m => (m.DisplayName, m.ShowAsFill)));
+    }
+
+    [Fact] // J44
+    public async Task PageDesignerListsTheLevelsSectionCountsAndOpensTheDetailLayout()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Pages");
+        await Cfg.SaveLevelDetailSectionAsync(new ConfigLevelDetailSection { LevelKey = store, SectionTitle = "Main", SectionOrder = 1 });
+        using var ctx = new PageContext(app);
+        var page = Open<Pagedesigner>(ctx, _ => { });
+        var block = page.FindAll(".admin-behaviour-template").Single(b => b.QuerySelector("h3")!.TextContent == "DZ Pages");
+        Assert.Contains("2 levels", block.TextContent);
+        await block.QuerySelector(".admin-behaviour-template-header")!.ClickAsync(new());
+        block = page.FindAll(".admin-behaviour-template").Single(b => b.QuerySelector("h3")!.TextContent == "DZ Pages");
+        var rows = block.QuerySelectorAll("tbody tr").Select(r => r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).Take(3).ToArray()).ToList();
+        Assert.Equal([["Region", "dbo.Region", "—"], ["Store", "dbo.Store", "✓ 1"]], rows);
+        await block.QuerySelectorAll("tbody tr")[1].QuerySelector("button")!.ClickAsync(new());
+        Assert.EndsWith($"/admin/templates/{t}/levels/{store}/detail?returnExpanded={t}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact] // J45
+    public async Task AnalysisDesignerCountsEachLevelsSettingsAndLinksToTheirPages()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Overview");
+        var cfg = Cfg;
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Name", DisplayName = "Name", FilterType = "Text", FilterOrder = 1 });
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Sales", DisplayName = "Sales", FilterType = "NumericRange", FilterOrder = 2 });
+        await cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store, FieldName = "IsOpen", DisplayName = "Open" });
+        using var ctx = new PageContext(app);
+        var page = Open<Analysisdesigner>(ctx, _ => { });
+        await page.FindAll(".admin-behaviour-template-header").Single(h => h.QuerySelector("h3")!.TextContent == "DZ Overview").ClickAsync(new());
+        var block = page.FindAll(".admin-behaviour-template").Single(b => b.QuerySelector("h3")!.TextContent == "DZ Overview");
+        var storeRow = block.QuerySelectorAll("tbody tr").Single(r => r.QuerySelector("td")!.TextContent == "Store");
+        Assert.Equal(["Store", "dbo.Store", "✓ 1", "✓ 2", "—", "—"], storeRow.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).Take(6));
+        await storeRow.QuerySelectorAll("button").Single(b => b.TextContent == "Computed").ClickAsync(new());
+        Assert.EndsWith($"/admin/templates/{t}/levels/{store}/computedfields?returnExpanded={t}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+    }
+
+    [Fact] // DesignerAccess: a plain user is kept out, and with read-only designer mode sees the pages but saves nothing
+    public async Task PlainUserSeesDesignerPagesOnlyInReadOnlyModeAndCannotSave()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Read only");
+        var cfg = Cfg;
+        await cfg.SaveUserAsync(new ConfigUser { Username = "dz-viewer", PasswordHash = "x", CreatedDate = DateTime.Now });
+        using (var ctx = new PageContext(app, "dz-viewer"))
+            Assert.Contains("Access Denied", ctx.Render<TemplateLevelFilters>(ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store)).Markup);
+
+        var appearance = app.Service<AppearanceService>();
+        var before = appearance.Current;
+        var readOnly = JsonSerializer.Deserialize<ConfigAppSetting>(JsonSerializer.Serialize(before))!;
+        readOnly.ReadOnlyDesignerMode = true;
+        appearance.Apply(readOnly);
+        try
+        {
+            using var ctx = new PageContext(app, "dz-viewer");
+            var page = Open<TemplateLevelFilters>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+            Assert.Contains("View only — read-only Designer mode is enabled.", page.Markup);
+            await Click(page, "+ Add Filter");
+            await Select(page, "Sales").ChangeAsync("Sales");
+            await Click(page, "Save");
+            Assert.Equal("Read-only mode is enabled — changes cannot be saved.", Error(page));
+            Assert.Empty(await cfg.GetLevelFiltersAsync(store));
+        }
+        finally { appearance.Apply(before); }
+    }
+}

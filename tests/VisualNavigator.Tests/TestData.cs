@@ -1,0 +1,127 @@
+using System.Runtime.CompilerServices;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+using VisualNavigator.ConfigModels;
+using VisualNavigator.Services;
+
+namespace VisualNavigator.Tests;
+
+/// <summary>Keys of the seeded dashboard: template "TD Regions" (published, public) on data source "TD Stores".</summary>
+public sealed record Seed(int DataSourceKey, int TemplateKey, int RegionLevelKey, int StoreLevelKey, int AnalysisKey, string Database)
+{
+    public const string TemplateName = "TD Regions";
+    // Regions 1 North (stores 1 Alpha 1500.00 open, 2 Bravo 250.50 closed) and 2 South (store 3 Charlie 1200.00 open).
+    public static readonly string[] Regions = ["North", "South"];
+}
+
+/// <summary>
+/// Builds a small dashboard once per fixture through the program's own ConfigService, as the designer pages do:
+/// data source (SQL Server on the stand-in) → template → levels Region → Store with fields, join, filters,
+/// an indicator (red when a store is closed), indicator report fields, an analysis (alert when Sales &lt; 1000)
+/// and a detail layout for stores.
+/// </summary>
+public static class TestData
+{
+    static readonly ConditionalWeakTable<AppFixture, Task<Seed>> Cache = new();
+
+    /// <summary>Returns the seed of this fixture, building it on first call.</summary>
+    public static Task<Seed> EnsureAsync(AppFixture app)
+    {
+        lock (Cache) return Cache.GetValue(app, a => BuildAsync(a));
+    }
+
+    static async Task<Seed> BuildAsync(AppFixture app)
+    {
+        const string db = "VnTestStores";
+        // The customer database: two related tables, filled with plain T-SQL.
+        await using (var conn = new SqlConnection(app.DataSourceConnection(db)))
+        {
+            await conn.OpenAsync();
+            foreach (var sql in new[]
+            {
+                "CREATE TABLE dbo.Region (RegionId INT NOT NULL PRIMARY KEY, Name NVARCHAR(100) NOT NULL)",
+                "CREATE TABLE dbo.Store (StoreId INT NOT NULL PRIMARY KEY, RegionId INT NOT NULL, Name NVARCHAR(100) NOT NULL, Sales DECIMAL(18,2) NOT NULL, IsOpen BIT NOT NULL, OpenedOn DATE NULL)",
+                "INSERT INTO dbo.Region (RegionId, Name) VALUES (1, 'North'), (2, 'South')",
+                "INSERT INTO dbo.Store (StoreId, RegionId, Name, Sales, IsOpen, OpenedOn) VALUES (1, 1, 'Alpha', 1500.00, 1, '2020-01-15'), (2, 1, 'Bravo', 250.50, 0, '2021-06-01'), (3, 2, 'Charlie', 1200.00, 1, '2022-03-10')"
+            })
+                await new SqlCommand(sql, conn).ExecuteNonQueryAsync();
+        }
+
+        using var scope = app.Factory.Services.CreateScope();
+        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        var admin = (await cfg.GetUserAsync("admin"))!;
+
+        // Data source as the Data sources page saves it (password encrypted). SQL Server sources have no port
+        // field (DataConnectionFactory uses ServerName only), so the port goes in the server name: "localhost,PORT".
+        var ds = new ConfigDataSource
+        {
+            Name = "TD Stores", ProviderType = "SqlServer", ServerName = $"localhost,{app.SqlPort}", DatabaseName = db,
+            UseWindowsAuth = false, Username = "sa", PasswordHash = app.Service<DataSourceEncryptionService>().Encrypt("x"),
+            CreatedByUserKey = admin.UserKey, CreatedDate = DateTime.Now
+        };
+        await cfg.SaveDataSourceAsync(ds);
+
+        // Published, public template on that source.
+        var t = new ConfigDashboardTemplate
+        {
+            Name = Seed.TemplateName, Description = "test data", DataSourceKey = ds.DataSourceKey, IsPublished = true, IsPublic = true,
+            CreatedByUserKey = admin.UserKey, CreatedDate = DateTime.Now
+        };
+        await cfg.SaveTemplateAsync(t);
+
+        // Levels on the template's own source (DataSourceKey null), as the Levels page adds them.
+        var region = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Region", DisplayName = "Region", LevelOrder = 1, PrimaryKeyField = "RegionId", DefaultFieldDisplayStyle = "twocol" };
+        var store = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Store", DisplayName = "Store", LevelOrder = 2, PrimaryKeyField = "StoreId", DefaultFieldDisplayStyle = "twocol" };
+        foreach (var l in new[] { region, store })
+            if (await cfg.SaveTemplateLevelAsync(l) is { } err) throw new InvalidOperationException(err);
+
+        // Fields: the name is the title; stores show Sales, IsOpen and OpenedOn on tile and in the list.
+        var order = 0;
+        async Task Field(ConfigTemplateLevel l, string name, bool title = false, string format = "") =>
+            await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField
+            {
+                LevelKey = l.LevelKey, FieldName = name, DisplayName = name, ShowOnTile = true, ShowOnTooltip = true, ShowInList = true,
+                FieldOrder = ++order, IsTitleField1 = title, NumberFormat = format
+            });
+        await Field(region, "Name", title: true);
+        await Field(store, "Name", title: true);
+        await Field(store, "Sales", format: "N2");
+        await Field(store, "IsOpen");
+        await Field(store, "OpenedOn");
+
+        // Join Store.RegionId to its parent Region.RegionId (kept on the child level).
+        await cfg.SaveLevelRelationshipAsync(new ConfigTemplateLevelRelationship { LevelKey = store.LevelKey, ParentFieldExpression = "RegionId", ChildFieldExpression = "RegionId", JoinOrder = 1 });
+
+        // Filters: region name (dropdown) and store open flag (boolean).
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = region.LevelKey, FieldName = "Name", DisplayName = "Region name", FilterType = "Dropdown", FilterOrder = 1 });
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Open", FilterType = "Boolean", FilterOrder = 1 });
+
+        // Indicator: a closed store (IsOpen = 0) is marked; its report shows the store name.
+        await cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Closed", IndicatorColor = "#FF0000", FireOnTrue = false });
+        await cfg.SaveIndicatorReportFieldAsync(new ConfigIndicatorReportField { LevelKey = store.LevelKey, SourceLevelKey = store.LevelKey, FieldName = "Name", DisplayName = "Store name", FieldOrder = 1 });
+
+        // Analysis on stores: alert when the fixed value 1000 exceeds Sales (Bravo only); OK dots shown too.
+        var ka = new ConfigLevelKeyedAggregate
+        {
+            LevelKey = store.LevelKey, DisplayName = "Low sales", KeyFieldName = "StoreId", Value1FieldName = "Sales", Value1Label = "Sales",
+            ShowOkDot = true
+        };
+        await cfg.SaveLevelKeyedAggregateAsync(ka);
+        await cfg.ReplaceAnalysisChecksAsync(ka.KeyedAggregateKey, [new ConfigLevelAnalysisCheck
+        {
+            FieldALevelKey = store.LevelKey, FieldAName = "Sales", FieldBType = "fixed", FixedValue = "1000", AlertCondition = "Value2ExceedsValue1"
+        }]);
+
+        // Detail layout of a store: one section with the store's name and sales and its region's name.
+        var section = new ConfigLevelDetailSection { LevelKey = store.LevelKey, SectionTitle = "Store facts", SectionOrder = 1 };
+        await cfg.SaveLevelDetailSectionAsync(section);
+        order = 0;
+        foreach (var (lvl, name, label) in new[] { (store, "Name", "Store name"), (store, "Sales", "Sales"), (region, "Name", "Region name") })
+            await cfg.SaveSectionFieldAsync(new ConfigLevelDetailSectionField
+            {
+                SectionKey = section.SectionKey, SourceLevelKey = lvl.LevelKey, FieldName = name, DisplayName = label, FieldOrder = ++order, ColumnWidthPercent = 33
+            });
+
+        return new Seed(ds.DataSourceKey, t.TemplateKey, region.LevelKey, store.LevelKey, ka.KeyedAggregateKey, db);
+    }
+}
