@@ -280,6 +280,8 @@ public partial class ConfigService
         if (group is not null)
         {
             db.Groups.Remove(group);
+            db.GroupUsers.RemoveRange(db.GroupUsers.Where(gu => gu.GroupKey == groupKey));
+            db.GroupTemplates.RemoveRange(db.GroupTemplates.Where(gt => gt.GroupKey == groupKey));
             await db.SaveChangesAsync();
         }
     }

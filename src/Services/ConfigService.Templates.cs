@@ -130,11 +130,12 @@ public partial class ConfigService
         using var db = CreateContext();
         var level = await db.TemplateLevels.AsNoTracking()
             .FirstOrDefaultAsync(l => l.LevelKey == levelKey);
-        // 0 is returned both for an unknown level and for a level whose template is missing.
+        // 0 is returned both for an unknown level and for a level without a source of its own whose
+        // template is missing.
         if (level is null) return 0;
         var tmpl = await db.DashboardTemplates.AsNoTracking()
             .FirstOrDefaultAsync(t => t.TemplateKey == level.TemplateKey);
-        return tmpl?.DataSourceKey ?? 0;
+        return level.DataSourceKey ?? tmpl?.DataSourceKey ?? 0;
     }
 
     public async Task<List<ConfigFieldIndicator>> GetAllIndicatorsForTemplateAsync(int templateKey)

@@ -75,12 +75,13 @@ public class AccountTests(AppFixture app)
     }
 
     [Fact]
-    public async Task ForcedChange_TokenFromSignIn_MismatchIsRefused_ThenNewPasswordSignsIn_TokenCannotBeReused()
+    public async Task ExpiredPassword_ForcesAChange_MismatchIsRefused_ThenNewPasswordSignsIn_TokenCannotBeReused()
     {
-        var user = await NewUserAsync(app, u => u.MustChangePassword = true);
+        var user = await NewUserAsync(app, u => u.LastPasswordChanged = DateTime.UtcNow.AddDays(-400));
         var client = app.NewClient();
         var (_, location) = await LoginAsync(client, user.Username, Password);
         Assert.StartsWith("/change-password?token=", location);
+        Assert.True(Load(user.Username)!.MustChangePassword);
         var token = Uri.UnescapeDataString(location!["/change-password?token=".Length..]);
         Dictionary<string, string> Form(string pw, string confirm) => new() { ["Token"] = token, ["NewPassword"] = pw, ["ConfirmPassword"] = confirm };
 
@@ -151,7 +152,7 @@ public class AccountTests(AppFixture app)
         var page = ctx.Render<Preferences>();
         page.WaitForAssertion(() => Assert.Contains("Slate", page.Markup), TimeSpan.FromSeconds(10));
         await page.FindAll(".palette-swatch").First(e => e.TextContent.Contains("Slate")).ClickAsync(new());
-        await page.Find("input[type=checkbox]").ChangeAsync(new() { Value = false });
+        await page.FindAll("label").First(l => l.TextContent.Contains("Lift tile")).QuerySelector("input")!.ChangeAsync(new() { Value = false });
 
         var pref = await ctx.Get<ConfigService>().GetUserPreferenceAsync(user.UserKey);
         Assert.Equal("slate", pref!.ColourPalette);
@@ -165,8 +166,13 @@ public class AccountTests(AppFixture app)
     {
         var user = await NewUserAsync(app);
         using var ctx = new PageContext(app, user.Username);
-        if ((await ctx.Get<ConfigService>().GetAllTooltipsAsync()).All(t => string.IsNullOrEmpty(t.TooltipText)))
-            await ctx.Get<ConfigService>().SaveTooltipAsync("Nav_Back", "Back to the previous page");
+        // The help-tips button shows once any tooltip text exists; the schema seeds none.
+        await using (var conn = new SqlConnection(app.ConfigConnection))
+        {
+            await conn.OpenAsync();
+            await new SqlCommand("IF NOT EXISTS (SELECT 1 FROM dbo.Config_AdminTooltips WHERE TooltipKey = 'TACC_Probe') " +
+                "INSERT INTO dbo.Config_AdminTooltips (TooltipKey, PageGroup, Description, TooltipText) VALUES ('TACC_Probe', 'Tests', 'Probe', 'A help tip')", conn).ExecuteNonQueryAsync();
+        }
         var layout = ctx.Render<MainLayout>();
         await layout.Find("button.theme-toggle-btn").ClickAsync(new());
         Assert.Equal("dark", (await ctx.Get<ConfigService>().GetUserPreferenceAsync(user.UserKey))!.Theme);

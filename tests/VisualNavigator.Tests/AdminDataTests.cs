@@ -22,7 +22,7 @@ public class AdminDataTests(AppFixture app)
     public async Task DataSources_MissingNameIsRefused_ConnectionTestsOk_AndTheSavedPasswordIsEncrypted()
     {
         using var ctx = new PageContext(app);
-        var page = ctx.Render<DataSources>();
+        var page = Admin.Open<DataSources>(ctx);
         var name = Admin.Name("src");
         Admin.Button(page, "+ Add Data Source").Click();
         page.Find("input[placeholder^='e.g. localhost']").Change($"localhost,{app.SqlPort}");
@@ -44,6 +44,13 @@ public class AdminDataTests(AppFixture app)
 
         await Admin.Button(page, "Validate", Admin.Row(page, name)).ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("✓ Connected", Admin.Row(page, name).TextContent), Admin.Wait);
+
+        // Editing with the password left blank keeps the stored one.
+        Admin.Button(page, "Edit", Admin.Row(page, name)).Click();
+        page.Find("input[placeholder='e.g. CYROVIK']").Change("tadm_source2");
+        await Admin.Button(page, "Save").ClickAsync(new());
+        var edited = (await ctx.Get<ConfigService>().GetDataSourceAsync(saved.DataSourceKey))!;
+        Assert.Equal(("tadm_source2", saved.PasswordHash), (edited.DatabaseName, edited.PasswordHash));
     }
 
     [Fact]
@@ -52,7 +59,7 @@ public class AdminDataTests(AppFixture app)
         using var ctx = new PageContext(app);
         var template = await Admin.NewTemplateAsync(ctx, app, withLevel: false);
         var ds = (await ctx.Get<ConfigService>().GetDataSourceAsync(template.DataSourceKey))!;
-        var page = ctx.Render<DataSources>();
+        var page = Admin.Open<DataSources>(ctx);
         Admin.Button(page, "Delete", Admin.Row(page, ds.Name)).Click();
         await Admin.Button(page, "Delete", page.Find(".admin-modal")).ClickAsync(new());
         Assert.Equal($"Cannot delete — the following templates use this data source: {template.Name}", page.Find(".login-error").TextContent);
@@ -65,7 +72,7 @@ public class AdminDataTests(AppFixture app)
         using var ctx = new PageContext(app);
         var cs = ctx.Get<ConfigService>();
         var ds = await Admin.NewDataSourceAsync(ctx, app);
-        var page = ctx.Render<Templates>();
+        var page = Admin.Open<Templates>(ctx);
         var name = Admin.Name("tpl");
         Admin.Button(page, "+ Add Template").Click();
         page.Find("input[placeholder='e.g. Project Dashboard']").Change(name);
@@ -86,6 +93,16 @@ public class AdminDataTests(AppFixture app)
         await Admin.Button(page, "Publish", Admin.Row(page, name)).ClickAsync(new());
         Admin.Button(page, "Unpublish", Admin.Row(page, name));
         Assert.True((await cs.GetAllTemplatesAsync()).Single(t => t.Name == name).IsPublished);
+
+        var previousDefault = (await cs.GetAllTemplatesAsync()).SingleOrDefault(t => t.IsDefault);
+        try
+        {
+            await Admin.Button(page, "Set Default", Admin.Row(page, name)).ClickAsync(new());
+            Assert.Equal(saved.TemplateKey, Assert.Single(await cs.GetAllTemplatesAsync(), t => t.IsDefault).TemplateKey);
+            Assert.Equal(saved.TemplateKey, (await cs.GetDefaultTemplateAsync())!.TemplateKey);
+            Assert.Empty(Admin.Row(page, name).QuerySelectorAll("button").Where(b => b.TextContent == "Set Default"));
+        }
+        finally { if (previousDefault != null) await cs.SetDefaultTemplateAsync(previousDefault.TemplateKey); }
     }
 
     [Fact]
@@ -94,7 +111,7 @@ public class AdminDataTests(AppFixture app)
         using var ctx = new PageContext(app);
         var cs = ctx.Get<ConfigService>();
         var source = await Admin.NewTemplateAsync(ctx, app);
-        var page = ctx.Render<Templates>();
+        var page = Admin.Open<Templates>(ctx);
         Admin.Button(page, "Copy", Admin.Row(page, source.Name)).Click();
         page.Find(".admin-modal input[type=text]").Change(source.Name);
         await Admin.Button(page, "Copy Template").ClickAsync(new());
@@ -132,7 +149,7 @@ public class AdminDataTests(AppFixture app)
                 UserKey = admin.UserKey, Username = admin.Username
             });
 
-        var page = ctx.Render<TileNotes>();
+        var page = Admin.Open<TileNotes>(ctx);
         var row = Admin.Row(page, texts[0]);
         Assert.Equal(new[] { "admin", template.Name, level.DisplayName, "R0", texts[0] }, row.Children.Skip(1).Take(5).Select(c => c.TextContent));
         Admin.Button(page, "Delete", row).Click();
@@ -156,7 +173,7 @@ public class AdminDataTests(AppFixture app)
         app.Service<ErrorLogService>().Log(Admin.Name("other"), "tadm other error");
         await using (var db = Admin.Db(ctx)) await Admin.Until(async () => await db.ErrorLogs.CountAsync(e => e.ErrorMessage.StartsWith("tadm")) >= 2);
 
-        var page = ctx.Render<ErrorLog>();
+        var page = Admin.Open<ErrorLog>(ctx);
         page.Find("input[placeholder='e.g. Dashboard']").Change(source);
         await Admin.Button(page, "Apply").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("1 entries", page.Markup), Admin.Wait);
@@ -185,7 +202,7 @@ public class AdminDataTests(AppFixture app)
         audit.Log("PASSWORD_RESET", who, "Target: x1", "10.1.2.3");
         await using (var db = Admin.Db(ctx)) await Admin.Until(async () => await db.AuditLogs.CountAsync(a => a.Username == who) == 2);
 
-        var page = ctx.Render<AuditLog>();
+        var page = Admin.Open<AuditLog>(ctx);
         page.Find("input[placeholder='Filter by user...']").Change(who);
         await Admin.Button(page, "Apply").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("2 entries", page.Markup), Admin.Wait);

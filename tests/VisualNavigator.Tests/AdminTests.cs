@@ -21,7 +21,7 @@ static class Admin
 
     public static async Task<ConfigUser> NewUserAsync(PageContext ctx, bool powerUser = false, Action<ConfigUser>? set = null)
     {
-        var user = new ConfigUser { Username = Name("u"), IsPowerUser = powerUser, CreatedDate = DateTime.UtcNow };
+        var user = new ConfigUser { Username = Name("u"), IsPowerUser = powerUser, CreatedDate = DateTime.UtcNow, LastPasswordChanged = DateTime.UtcNow };
         user.PasswordHash = ctx.Get<IPasswordHasher<ConfigUser>>().HashPassword(user, Password);
         set?.Invoke(user);
         await ctx.Get<ConfigService>().SaveUserAsync(user);
@@ -65,6 +65,14 @@ static class Admin
     }
 
     public static ConfigDbContext Db(PageContext ctx) => ctx.Get<IDbContextFactory<ConfigDbContext>>().CreateDbContext();
+
+    /// <summary>Renders the page and waits until it has loaded its data.</summary>
+    public static IRenderedComponent<T> Open<T>(PageContext ctx) where T : IComponent
+    {
+        var page = ctx.Render<T>();
+        page.WaitForAssertion(() => Assert.DoesNotContain("Loading...", page.Markup), Wait);
+        return page;
+    }
 
     public static IElement Button<T>(IRenderedComponent<T> page, string text, IElement? within = null) where T : IComponent
     {
@@ -110,7 +118,7 @@ public class AdminTests(AppFixture app)
         string name;
         using (var setup = new PageContext(app)) name = (await Admin.NewUserAsync(setup, powerUser: true)).Username;
         using var ctx = new PageContext(app, name);
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         Assert.Contains("Access Denied", page.Markup);
         Assert.Empty(page.FindAll("table"));
         Assert.DoesNotContain("admin-container", page.Markup);
@@ -120,7 +128,7 @@ public class AdminTests(AppFixture app)
     public async Task Users_AddUser_WeakPasswordIsRefused_ThenTheUserMustChangeItAtFirstSignIn()
     {
         using var ctx = new PageContext(app);
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         var name = Admin.Name("new");
         Admin.Button(page, "+ Add User").Click();
         page.Find("input[placeholder='e.g. jsmith']").Change(name);
@@ -148,7 +156,7 @@ public class AdminTests(AppFixture app)
     {
         using var ctx = new PageContext(app);
         var user = await Admin.NewUserAsync(ctx, powerUser: true);
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         Admin.Button(page, "Edit Username", Admin.Row(page, user.Username)).Click();
         var newName = Admin.Name("ren");
         page.Find("input[placeholder='e.g. jsmith']").Change(newName);
@@ -167,7 +175,7 @@ public class AdminTests(AppFixture app)
         using var ctx = new PageContext(app);
         var user = await Admin.NewUserAsync(ctx, set: u => { u.IsLocked = true; u.LoginAttempts = 50; });
         var cs = ctx.Get<ConfigService>();
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         await Admin.Row(page, user.Username).QuerySelectorAll("input[type=checkbox]")[3].ChangeAsync(new() { Value = false });
         Assert.True(await cs.GetUserByKeyAsync(user.UserKey) is { IsLocked: false, LoginAttempts: 0 });
 
@@ -183,7 +191,7 @@ public class AdminTests(AppFixture app)
     {
         using var ctx = new PageContext(app);
         var user = await Admin.NewUserAsync(ctx, set: u => { u.LoginAttempts = 5; u.LockoutUntil = DateTime.UtcNow.AddMinutes(15); });
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         Admin.Button(page, "Reset Password", Admin.Row(page, user.Username)).Click();
         const string fresh = "Reset#Pass2";
         page.Find("input[placeholder^='Min 8']").Change(fresh);
@@ -211,7 +219,7 @@ public class AdminTests(AppFixture app)
         await cs.SetGroupUsersAsync(group.GroupKey, new() { user.UserKey });
         await cs.SaveUserPreferenceAsync(new ConfigUserPreference { UserKey = user.UserKey, Theme = "dark" });
 
-        var page = ctx.Render<Users>();
+        var page = Admin.Open<Users>(ctx);
         Assert.Empty(Admin.Row(page, "admin").QuerySelectorAll("button").Where(b => b.TextContent == "Delete"));
         Admin.Button(page, "Delete", Admin.Row(page, user.Username)).Click();
         await Admin.Button(page, "Delete", page.Find(".admin-modal")).ClickAsync(new());
@@ -232,7 +240,7 @@ public class AdminTests(AppFixture app)
         var user = await Admin.NewUserAsync(ctx);
         Assert.DoesNotContain(await cs.GetPublishedTemplatesAsync(user.UserKey), t => t.TemplateKey == template.TemplateKey);
 
-        var page = ctx.Render<Groups>();
+        var page = Admin.Open<Groups>(ctx);
         var name = Admin.Name("grp");
         Admin.Button(page, "+ Add Group").Click();
         await Admin.Button(page, "Save").ClickAsync(new());
@@ -267,10 +275,11 @@ public class AdminTests(AppFixture app)
         using var ctx = new PageContext(app);
         var appearance = ctx.Get<AppearanceService>();
         var original = appearance.Current;
+        ConfigAppSetting stored;
+        await using (var db = Admin.Db(ctx)) stored = await db.AppSettings.AsNoTracking().SingleAsync();
         try
         {
-            var page = ctx.Render<Appearance>();
-            page.WaitForAssertion(() => page.Find("select"), Admin.Wait);
+            var page = Admin.Open<Appearance>(ctx);
             page.FindAll("select")[0].Change("Inter");
             page.Find("input[max='3650']").Change("-5");
             page.Find("input[max='480']").Change("45");
@@ -285,10 +294,8 @@ public class AdminTests(AppFixture app)
             }
             Assert.True(appearance is { BodyFont: "Inter", PasswordExpiryDays: 0, ReadOnlyDesignerMode: true });
 
-            string designer;
-            designer = (await Admin.NewUserAsync(ctx, powerUser: true)).Username;
-            using var dctx = new PageContext(app, designer);
-            var groups = dctx.Render<Groups>();
+            using var dctx = new PageContext(app, (await Admin.NewUserAsync(ctx, powerUser: true)).Username);
+            var groups = Admin.Open<Groups>(dctx);
             groups.WaitForAssertion(() => Assert.Contains("View only — read-only Designer mode is enabled", groups.Markup), Admin.Wait);
             var name = Admin.Name("ro");
             Admin.Button(groups, "+ Add Group").Click();
@@ -299,7 +306,7 @@ public class AdminTests(AppFixture app)
         }
         finally
         {
-            await ctx.Get<ConfigService>().SaveAppSettingAsync(original);
+            await ctx.Get<ConfigService>().SaveAppSettingAsync(stored);
             appearance.Apply(original);
         }
     }
@@ -315,8 +322,7 @@ public class AdminTests(AppFixture app)
                 await db.SaveChangesAsync();
             }
         var text = Admin.Name("tip");
-        var page = ctx.Render<AdminTooltipText>();
-        page.WaitForAssertion(() => page.Find("select"), Admin.Wait);
+        var page = Admin.Open<AdminTooltipText>(ctx);
         page.Find("select").Change("Users");
         Admin.Row(page, "Add User button").QuerySelector("textarea")!.Change(text);
         Admin.Button(page, "Save", Admin.Row(page, "Add User button")).Click();
@@ -324,7 +330,7 @@ public class AdminTests(AppFixture app)
 
         await using (var db = Admin.Db(ctx))
             Assert.Equal(text, (await db.AdminTooltips.AsNoTracking().SingleAsync(t => t.TooltipKey == "Users_AddUser")).TooltipText);
-        var users = ctx.Render<Users>();
+        var users = Admin.Open<Users>(ctx);
         Assert.Equal(text, Admin.Button(users, "+ Add User").GetAttribute("data-tooltip"));
     }
 }

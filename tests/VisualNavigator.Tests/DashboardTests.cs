@@ -32,10 +32,11 @@ public class DashboardTests(AppFixture app)
         return page;
     }
 
-    static void Click(IRenderedComponent<Home> page, string text, int tilesAfter)
+    /// <summary>Clicks the tile showing <paramref name="text"/> and waits for a tile showing <paramref name="shown"/>.</summary>
+    static async Task Click(IRenderedComponent<Home> page, string text, string shown)
     {
-        Tiles(page).First(t => t.TextContent.Contains(text)).Click();
-        page.WaitForAssertion(() => Assert.Equal(tilesAfter, Tiles(page).Count), Wait);
+        await Tiles(page).First(t => t.TextContent.Contains(text)).ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains(shown, Texts(page)), Wait);
     }
 
     static string Texts(IRenderedComponent<Home> page) => string.Join("|", Tiles(page).Select(t => t.TextContent));
@@ -48,13 +49,13 @@ public class DashboardTests(AppFixture app)
         var page = RenderHome(ctx, 2);
         Assert.Contains("North", Texts(page));
         Assert.Contains("South", Texts(page));
-        Click(page, "North", 2);
+        await Click(page, "North", "Alpha");
         Assert.Contains("Alpha", Texts(page));
         Assert.Contains("Bravo", Texts(page));
         Assert.DoesNotContain("Charlie", Texts(page));
         Assert.Contains("North", page.Find(".breadcrumb-bar").TextContent);
         // A store is the last level and has a detail layout: its tile opens the record.
-        Tiles(page).First(t => t.TextContent.Contains("Bravo")).Click();
+        await Tiles(page).First(t => t.TextContent.Contains("Bravo")).ClickAsync(new());
         page.WaitForAssertion(() => Assert.EndsWith($"/detail/{seed.TemplateKey}/{seed.StoreLevelKey}/2",
             ctx.Services.GetRequiredService<NavigationManager>().Uri), Wait);
     }
@@ -68,13 +69,13 @@ public class DashboardTests(AppFixture app)
         // Rolled up: North holds Bravo (sales 250.50 < 1000) so its tile has an alert dot; South does not.
         page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("North")).QuerySelector(".tile-dot-alert")), Wait);
         Assert.Null(Tiles(page).First(t => t.TextContent.Contains("South")).QuerySelector(".tile-dot-alert"));
-        Click(page, "North", 2);
+        await Click(page, "North", "Alpha");
         // The closed store gets the indicator stripe; filtering on the indicator leaves only it.
         page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("Bravo")).QuerySelector(".tile-indicator-segment")), Wait);
         Assert.Null(Tiles(page).First(t => t.TextContent.Contains("Alpha")).QuerySelector(".tile-indicator-segment"));
-        page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Indicators")).Click();
-        page.Find(".ind-filter-btn").Click();
-        page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+        await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Indicators")).ClickAsync(new());
+        await page.Find(".ind-filter-btn").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
         Assert.Contains("Bravo", Texts(page));
     }
 
@@ -89,14 +90,14 @@ public class DashboardTests(AppFixture app)
             using (ctx)
             {
                 var page = RenderHome(ctx, 2);
-                page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).Click();
+                await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).ClickAsync(new());
                 var select = page.Find(".filter-item select");
                 Assert.Equal(["", "North", "South"], select.QuerySelectorAll("option").Select(o => o.GetAttribute("value")));
-                select.Change("South");
-                page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+                await select.ChangeAsync(new() { Value = "South" });
+                page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
                 Assert.Contains("South", Texts(page));
-                page.Find(".filter-actions-btn").Click();
-                page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Save Filter Values")).Click();
+                await page.Find(".filter-actions-btn").ClickAsync(new());
+                await page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Save Filter Values")).ClickAsync(new());
             }
             // A new visit starts with the saved filter applied.
             var (ctx2, _) = await OnSeedAsync();
@@ -104,8 +105,8 @@ public class DashboardTests(AppFixture app)
             {
                 var page = RenderHome(ctx2, 1);
                 Assert.Contains("South", Texts(page));
-                page.Find(".filter-actions-btn").Click();
-                page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Clear Saved Values")).Click();
+                await page.Find(".filter-actions-btn").ClickAsync(new());
+                await page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Clear Saved Values")).ClickAsync(new());
             }
             var (ctx3, _) = await OnSeedAsync();
             using (ctx3) RenderHome(ctx3, 2);
@@ -119,14 +120,14 @@ public class DashboardTests(AppFixture app)
         var (ctx, _) = await OnSeedAsync();
         using var __ = ctx;
         var page = RenderHome(ctx, 2);
-        Click(page, "North", 2);
-        page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).Click();
-        page.Find(".bool-toggle").Click();
-        page.WaitForAssertion(() => Assert.Equal(1, Tiles(page).Count), Wait);
+        await Click(page, "North", "Alpha");
+        await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).ClickAsync(new());
+        await page.Find(".bool-toggle").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
         Assert.Contains("Alpha", Texts(page));
-        page.Find(".bool-toggle").Click();
+        await page.Find(".bool-toggle").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("Bravo", Texts(page)), Wait);
-        Assert.Equal(1, Tiles(page).Count);
+        Assert.Single(Tiles(page));
     }
 
     [Fact]
@@ -135,14 +136,15 @@ public class DashboardTests(AppFixture app)
         var (ctx, _) = await OnSeedAsync();
         using var __ = ctx;
         var page = RenderHome(ctx, 2);
-        Click(page, "North", 2);
+        await Click(page, "North", "Alpha");
         var topBar = ctx.Render(ctx.Get<TopBarService>().Controls!);
-        topBar.Find("button[title='Switch to list view']").Click();
+        await topBar.Find("button[title='Switch to list view']").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tr.report-row").Count), Wait);
         Assert.Equal(["Name", "Sales", "IsOpen", "OpenedOn"], page.FindAll(".report-grid th").Select(h => h.TextContent.Trim()).Where(t => t != ""));
         Assert.Contains("Bravo", page.Find(".report-grid").TextContent);
 
-        page.Find(".lv-export-btn").Click();
+        await page.Find(".lv-export-btn").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"), Wait);
         var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
         Assert.Equal($"Store-{DateTime.Now:yyyy-MM-dd}.xlsx", call.Arguments[2]);
         using var wb = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!)));
@@ -167,7 +169,7 @@ public class DashboardTests(AppFixture app)
         Assert.Contains("250", facts["Sales"]);
 
         page.Find("textarea.dv-note-textarea").Input(note);
-        page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").Click();
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains(note, page.Find(".dv-note-text").TextContent), Wait);
         await using var conn = new SqlConnection(app.ConfigConnection);
         await conn.OpenAsync();
@@ -175,5 +177,49 @@ public class DashboardTests(AppFixture app)
         cmd.Parameters.AddWithValue("@n", note);
         cmd.Parameters.AddWithValue("@l", seed.StoreLevelKey);
         Assert.Equal(1, (int)(await cmd.ExecuteScalarAsync())!);
+    }
+
+    [Fact]
+    public async Task OnlyTheAuthorCanExtendOrDeleteANote()
+    {
+        var (ctx, seed) = await OnSeedAsync();
+        using var __ = ctx;
+        var cfg = ctx.Get<ConfigService>();
+        var other = await TestData.UserAsync(app, "t-dash-viewer");
+        var theirs = $"t-dash theirs {Guid.NewGuid():N}";
+        await cfg.SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, RecordKey = "1", UserKey = other, NoteText = theirs });
+        var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
+        page.WaitForAssertion(() => Assert.Contains(theirs, page.Markup), Wait);
+        var mine = $"t-dash mine {Guid.NewGuid():N}";
+        page.Find("textarea.dv-note-textarea").Input(mine);
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").ClickAsync(new());
+        IElement Card(string text) => page.FindAll(".dv-note-card").Single(c => c.TextContent.Contains(text));
+        Assert.Null(Card(theirs).QuerySelector(".dv-note-actions"));
+        Assert.Equal("t-dash-viewer", Card(theirs).QuerySelector(".dv-note-user")!.TextContent);
+
+        // +90 days moves the expiry from 90 to 180 days ahead; Delete removes the note.
+        await Card(mine).QuerySelectorAll("button").Single(b => b.TextContent == "+90 days").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Equal("Expires " + DateTime.UtcNow.AddDays(180).ToLocalTime().ToString("dd MMM yyyy"),
+            Card(mine).QuerySelector(".dv-note-expiry")!.TextContent), Wait);
+        await Card(mine).QuerySelectorAll("button").Single(b => b.TextContent == "Delete").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.DoesNotContain(mine, page.Markup), Wait);
+        Assert.DoesNotContain((await cfg.GetTileNotesAsync(seed.TemplateKey, seed.StoreLevelKey, "1")), n => n.NoteText == mine);
+    }
+
+    [Fact]
+    public async Task DetailOfATemplateNotSharedWithTheUserIsRefused()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        await TestData.UserAsync(app, "t-dash-viewer");
+        var cfg = app.Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ConfigService>();
+        var hidden = new VisualNavigator.ConfigModels.ConfigDashboardTemplate { Name = "t-dash private", DataSourceKey = seed.DataSourceKey, IsPublished = true, CreatedDate = DateTime.Now };
+        await cfg.SaveTemplateAsync(hidden);
+        using var ctx = new PageContext(app, "t-dash-viewer");
+        var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, hidden.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
+        page.WaitForAssertion(() => Assert.Contains("You do not have access to this dashboard.", page.Markup), Wait);
+        Assert.Empty(page.FindAll("textarea"));
+        // The public seeded template opens for the same user.
+        var open = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
+        open.WaitForAssertion(() => Assert.Contains("Alpha", open.Markup), Wait);
     }
 }

@@ -1,6 +1,8 @@
 using ClosedXML.Excel;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
 using VisualNavigator.Components.Pages.Admin;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Services;
@@ -174,37 +176,101 @@ public class DataLoadTests(AppFixture app)
     }
 
     [Fact]
-    public async Task DataLoadsList_ShowsHistory_DeletesARevisionAndThenTheDatasetWithItsTables()
+    public async Task Review_AFailedLoadIsShownAndCanBeRetried_WithTheConfirmedTypeChanged()
     {
         using var ctx = new PageContext(app);
-        var ds = await NewDatasetAsync(ctx, "tdata list");
+        var ds = await NewDatasetAsync(ctx, "tdata types");
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 10000000000000000m), ("C002", 2, 2m)]));
+        upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
+        var page = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
+        page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("select.dl-type-select").Count), Wait);
+
+        // An amount too large for DECIMAL(18,4) fails the load; the dataset is marked Failed.
+        page.Find(".dl-review-actions button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.StartsWith("Load failed: ", page.Find(".login-error").TextContent), Wait);
+        var failed = (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!;
+        Assert.Equal("Failed", failed.Status);
+        Assert.NotNull(failed.LastErrorMessage);
+
+        // With Amount confirmed as Text the same workbook loads.
+        page.FindAll("select.dl-type-select")[2].Change("Text");
+        page.Find(".dl-review-actions button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("Data loaded successfully.", page.Markup), Wait);
+        Assert.Equal("10000000000000000", await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE CustCode = 'C001'"));
+        Assert.Equal("Active", (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!.Status);
+    }
+
+    static void RowButton(IRenderedComponent<Dataloads> page, string code, string label) =>
+        page.FindAll("tbody tr").First(r => r.TextContent.Contains(code))
+            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == label).Click();
+
+    [Fact]
+    public async Task DataLoadsList_ShowsTheRevisionHistory_AndDeletesAnOldRevisionWithItsHistoryRows()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata history");
         var table = $"{ds.DatasetCode}_Customers";
         await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
         await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 2, 2m), ("C002", 3, 3m)]));
 
         var page = ctx.Render<Dataloads>();
         page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
-        var row = page.FindAll("tbody tr").First(r => r.TextContent.Contains(ds.DatasetCode));
-        Assert.Contains("Active", row.TextContent);
-        row.QuerySelectorAll("button").First(b => b.TextContent.Trim() == "History").Click();
-        page.WaitForAssertion(() => Assert.Contains("dl-history-table", page.Markup), Wait);
-        var revRows = page.FindAll(".dl-history-table tbody tr");
-        Assert.Equal(2, revRows.Count);
-        Assert.Contains("current", revRows.Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "2").TextContent);
+        RowButton(page, ds.DatasetCode, "History");
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".dl-history-table tbody tr").Count), Wait);
+        var current = page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "2");
+        Assert.Contains("current", current.TextContent);
+        Assert.Contains("admin", current.TextContent);
+        Assert.Null(current.QuerySelector("button"));
 
-        // Revision 1 (not current) is deleted with its history rows.
         page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "1")
             .QuerySelector("button")!.Click();
-        page.WaitForAssertion(() => page.Find(".admin-modal button.admin-btn-danger").Click(), Wait);
+        page.Find(".admin-modal button.admin-btn-danger").Click();
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".dl-history-table tbody tr")), Wait);
         Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History]"));
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
+        Assert.Equal(2, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RevisionNumber);
+    }
 
-        page.FindAll("tbody tr").First(r => r.TextContent.Contains(ds.DatasetCode))
-            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == "Delete").Click();
-        page.WaitForAssertion(() => Assert.Contains("Confirm Delete", page.Markup), Wait);
+    [Fact]
+    public async Task DataLoadsList_EditRefusesAnEmptyName_GeneratesATemplate_DeleteRemovesDatasetTemplateAndTables()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata generate");
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
+        var config = ctx.Get<ConfigService>();
+        Assert.Equal(2, await UserDataScalarAsync(
+            $"SELECT COUNT(*) FROM sys.tables WHERE name IN ('{ds.DatasetCode}_Customers', '{ds.DatasetCode}_Customers_History')"));
+        var page = ctx.Render<Dataloads>();
+        page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
+
+        RowButton(page, ds.DatasetCode, "Edit");
+        page.Find(".admin-modal input").Change("  ");
+        page.Find(".admin-modal button.admin-btn").Click();
+        Assert.Contains("Dataset Name is required.", page.Find(".admin-modal .login-error").TextContent);
+        page.Find(".admin-modal input").Change("tdata renamed");
+        page.FindAll(".admin-modal input")[1].Change("described");
+        page.Find(".admin-modal button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("tdata renamed", page.Find("tbody").TextContent), Wait);
+        Assert.Equal("described", (await config.GetDatasetAsync(ds.DatasetKey))!.Description);
+
+        RowButton(page, ds.DatasetCode, "Generate Template");
+        page.WaitForAssertion(() => page.Find(".admin-modal button.admin-btn").Click(), Wait);
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        page.WaitForAssertion(() => Assert.Matches(@"/admin/templates/\d+/levels$", nav.Uri), Wait);
+        var templateKey = int.Parse(nav.Uri.Split('/')[^2]);
+        var level = Assert.Single(await config.GetTemplateLevelsAsync(templateKey));
+        Assert.Equal($"{ds.DatasetCode}_Customers", level.TableName);
+        Assert.Equal("CustCode", level.PrimaryKeyField);
+
+        page = ctx.Render<Dataloads>();
+        page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
+        RowButton(page, ds.DatasetCode, "Delete");
+        page.WaitForAssertion(() => Assert.Contains("tdata renamed", page.Find(".admin-warning-list").TextContent), Wait);
         page.Find(".admin-modal button.admin-btn-danger").Click();
         page.WaitForAssertion(() => Assert.DoesNotContain(ds.DatasetCode, page.Markup), Wait);
-        Assert.Null(await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey));
-        Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM sys.tables WHERE name LIKE '{ds.DatasetCode}%'"));
+        Assert.Null(await config.GetDatasetAsync(ds.DatasetKey));
+        Assert.Empty((await config.GetAllTemplatesAsync()).Where(t => t.TemplateKey == templateKey));
+        Assert.Equal(0, await UserDataScalarAsync(
+            $"SELECT COUNT(*) FROM sys.tables WHERE name IN ('{ds.DatasetCode}_Customers', '{ds.DatasetCode}_Customers_History')"));
     }
 }

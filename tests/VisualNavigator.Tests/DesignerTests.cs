@@ -20,12 +20,12 @@ public class DesignerTests(AppFixture app) : IDisposable
     static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
 
     /// <summary>A template on the seeded source: Region (1) → Store (2), with the fields the pickers offer.</summary>
-    async Task<(int T, int Region, int Store)> TemplateAsync(string name, bool levels = true)
+    async Task<(int T, int Region, int Store)> TemplateAsync(string name, bool levels = true, int? source = null)
     {
         var seed = await TestData.EnsureAsync(app);
         using var scope = app.Factory.Services.CreateScope();
         var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
-        var t = new ConfigDashboardTemplate { Name = name, DataSourceKey = seed.DataSourceKey, CreatedByUserKey = (await cfg.GetUserAsync("admin"))!.UserKey, CreatedDate = DateTime.Now };
+        var t = new ConfigDashboardTemplate { Name = name, DataSourceKey = source ?? seed.DataSourceKey, CreatedByUserKey = (await cfg.GetUserAsync("admin"))!.UserKey, CreatedDate = DateTime.Now };
         await cfg.SaveTemplateAsync(t);
         if (!levels) return (t.TemplateKey, 0, 0);
         var region = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Region", DisplayName = "Region", LevelOrder = 1, PrimaryKeyField = "RegionId", DefaultFieldDisplayStyle = "twocol" };
@@ -106,6 +106,91 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("DzVisit", "VisitId"), (level.TableName, level.PrimaryKeyField));
     }
 
+    [Fact] // J31 → J32: a level on another SQL Server source lists and imports that source's table
+    public async Task LevelOnAnotherDataSourceIsReadFromThatSource()
+    {
+        await using (var conn = new SqlConnection(app.DataSourceConnection("VnDesignOther")))
+        {
+            await conn.OpenAsync();
+            await new SqlCommand("CREATE TABLE dbo.Visit (VisitNo INT NOT NULL PRIMARY KEY, Note NVARCHAR(50) NULL)", conn).ExecuteNonQueryAsync();
+        }
+        var other = new ConfigDataSource
+        {
+            Name = "DZ Other", ProviderType = "SqlServer", ServerName = $"localhost,{app.SqlPort}", DatabaseName = "VnDesignOther", Username = "sa",
+            PasswordHash = app.Service<DataSourceEncryptionService>().Encrypt("x"), CreatedByUserKey = 1, CreatedDate = DateTime.Now
+        };
+        await Cfg.SaveDataSourceAsync(other);
+        var (t, _, _) = await TemplateAsync("DZ Other source", levels: false);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await Click(page, "+ Add Level");
+        await Select(page, other.DataSourceKey.ToString()).ChangeAsync(other.DataSourceKey.ToString());
+        Assert.Equal(["dbo.Visit"], Options(Select(page, "dbo.Visit")));
+        await Input(page, "e.g. Projects").ChangeAsync("Visits");
+        await Select(page, "dbo.Visit").ChangeAsync("dbo.Visit");
+        await Click(page, "Save");
+        var level = Assert.Single(await Cfg.GetTemplateLevelsAsync(t));
+        Assert.Equal((other.DataSourceKey, "VisitNo"), (level.DataSourceKey, level.PrimaryKeyField));
+
+        var fields = Open<TemplateLevelFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, level.LevelKey));
+        await Click(fields, "⬇ Import Fields from Table");
+        Assert.Contains("✓ Imported 2 new field(s).", fields.Markup);
+    }
+
+    [Fact] // J31: deleting a level takes its fields and joins with it
+    public async Task DeletingALevelRemovesItsFieldsAndJoins()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Delete level");
+        await Cfg.SaveLevelRelationshipAsync(new ConfigTemplateLevelRelationship { LevelKey = store, ParentFieldExpression = "RegionId", ChildFieldExpression = "RegionId", JoinOrder = 1 });
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await page.FindAll("tbody tr")[1].QuerySelectorAll("button").Single(b => b.TextContent == "Delete").ClickAsync(new());
+        await page.Find(".admin-modal button.admin-btn-danger").ClickAsync(new());
+
+        Assert.Equal([region], (await Cfg.GetTemplateLevelsAsync(t)).Select(l => l.LevelKey));
+        Assert.Empty(await Cfg.GetLevelFieldsAsync(store));
+        Assert.Empty(await Cfg.GetLevelRelationshipsAsync(store));
+        Assert.Single(page.FindAll("tbody tr"));
+    }
+
+    [Fact] // J31: levels swap places with the arrows
+    public async Task LevelArrowsSwapTheOrderOfTwoLevels()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Level order");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await page.FindAll("tbody tr")[0].QuerySelectorAll("button").Single(b => b.TextContent == "▼").ClickAsync(new());
+        var levels = await Cfg.GetTemplateLevelsAsync(t);
+        Assert.Equal([(store, 1), (region, 2)], levels.OrderBy(l => l.LevelOrder).Select(l => (l.LevelKey, l.LevelOrder)));
+        Assert.Equal("Store", page.Find("tbody tr td:nth-child(2)").TextContent);
+    }
+
+    [Fact] // J31: on a workbook dataset's source the table list keeps to that dataset's tables, history tables on request
+    public async Task LevelTablesOnAWorkbookSourceAreThatDatasetsOwn()
+    {
+        await using (var conn = new SqlConnection(app.DataSourceConnection("VnDesignWorkbook")))
+        {
+            await conn.OpenAsync();
+            foreach (var sql in new[] { "CREATE TABLE dbo.DZQ_Sites (SiteId INT NOT NULL PRIMARY KEY, Name NVARCHAR(50) NULL)",
+                         "CREATE TABLE dbo.DZQ_Sites_History (SiteId INT NOT NULL, RevisionKey INT NOT NULL)", "CREATE TABLE dbo.Other (Id INT NOT NULL PRIMARY KEY)" })
+                await new SqlCommand(sql, conn).ExecuteNonQueryAsync();
+        }
+        var ds = new ConfigDataSource
+        {
+            Name = "DZ Workbook", ServerName = $"localhost,{app.SqlPort}", DatabaseName = "VnDesignWorkbook", Username = "sa",
+            PasswordHash = app.Service<DataSourceEncryptionService>().Encrypt("x"), CreatedByUserKey = 1, CreatedDate = DateTime.Now
+        };
+        await Cfg.SaveDataSourceAsync(ds);
+        await Cfg.CreateDatasetAsync(new ConfigDataLoadDataset { DatasetCode = "DZQ", Name = "DZ workbook", CreatedByUserKey = 1, DataSourceKey = ds.DataSourceKey });
+        var (t, _, _) = await TemplateAsync("DZ Workbook levels", levels: false, source: ds.DataSourceKey);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await Click(page, "+ Add Level");
+        Assert.Equal(["dbo.DZQ_Sites"], Options(Select(page, "dbo.DZQ_Sites")));
+        await page.Find(".admin-modal input[type=checkbox]").ChangeAsync(true);
+        Assert.Equal(["dbo.DZQ_Sites", "dbo.DZQ_Sites_History"], Options(Select(page, "dbo.DZQ_Sites")));
+    }
+
     [Fact] // J32
     public async Task FieldsPageImportsNewColumnsAndValidationFlagsAFieldTheTableLacks()
     {
@@ -126,6 +211,21 @@ public class DesignerTests(AppFixture app) : IDisposable
         await page.Find(".login-error li button").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("✓ All fields validated", page.Markup), Wait);
         Assert.DoesNotContain(await cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
+    }
+
+    [Fact] // J32: measures rolling up into the level get visibility rows the designer can switch on
+    public async Task FieldsPageShowsAMeasureOfALowerLevelAndSavesItsTileVisibility()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Measure visibility");
+        var m = new ConfigTemplateMeasure { TemplateKey = t, SourceLevelKey = store, FieldName = "Sales", DisplayName = "Total sales", AggregationType = "Sum", MeasureOrder = 1 };
+        await Cfg.SaveTemplateMeasureAsync(m);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region));
+        var row = page.FindAll("tr").Single(r => r.TextContent.Contains("(measure)"));
+        Assert.Contains("Total sales", row.TextContent);
+        Assert.False((await Cfg.GetLevelMeasureVisibilityDictAsync(region))[m.MeasureKey].ShowOnTile);
+        await row.QuerySelector("input[type=checkbox]")!.ChangeAsync(true);
+        Assert.True((await Cfg.GetLevelMeasureVisibilityDictAsync(region))[m.MeasureKey].ShowOnTile);
     }
 
     [Fact] // J33
@@ -241,6 +341,25 @@ public class DesignerTests(AppFixture app) : IDisposable
             (ka.DisplayName, check.FieldAName, check.FieldALevelKey, check.FieldBType, check.FixedValue, check.AlertCondition));
     }
 
+    [Fact] // J37: Field B on the parent level is stored as that level's field
+    public async Task AnalysisBuilderComparesAFieldWithTheSameKindOfFieldOnTheParentLevel()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Analysis parent");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelKeyedAggregates>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "+ Add Analysis");
+        await Input(page, "e.g. Project Date Check").ChangeAsync("Named like region");
+        await Select(page, "Name").ChangeAsync("Name");
+        Assert.Equal(["", $"{region}:Name"], Options(Select(page, $"{region}:Name")));
+        await Select(page, $"{region}:Name").ChangeAsync($"{region}:Name");
+        await Click(page, "Save");
+
+        var ka = Assert.Single(await Cfg.GetLevelKeyedAggregatesAsync(store));
+        var check = Assert.Single(await Cfg.GetAnalysisChecksAsync(ka.KeyedAggregateKey));
+        Assert.Equal(("Name", store, "Name", region, "field", "Value2EqualsValue1"),
+            (check.FieldAName, check.FieldALevelKey, check.FieldBName, check.FieldBLevelKey, check.FieldBType, check.AlertCondition));
+    }
+
     [Fact] // J38
     public async Task ComputedFieldsPageOffersTheColumnsValuesForAConditionAndChecksAFixedNumber()
     {
@@ -269,6 +388,22 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Bravo sales", page.Find("table").TextContent);
     }
 
+    [Fact] // J38: a computed field a measure is built on cannot be deleted
+    public async Task ComputedFieldUsedByAMeasureIsNotDeleted()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Computed in use");
+        var cf = new ConfigLevelComputedField { LevelKey = store, FieldAlias = ComputedFieldAliasHelper.Generate(), DisplayName = "Margin", FieldA = "Sales", FieldBType = "fixed", FieldB = "0.2", FieldOrder = 1 };
+        await Cfg.SaveLevelComputedFieldAsync(cf);
+        await Cfg.SaveTemplateMeasureAsync(new ConfigTemplateMeasure { TemplateKey = t, SourceLevelKey = store, FieldName = cf.FieldAlias, DisplayName = "Total margin", AggregationType = "Sum", MeasureOrder = 1 });
+        using var ctx = new PageContext(app);
+        var page = Open<LevelComputedFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Click(page, "Delete");
+        var modal = page.Find(".admin-modal").TextContent;
+        Assert.Contains("Margin is still referenced and cannot be deleted.", modal);
+        Assert.Contains("DZ Computed in use → Total margin", modal);
+        Assert.Single(await Cfg.GetLevelComputedFieldsAsync(store));
+    }
+
     [Fact] // J39
     public async Task SideStructuresPageLinksATableToTheLevelByColumnsFromBothTables()
     {
@@ -288,6 +423,25 @@ public class DesignerTests(AppFixture app) : IDisposable
 
         var ss = Assert.Single(await ctx.Get<ConfigService>().GetLevelSideStructuresAsync(region));
         Assert.Equal(("Stores", "Store", "RegionId", "RegionId"), (ss.DisplayName, ss.TableName, ss.ParentLinkField, ss.ParentKeyField));
+    }
+
+    [Fact] // J39: deleting a side structure takes its nested structures, joins and fields with it
+    public async Task DeletingASideStructureRemovesItsNestedStructures()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Side delete");
+        var parent = await SideStructureAsync(region);
+        var child = new ConfigLevelSideStructure { LevelKey = region, ParentSideStructureKey = parent, DisplayName = "Regions", TableName = "Region", ParentLinkField = "RegionId", ParentKeyField = "RegionId" };
+        await Cfg.SaveSideStructureAsync(child);
+        await Cfg.SaveSideStructureFieldAsync(new ConfigLevelSideStructureField { SideStructureKey = child.SideStructureKey, FieldName = "Name", DisplayName = "Name", FieldOrder = 1 });
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelSideStructures>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region));
+        Assert.Equal(2, page.FindAll("tbody tr").Count);
+        await page.FindAll("tbody tr")[0].QuerySelectorAll("button").Single(b => b.TextContent.Trim() == "Delete").ClickAsync(new());
+        await page.Find(".admin-modal button.admin-btn-danger").ClickAsync(new());
+
+        Assert.Empty(await Cfg.GetLevelSideStructuresAsync(region));
+        Assert.Empty(await Cfg.GetSideStructureFieldsAsync(child.SideStructureKey));
+        Assert.Contains("No side structures", page.Markup);
     }
 
     async Task<int> SideStructureAsync(int region)
@@ -361,6 +515,27 @@ public class DesignerTests(AppFixture app) : IDisposable
         var field = Assert.Single(section.Fields);
         Assert.Equal(("General", region, "Name", "Name", 1, 100), (section.SectionTitle, field.SourceLevelKey, field.FieldName, field.DisplayName, field.RowNumber, field.ColumnWidthPercent));
         Assert.Contains("General", page.Markup);
+    }
+
+    [Fact] // J42: the layout of a level above replaces this level's layout
+    public async Task DetailLayoutIsCopiedFromAParentLevel()
+    {
+        var (t, region, store) = await TemplateAsync("DZ Detail copy");
+        var section = new ConfigLevelDetailSection { LevelKey = region, SectionTitle = "Region info", SectionOrder = 1 };
+        await Cfg.SaveLevelDetailSectionAsync(section);
+        await Cfg.SaveSectionFieldAsync(new ConfigLevelDetailSectionField { SectionKey = section.SectionKey, SourceLevelKey = region, FieldName = "Name", DisplayName = "Region name", FieldOrder = 1, ColumnWidthPercent = 50 });
+        await Cfg.SaveLevelDetailSectionAsync(new ConfigLevelDetailSection { LevelKey = store, SectionTitle = "Old", SectionOrder = 1 });
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelDetailLayout>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await Select(page, region.ToString()).ChangeAsync(region.ToString());
+        await Click(page, "Copy");
+        Assert.Contains("This will copy 1 section(s) and 1 field(s) from Region", page.Find(".admin-modal").TextContent);
+        await Click(page, "Yes, Copy");
+
+        var copied = Assert.Single(await Cfg.GetLevelDetailSectionsAsync(store));
+        var field = Assert.Single(copied.Fields);
+        Assert.Equal(("Region info", region, "Name", "Region name", 50), (copied.SectionTitle, field.SourceLevelKey, field.FieldName, field.DisplayName, field.ColumnWidthPercent));
+        Assert.Single(await Cfg.GetLevelDetailSectionsAsync(region));
     }
 
     [Fact] // J43: a second fill measure replaces the first once the designer confirms

@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using VisualNavigator.Services;
 namespace VisualNavigator.Tests;
@@ -7,12 +8,18 @@ public class ScratchTdash(AppFixture app)
     [Fact]
     public async Task Probe()
     {
-        var seed = await TestData.EnsureAsync(app);
         using var scope = app.Factory.Services.CreateScope();
-        var dds = scope.ServiceProvider.GetRequiredService<DynamicDataService>();
-        var levels = await dds.GetTemplateLevelsAsync(seed.TemplateKey);
-        File.WriteAllText("/tmp/t-dash/probe.txt", $"levels {levels.Count}\n");
-        var rows = await dds.GetRowsAsync(seed.TemplateKey, levels[0], null, null, null, levels[1]);
-        File.AppendAllText("/tmp/t-dash/probe.txt", $"rows {rows.Count} {string.Join(",", rows.Select(r => string.Join("/", r.Fields.Values)))}\n");
+        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        var n = new VisualNavigator.ConfigModels.ConfigTileNote { TemplateKey = 999, LevelKey = 1, RecordKey = "x", UserKey = 1, NoteText = "probe" };
+        await cfg.SaveTileNoteAsync(n);
+        var log = $"key {n.NoteKey} exp {n.ExpiryDate:o}\n";
+        log += string.Join(";", (await cfg.GetTileNotesAsync(999, 1, "x")).Select(x => $"{x.NoteKey} {x.ExpiryDate:o}")) + "\n";
+        await cfg.ExtendTileNoteAsync(n.NoteKey);
+        log += string.Join(";", (await cfg.GetTileNotesAsync(999, 1, "x")).Select(x => $"{x.NoteKey} {x.ExpiryDate:o}")) + "\n";
+        await using var conn = new SqlConnection(app.ConfigConnection);
+        await conn.OpenAsync();
+        var r = await new SqlCommand("SELECT NoteKey, ExpiryDate, CAST(ExpiryDate AS NVARCHAR(50)) FROM dbo.Config_TileNotes WHERE TemplateKey = 999", conn).ExecuteReaderAsync();
+        while (await r.ReadAsync()) log += $"{r[0]} {r[1]} {r[2]}\n";
+        File.WriteAllText("/tmp/t-dash/probe.txt", log);
     }
 }

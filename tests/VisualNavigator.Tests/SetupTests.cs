@@ -24,6 +24,9 @@ public class SetupTests(FreshInstallFixture app)
         var (_, done) = await AppFixture.PostFormAsync(client, "/setup", "/account/setup",
             new() { ["Password"] = AppFixture.AdminPassword, ["ConfirmPassword"] = AppFixture.AdminPassword });
         Assert.Equal("/login?message=setup", done);
+        var (_, again) = await AppFixture.PostFormAsync(client, "/login", "/account/setup",
+            new() { ["Password"] = "Other#Pass1", ["ConfirmPassword"] = "Other#Pass1" });
+        Assert.Equal("/login", again);
         await app.SignInAsync();
     }
 }

@@ -30,6 +30,18 @@ public static class TestData
         lock (Cache) return Cache.GetValue(app, a => BuildAsync(a));
     }
 
+    /// <summary>Adds (if missing) an enabled plain User with that name, as the Users page does, and returns its key.</summary>
+    public static async Task<int> UserAsync(AppFixture app, string username, string password = "User#Pass12")
+    {
+        using var scope = app.Factory.Services.CreateScope();
+        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        if (await cfg.GetUserAsync(username) is { } found) return found.UserKey;
+        var user = new ConfigUser { Username = username, CreatedDate = DateTime.Now, LastPasswordChanged = DateTime.UtcNow };
+        user.PasswordHash = scope.ServiceProvider.GetRequiredService<AuthService>().HashPassword(user, password);
+        await cfg.SaveUserAsync(user);
+        return user.UserKey;
+    }
+
     static async Task<Seed> BuildAsync(AppFixture app)
     {
         const string db = "VnTestStores";

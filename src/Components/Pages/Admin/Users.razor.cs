@@ -584,7 +584,9 @@ public class Users : ComponentBase
             Username = user.Username,
             IsAdmin = user.IsAdmin,
             IsPowerUser = user.IsPowerUser,
-            CreatedDate = user.CreatedDate
+            CreatedDate = user.CreatedDate,
+            PasswordHash = user.PasswordHash, IsEnabled = user.IsEnabled, IsLocked = user.IsLocked, LoginAttempts = user.LoginAttempts,
+            MustChangePassword = user.MustChangePassword, LastPasswordChanged = user.LastPasswordChanged, LockoutUntil = user.LockoutUntil
         };
         formError = "";
         showForm = true;
