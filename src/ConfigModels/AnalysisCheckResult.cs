@@ -38,17 +38,17 @@ public class AnalysisCheckResult
         }
 
         // For a literal there is no display name for FieldB, so only its value is printed, e.g.
-        // "Status is not Closed".
+        // "Status is not Closed". FieldA leads the sentence, so each Value2-versus-Value1 comparison is turned round.
         if (FieldBIsLiteral)
         {
             var literalPhrase = Condition switch
             {
                 "Value2EqualsValue1" => "is",
                 "Value2NotEqualsValue1" => "is not",
-                "Value2ExceedsValue1" => "is greater than",
-                "Value2MeetsOrExceedsValue1" => "is greater than or equal to",
-                "Value2BelowOrEqualsValue1" => "is less than or equal to",
-                "Value2BelowValue1" => "is less than",
+                "Value2ExceedsValue1" => "is less than",
+                "Value2MeetsOrExceedsValue1" => "is less than or equal to",
+                "Value2BelowOrEqualsValue1" => "is greater than or equal to",
+                "Value2BelowValue1" => "is greater than",
                 _ => Condition
             };
             return $"{FieldADisplayName} {literalPhrase} {valueB}";

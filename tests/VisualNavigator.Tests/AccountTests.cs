@@ -118,6 +118,7 @@ public class AccountTests(AppFixture app)
             ["Email"] = email, ["CompanyName"] = "Acme", ["ContactName"] = "Ann", ["Password"] = pw, ["ConfirmPassword"] = pw
         };
         var client = app.NewClient();
+        await SetSelfRegistrationAsync(app, false);
         Assert.Equal("/register?error=disabled", (await AppFixture.PostFormAsync(client, "/login", "/account/register", Form(Password))).Location);
         await SetSelfRegistrationAsync(app, true);
         try

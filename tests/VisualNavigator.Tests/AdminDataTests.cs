@@ -102,7 +102,7 @@ public class AdminDataTests(AppFixture app)
             Assert.Equal(saved.TemplateKey, (await cs.GetDefaultTemplateAsync())!.TemplateKey);
             Assert.Empty(Admin.Row(page, name).QuerySelectorAll("button").Where(b => b.TextContent == "Set Default"));
         }
-        finally { if (previousDefault != null) await cs.SetDefaultTemplateAsync(previousDefault.TemplateKey); }
+        finally { await cs.SetDefaultTemplateAsync(previousDefault?.TemplateKey ?? 0); }
     }
 
     [Fact]

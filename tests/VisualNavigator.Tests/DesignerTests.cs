@@ -137,6 +137,24 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("✓ Imported 2 new field(s).", fields.Markup);
     }
 
+    [Fact] // J31: editing a level keeps what its fields page set (the title label)
+    public async Task EditingALevelKeepsItsTitleLabelSetting()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Level edit");
+        var level = (await Cfg.GetTemplateLevelAsync(region))!;
+        level.ShowTitleLabel = true;
+        await Cfg.SaveTemplateLevelAsync(level);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevels>(ctx, ps => ps.Add(p => p.TemplateKey, t));
+        await page.FindAll("tbody tr")[0].QuerySelectorAll("button").Single(b => b.TextContent == "Edit").ClickAsync(new());
+        Assert.Contains("Primary key: RegionId", page.Find(".admin-modal").TextContent);
+        await Input(page, "e.g. Projects").ChangeAsync("Regions");
+        await Click(page, "Save");
+
+        var saved = (await Cfg.GetTemplateLevelAsync(region))!;
+        Assert.Equal(("Regions", "RegionId", true), (saved.DisplayName, saved.PrimaryKeyField, saved.ShowTitleLabel));
+    }
+
     [Fact] // J31: deleting a level takes its fields and joins with it
     public async Task DeletingALevelRemovesItsFieldsAndJoins()
     {
@@ -211,6 +229,23 @@ public class DesignerTests(AppFixture app) : IDisposable
         await page.Find(".login-error li button").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("✓ All fields validated", page.Markup), Wait);
         Assert.DoesNotContain(await cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
+    }
+
+    [Fact] // J32: the field dialog renames a field
+    public async Task FieldDialogRenamesAFieldButNotToNothing()
+    {
+        var (t, _, store) = await TemplateAsync("DZ Field edit");
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        await page.FindAll("tbody tr").First(r => r.TextContent.Contains("Sales")).QuerySelectorAll("button").Single(b => b.TextContent == "Edit").ClickAsync(new());
+        await Input(page, "e.g. Project Code").ChangeAsync(" ");
+        await Click(page, "Save");
+        Assert.Equal("Please enter a display name.", Error(page));
+        await Input(page, "e.g. Project Code").ChangeAsync("Turnover");
+        await Click(page, "Save");
+
+        Assert.Equal("Turnover", (await Cfg.GetLevelFieldsAsync(store)).Single(f => f.FieldName == "Sales").DisplayName);
+        Assert.Contains("Turnover", page.Find("table").TextContent);
     }
 
     [Fact] // J32: measures rolling up into the level get visibility rows the designer can switch on
@@ -332,6 +367,8 @@ public class DesignerTests(AppFixture app) : IDisposable
         var value = Input(page, "e.g. 50");
         Assert.Equal("number", value.GetAttribute("type"));
         await value.ChangeAsync("500");
+        await Select(page, $"{store}:Name").ChangeAsync($"{store}:Name");
+        await page.Find("button[title='Add this field']").ClickAsync(new());
         await Click(page, "Save");
 
         Assert.Contains("1 check", page.Find("table").TextContent);
@@ -339,6 +376,8 @@ public class DesignerTests(AppFixture app) : IDisposable
         var check = Assert.Single(await cfg.GetAnalysisChecksAsync(ka.KeyedAggregateKey));
         Assert.Equal(("Big sales", "Sales", store, "fixed", "500", "Value2ExceedsValue1"),
             (ka.DisplayName, check.FieldAName, check.FieldALevelKey, check.FieldBType, check.FixedValue, check.AlertCondition));
+        var rf = Assert.Single(await cfg.GetAnalysisReportFieldsAsync(ka.KeyedAggregateKey));
+        Assert.Equal((store, "Name", "Name", 1), (rf.LevelKey, rf.FieldName, rf.DisplayName, rf.FieldOrder));
     }
 
     [Fact] // J37: Field B on the parent level is stored as that level's field

@@ -1,5 +1,5 @@
-using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
+using VisualNavigator.Components.Pages.Reports;
 using VisualNavigator.Services;
 namespace VisualNavigator.Tests;
 [Collection("app")]
@@ -8,18 +8,16 @@ public class ScratchTdash(AppFixture app)
     [Fact]
     public async Task Probe()
     {
-        using var scope = app.Factory.Services.CreateScope();
-        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
-        var n = new VisualNavigator.ConfigModels.ConfigTileNote { TemplateKey = 999, LevelKey = 1, RecordKey = "x", UserKey = 1, NoteText = "probe" };
-        await cfg.SaveTileNoteAsync(n);
-        var log = $"key {n.NoteKey} exp {n.ExpiryDate:o}\n";
-        log += string.Join(";", (await cfg.GetTileNotesAsync(999, 1, "x")).Select(x => $"{x.NoteKey} {x.ExpiryDate:o}")) + "\n";
-        await cfg.ExtendTileNoteAsync(n.NoteKey);
-        log += string.Join(";", (await cfg.GetTileNotesAsync(999, 1, "x")).Select(x => $"{x.NoteKey} {x.ExpiryDate:o}")) + "\n";
-        await using var conn = new SqlConnection(app.ConfigConnection);
-        await conn.OpenAsync();
-        var r = await new SqlCommand("SELECT NoteKey, ExpiryDate, CAST(ExpiryDate AS NVARCHAR(50)) FROM dbo.Config_TileNotes WHERE TemplateKey = 999", conn).ExecuteReaderAsync();
-        while (await r.ReadAsync()) log += $"{r[0]} {r[1]} {r[2]}\n";
-        File.WriteAllText("/tmp/t-dash/probe.txt", log);
+        var seed = await TestData.EnsureAsync(app);
+        using var ctx = new PageContext(app);
+        await ctx.Get<ConfigService>().SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, RecordKey = "2", UserKey = 1, NoteText = "probe note" });
+        ctx.Get<TemplateStateService>().SetTemplate((await ctx.Get<ConfigService>().GetTemplateAsync(seed.TemplateKey))!);
+        var a = ctx.Render<AlertSummaryReport>();
+        var b = ctx.Render<IndicatorStatusReport>();
+        var c = ctx.Render<NotesListReport>();
+        await Task.Delay(3000);
+        File.WriteAllText("/tmp/t-dash/alert.html", a.Markup);
+        File.WriteAllText("/tmp/t-dash/ind.html", b.Markup);
+        File.WriteAllText("/tmp/t-dash/notes.html", c.Markup);
     }
 }

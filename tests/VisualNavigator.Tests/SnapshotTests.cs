@@ -59,9 +59,9 @@ public class SnapshotTests(AppFixture app)
         Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE _RevisionNumber = 1"));
 
         RowButton(page, code, "History");
-        page.WaitForAssertion(() => Assert.Contains($"Capture History — {code}", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".admin-form-section table tbody tr").Count), Wait);
+        Assert.Contains($"Capture History — {code}", page.Markup);
         var revs = page.FindAll(".admin-form-section table tbody tr").Select(r => r.TextContent).ToList();
-        Assert.Equal(2, revs.Count);
         Assert.StartsWith("2", revs[0]);
         Assert.Contains("admin", revs[0]);
 
@@ -77,7 +77,8 @@ public class SnapshotTests(AppFixture app)
     public async Task Scheduler_CapturesWhatIsDue_SkipsWhatWasCaptured_LogsAFailedCapture()
     {
         var seed = await TestData.EnsureAsync(app);
-        var config = app.Service<ConfigService>(app.Factory.Services.CreateScope().ServiceProvider);
+        using var scope = app.Factory.Services.CreateScope();
+        var config = scope.ServiceProvider.GetRequiredService<ConfigService>();
         async Task<ConfigSnapshotDefinition> Define(string code, int levelKey)
         {
             var d = new ConfigSnapshotDefinition

@@ -1,0 +1,128 @@
+using ClosedXML.Excel;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using VisualNavigator.Components.Pages;
+using VisualNavigator.Components.Pages.Reports;
+using VisualNavigator.Services;
+
+namespace VisualNavigator.Tests;
+
+/// <summary>J14–J18: Alert Summary, Indicator Status, Trend graph, Data Matrices and Notes List reports on the seeded dashboard.</summary>
+[Collection("app")]
+public class ReportTests(AppFixture app)
+{
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    /// <summary>A page context (admin unless named) with the seeded template chosen, as the report's template picker does.</summary>
+    async Task<(PageContext, Seed)> OnSeedAsync(string user = "admin")
+    {
+        var seed = await TestData.EnsureAsync(app);
+        var ctx = new PageContext(app, user);
+        ctx.Get<TemplateStateService>().SetTemplate((await ctx.Get<ConfigService>().GetTemplateAsync(seed.TemplateKey))!);
+        return (ctx, seed);
+    }
+
+    static List<string[]> Rows(IRenderedFragment page) =>
+        page.FindAll("table.report-grid tbody tr.report-row").Select(r => r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).ToArray()).ToList();
+
+    /// <summary>Clicks the export button and opens the workbook handed to triggerFileDownload.</summary>
+    static async Task<(XLWorkbook Book, string FileName)> ExportAsync(PageContext ctx, IRenderedFragment page)
+    {
+        await page.Find(".report-export-btn").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"), Wait);
+        var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
+        return (new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!))), (string)call.Arguments[2]!);
+    }
+
+    [Fact]
+    public async Task AlertSummaryListsTheLowSalesAlertAndTheOkRegionAndExportsThem()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = ctx.Render<AlertSummaryReport>();
+        page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        var north = Rows(page).Single(r => r[0] == "North");
+        Assert.Equal(["North", "Bravo", "Low sales", "Store"], north[..4]);
+        Assert.Contains("Sales is less than 1000", north[4]);
+        Assert.Contains("No issues found", Rows(page).Single(r => r[0] == "South")[4]);
+
+        // "Alerts" toggled off leaves the OK row only.
+        await page.FindAll(".report-toggle-btn").First(b => b.TextContent.Contains("Alerts")).ClickAsync(new());
+        Assert.Equal("South", Assert.Single(Rows(page))[0]);
+
+        var (book, name) = await ExportAsync(ctx, page);
+        using var _b = book;
+        Assert.Equal($"alert-summary-{DateTime.Now:yyyy-MM-dd}.xlsx", name);
+        var ws = book.Worksheet("Alert Summary");
+        Assert.Equal(["Region", "Analysis", "Level", "Context", "Condition", "Status"], Enumerable.Range(1, 6).Select(c => ws.Cell(1, c).GetString()));
+        Assert.Equal("South", ws.Cell(2, 1).GetString());
+        Assert.Equal("OK", ws.Cell(2, 6).GetString());
+        Assert.True(ws.Cell(3, 1).IsEmpty());
+    }
+
+    [Fact]
+    public async Task AlertSummaryRowOpensTheDashboardAtTheAlertingRegionsStores()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = ctx.Render<AlertSummaryReport>();
+        page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        await page.FindAll("tr.report-row").First(r => r.TextContent.Contains("North")).ClickAsync(new());
+        Assert.EndsWith("/", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        var home = ctx.Render<Home>();
+        home.WaitForAssertion(() => Assert.Contains("Bravo", string.Join("|", home.FindAll(".tile-container .tile").Select(t => t.TextContent))), Wait);
+        Assert.Equal(2, home.FindAll(".tile-container .tile").Count);
+        Assert.Contains("North", home.Find(".breadcrumb-bar").TextContent);
+    }
+
+    [Fact]
+    public async Task IndicatorStatusListsTheClosedStoreAndExportsIt()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = ctx.Render<IndicatorStatusReport>();
+        page.WaitForAssertion(() => Assert.Single(Rows(page)), Wait);
+        Assert.Equal(["Region", "Level", "Record", "Store name", "Indicators"], page.FindAll("table.report-grid th").Select(h => h.TextContent.Trim()));
+        var row = Rows(page)[0];
+        Assert.Equal(["North", "Store", "Bravo", "Bravo"], row[..4]);
+        Assert.Contains("Closed", row[4]);
+
+        var (book, name) = await ExportAsync(ctx, page);
+        using var _b = book;
+        Assert.Equal($"indicator-status-{DateTime.Now:yyyy-MM-dd}.xlsx", name);
+        var ws = book.Worksheet("Indicator Status");
+        Assert.Equal(["North", "Store", "Bravo", "Bravo", "Closed"], Enumerable.Range(1, 5).Select(c => ws.Cell(2, c).GetString()));
+        Assert.True(ws.Cell(3, 1).IsEmpty());
+    }
+
+    [Fact]
+    public async Task NotesListShowsNotesWithTheirRecordAndFiltersToMyNotes()
+    {
+        var (ctx, seed) = await OnSeedAsync();
+        using var __ = ctx;
+        var cfg = ctx.Get<ConfigService>();
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        var admin = (await cfg.GetUserAsync("admin"))!.UserKey;
+        var viewer = await TestData.UserAsync(app, "t-dash-viewer");
+        await cfg.SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, RecordKey = "3", UserKey = admin, NoteText = $"mine {tag}" });
+        await cfg.SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.RegionLevelKey, RecordKey = "1", UserKey = viewer, NoteText = $"theirs {tag}" });
+
+        var page = ctx.Render<NotesListReport>();
+        page.WaitForAssertion(() => Assert.Contains($"theirs {tag}", page.Markup), Wait);
+        await page.Find("input[placeholder='Search notes…']").InputAsync(new() { Value = tag });
+        var rows = Rows(page);
+        Assert.Equal(2, rows.Count);
+        Assert.Equal([Seed.TemplateName, "Store", "Charlie", "3", "admin"], rows.Single(r => r[6] == $"mine {tag}")[..5]);
+        Assert.Equal([Seed.TemplateName, "Region", "North", "1", "t-dash-viewer"], rows.Single(r => r[6] == $"theirs {tag}")[..5]);
+
+        await page.Find("input[type=checkbox]").ChangeAsync(new() { Value = true });
+        Assert.Equal($"mine {tag}", Assert.Single(Rows(page))[6]);
+
+        var (book, name) = await ExportAsync(ctx, page);
+        using var _b = book;
+        Assert.Equal($"notes-list-{DateTime.Now:yyyy-MM-dd}.xlsx", name);
+        var ws = book.Worksheets.First();
+        Assert.Equal(["Charlie", "3", "admin", $"mine {tag}"], new[] { 3, 4, 5, 7 }.Select(c => ws.Cell(2, c).GetString()));
+        Assert.True(ws.Cell(3, 1).IsEmpty());
+    }
+}
