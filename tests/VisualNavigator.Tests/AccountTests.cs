@@ -167,7 +167,7 @@ public class AccountTests(AppFixture app)
     {
         var user = await NewUserAsync(app);
         using var ctx = new PageContext(app, user.Username);
-        // The help-tips button shows once any tooltip text exists; the schema seeds none.
+        // The help-tips button shows once any tooltip text exists; the seeded rows have none.
         await using (var conn = new SqlConnection(app.ConfigConnection))
         {
             await conn.OpenAsync();

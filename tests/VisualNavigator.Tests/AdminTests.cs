@@ -315,18 +315,12 @@ public class AdminTests(AppFixture app)
     public async Task TooltipText_EditedTextIsSaved_AndShownOnTheButtonItDescribes()
     {
         using var ctx = new PageContext(app);
-        await using (var db = Admin.Db(ctx))
-            if (!await db.AdminTooltips.AnyAsync(t => t.TooltipKey == "Users_AddUser"))
-            {
-                db.AdminTooltips.Add(new ConfigAdminTooltip { TooltipKey = "Users_AddUser", PageGroup = "Users", Description = "Add User button", TooltipText = "old" });
-                await db.SaveChangesAsync();
-            }
         var text = Admin.Name("tip");
         var page = Admin.Open<AdminTooltipText>(ctx);
         page.Find("select").Change("Users");
-        Admin.Row(page, "Add User button").QuerySelector("textarea")!.Change(text);
-        Admin.Button(page, "Save", Admin.Row(page, "Add User button")).Click();
-        page.WaitForAssertion(() => Assert.Contains("✓", Admin.Row(page, "Add User button").TextContent), Admin.Wait);
+        Admin.Row(page, "Users_AddUser").QuerySelector("textarea")!.Change(text);
+        Admin.Button(page, "Save", Admin.Row(page, "Users_AddUser")).Click();
+        page.WaitForAssertion(() => Assert.Contains("✓", Admin.Row(page, "Users_AddUser").TextContent), Admin.Wait);
 
         await using (var db = Admin.Db(ctx))
             Assert.Equal(text, (await db.AdminTooltips.AsNoTracking().SingleAsync(t => t.TooltipKey == "Users_AddUser")).TooltipText);

@@ -28,7 +28,7 @@ public class DashboardTests(AppFixture app)
     static IRenderedComponent<Home> RenderHome(PageContext ctx, int tiles)
     {
         var page = ctx.Render<Home>();
-        page.WaitForAssertion(() => Assert.Equal(tiles, Tiles(page).Count), Wait);
+        page.WaitUntil(() => Assert.Equal(tiles, Tiles(page).Count));
         return page;
     }
 
@@ -36,7 +36,7 @@ public class DashboardTests(AppFixture app)
     static async Task Click(IRenderedComponent<Home> page, string text, string shown)
     {
         await Tiles(page).First(t => t.TextContent.Contains(text)).ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains(shown, Texts(page)), Wait);
+        page.WaitUntil(() => Assert.Contains(shown, Texts(page)));
     }
 
     static string Texts(IRenderedComponent<Home> page) => string.Join("|", Tiles(page).Select(t => t.TextContent));
@@ -67,15 +67,15 @@ public class DashboardTests(AppFixture app)
         using var __ = ctx;
         var page = RenderHome(ctx, 2);
         // Rolled up: North holds Bravo (sales 250.50 < 1000) so its tile has an alert dot; South does not.
-        page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("North")).QuerySelector(".tile-dot-alert")), Wait);
+        page.WaitUntil(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("North")).QuerySelector(".tile-dot-alert")));
         Assert.Null(Tiles(page).First(t => t.TextContent.Contains("South")).QuerySelector(".tile-dot-alert"));
         await Click(page, "North", "Alpha");
         // The closed store gets the indicator stripe; filtering on the indicator leaves only it.
-        page.WaitForAssertion(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("Bravo")).QuerySelector(".tile-indicator-segment")), Wait);
+        page.WaitUntil(() => Assert.NotNull(Tiles(page).First(t => t.TextContent.Contains("Bravo")).QuerySelector(".tile-indicator-segment")));
         Assert.Null(Tiles(page).First(t => t.TextContent.Contains("Alpha")).QuerySelector(".tile-indicator-segment"));
         await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Indicators")).ClickAsync(new());
         await page.Find(".ind-filter-btn").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
+        page.WaitUntil(() => Assert.Single(Tiles(page)));
         Assert.Contains("Bravo", Texts(page));
     }
 
@@ -94,7 +94,7 @@ public class DashboardTests(AppFixture app)
                 var select = page.Find(".filter-item select");
                 Assert.Equal(["", "North", "South"], select.QuerySelectorAll("option").Select(o => o.GetAttribute("value")));
                 await select.ChangeAsync(new() { Value = "South" });
-                page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
+                page.WaitUntil(() => Assert.Single(Tiles(page)));
                 Assert.Contains("South", Texts(page));
                 await page.Find(".filter-actions-btn").ClickAsync(new());
                 await page.FindAll(".filter-actions-item").First(i => i.TextContent.Contains("Save Filter Values")).ClickAsync(new());
@@ -123,10 +123,10 @@ public class DashboardTests(AppFixture app)
         await Click(page, "North", "Alpha");
         await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).ClickAsync(new());
         await page.Find(".bool-toggle").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Single(Tiles(page)), Wait);
+        page.WaitUntil(() => Assert.Single(Tiles(page)));
         Assert.Contains("Alpha", Texts(page));
         await page.Find(".bool-toggle").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains("Bravo", Texts(page)), Wait);
+        page.WaitUntil(() => Assert.Contains("Bravo", Texts(page)));
         Assert.Single(Tiles(page));
     }
 
@@ -139,12 +139,12 @@ public class DashboardTests(AppFixture app)
         await Click(page, "North", "Alpha");
         var topBar = ctx.Render(ctx.Get<TopBarService>().Controls!);
         await topBar.Find("button[title='Switch to list view']").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Equal(2, page.FindAll("tr.report-row").Count), Wait);
+        page.WaitUntil(() => Assert.Equal(2, page.FindAll("tr.report-row").Count));
         Assert.Equal(["Name", "Sales", "IsOpen", "OpenedOn"], page.FindAll(".report-grid th").Select(h => h.TextContent.Trim()).Where(t => t != ""));
         Assert.Contains("Bravo", page.Find(".report-grid").TextContent);
 
         await page.Find(".lv-export-btn").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"), Wait);
+        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
         var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
         Assert.Equal($"Store-{DateTime.Now:yyyy-MM-dd}.xlsx", call.Arguments[2]);
         using var wb = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!)));
@@ -162,7 +162,7 @@ public class DashboardTests(AppFixture app)
         using var __ = ctx;
         var note = $"t-dash note {Guid.NewGuid():N}";
         var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "2"));
-        page.WaitForAssertion(() => Assert.Contains("Store facts", page.Markup), Wait);
+        page.WaitUntil(() => Assert.Contains("Store facts", page.Markup));
         var facts = page.FindAll(".dv-field-cell").ToDictionary(c => c.QuerySelector(".dv-field-label")!.TextContent.Trim(), c => c.QuerySelector(".dv-field-value")!.TextContent.Trim());
         Assert.Equal("Bravo", facts["Store name"]);
         Assert.Equal("North", facts["Region name"]);
@@ -170,7 +170,7 @@ public class DashboardTests(AppFixture app)
 
         page.Find("textarea.dv-note-textarea").Input(note);
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Contains(note, page.Find(".dv-note-text").TextContent), Wait);
+        page.WaitUntil(() => Assert.Contains(note, page.Find(".dv-note-text").TextContent));
         await using var conn = new SqlConnection(app.ConfigConnection);
         await conn.OpenAsync();
         var cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.Config_TileNotes WHERE NoteText = @n AND RecordKey = '2' AND LevelKey = @l", conn);
@@ -189,7 +189,7 @@ public class DashboardTests(AppFixture app)
         var theirs = $"t-dash theirs {Guid.NewGuid():N}";
         await cfg.SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, RecordKey = "1", UserKey = other, NoteText = theirs });
         var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
-        page.WaitForAssertion(() => Assert.Contains(theirs, page.Markup), Wait);
+        page.WaitUntil(() => Assert.Contains(theirs, page.Markup));
         var mine = $"t-dash mine {Guid.NewGuid():N}";
         page.Find("textarea.dv-note-textarea").Input(mine);
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Add Note").ClickAsync(new());
@@ -202,7 +202,7 @@ public class DashboardTests(AppFixture app)
         page.WaitForAssertion(() => Assert.Equal("Expires " + DateTime.UtcNow.AddDays(180).ToLocalTime().ToString("dd MMM yyyy"),
             Card(mine).QuerySelector(".dv-note-expiry")!.TextContent), Wait);
         await Card(mine).QuerySelectorAll("button").Single(b => b.TextContent == "Delete").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.DoesNotContain(mine, page.Markup), Wait);
+        page.WaitUntil(() => Assert.DoesNotContain(mine, page.Markup));
         Assert.DoesNotContain((await cfg.GetTileNotesAsync(seed.TemplateKey, seed.StoreLevelKey, "1")), n => n.NoteText == mine);
     }
 
@@ -216,10 +216,10 @@ public class DashboardTests(AppFixture app)
         await cfg.SaveTemplateAsync(hidden);
         using var ctx = new PageContext(app, "t-dash-viewer");
         var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, hidden.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
-        page.WaitForAssertion(() => Assert.Contains("You do not have access to this dashboard.", page.Markup), Wait);
+        page.WaitUntil(() => Assert.Contains("You do not have access to this dashboard.", page.Markup));
         Assert.Empty(page.FindAll("textarea"));
         // The public seeded template opens for the same user.
         var open = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
-        open.WaitForAssertion(() => Assert.Contains("Alpha", open.Markup), Wait);
+        open.WaitUntil(() => Assert.Contains("Alpha", open.Markup));
     }
 }

@@ -200,6 +200,43 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal("Active", (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!.Status);
     }
 
+    [Fact]
+    public async Task ChildSheetsOfOneParent_AreMergedIntoOneTableWithTheirSourceSheet()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata merged");
+        using var wb = new XLWorkbook();
+        var h = wb.Worksheets.Add("Header");
+        h.Cell("B4").Value = ds.DatasetCode;
+        h.Cell("B5").Value = "Sales";
+        string[][] registry = [["Customers", "Customers", "", "", ""], ["Jan", "Sales January", "Customers", "CustCode", "Cust"], ["Feb", "Sales February", "Customers", "CustCode", "Cust"]];
+        for (var r = 0; r < registry.Length; r++)
+            for (var c = 0; c < 5; c++) h.Cell(9 + r, c + 1).Value = registry[r][c];
+        foreach (var (sheet, rows) in new[] { ("Customers", new[] { "CustCode", "C1", "C2" }), ("Jan", ["Cust", "C1", "C2"]), ("Feb", ["Cust", "C1"]) })
+        {
+            var ws = wb.Worksheets.Add(sheet);
+            for (var r = 0; r < rows.Length; r++) ws.Cell(r + 1, 1).Value = rows[r];
+        }
+        using var ms = new MemoryStream();
+        wb.SaveAs(ms);
+
+        var upload = Upload(ctx, ds.DatasetKey, ms.ToArray());
+        upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
+        var review = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
+        review.WaitForAssertion(() => Assert.Contains("Sales (merged: Sales February, Sales January)", review.Markup), Wait);
+        Assert.Contains("_SourceSheet", review.Markup);
+        review.Find(".dl-review-actions button.admin-btn").Click();
+        review.WaitForAssertion(() => Assert.Contains("Data loaded successfully.", review.Markup), Wait);
+
+        var table = $"{ds.DatasetCode}_Sales";
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}] WHERE _SourceSheet = 'Sales January'"));
+        Assert.Equal(1, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}] WHERE _SourceSheet = 'Sales February' AND Cust = 'C1'"));
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{ds.DatasetCode}_Customers]"));
+        var sheets = await ctx.Get<ConfigService>().GetSheetsForDatasetAsync(ds.DatasetKey);
+        Assert.Equal([$"{ds.DatasetCode}_Customers", table, table], sheets.OrderBy(x => x.SheetOrder).Select(x => x.PhysicalTableName));
+        Assert.Equal(3, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount + 0 - 2);
+    }
+
     static void RowButton(IRenderedComponent<Dataloads> page, string code, string label) =>
         page.FindAll("tbody tr").First(r => r.TextContent.Contains(code))
             .QuerySelectorAll("button").First(b => b.TextContent.Trim() == label).Click();
@@ -232,7 +269,7 @@ public class DataLoadTests(AppFixture app)
     }
 
     [Fact]
-    public async Task DataLoadsList_EditRefusesAnEmptyName_GeneratesATemplate_DeleteRemovesDatasetTemplateAndTables()
+    public async Task DataLoadsList_EditRefusesAnEmptyName_GeneratesATemplate_DeleteIsBlockedByASnapshotThenRemovesDatasetTemplateAndTables()
     {
         using var ctx = new PageContext(app);
         var ds = await NewDatasetAsync(ctx, "tdata generate");
@@ -262,10 +299,21 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal($"{ds.DatasetCode}_Customers", level.TableName);
         Assert.Equal("CustCode", level.PrimaryKeyField);
 
+        // A snapshot on the generated template blocks the delete; nothing is removed.
+        var snapshot = new ConfigSnapshotDefinition { TemplateKey = templateKey, LevelKey = level.LevelKey, Name = "tdata blocker", DayReference = "1" };
+        await config.CreateSnapshotDefinitionAsync(snapshot);
         page = ctx.Render<Dataloads>();
         page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
         RowButton(page, ds.DatasetCode, "Delete");
         page.WaitForAssertion(() => Assert.Contains("tdata renamed", page.Find(".admin-warning-list").TextContent), Wait);
+        page.Find(".admin-modal button.admin-btn-danger").Click();
+        page.WaitForAssertion(() => Assert.Equal(
+            "Cannot delete — the following snapshot definitions use a template that depends on this data source: tdata blocker",
+            page.Find(".admin-modal .login-error").TextContent), Wait);
+        Assert.NotNull(await config.GetDatasetAsync(ds.DatasetKey));
+        Assert.Equal(1, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{ds.DatasetCode}_Customers]"));
+
+        await config.DeleteSnapshotDefinitionAsync(snapshot.SnapshotKey);
         page.Find(".admin-modal button.admin-btn-danger").Click();
         page.WaitForAssertion(() => Assert.DoesNotContain(ds.DatasetCode, page.Markup), Wait);
         Assert.Null(await config.GetDatasetAsync(ds.DatasetKey));

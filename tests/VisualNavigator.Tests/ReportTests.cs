@@ -22,14 +22,14 @@ public class ReportTests(AppFixture app)
         return (ctx, seed);
     }
 
-    static List<string[]> Rows(IRenderedFragment page) =>
+    static List<string[]> Rows<T>(IRenderedComponent<T> page) where T : IComponent =>
         page.FindAll("table.report-grid tbody tr.report-row").Select(r => r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).ToArray()).ToList();
 
     /// <summary>Clicks the export button and opens the workbook handed to triggerFileDownload.</summary>
-    static async Task<(XLWorkbook Book, string FileName)> ExportAsync(PageContext ctx, IRenderedFragment page)
+    static async Task<(XLWorkbook Book, string FileName)> ExportAsync<T>(PageContext ctx, IRenderedComponent<T> page) where T : IComponent
     {
         await page.Find(".report-export-btn").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"), Wait);
+        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
         var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
         return (new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!))), (string)call.Arguments[2]!);
     }
@@ -40,7 +40,7 @@ public class ReportTests(AppFixture app)
         var (ctx, _) = await OnSeedAsync();
         using var __ = ctx;
         var page = ctx.Render<AlertSummaryReport>();
-        page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        page.WaitUntil(() => Assert.Equal(2, Rows(page).Count));
         var north = Rows(page).Single(r => r[0] == "North");
         Assert.Equal(["North", "Bravo", "Low sales", "Store"], north[..4]);
         Assert.Contains("Sales is less than 1000", north[4]);
@@ -66,11 +66,11 @@ public class ReportTests(AppFixture app)
         var (ctx, _) = await OnSeedAsync();
         using var __ = ctx;
         var page = ctx.Render<AlertSummaryReport>();
-        page.WaitForAssertion(() => Assert.Equal(2, Rows(page).Count), Wait);
+        page.WaitUntil(() => Assert.Equal(2, Rows(page).Count));
         await page.FindAll("tr.report-row").First(r => r.TextContent.Contains("North")).ClickAsync(new());
-        Assert.EndsWith("/", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.Equal("/", ctx.Services.GetRequiredService<Bunit.TestDoubles.BunitNavigationManager>().History.Single().Uri);
         var home = ctx.Render<Home>();
-        home.WaitForAssertion(() => Assert.Contains("Bravo", string.Join("|", home.FindAll(".tile-container .tile").Select(t => t.TextContent))), Wait);
+        home.WaitUntil(() => Assert.Contains("Bravo", string.Join("|", home.FindAll(".tile-container .tile").Select(t => t.TextContent))));
         Assert.Equal(2, home.FindAll(".tile-container .tile").Count);
         Assert.Contains("North", home.Find(".breadcrumb-bar").TextContent);
     }
@@ -81,11 +81,11 @@ public class ReportTests(AppFixture app)
         var (ctx, _) = await OnSeedAsync();
         using var __ = ctx;
         var page = ctx.Render<IndicatorStatusReport>();
-        page.WaitForAssertion(() => Assert.Single(Rows(page)), Wait);
+        page.WaitUntil(() => Assert.Single(Rows(page)));
         Assert.Equal(["Region", "Level", "Record", "Store name", "Indicators"], page.FindAll("table.report-grid th").Select(h => h.TextContent.Trim()));
         var row = Rows(page)[0];
         Assert.Equal(["North", "Store", "Bravo", "Bravo"], row[..4]);
-        Assert.Contains("Closed", row[4]);
+        Assert.Equal("Closed", page.Find("tr.report-row td:last-child span[title]").GetAttribute("title"));
 
         var (book, name) = await ExportAsync(ctx, page);
         using var _b = book;
@@ -108,7 +108,7 @@ public class ReportTests(AppFixture app)
         await cfg.SaveTileNoteAsync(new() { TemplateKey = seed.TemplateKey, LevelKey = seed.RegionLevelKey, RecordKey = "1", UserKey = viewer, NoteText = $"theirs {tag}" });
 
         var page = ctx.Render<NotesListReport>();
-        page.WaitForAssertion(() => Assert.Contains($"theirs {tag}", page.Markup), Wait);
+        page.WaitUntil(() => Assert.Contains($"theirs {tag}", page.Markup));
         await page.Find("input[placeholder='Search notes…']").InputAsync(new() { Value = tag });
         var rows = Rows(page);
         Assert.Equal(2, rows.Count);

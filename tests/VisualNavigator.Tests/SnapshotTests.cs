@@ -79,22 +79,23 @@ public class SnapshotTests(AppFixture app)
         var seed = await TestData.EnsureAsync(app);
         using var scope = app.Factory.Services.CreateScope();
         var config = scope.ServiceProvider.GetRequiredService<ConfigService>();
-        async Task<ConfigSnapshotDefinition> Define(string code, int levelKey)
+        async Task<ConfigSnapshotDefinition> Define(string code, int levelKey, bool active = true)
         {
             var d = new ConfigSnapshotDefinition
             {
                 SnapshotCode = code, Name = code, TemplateKey = seed.TemplateKey, LevelKey = levelKey, Frequency = "Weekly",
-                DayReference = DateTime.Now.DayOfWeek.ToString()
+                DayReference = DateTime.Now.DayOfWeek.ToString(), IsActive = active
             };
             await config.CreateSnapshotDefinitionAsync(d);
             await config.SaveSnapshotFieldsAsync(d.SnapshotKey, [new ConfigSnapshotField { FieldExpression = "Sales" }]);
             return d;
         }
-        // Taken in code order: a definition whose level is gone, one captured today, one due.
+        // Taken in code order: a definition whose level is gone, one captured today, an inactive one, one due.
         var broken = await Define("TdSchedA", 999999);
         var captured = await Define("TdSchedB", seed.StoreLevelKey);
         await config.SetSnapshotLastCapturedAsync(captured.SnapshotKey, DateTime.UtcNow);
-        var due = await Define("TdSchedC", seed.StoreLevelKey);
+        var inactive = await Define("TdSchedC", seed.StoreLevelKey, active: false);
+        var due = await Define("TdSchedD", seed.StoreLevelKey);
 
         var settings = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
@@ -118,7 +119,25 @@ public class SnapshotTests(AppFixture app)
             logged = await ScalarAsync(app.ConfigConnection,
                 "SELECT COUNT(*) FROM dbo.Config_ErrorLog WHERE ErrorSource = 'SnapshotScheduler' AND ErrorMessage = 'Snapshot TdSchedA capture failed: Snapshot level not found.'");
         Assert.Equal(1, logged);
-        foreach (var d in new[] { broken, captured, due }) await config.DeleteSnapshotDefinitionAsync(d.SnapshotKey);
+        Assert.Equal(0, await ScalarAsync(app.ConfigConnection, "SELECT COUNT(*) FROM dbo.Config_ErrorLog WHERE ErrorMessage LIKE '%TdSchedC%'"));
+        foreach (var d in new[] { broken, captured, inactive, due }) await config.DeleteSnapshotDefinitionAsync(d.SnapshotKey);
+    }
+
+    [Fact]
+    public async Task SnapshotNow_OnAnInactiveDefinition_ShowsTheErrorAndCapturesNothing()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        using var ctx = new PageContext(app);
+        var config = ctx.Get<ConfigService>();
+        var def = new ConfigSnapshotDefinition { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, Name = "tdata inactive", DayReference = "1", IsActive = false };
+        await config.CreateSnapshotDefinitionAsync(def);
+        var page = ctx.Render<Snapshots>();
+        page.WaitForAssertion(() => RowButton(page, def.SnapshotCode, "Snapshot Now"), Wait);
+        page.WaitForAssertion(() => Assert.Contains($"{def.SnapshotCode}: Snapshot definition is inactive.", page.Find(".admin-warning").TextContent), Wait);
+        Assert.Contains("No", page.FindAll("tbody tr").First(r => r.TextContent.Contains(def.SnapshotCode)).TextContent);
+        Assert.Empty(await config.GetRevisionsForSnapshotAsync(def.SnapshotKey));
+        Assert.Equal(0, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM sys.tables WHERE name = '{def.SnapshotCode}'"));
+        await config.DeleteSnapshotDefinitionAsync(def.SnapshotKey);
     }
 
     // The schedule rules the scheduler rests on (2026-12-14 is a Monday; the earliest capture hour is 2).
