@@ -12,8 +12,6 @@ namespace VisualNavigator.Tests;
 [Collection("app")]
 public class DashboardTests(AppFixture app)
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
     /// <summary>A page context showing the seeded template, as if picked in the template picker.</summary>
     async Task<(PageContext, Seed)> OnSeedAsync()
     {
@@ -56,8 +54,8 @@ public class DashboardTests(AppFixture app)
         Assert.Contains("North", page.Find(".breadcrumb-bar").TextContent);
         // A store is the last level and has a detail layout: its tile opens the record.
         await Tiles(page).First(t => t.TextContent.Contains("Bravo")).ClickAsync(new());
-        page.WaitForAssertion(() => Assert.EndsWith($"/detail/{seed.TemplateKey}/{seed.StoreLevelKey}/2",
-            ctx.Services.GetRequiredService<NavigationManager>().Uri), Wait);
+        page.WaitUntil(() => Assert.EndsWith($"/detail/{seed.TemplateKey}/{seed.StoreLevelKey}/2",
+            ctx.Services.GetRequiredService<NavigationManager>().Uri));
     }
 
     [Fact]
@@ -131,6 +129,58 @@ public class DashboardTests(AppFixture app)
     }
 
     [Fact]
+    public async Task RangeFiltersOnStoresKeepStoresWithinTheBounds()
+    {
+        var (ctx, _) = await OnSeedAsync();
+        using var __ = ctx;
+        var page = RenderHome(ctx, 2);
+        await Click(page, "North", "Alpha");
+        await page.FindAll(".toolbar-btn").First(b => b.TextContent.Contains("Filters")).ClickAsync(new());
+        // Sales from 1000: Alpha (1500.00) stays, Bravo (250.50) goes.
+        await page.Find("input[placeholder=Min]").ChangeAsync(new() { Value = "1000" });
+        page.WaitUntil(() => Assert.Contains("Alpha", Assert.Single(Tiles(page)).TextContent));
+        await page.Find("input[placeholder=Min]").ChangeAsync(new() { Value = "" });
+        // Opened up to 2020-12-31: Alpha (2020-01-15) only; from 2021-01-01: Bravo (2021-06-01) only.
+        var dates = page.FindAll("input[type=date]");
+        await dates[1].ChangeAsync(new() { Value = "2020-12-31" });
+        page.WaitUntil(() => Assert.Contains("Alpha", Assert.Single(Tiles(page)).TextContent));
+        await page.FindAll("input[type=date]")[1].ChangeAsync(new() { Value = "" });
+        await page.FindAll("input[type=date]")[0].ChangeAsync(new() { Value = "2021-01-01" });
+        page.WaitUntil(() => Assert.Contains("Bravo", Assert.Single(Tiles(page)).TextContent));
+    }
+
+    [Fact]
+    public async Task TemplatePickerOffersOnlySharedTemplatesAndRemembersTheChoice()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        await TestData.UserAsync(app, "t-dash-picker");
+        var cfg = app.Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ConfigService>();
+        var second = new VisualNavigator.ConfigModels.ConfigDashboardTemplate { Name = "t-dash second", DataSourceKey = seed.DataSourceKey, IsPublished = true, IsPublic = true, CreatedDate = DateTime.Now };
+        await cfg.SaveTemplateAsync(second);
+        await cfg.SaveTemplateLevelAsync(new() { TemplateKey = second.TemplateKey, TableName = "Store", DisplayName = "Shop", LevelOrder = 1, PrimaryKeyField = "StoreId" });
+        var shop = (await cfg.GetTemplateLevelsAsync(second.TemplateKey)).Single();
+        await cfg.SaveLevelFieldAsync(new() { LevelKey = shop.LevelKey, FieldName = "Name", DisplayName = "Name", ShowOnTile = true, IsTitleField1 = true });
+        await cfg.SaveTemplateAsync(new() { Name = "t-dash unshared", DataSourceKey = seed.DataSourceKey, IsPublished = true, CreatedDate = DateTime.Now });
+
+        using (var ctx = new PageContext(app, "t-dash-picker"))
+        {
+            ctx.Get<TemplateStateService>().SetTemplate((await cfg.GetTemplateAsync(seed.TemplateKey))!);
+            var page = RenderHome(ctx, 2);
+            var names = page.FindAll("select.toolbar-select option").Select(o => o.TextContent).ToList();
+            Assert.Contains(Seed.TemplateName, names);
+            Assert.Contains("t-dash second", names);
+            Assert.DoesNotContain("t-dash unshared", names);
+            await page.Find("select.toolbar-select").ChangeAsync(new() { Value = second.TemplateKey.ToString() });
+            page.WaitUntil(() => Assert.Equal(3, Tiles(page).Count));
+            Assert.Contains("Charlie", Texts(page));
+        }
+        // The next visit opens the template last picked.
+        using var again = new PageContext(app, "t-dash-picker");
+        RenderHome(again, 3);
+        Assert.Equal(second.TemplateKey, again.Get<TemplateStateService>().CurrentTemplate!.TemplateKey);
+    }
+
+    [Fact]
     public async Task ListViewShowsStoresAndExportsThemToExcel()
     {
         var (ctx, _) = await OnSeedAsync();
@@ -199,8 +249,8 @@ public class DashboardTests(AppFixture app)
 
         // +90 days moves the expiry from 90 to 180 days ahead; Delete removes the note.
         await Card(mine).QuerySelectorAll("button").Single(b => b.TextContent == "+90 days").ClickAsync(new());
-        page.WaitForAssertion(() => Assert.Equal("Expires " + DateTime.UtcNow.AddDays(180).ToLocalTime().ToString("dd MMM yyyy"),
-            Card(mine).QuerySelector(".dv-note-expiry")!.TextContent), Wait);
+        page.WaitUntil(() => Assert.Equal("Expires " + DateTime.UtcNow.AddDays(180).ToLocalTime().ToString("dd MMM yyyy"),
+            Card(mine).QuerySelector(".dv-note-expiry")!.TextContent));
         await Card(mine).QuerySelectorAll("button").Single(b => b.TextContent == "Delete").ClickAsync(new());
         page.WaitUntil(() => Assert.DoesNotContain(mine, page.Markup));
         Assert.DoesNotContain((await cfg.GetTileNotesAsync(seed.TemplateKey, seed.StoreLevelKey, "1")), n => n.NoteText == mine);

@@ -48,21 +48,22 @@ public class DataLoadTests(AppFixture app)
     }
 
     /// <summary>Upload page: picks the file and presses Validate &amp; Continue.</summary>
-    static IRenderedComponent<DataLoadUpload> Upload(PageContext ctx, int key, byte[] file)
+    static IRenderedComponent<DataLoadUpload> Upload(PageContext ctx, int key, byte[] file, string? period = null)
     {
         var page = ctx.Render<DataLoadUpload>(p => p.Add(x => x.DatasetKey, key));
         page.WaitForAssertion(() => page.FindComponent<InputFile>(), Wait);
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(file, "data.xlsx"));
+        if (period != null) page.Find("input[type=date]").Change(period);
         page.Find("button.admin-btn").Click();
         return page;
     }
 
     /// <summary>Upload (confirming the re-upload of an Active dataset) and load, in a circuit of its own.</summary>
-    async Task LoadAsync(int key, byte[] file)
+    async Task LoadAsync(int key, byte[] file, string? period = null)
     {
         using var ctx = new PageContext(app);
         var active = (await ctx.Get<ConfigService>().GetDatasetAsync(key))!.Status == "Active";
-        var up = Upload(ctx, key, file);
+        var up = Upload(ctx, key, file, period);
         if (active)
         {
             up.WaitForAssertion(() => Assert.Contains("Confirm &amp; Continue to Review", up.Markup), Wait);
@@ -212,7 +213,7 @@ public class DataLoadTests(AppFixture app)
         string[][] registry = [["Customers", "Customers", "", "", ""], ["Jan", "Sales January", "Customers", "CustCode", "Cust"], ["Feb", "Sales February", "Customers", "CustCode", "Cust"]];
         for (var r = 0; r < registry.Length; r++)
             for (var c = 0; c < 5; c++) h.Cell(9 + r, c + 1).Value = registry[r][c];
-        foreach (var (sheet, rows) in new[] { ("Customers", new[] { "CustCode", "C1", "C2" }), ("Jan", ["Cust", "C1", "C2"]), ("Feb", ["Cust", "C1"]) })
+        foreach (var (sheet, rows) in new[] { ("Customers", new[] { "CustCode", "C1", "C2" }), ("Jan", new[] { "Cust", "C1", "C2" }), ("Feb", new[] { "Cust", "C1" }) })
         {
             var ws = wb.Worksheets.Add(sheet);
             for (var r = 0; r < rows.Length; r++) ws.Cell(r + 1, 1).Value = rows[r];
@@ -234,11 +235,11 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{ds.DatasetCode}_Customers]"));
         var sheets = await ctx.Get<ConfigService>().GetSheetsForDatasetAsync(ds.DatasetKey);
         Assert.Equal([$"{ds.DatasetCode}_Customers", table, table], sheets.OrderBy(x => x.SheetOrder).Select(x => x.PhysicalTableName));
-        Assert.Equal(3, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount + 0 - 2);
+        Assert.Equal(5, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount);
     }
 
     static void RowButton(IRenderedComponent<Dataloads> page, string code, string label) =>
-        page.FindAll("tbody tr").First(r => r.TextContent.Contains(code))
+        page.FindAll("tbody tr").First(r => r.QuerySelector("td")?.TextContent == code)
             .QuerySelectorAll("button").First(b => b.TextContent.Trim() == label).Click();
 
     [Fact]
@@ -248,7 +249,7 @@ public class DataLoadTests(AppFixture app)
         var ds = await NewDatasetAsync(ctx, "tdata history");
         var table = $"{ds.DatasetCode}_Customers";
         await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
-        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 2, 2m), ("C002", 3, 3m)]));
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 2, 2m), ("C002", 3, 3m)]), period: "2026-02-01");
 
         var page = ctx.Render<Dataloads>();
         page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
@@ -257,6 +258,7 @@ public class DataLoadTests(AppFixture app)
         var current = page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "2");
         Assert.Contains("current", current.TextContent);
         Assert.Contains("admin", current.TextContent);
+        Assert.Contains("01 Feb 2026", current.TextContent);
         Assert.Null(current.QuerySelector("button"));
 
         page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "1")
@@ -266,6 +268,10 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History]"));
         Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
         Assert.Equal(2, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RevisionNumber);
+
+        // The next upload archives revision 2's rows under its own number, where the trend and matrix reports read them.
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C009", 9, 9m)]));
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History] WHERE _RevisionNumber = 2"));
     }
 
     [Fact]

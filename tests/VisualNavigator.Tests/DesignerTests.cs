@@ -23,8 +23,7 @@ public class DesignerTests(AppFixture app) : IDisposable
     async Task<(int T, int Region, int Store)> TemplateAsync(string name, bool levels = true, int? source = null)
     {
         var seed = await TestData.EnsureAsync(app);
-        using var scope = app.Factory.Services.CreateScope();
-        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        var cfg = Cfg;
         var t = new ConfigDashboardTemplate { Name = name, DataSourceKey = source ?? seed.DataSourceKey, CreatedByUserKey = (await cfg.GetUserAsync("admin"))!.UserKey, CreatedDate = DateTime.Now };
         await cfg.SaveTemplateAsync(t);
         if (!levels) return (t.TemplateKey, 0, 0);
@@ -75,7 +74,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Primary key: RegionId", page.Find(".admin-modal").TextContent);
         await Click(page, "Save");
 
-        var level = Assert.Single(await ctx.Get<ConfigService>().GetTemplateLevelsAsync(t));
+        var level = Assert.Single(await Cfg.GetTemplateLevelsAsync(t));
         Assert.Equal(("dbo", "Region", "RegionId", 1, (int?)null), (level.SchemaName, level.TableName, level.PrimaryKeyField, level.LevelOrder, level.DataSourceKey));
         Assert.Contains("Regions", page.Find("table").TextContent);
     }
@@ -102,7 +101,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "VisitId").ChangeAsync("VisitId");
         await Click(page, "Save");
 
-        var level = Assert.Single(await ctx.Get<ConfigService>().GetTemplateLevelsAsync(t));
+        var level = Assert.Single(await Cfg.GetTemplateLevelsAsync(t));
         Assert.Equal(("DzVisit", "VisitId"), (level.TableName, level.PrimaryKeyField));
     }
 
@@ -210,16 +209,16 @@ public class DesignerTests(AppFixture app) : IDisposable
     }
 
     [Fact] // J32
-    public async Task FieldsPageImportsNewColumnsAndValidationFlagsAFieldTheTableLacks()
+    public async Task FieldsPageImportsNewColumnsAndValidationFlagsAFieldTheTableLacksButNotAComputedOne()
     {
         var (t, _, store) = await TemplateAsync("DZ Fields");
-        var cfg = Cfg;
-        await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = store, FieldName = "Retired", DisplayName = "Retired", FieldOrder = 9 });
+        await Cfg.SaveLevelComputedFieldAsync(new ConfigLevelComputedField { LevelKey = store, FieldAlias = ComputedFieldAliasHelper.Generate(), DisplayName = "Margin", FieldA = "Sales", FieldBType = "fixed", FieldB = "2" });
+        await Cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = store, FieldName = "Retired", DisplayName = "Retired", FieldOrder = 9 });
         using var ctx = new PageContext(app);
         var page = Open<TemplateLevelFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
         await Click(page, "⬇ Import Fields from Table");
         Assert.Contains("✓ Imported 3 new field(s).", page.Markup);
-        var added = (await cfg.GetLevelFieldsAsync(store)).Where(f => f.FieldOrder > 9).OrderBy(f => f.FieldOrder).ToList();
+        var added = (await Cfg.GetLevelFieldsAsync(store)).Where(f => f.FieldOrder > 9).OrderBy(f => f.FieldOrder).ToList();
         Assert.Equal(["StoreId", "RegionId", "IsOpen"], added.Select(f => f.FieldName));
         Assert.All(added, f => Assert.True(f.ShowOnTile && f.ShowInList && !f.ShowOnTooltip));
         Assert.Equal("Store ID", added[0].DisplayName);
@@ -228,7 +227,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         page.WaitForAssertion(() => Assert.Contains("1 field not found in dbo.Store:", Error(page)), Wait);
         await page.Find(".login-error li button").ClickAsync(new());
         page.WaitForAssertion(() => Assert.Contains("✓ All fields validated", page.Markup), Wait);
-        Assert.DoesNotContain(await cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
+        Assert.DoesNotContain(await Cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
     }
 
     [Fact] // J32: the field dialog renames a field
@@ -280,7 +279,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await page.FindAll(".join-suggestion-check-row").Single(r => r.TextContent.Contains("Name")).QuerySelector("input")!.ChangeAsync(false);
         await Click(page, "Add 1 Join");
 
-        var join = Assert.Single(await ctx.Get<ConfigService>().GetLevelRelationshipsAsync(store));
+        var join = Assert.Single(await Cfg.GetLevelRelationshipsAsync(store));
         Assert.Equal(("RegionId", "RegionId", 1), (join.ParentFieldExpression, join.ChildFieldExpression, join.JoinOrder));
         Assert.Contains("RegionId", page.Find("table").TextContent);
     }
@@ -295,21 +294,20 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Sales (decimal)", Select(page, "Sales").TextContent);
         await Select(page, "Sales").ChangeAsync("Sales");
         await Click(page, "Save");
-        var filter = Assert.Single(await ctx.Get<ConfigService>().GetLevelFiltersAsync(store));
+        var filter = Assert.Single(await Cfg.GetLevelFiltersAsync(store));
         Assert.Equal(("Sales", "Sales", "NumericRange", 1), (filter.FieldName, filter.DisplayName, filter.FilterType, filter.FilterOrder));
 
         await Click(page, "+ Add Filter");
         await Select(page, "Sales").ChangeAsync("Sales");
         await Click(page, "Save");
         Assert.Equal("Sales is already configured as a filter.", Error(page));
-        Assert.Single(await ctx.Get<ConfigService>().GetLevelFiltersAsync(store));
+        Assert.Single(await Cfg.GetLevelFiltersAsync(store));
     }
 
     [Fact] // J35
     public async Task IndicatorsPageOffersOnlyBitColumnsAndSavesTheIndicatorAndAReportField()
     {
         var (t, _, store) = await TemplateAsync("DZ Indicators");
-        var cfg = Cfg;
         using var ctx = new PageContext(app);
         var page = Open<TemplateLevelIndicators>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
         await Click(page, "+ Add Indicator");
@@ -320,17 +318,17 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Input(page, "e.g. Blocked").ChangeAsync("Closed");
         await page.FindAll("input[type=radio]")[1].ChangeAsync(true);
         await Click(page, "Save");
-        var ind = Assert.Single(await cfg.GetFieldIndicatorsAsync(store));
+        var ind = Assert.Single(await Cfg.GetFieldIndicatorsAsync(store));
         Assert.Equal(("IsOpen", "Closed", false, 1), (ind.FieldName, ind.DisplayName, ind.FireOnTrue, ind.Priority));
 
         await Select(page, $"{store}:Name").ChangeAsync($"{store}:Name");
         await page.Find("button[title='Add this field']").ClickAsync(new());
-        var rf = Assert.Single(await cfg.GetIndicatorReportFieldsAsync(store));
+        var rf = Assert.Single(await Cfg.GetIndicatorReportFieldsAsync(store));
         Assert.Equal((store, "Name"), (rf.SourceLevelKey, rf.FieldName));
     }
 
     [Fact] // J36
-    public async Task AggregatesPageRefusesASumOfAColumnTheParentLevelAlsoHasAndSavesAnAverage()
+    public async Task AggregatesPageRefusesASumOfAColumnTheParentLevelAlsoHas()
     {
         var (t, _, store) = await TemplateAsync("DZ Aggregates");
         using var ctx = new PageContext(app);
@@ -345,7 +343,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "Sales").ChangeAsync("Sales");
         await Input(page, "e.g. Progress").ChangeAsync("Total sales");
         await Click(page, "Save");
-        var agg = Assert.Single(await ctx.Get<ConfigService>().GetLevelAggregatesAsync(store));
+        var agg = Assert.Single(await Cfg.GetLevelAggregatesAsync(store));
         Assert.Equal(("Sales", "Total sales", "Sum", true), (agg.FieldName, agg.DisplayName, agg.AggregationType, agg.ShowAsFill));
     }
 
@@ -353,7 +351,6 @@ public class DesignerTests(AppFixture app) : IDisposable
     public async Task AnalysisBuilderSavesAFixedValueCheckOnANumericField()
     {
         var (t, _, store) = await TemplateAsync("DZ Analysis");
-        var cfg = Cfg;
         using var ctx = new PageContext(app);
         var page = Open<TemplateLevelKeyedAggregates>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
         await Click(page, "+ Add Analysis");
@@ -372,11 +369,11 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Click(page, "Save");
 
         Assert.Contains("1 check", page.Find("table").TextContent);
-        var ka = Assert.Single(await cfg.GetLevelKeyedAggregatesAsync(store));
-        var check = Assert.Single(await cfg.GetAnalysisChecksAsync(ka.KeyedAggregateKey));
+        var ka = Assert.Single(await Cfg.GetLevelKeyedAggregatesAsync(store));
+        var check = Assert.Single(await Cfg.GetAnalysisChecksAsync(ka.KeyedAggregateKey));
         Assert.Equal(("Big sales", "Sales", store, "fixed", "500", "Value2ExceedsValue1"),
             (ka.DisplayName, check.FieldAName, check.FieldALevelKey, check.FieldBType, check.FixedValue, check.AlertCondition));
-        var rf = Assert.Single(await cfg.GetAnalysisReportFieldsAsync(ka.KeyedAggregateKey));
+        var rf = Assert.Single(await Cfg.GetAnalysisReportFieldsAsync(ka.KeyedAggregateKey));
         Assert.Equal((store, "Name", "Name", 1), (rf.LevelKey, rf.FieldName, rf.DisplayName, rf.FieldOrder));
     }
 
@@ -422,7 +419,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "col:Sales").ChangeAsync("col:Sales");
         await Click(page, "Save");
 
-        var cf = Assert.Single(await ctx.Get<ConfigService>().GetLevelComputedFieldsAsync(store));
+        var cf = Assert.Single(await Cfg.GetLevelComputedFieldsAsync(store));
         Assert.Equal(("conditional", "Name", "Bravo", "Sales", "Bravo sales"), (cf.FieldType, cf.ConditionField, cf.ConditionValue, cf.FieldA, cf.DisplayName));
         Assert.Contains("Bravo sales", page.Find("table").TextContent);
     }
@@ -460,8 +457,28 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "RegionId", skip: 1).ChangeAsync("RegionId");   // match field on Region
         await Click(page, "Save");
 
-        var ss = Assert.Single(await ctx.Get<ConfigService>().GetLevelSideStructuresAsync(region));
+        var ss = Assert.Single(await Cfg.GetLevelSideStructuresAsync(region));
         Assert.Equal(("Stores", "Store", "RegionId", "RegionId"), (ss.DisplayName, ss.TableName, ss.ParentLinkField, ss.ParentKeyField));
+    }
+
+    [Fact] // J39: a nested structure matches against its parent structure's table
+    public async Task NestedSideStructureMatchesOnItsParentStructuresColumns()
+    {
+        var (t, region, _) = await TemplateAsync("DZ Side nested");
+        var parent = await SideStructureAsync(region);
+        using var ctx = new PageContext(app);
+        var page = Open<TemplateLevelSideStructures>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region));
+        await Click(page, "+ Add Side Structure");
+        await Input(page, "e.g. Materials").ChangeAsync("Store region");
+        await Select(page, parent.ToString()).ChangeAsync(parent.ToString());
+        Assert.Contains("StoreId", Options(Select(page, "RegionId")));   // match field now on Store
+        await Select(page, "dbo.Region").ChangeAsync("dbo.Region");
+        await Select(page, "RegionId").ChangeAsync("RegionId");
+        await Select(page, "StoreId").ChangeAsync("RegionId");
+        await Click(page, "Save");
+
+        var child = (await Cfg.GetLevelSideStructuresAsync(region)).Single().Children.Single();
+        Assert.Equal(("Region", "RegionId", "RegionId", parent), (child.TableName, child.ParentLinkField, child.ParentKeyField, child.ParentSideStructureKey));
     }
 
     [Fact] // J39: deleting a side structure takes its nested structures, joins and fields with it
@@ -505,7 +522,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "RegionId", skip: 1).ChangeAsync("RegionId");  // on the joined table
         await Click(page, "Save");
 
-        var join = Assert.Single(await ctx.Get<ConfigService>().GetSideStructureJoinsAsync(ss));
+        var join = Assert.Single(await Cfg.GetSideStructureJoinsAsync(ss));
         Assert.Equal(("Region", "RegionId", "RegionId", 1), (join.JoinTableName, join.ParentExpression, join.ChildExpression, join.JoinOrder));
         Assert.Contains("dbo.Region", page.Find("table").TextContent);
     }
@@ -515,9 +532,8 @@ public class DesignerTests(AppFixture app) : IDisposable
     {
         var (t, region, _) = await TemplateAsync("DZ Side fields");
         var ss = await SideStructureAsync(region);
-        var cfg = Cfg;
         var join = new ConfigLevelSideStructureJoin { SideStructureKey = ss, JoinTableName = "Region", ParentExpression = "RegionId", ChildExpression = "RegionId" };
-        await cfg.SaveSideStructureJoinAsync(join);
+        await Cfg.SaveSideStructureJoinAsync(join);
         using var ctx = new PageContext(app);
         var page = Open<TemplateLevelSideStructureFields>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, region).Add(p => p.SideStructureKey, ss));
         await Click(page, "⬇ Import Fields from Table");
@@ -528,7 +544,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Click(page, "Import");
         Assert.Contains("2 fields imported from Region.", page.Markup);
 
-        var fields = (await cfg.GetSideStructureFieldsAsync(ss)).OrderBy(f => f.FieldOrder).ToList();
+        var fields = (await Cfg.GetSideStructureFieldsAsync(ss)).OrderBy(f => f.FieldOrder).ToList();
         Assert.Equal(["StoreId", "RegionId", "Name", "Sales", "IsOpen", "OpenedOn", "RegionId", "Name"], fields.Select(f => f.FieldName));
         Assert.Equal([null, null, null, null, null, null, "Region", "Region"], fields.Select(f => f.SourceTableName));
     }
@@ -550,7 +566,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "Name").ChangeAsync("Name");
         await Click(page, "Save");
 
-        var section = Assert.Single(await ctx.Get<ConfigService>().GetLevelDetailSectionsAsync(store));
+        var section = Assert.Single(await Cfg.GetLevelDetailSectionsAsync(store));
         var field = Assert.Single(section.Fields);
         Assert.Equal(("General", region, "Name", "Name", 1, 100), (section.SectionTitle, field.SourceLevelKey, field.FieldName, field.DisplayName, field.RowNumber, field.ColumnWidthPercent));
         Assert.Contains("General", page.Markup);
@@ -581,9 +597,8 @@ public class DesignerTests(AppFixture app) : IDisposable
     public async Task MeasuresPageReplacesTheFillMeasureOnConfirmation()
     {
         var (t, _, store) = await TemplateAsync("DZ Measures");
-        var cfg = Cfg;
         var first = new ConfigTemplateMeasure { TemplateKey = t, SourceLevelKey = store, FieldName = "Sales", DisplayName = "Avg sales", AggregationType = "Average", ShowAsFill = true, MeasureOrder = 1 };
-        await cfg.SaveTemplateMeasureAsync(first);
+        await Cfg.SaveTemplateMeasureAsync(first);
         using var ctx = new PageContext(app);
         var page = Open<TemplateMeasures>(ctx, ps => ps.Add(p => p.TemplateKey, t));
         await Click(page, "+ Add Measure");
@@ -597,7 +612,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("\"Store — Avg sales\" is currently set as the fill measure.", page.FindAll(".admin-modal").Last().TextContent);
         await Click(page, "Yes, Replace");
 
-        var measures = await cfg.GetTemplateMeasuresAsync(t);
+        var measures = await Cfg.GetTemplateMeasuresAsync(t);
         Assert.Equal([("Avg sales", false), ("Sales fill", true)], measures.OrderBy(m => m.MeasureKey).Select(m => (m.DisplayName, m.ShowAsFill)));
     }
 
@@ -622,10 +637,9 @@ public class DesignerTests(AppFixture app) : IDisposable
     public async Task AnalysisDesignerCountsEachLevelsSettingsAndLinksToTheirPages()
     {
         var (t, _, store) = await TemplateAsync("DZ Overview");
-        var cfg = Cfg;
-        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Name", DisplayName = "Name", FilterType = "Text", FilterOrder = 1 });
-        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Sales", DisplayName = "Sales", FilterType = "NumericRange", FilterOrder = 2 });
-        await cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store, FieldName = "IsOpen", DisplayName = "Open" });
+        await Cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Name", DisplayName = "Name", FilterType = "Text", FilterOrder = 1 });
+        await Cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store, FieldName = "Sales", DisplayName = "Sales", FilterType = "NumericRange", FilterOrder = 2 });
+        await Cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store, FieldName = "IsOpen", DisplayName = "Open" });
         using var ctx = new PageContext(app);
         var page = Open<Analysisdesigner>(ctx, _ => { });
         await page.FindAll(".admin-behaviour-template-header").Single(h => h.QuerySelector("h3")!.TextContent == "DZ Overview").ClickAsync(new());
@@ -640,8 +654,7 @@ public class DesignerTests(AppFixture app) : IDisposable
     public async Task PlainUserSeesDesignerPagesOnlyInReadOnlyModeAndCannotSave()
     {
         var (t, _, store) = await TemplateAsync("DZ Read only");
-        var cfg = Cfg;
-        await cfg.SaveUserAsync(new ConfigUser { Username = "dz-viewer", PasswordHash = "x", CreatedDate = DateTime.Now });
+        await Cfg.SaveUserAsync(new ConfigUser { Username = "dz-viewer", PasswordHash = "x", CreatedDate = DateTime.Now });
         using (var ctx = new PageContext(app, "dz-viewer"))
             Assert.Contains("Access Denied", ctx.Render<TemplateLevelFilters>(ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store)).Markup);
 
@@ -659,7 +672,7 @@ public class DesignerTests(AppFixture app) : IDisposable
             await Select(page, "Sales").ChangeAsync("Sales");
             await Click(page, "Save");
             Assert.Equal("Read-only mode is enabled — changes cannot be saved.", Error(page));
-            Assert.Empty(await cfg.GetLevelFiltersAsync(store));
+            Assert.Empty(await Cfg.GetLevelFiltersAsync(store));
         }
         finally { appearance.Apply(before); }
     }

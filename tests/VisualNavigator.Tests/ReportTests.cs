@@ -11,8 +11,6 @@ namespace VisualNavigator.Tests;
 [Collection("app")]
 public class ReportTests(AppFixture app)
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
     /// <summary>A page context (admin unless named) with the seeded template chosen, as the report's template picker does.</summary>
     async Task<(PageContext, Seed)> OnSeedAsync(string user = "admin")
     {
@@ -123,6 +121,59 @@ public class ReportTests(AppFixture app)
         Assert.Equal($"notes-list-{DateTime.Now:yyyy-MM-dd}.xlsx", name);
         var ws = book.Worksheets.First();
         Assert.Equal(["Charlie", "3", "admin", $"mine {tag}"], new[] { 3, 4, 5, 7 }.Select(c => ws.Cell(2, c).GetString()));
+        Assert.True(ws.Cell(3, 1).IsEmpty());
+    }
+
+    [Fact]
+    public async Task TrendGraphTabulatesStoreSalesAcrossTwoSnapshotCapturesAndExportsThem()
+    {
+        var snapshot = await TestData.EnsureSnapshotAsync(app);
+        using var ctx = new PageContext(app);
+        var page = ctx.Render<TrendGraph>();
+        page.WaitUntil(() => Assert.NotEmpty(page.FindAll($"option[value='ss:{snapshot}']")));
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector($"option[value='ss:{snapshot}']") != null).ChangeAsync(new() { Value = $"ss:{snapshot}" });
+        page.WaitUntil(() => Assert.NotNull(page.Find("select.trend-measure-select option[value='Sales']")));
+        await page.Find("select.trend-measure-select").ChangeAsync(new() { Value = "Sales" });
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='table']") != null).ChangeAsync(new() { Value = "table" });
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
+        // Sum of Sales per capture: 1500 + 250.50 + 1200, then 1700 + 250.50 + 1200.
+        page.WaitUntil(() => Assert.Equal(["2,950.5", "3,150.5"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
+
+        await page.FindAll("button.admin-btn").First(b => b.TextContent.Contains("Export Excel")).ClickAsync(new());
+        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
+        var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
+        Assert.Equal($"trend-graph-{DateTime.Now:yyyy-MM-dd}.xlsx", call.Arguments[2]);
+        using var book = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!)));
+        var ws = book.Worksheet("Workbook Trend");
+        Assert.Equal([1m, 2950.5m, 2m, 3150.5m], new[] { (2, 1), (2, 4), (3, 1), (3, 4) }.Select(rc => ws.Cell(rc.Item1, rc.Item2).GetValue<decimal>()));
+        Assert.True(ws.Cell(4, 1).IsEmpty());
+    }
+
+    [Fact]
+    public async Task DataMatricesShowsEachStoresSalesChangeBetweenCaptures()
+    {
+        var snapshot = await TestData.EnsureSnapshotAsync(app);
+        using var ctx = new PageContext(app);
+        var page = ctx.Render<DataMatrices>();
+        page.WaitUntil(() => Assert.NotEmpty(page.FindAll($"option[value='{snapshot}']")));
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector($"option[value='{snapshot}']") != null).ChangeAsync(new() { Value = snapshot.ToString() });
+        page.WaitUntil(() => Assert.NotEmpty(page.FindAll("select.trend-select option[value='Sales']")));
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='Sales']") != null && x.QuerySelector("option[value='']")?.TextContent == "— select —")
+            .ChangeAsync(new() { Value = "Sales" });
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
+        page.WaitUntil(() => Assert.Equal(3, page.FindAll("table.dm-grid tbody tr.report-row").Count));
+        var rows = Rows(page).ToDictionary(r => r[0]);
+        Assert.Equal(["Alpha", "↗Improving", "1,500", "↗ +200"], rows["Alpha"]);
+        Assert.Equal(["Bravo", "→Stagnant", "250.5", "— 0"], rows["Bravo"]);
+
+        // Turning "Stagnant" off leaves Alpha; the export holds the filtered rows with the change.
+        await page.FindAll("button").First(b => b.TextContent.Contains("Stagnant")).ClickAsync(new());
+        Assert.Equal("Alpha", Assert.Single(Rows(page))[0]);
+        var (book, name) = await ExportAsync(ctx, page);
+        using var _b = book;
+        var ws = book.Worksheet("Data Matrix");
+        Assert.Equal(["Alpha", "Improving"], new[] { 1, 2 }.Select(c => ws.Cell(2, c).GetString()));
+        Assert.Equal([1500m, 200m], new[] { 3, 4 }.Select(c => ws.Cell(2, c).GetValue<decimal>()));
         Assert.True(ws.Cell(3, 1).IsEmpty());
     }
 }

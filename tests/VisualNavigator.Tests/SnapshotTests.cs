@@ -20,33 +20,48 @@ public class SnapshotTests(AppFixture app)
         return await new SqlCommand(sql, conn).ExecuteScalarAsync();
     }
 
+    static AngleSharp.Dom.IElement Row(IRenderedComponent<Snapshots> page, string code) =>
+        page.FindAll("tbody tr").First(r => r.QuerySelector("td")?.TextContent == code);
+
     static void RowButton(IRenderedComponent<Snapshots> page, string code, string label) =>
-        page.FindAll("tbody tr").First(r => r.TextContent.Contains(code))
-            .QuerySelectorAll("button").First(b => b.TextContent.Trim() == label).Click();
+        Row(page, code).QuerySelectorAll("button").First(b => b.TextContent.Trim() == label).Click();
+
+    static AngleSharp.Dom.IElement Check(IRenderedComponent<Snapshots> page, string field) =>
+        page.FindAll(".admin-form-check").Single(c => c.TextContent.Trim() == field).QuerySelector("input")!;
 
     [Fact]
-    public async Task DefineRunNowTwiceShowHistoryAndDelete_WritesTheSnapshotAndItsHistory()
+    public async Task DefineRunNowEditRunAgainShowHistoryAndDelete_WritesTheSnapshotAndItsHistory()
     {
         var seed = await TestData.EnsureAsync(app);
         using var ctx = new PageContext(app);
         var page = ctx.Render<Snapshots>();
         page.WaitForAssertion(() => page.Find("button.admin-btn").Click(), Wait);
         page.WaitForAssertion(() => page.FindAll("select")[0].Change(seed.TemplateKey.ToString()), Wait);
-        page.WaitForAssertion(() => page.FindAll("select")[1].Change(seed.StoreLevelKey.ToString()), Wait);
+        page.WaitForAssertion(() => Assert.False(page.FindAll("select")[1].HasAttribute("disabled")), Wait);
+        page.FindAll("select")[1].Change(seed.StoreLevelKey.ToString());
         page.WaitForAssertion(() => Assert.Contains("Always captured so each row can be identified: StoreId, Name", page.Markup), Wait);
         page.Find("input[type=text]").Change("tdata store sales");
         page.Find("button.admin-btn").Click();
-        Assert.Contains("Select at least one field to capture.", page.Find(".admin-warning").TextContent);
+        page.WaitForAssertion(() => Assert.Contains("Select at least one field to capture.", page.Find(".admin-warning").TextContent), Wait);
 
-        page.FindAll(".admin-form-check").Single(c => c.TextContent.Trim() == "Sales").QuerySelector("input")!.Change(true);
+        Check(page, "Sales").Change(true);
         page.Find("button.admin-btn").Click();
         page.WaitForAssertion(() => Assert.Contains("Snapshot saved.", page.Markup), Wait);
         var def = (await ctx.Get<ConfigService>().GetSnapshotDefinitionsAsync()).Single(d => d.Name == "tdata store sales");
         Assert.Equal(["Sales"], (await ctx.Get<ConfigService>().GetSnapshotFieldsAsync(def.SnapshotKey)).Select(f => f.FieldExpression));
-        Assert.Contains("Monthly — 1", page.FindAll("tbody tr").First(r => r.TextContent.Contains(def.SnapshotCode)).TextContent);
+        Assert.Contains("Monthly — 1", Row(page, def.SnapshotCode).TextContent);
 
         RowButton(page, def.SnapshotCode, "Snapshot Now");
         page.WaitForAssertion(() => Assert.Contains($"{def.SnapshotCode}: captured 3 rows (revision 1).", page.Markup), Wait);
+        // Edited: weekly, and IsOpen captured too; the next capture adds that column to both tables.
+        // A fresh page, so the ticked Sales box can only come from the loaded definition.
+        page = ctx.Render<Snapshots>();
+        page.WaitForAssertion(() => RowButton(page, def.SnapshotCode, "Edit"), Wait);
+        page.WaitForAssertion(() => Assert.True(Check(page, "Sales").HasAttribute("checked")), Wait);
+        page.FindAll("select")[2].Change("Weekly");
+        Check(page, "IsOpen").Change(true);
+        page.Find("button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("Weekly — Monday", Row(page, def.SnapshotCode).TextContent), Wait);
         RowButton(page, def.SnapshotCode, "Snapshot Now");
         page.WaitForAssertion(() => Assert.Contains($"{def.SnapshotCode}: captured 3 rows (revision 2).", page.Markup), Wait);
 
@@ -57,6 +72,10 @@ public class SnapshotTests(AppFixture app)
         Assert.Equal(1500m, Convert.ToDecimal(await ScalarAsync(app.UserDataConnection, $"SELECT Sales FROM dbo.[{code}] WHERE Name = 'Alpha'")));
         Assert.Equal("South", await ScalarAsync(app.UserDataConnection, $"SELECT [_RollupLabel_{seed.RegionLevelKey}] FROM dbo.[{code}] WHERE Name = 'Charlie'"));
         Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE _RevisionNumber = 1"));
+        Assert.Equal(2, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}] WHERE IsOpen = 1"));
+        await using (var c = new SqlConnection(app.UserDataConnection)) { await c.OpenAsync(); var r = await new SqlCommand($"SELECT TABLE_NAME, COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME LIKE '{code}%'", c).ExecuteReaderAsync(); while (await r.ReadAsync()) Console.WriteLine($"DBG {r.GetString(0)}.{r.GetString(1)}"); }
+        foreach (var f in await ctx.Get<ConfigService>().GetSnapshotFieldsAsync(def.SnapshotKey)) Console.WriteLine("DBG field " + f.FieldExpression);
+        Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE IsOpen IS NULL"));
 
         RowButton(page, code, "History");
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".admin-form-section table tbody tr").Count), Wait);
@@ -134,7 +153,7 @@ public class SnapshotTests(AppFixture app)
         var page = ctx.Render<Snapshots>();
         page.WaitForAssertion(() => RowButton(page, def.SnapshotCode, "Snapshot Now"), Wait);
         page.WaitForAssertion(() => Assert.Contains($"{def.SnapshotCode}: Snapshot definition is inactive.", page.Find(".admin-warning").TextContent), Wait);
-        Assert.Contains("No", page.FindAll("tbody tr").First(r => r.TextContent.Contains(def.SnapshotCode)).TextContent);
+        Assert.Contains("No", Row(page, def.SnapshotCode).TextContent);
         Assert.Empty(await config.GetRevisionsForSnapshotAsync(def.SnapshotKey));
         Assert.Equal(0, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM sys.tables WHERE name = '{def.SnapshotCode}'"));
         await config.DeleteSnapshotDefinitionAsync(def.SnapshotKey);

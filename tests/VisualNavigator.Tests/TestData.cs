@@ -31,6 +31,7 @@ public static class TestData
     }
 
     static readonly ConditionalWeakTable<AppFixture, Task<Seed>> Cache = new();
+    static readonly ConditionalWeakTable<AppFixture, Task<int>> Snapshots = new();
 
     /// <summary>Returns the seed of this fixture, building it on first call.</summary>
     public static Task<Seed> EnsureAsync(AppFixture app)
@@ -48,6 +49,36 @@ public static class TestData
         user.PasswordHash = scope.ServiceProvider.GetRequiredService<AuthService>().HashPassword(user, password);
         await cfg.SaveUserAsync(user);
         return user.UserKey;
+    }
+
+    /// <summary>
+    /// Returns the key of snapshot "TD store sales" (store level, Sales) captured twice by "Run now", as the Snapshots
+    /// page does: revision 1 with Alpha at 1500.00, revision 2 with Alpha at 1700.00 (the store is set back to 1500.00 after).
+    /// </summary>
+    public static Task<int> EnsureSnapshotAsync(AppFixture app)
+    {
+        lock (Snapshots) return Snapshots.GetValue(app, a => BuildSnapshotAsync(a));
+    }
+
+    static async Task<int> BuildSnapshotAsync(AppFixture app)
+    {
+        var seed = await EnsureAsync(app);
+        using var scope = app.Factory.Services.CreateScope();
+        var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+        var key = await cfg.CreateSnapshotDefinitionAsync(new ConfigSnapshotDefinition
+        {
+            TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, Name = "TD store sales", Frequency = "Monthly", DayReference = "1", CreatedBy = "admin"
+        });
+        await cfg.SaveSnapshotFieldsAsync(key, [new ConfigSnapshotField { FieldExpression = "Sales" }]);
+        var run = scope.ServiceProvider.GetRequiredService<SnapshotExecutionService>();
+        await using var conn = new SqlConnection(app.DataSourceConnection(seed.Database));
+        await conn.OpenAsync();
+        foreach (var sales in new[] { "1700.00", "1500.00" })
+        {
+            if ((await run.ExecuteSnapshotAsync(key, "admin")) is { Success: false } r) throw new InvalidOperationException(r.Error);
+            await new SqlCommand($"UPDATE dbo.Store SET Sales = {sales} WHERE StoreId = 1", conn).ExecuteNonQueryAsync();
+        }
+        return key;
     }
 
     static async Task<Seed> BuildAsync(AppFixture app)
@@ -112,9 +143,11 @@ public static class TestData
         // Join Store.RegionId to its parent Region.RegionId (kept on the child level).
         await cfg.SaveLevelRelationshipAsync(new ConfigTemplateLevelRelationship { LevelKey = store.LevelKey, ParentFieldExpression = "RegionId", ChildFieldExpression = "RegionId", JoinOrder = 1 });
 
-        // Filters: region name (dropdown) and store open flag (boolean).
+        // Filters: region name (dropdown); store open flag (boolean), sales (number range) and opening date (date range).
         await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = region.LevelKey, FieldName = "Name", DisplayName = "Region name", FilterType = "Dropdown", FilterOrder = 1 });
         await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Open", FilterType = "Boolean", FilterOrder = 1 });
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "Sales", DisplayName = "Sales", FilterType = "NumericRange", FilterOrder = 2 });
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "OpenedOn", DisplayName = "Opened", FilterType = "DateRange", FilterOrder = 3 });
 
         // Indicator: a closed store (IsOpen = 0) is marked; its report shows the store name.
         await cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Closed", IndicatorColor = "#FF0000", FireOnTrue = false });

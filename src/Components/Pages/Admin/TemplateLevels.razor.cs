@@ -851,7 +851,8 @@ public class TemplateLevels : ComponentBase
             TableName = level.TableName,
             DefaultFieldDisplayStyle = level.DefaultFieldDisplayStyle,
             PrimaryKeyField = level.PrimaryKeyField,
-            DataSourceKey = level.DataSourceKey
+            DataSourceKey = level.DataSourceKey,
+            ShowTitleLabel = level.ShowTitleLabel
         };
         // A null override means the level follows the template's own connection, so the picker
         // starts there.
