@@ -10,8 +10,8 @@ namespace VisualNavigator.Tests;
 public sealed record Seed(int DataSourceKey, int TemplateKey, int RegionLevelKey, int StoreLevelKey, int AnalysisKey, string Database)
 {
     public const string TemplateName = "TD Regions";
-    // Regions 1 North (stores 1 Alpha 1500.00 open, 2 Bravo 250.50 closed) and 2 South (store 3 Charlie 1200.00 open).
-    public static readonly string[] Regions = ["North", "South"];
+    // Data: regions 1 North (stores 1 Alpha 1500.00 open 2020-01-15, 2 Bravo 250.50 closed 2021-06-01) and
+    // 2 South (store 3 Charlie 1200.00 open 2022-03-10).
 }
 
 /// <summary>
