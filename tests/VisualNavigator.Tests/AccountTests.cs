@@ -175,11 +175,11 @@ public class AccountTests(AppFixture app)
                 "INSERT INTO dbo.Config_AdminTooltips (TooltipKey, PageGroup, Description, TooltipText) VALUES ('TACC_Probe', 'Tests', 'Probe', 'A help tip')", conn).ExecuteNonQueryAsync();
         }
         var layout = ctx.Render<MainLayout>();
+        layout.WaitUntil(() => layout.Find("button.tooltip-toggle-btn"));
         await layout.Find("button.theme-toggle-btn").ClickAsync(new());
         Assert.Equal("dark", (await ctx.Get<ConfigService>().GetUserPreferenceAsync(user.UserKey))!.Theme);
         Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "setDocAttribute" && i.Arguments.SequenceEqual(new object?[] { "data-theme", "dark" }));
 
-        layout.WaitForAssertion(() => layout.Find("button.tooltip-toggle-btn"), TimeSpan.FromSeconds(10));
         await layout.Find("button.tooltip-toggle-btn").ClickAsync(new());
         Assert.Contains("active", layout.Find("button.tooltip-toggle-btn").ClassName);
         Assert.Contains(ctx.JSInterop.Invocations, i => i.Identifier == "adminTooltips.save" && Equals(i.Arguments[0], true));
