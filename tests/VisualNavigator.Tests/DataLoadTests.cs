@@ -1,6 +1,6 @@
 using ClosedXML.Excel;
-using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using VisualNavigator.Components.Pages.Admin;
@@ -191,7 +191,9 @@ public class DataLoadTests(AppFixture app)
         page.WaitForAssertion(() => Assert.StartsWith("Load failed: ", page.Find(".login-error").TextContent), Wait);
         var failed = (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!;
         Assert.Equal("Failed", failed.Status);
-        Assert.NotNull(failed.LastErrorMessage);
+        var list = ctx.Render<Dataloads>();
+        list.WaitForAssertion(() => Assert.Contains(failed.LastErrorMessage!, list.FindAll(".dl-error-row").Single(r =>
+            r.Closest("tr")!.PreviousElementSibling!.QuerySelector("td")!.TextContent == ds.DatasetCode).TextContent), Wait);
 
         // With Amount confirmed as Text the same workbook loads.
         page.FindAll("select.dl-type-select")[2].Change("Text");
@@ -236,6 +238,26 @@ public class DataLoadTests(AppFixture app)
         var sheets = await ctx.Get<ConfigService>().GetSheetsForDatasetAsync(ds.DatasetKey);
         Assert.Equal([$"{ds.DatasetCode}_Customers", table, table], sheets.OrderBy(x => x.SheetOrder).Select(x => x.PhysicalTableName));
         Assert.Equal(5, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount);
+    }
+
+    [Fact]
+    public async Task Review_IsForAdminsOnly_APowerUserUploadsButIsDeniedTheReview()
+    {
+        await TestData.UserAsync(app, "tdata-power");
+        using (var scope = app.Factory.Services.CreateScope())
+        {
+            var cfg = scope.ServiceProvider.GetRequiredService<ConfigService>();
+            var user = (await cfg.GetUserAsync("tdata-power"))!;
+            user.IsPowerUser = true;
+            await cfg.SaveUserAsync(user);
+        }
+        using var ctx = new PageContext(app, "tdata-power");
+        var ds = await NewDatasetAsync(ctx, "tdata power");
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 1m)]));
+        upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
+        var review = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
+        Assert.Contains("Access Denied", review.Markup);
+        Assert.Empty(review.FindAll("button"));
     }
 
     static void RowButton(IRenderedComponent<Dataloads> page, string code, string label) =>
@@ -287,7 +309,7 @@ public class DataLoadTests(AppFixture app)
         page.WaitForAssertion(() => Assert.Contains(ds.DatasetCode, page.Markup), Wait);
 
         RowButton(page, ds.DatasetCode, "Edit");
-        page.Find(".admin-modal input").Change("  ");
+        page.WaitForAssertion(() => page.Find(".admin-modal input").Change("  "), Wait);
         page.Find(".admin-modal button.admin-btn").Click();
         Assert.Contains("Dataset Name is required.", page.Find(".admin-modal .login-error").TextContent);
         page.Find(".admin-modal input").Change("tdata renamed");
@@ -321,7 +343,7 @@ public class DataLoadTests(AppFixture app)
 
         await config.DeleteSnapshotDefinitionAsync(snapshot.SnapshotKey);
         page.Find(".admin-modal button.admin-btn-danger").Click();
-        page.WaitForAssertion(() => Assert.DoesNotContain(ds.DatasetCode, page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.DoesNotContain(page.FindAll("tbody tr > td:first-child"), td => td.TextContent == ds.DatasetCode), Wait);
         Assert.Null(await config.GetDatasetAsync(ds.DatasetKey));
         Assert.Empty((await config.GetAllTemplatesAsync()).Where(t => t.TemplateKey == templateKey));
         Assert.Equal(0, await UserDataScalarAsync(

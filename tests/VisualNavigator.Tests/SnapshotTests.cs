@@ -58,8 +58,8 @@ public class SnapshotTests(AppFixture app)
         page = ctx.Render<Snapshots>();
         page.WaitForAssertion(() => RowButton(page, def.SnapshotCode, "Edit"), Wait);
         page.WaitForAssertion(() => Assert.True(Check(page, "Sales").HasAttribute("checked")), Wait);
-        page.FindAll("select")[2].Change("Weekly");
         Check(page, "IsOpen").Change(true);
+        page.FindAll("select")[2].Change("Weekly");
         page.Find("button.admin-btn").Click();
         page.WaitForAssertion(() => Assert.Contains("Weekly — Monday", Row(page, def.SnapshotCode).TextContent), Wait);
         RowButton(page, def.SnapshotCode, "Snapshot Now");
@@ -73,8 +73,6 @@ public class SnapshotTests(AppFixture app)
         Assert.Equal("South", await ScalarAsync(app.UserDataConnection, $"SELECT [_RollupLabel_{seed.RegionLevelKey}] FROM dbo.[{code}] WHERE Name = 'Charlie'"));
         Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE _RevisionNumber = 1"));
         Assert.Equal(2, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}] WHERE IsOpen = 1"));
-        try { await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE IsOpen IS NULL"); Console.WriteLine("DBG first ok"); } catch (Exception e) { Console.WriteLine("DBG first " + e.Message); }
-        await using (var c = new SqlConnection(app.UserDataConnection)) { await c.OpenAsync(); var r = await new SqlCommand($"SELECT TABLE_NAME, COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME LIKE '{code}%'", c).ExecuteReaderAsync(); while (await r.ReadAsync()) Console.WriteLine($"DBG {r.GetString(0)}.{r.GetString(1)}"); }
         Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{code}_History] WHERE IsOpen IS NULL"));
 
         RowButton(page, code, "History");
