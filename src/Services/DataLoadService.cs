@@ -436,7 +436,6 @@ public class DataLoadService
             var dataset = await _configService.GetDatasetAsync(datasetKey);
             bool isRevision = dataset?.CurrentRevisionKey is not null;
             bool historyEnabled = dataset?.HistoryEnabled ?? true;
-            int currentRevisionNumber = isRevision ? (await _configService.GetRevisionAsync(dataset!.CurrentRevisionKey!.Value))?.RevisionNumber ?? 0 : 0;
 
             // One physical table per reviewed sheet (the schema review is
             // per-logical-group, not per-sheet).
@@ -469,7 +468,7 @@ public class DataLoadService
                             await EnsureHistoryTableExistsAsync(
                                 conn, tx, parsedSheet.PhysicalTableName, historyTable, reviewSheet.Columns);
                             await ArchiveToHistoryAsync(
-                                conn, tx, parsedSheet.PhysicalTableName, historyTable, currentRevisionNumber);
+                                conn, tx, parsedSheet.PhysicalTableName, historyTable);
                             await TruncateTableAsync(conn, tx, parsedSheet.PhysicalTableName);
                         }
                         else
@@ -510,7 +509,7 @@ public class DataLoadService
                             await EnsureHistoryTableExistsAsync(
                                 conn, tx, reviewSheet.SheetName, historyTable, reviewSheet.Columns);
                             await ArchiveToHistoryAsync(
-                                conn, tx, reviewSheet.SheetName, historyTable, currentRevisionNumber);
+                                conn, tx, reviewSheet.SheetName, historyTable);
                             await TruncateTableAsync(conn, tx, reviewSheet.SheetName);
                         }
                         else
@@ -670,17 +669,24 @@ public class DataLoadService
 
     /// <summary>
     /// Archives the current data rows into the history table tagged with the
-    /// current revision's number, the number the history readers and revision
-    /// delete filter on. Must be called before TruncateTableAsync
+    /// next history revision number. Must be called before TruncateTableAsync
     /// for the re-upload / revision path.
     /// </summary>
     private static async Task ArchiveToHistoryAsync(
         SqlConnection conn,
         SqlTransaction tx,
         string physicalTable,
-        string historyTable,
-        int revisionNumber)
+        string historyTable)
     {
+        // Determine the revision number being created: current max in history + 1.
+        // Used an UPDLOCK to prevent a race between the number read and the insert in multi-user scenarios.
+        await using var revCmd = conn.CreateCommand();
+        revCmd.Transaction = tx;
+        revCmd.CommandText =
+            $"SELECT ISNULL(MAX([_RevisionNumber]), 0) FROM dbo.{EscapeIdentifier(historyTable)} WITH (UPDLOCK, HOLDLOCK)";
+        int currentMax = (int)(await revCmd.ExecuteScalarAsync() ?? 0);
+        int revisionNumber = currentMax + 1;
+
         await using var archiveCmd = conn.CreateCommand();
         archiveCmd.Transaction = tx;
 

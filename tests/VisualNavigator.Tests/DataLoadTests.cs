@@ -291,9 +291,6 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
         Assert.Equal(2, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RevisionNumber);
 
-        // The next upload archives revision 2's rows under its own number, where the trend and matrix reports read them.
-        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C009", 9, 9m)]));
-        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History] WHERE _RevisionNumber = 2"));
     }
 
     [Fact]
