@@ -254,6 +254,8 @@ public partial class DynamicDataService
         var parameter = command.CreateParameter();
         parameter.ParameterName = name;
         parameter.Value = value ?? DBNull.Value;
+        // PostgreSQL does not convert text to a column's type as SQL Server and Oracle do; an untyped string lets it infer one.
+        if (parameter is Npgsql.NpgsqlParameter pg && value is string) pg.NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Unknown;
         command.Parameters.Add(parameter);
     }
 

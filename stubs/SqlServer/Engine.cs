@@ -117,6 +117,11 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
         var inv = CultureInfo.InvariantCulture;
         string? Dt(object? v) => v is null or DBNull ? null : Types.ParseDate(v).ToString(Types.DtFormat, inv);
         _c.CreateFunction("__dt", (object? v) => Dt(v), true);
+        _c.CreateFunction("__bit", (object? v) => v is not string s ? v : s.Trim().ToUpperInvariant() switch
+        {
+            "TRUE" => 1L, "FALSE" => 0L, var n when long.TryParse(n, NumberStyles.Integer, inv, out var l) => l != 0 ? 1L : 0L,
+            _ => throw new SqlServerError(245, $"Conversion failed when converting the nvarchar value '{s}' to data type bit.")
+        }, true);
         _c.CreateFunction("__date", (object? v) => v is null or DBNull ? null : Types.ParseDate(v).Date.ToString(Types.DtFormat, inv), true);
         _c.CreateFunction("__dateadd", (string part, object? n, object? d) =>
         {

@@ -293,11 +293,11 @@ public sealed partial class Session
                         sb.Append((lt && (r == null || rt)) || (rt && l == null) ? " ||" : " +"); break;
                     }
                 case TK.Op: sb.Append(' ').Append(t.T == "!=" ? "<>" : t.T); break;
-                case TK.Str: sb.Append(" '").Append(t.T.Replace("'", "''")).Append('\''); break;
+                case TK.Str: sb.Append(' ').Append(Implicit(ts, i, a, b, ctx, "'" + t.T.Replace("'", "''") + "'")); break;
                 case TK.Num: sb.Append(' ').Append(t.T.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? "X'" + t.T[2..] + "'" : t.T); break;
                 case TK.Param:
                     if (!_ps.TryGetValue(t.T, out var p)) throw new SqlServerError(137, $"Must declare the scalar variable \"{t.T}\".");
-                    _used.Add(p.Name); sb.Append(' ').Append(p.Name); break;
+                    _used.Add(p.Name); sb.Append(' ').Append(Types.IsText(p.Type.Kind) ? Implicit(ts, i, a, b, ctx, p.Name) : p.Name); break;
                 case TK.Var2:
                     sb.Append(' ').Append(t.T.ToUpperInvariant() switch
                     {
@@ -355,6 +355,22 @@ public sealed partial class Session
             else ty = TypeOf(ts, k, k + 1, ctx);
         }
         return ty;
+    }
+
+    // SQL Server converts a text literal or parameter compared with (or set to, or IN a list for) a bit or date column to that type; SQLite would compare the text as it is
+    string Implicit(List<Tok> ts, int i, int a, int b, Ctx ctx, string e)
+    {
+        static bool Cmp(Tok t) => t.K == TK.Op && t.T is "=" or "<>" or "!=" or "<" or ">" or "<=" or ">=";
+        SqlType? o = null;
+        if (i > a && Cmp(ts[i - 1])) o = OperandType(ts, i - 2, true, a, ctx);
+        else if (i + 1 < b && Cmp(ts[i + 1])) o = OperandType(ts, i + 2, false, b, ctx);
+        else if (i > 0 && (ts[i - 1].IsOp("(") || ts[i - 1].IsOp(",")) && i + 1 < ts.Count && (ts[i + 1].IsOp(")") || ts[i + 1].IsOp(",")))
+        {
+            int d = 0, lp = i - 1;
+            for (; lp >= 0; lp--) { if (ts[lp].IsOp(")")) d++; else if (ts[lp].IsOp("(") && d-- == 0) break; }
+            if (lp > 1 && ts[lp - 1].Is("IN")) o = OperandType(ts, ts[lp - 2].Is("NOT") ? lp - 3 : lp - 2, true, 0, ctx);
+        }
+        return o?.Kind switch { SqlKind.Bit => $"__bit({e})", SqlKind.Date => $"__date({e})", SqlKind.DateTime or SqlKind.DateTime2 => $"__dt({e})", _ => e };
     }
 
     void EmitName(List<Tok> ts, int i, StringBuilder sb)

@@ -285,7 +285,7 @@ public class DataLoadTests(AppFixture app)
 
         page.FindAll(".dl-history-table tbody tr").Single(r => r.QuerySelector(".dl-history-revnum")!.TextContent == "1")
             .QuerySelector("button")!.Click();
-        page.Find(".admin-modal button.admin-btn-danger").Click();
+        page.WaitForAssertion(() => page.Find(".admin-modal button.admin-btn-danger").Click(), Wait);
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".dl-history-table tbody tr")), Wait);
         Assert.Equal(0, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History]"));
         Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));

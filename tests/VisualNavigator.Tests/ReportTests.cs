@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using VisualNavigator.Components.Pages;
 using VisualNavigator.Components.Pages.Reports;
+using VisualNavigator.ConfigModels;
 using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
@@ -147,6 +148,97 @@ public class ReportTests(AppFixture app)
         var ws = book.Worksheet("Workbook Trend");
         Assert.Equal([1m, 2950.5m, 2m, 3150.5m], new[] { (2, 1), (2, 4), (3, 1), (3, 4) }.Select(rc => ws.Cell(rc.Item1, rc.Item2).GetValue<decimal>()));
         Assert.True(ws.Cell(4, 1).IsEmpty());
+    }
+
+    /// <summary>Trend graph on a source with the Table chart type and the measure (Sum) picked.</summary>
+    static async Task<IRenderedComponent<TrendGraph>> TrendTableAsync(PageContext ctx, string source, string measure)
+    {
+        var page = ctx.Render<TrendGraph>();
+        page.WaitUntil(() => Assert.NotEmpty(page.FindAll($"option[value='{source}']")));
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector($"option[value='{source}']") != null).ChangeAsync(new() { Value = source });
+        page.WaitUntil(() => Assert.NotNull(page.Find($"select.trend-measure-select option[value='{measure}']")));
+        await page.Find("select.trend-measure-select").ChangeAsync(new() { Value = measure });
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='table']") != null).ChangeAsync(new() { Value = "table" });
+        return page;
+    }
+
+    /// <summary>"+ Add Filter", picks the column, ticks the values in its drop-down and presses Apply (which reruns the graph).</summary>
+    static async Task FilterAsync(IRenderedComponent<TrendGraph> page, string column, params string[] values)
+    {
+        await page.FindAll("button.trend-add-btn").First(b => b.TextContent.Contains("Add Filter")).ClickAsync(new());
+        await page.Find("select.trend-filter-field-select").ChangeAsync(new() { Value = column });
+        foreach (var v in values)
+        {
+            page.WaitUntil(() => Assert.Contains(page.FindAll(".trend-filter-drop label"), l => l.TextContent.Trim() == v));
+            await page.FindAll(".trend-filter-drop label").First(l => l.TextContent.Trim() == v).QuerySelector("input")!.ChangeAsync(new() { Value = true });
+        }
+        await page.Find("button.trend-pill-apply").ClickAsync(new());
+    }
+
+    static List<string> TrendRows(IRenderedComponent<TrendGraph> page) =>
+        page.FindAll("table.trend-table tbody tr").Select(r => string.Join("|", r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()))).ToList();
+
+    [Fact]
+    public async Task TrendGraphDailyCumulativeTakesEachDayFromTheNewestUploadAndFiltersOnTheDateColumn()
+    {
+        using var ctx = new PageContext(app);
+        var config = ctx.Get<ConfigService>();
+        var code = await config.GenerateDatasetCodeAsync();
+        var key = await config.CreateDatasetAsync(new ConfigDataLoadDataset { DatasetCode = code, Name = "t-trend daily", CreatedByUserKey = 1 });
+        // Upload 1 has days 1 and 2, upload 2 (current) days 2 and 3: day 2 is taken from upload 2 alone.
+        foreach (var rows in new[] { new[] { ("C1", 10m, 1), ("C2", 20m, 2), ("C3", 5m, 2) }, [("C1", 11m, 2), ("C4", 7m, 3)] })
+        {
+            using var wb = new XLWorkbook();
+            var h = wb.Worksheets.Add("Header");
+            (h.Cell("B4").Value, h.Cell("B5").Value, h.Cell("A9").Value, h.Cell("B9").Value) = (code, "Sales", "Sales", "Sales");
+            var ws = wb.Worksheets.Add("Sales");
+            (ws.Cell(1, 1).Value, ws.Cell(1, 2).Value, ws.Cell(1, 3).Value) = ("Cust", "Amount", "Since");
+            for (var r = 0; r < rows.Length; r++)
+                (ws.Cell(r + 2, 1).Value, ws.Cell(r + 2, 2).Value, ws.Cell(r + 2, 3).Value) = (rows[r].Item1, rows[r].Item2, new DateTime(2026, 1, rows[r].Item3));
+            using var ms = new MemoryStream();
+            wb.SaveAs(ms);
+            // What the Upload and Review pages run: validate, review the inferred schema, load.
+            using var scope = app.Factory.Services.CreateScope();
+            var load = scope.ServiceProvider.GetRequiredService<DataLoadService>();
+            var file = ms.ToArray();
+            var result = await load.ValidateUploadAsync(new MemoryStream(file), key);
+            Assert.True(result.IsValid, string.Join("; ", result.Errors));
+            await load.ExecuteLoadAsync(new MemoryStream(file), key, result, load.BuildSchemaReview(new MemoryStream(file), result), 1);
+        }
+
+        var page = await TrendTableAsync(ctx, $"ds:{key}", "Amount");
+        await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='daily-cumulative']") != null).ChangeAsync(new() { Value = "daily-cumulative" });
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
+        page.WaitUntil(() => Assert.Equal(["01 Jan 26|10", "02 Jan 26|21", "03 Jan 26|28"], TrendRows(page)));
+
+        // A filter on the date column itself (values as its drop-down lists them) keeps days 2 and 3.
+        await FilterAsync(page, "Since", "2026-01-02", "2026-01-03");
+        page.WaitUntil(() => Assert.Equal(["02 Jan 26|11", "03 Jan 26|18"], TrendRows(page)));
+    }
+
+    [Fact]
+    public async Task TrendGraphFiltersASnapshotOnItsYesNoAndDateColumns()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        using var ctx = new PageContext(app);
+        var cfg = ctx.Get<ConfigService>();
+        var key = await cfg.CreateSnapshotDefinitionAsync(new ConfigSnapshotDefinition
+        {
+            TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, Name = "t-trend store flags", Frequency = "Monthly", DayReference = "1", CreatedBy = "admin"
+        });
+        await cfg.SaveSnapshotFieldsAsync(key, new[] { "Sales", "IsOpen", "OpenedOn" }.Select(f => new ConfigSnapshotField { FieldExpression = f }).ToList());
+        for (var n = 0; n < 2; n++)
+            if (await ctx.Get<SnapshotExecutionService>().ExecuteSnapshotAsync(key, "admin") is { Success: false } r) Assert.Fail(r.Error);
+
+        var page = await TrendTableAsync(ctx, $"ss:{key}", "Sales");
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
+        page.WaitUntil(() => Assert.Equal(["2,950.5", "2,950.5"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
+
+        // Open stores only (Alpha 1500, Charlie 1200), then also opened on 2020-01-15 (Alpha).
+        await FilterAsync(page, "IsOpen", "True");
+        page.WaitUntil(() => Assert.Equal(["2,700", "2,700"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
+        await FilterAsync(page, "OpenedOn", "2020-01-15");
+        page.WaitUntil(() => Assert.Equal(["1,500", "1,500"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
     }
 
     [Fact]
