@@ -146,6 +146,16 @@ public class AccountTests(AppFixture app)
     }
 
     [Fact]
+    public async Task SignedInLayout_StartsTheIdleSignOutWithTheConfiguredTimeout()
+    {
+        var user = await NewUserAsync(app);
+        using var ctx = new PageContext(app, user.Username);
+        var timeout = ctx.Get<AppearanceService>().SessionTimeoutMinutes;
+        ctx.Render<MainLayout>().WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations,
+            i => i.Identifier == "sessionTracker.init" && Equals(i.Arguments[0], timeout * 60)), TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
     public async Task Preferences_PaletteAndTileLiftAreSavedAndApplied()
     {
         var user = await NewUserAsync(app);
