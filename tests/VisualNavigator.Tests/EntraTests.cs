@@ -24,20 +24,9 @@ public class EntraFixture : AppFixture, IAsyncLifetime
 
     protected override async Task BeforeStartAsync()
     {
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Entra.dll"), "--urls", "https://127.0.0.1:0",
-                     "--client-id", ClientId, "--client-secret", Secret, "--tenant-id", TenantId })
-            psi.ArgumentList.Add(a);
-        entra = Process.Start(psi)!;
-        var listening = new TaskCompletionSource<string>();
-        entra.OutputDataReceived += (_, e) =>
-        {
-            var m = Regex.Match(e.Data ?? "", @"Now listening on: (https://\S+)");
-            if (m.Success) listening.TrySetResult(m.Groups[1].Value);
-        };
-        entra.BeginOutputReadLine();
-        entra.BeginErrorReadLine();
-        Instance = (await listening.Task.WaitAsync(TimeSpan.FromSeconds(60))).TrimEnd('/') + "/";
+        (entra, var listening) = await StartAsync("Entra.dll", @"Now listening on: (https://\S+)", "--urls", "https://127.0.0.1:0",
+            "--client-id", ClientId, "--client-secret", Secret, "--tenant-id", TenantId);
+        Instance = listening.Groups[1].Value.TrimEnd('/') + "/";
         Environment.SetEnvironmentVariable("Entra__Instance", Instance);
 
         var encryption = new DataSourceEncryptionService(new ConfigurationBuilder().AddEnvironmentVariables().Build());
