@@ -23,7 +23,7 @@ string Jwt(Dictionary<string, object> claims)
     return body + "." + B64(rsa.SignData(Encoding.ASCII.GetBytes(body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
 }
 IResult Error(int status, string error, string description) =>
-    Results.Json(new { error, error_description = description, timestamp = DateTime.UtcNow.ToString("u") }, statusCode: status);
+    Results.Json(new { error, error_description = description }, statusCode: status);
 string Html(string s) => WebUtility.HtmlEncode(s);
 bool TenantKnown(string t) => string.IsNullOrEmpty(onlyTenant) || string.Equals(t, onlyTenant, StringComparison.OrdinalIgnoreCase);
 Dictionary<string, object> BaseClaims(HttpContext c, string t, string aud)
@@ -77,11 +77,8 @@ app.MapMethods("/{tenant}/oauth2/v2.0/authorize", ["GET", "POST"], async (HttpCo
         answer["code"] = B64(RandomNumberGenerator.GetBytes(32));
         codes[answer["code"]] = new Grant(tenant, P("redirect_uri"), P("nonce"), P("code_challenge"), P("username").Trim(), DateTime.UtcNow.AddMinutes(10));
     }
-    if (P("response_mode") == "form_post")
-        return Results.Content($"<!doctype html><body onload=\"document.forms[0].submit()\"><form method=post action=\"{Html(P("redirect_uri"))}\">" +
-            string.Concat(answer.Select(kv => $"<input type=hidden name=\"{kv.Key}\" value=\"{Html(kv.Value)}\">")) + "<noscript><button>Continue</button></noscript></form>", "text/html");
-    var sep = P("redirect_uri").Contains('?') ? "&" : "?";
-    return Results.Redirect(P("redirect_uri") + sep + string.Join("&", answer.Select(kv => $"{kv.Key}={Uri.EscapeDataString(kv.Value)}")));
+    return Results.Content($"<!doctype html><body onload=\"document.forms[0].submit()\"><form method=post action=\"{Html(P("redirect_uri"))}\">" +
+        string.Concat(answer.Select(kv => $"<input type=hidden name=\"{kv.Key}\" value=\"{Html(kv.Value)}\">")) + "<noscript><button>Continue</button></noscript></form>", "text/html");
 });
 
 app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpContext c, string tenant) =>
@@ -89,12 +86,6 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", async (HttpContext c, string tenant) 
     if (!c.Request.HasFormContentType) return Error(400, "invalid_request", "AADSTS900144: The request body must contain the following parameter: 'grant_type'.");
     var f = await c.Request.ReadFormAsync();
     string id = f["client_id"].ToString(), secret = f["client_secret"].ToString();
-    var basic = c.Request.Headers.Authorization.ToString();
-    if (basic.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
-    {
-        var pair = Encoding.UTF8.GetString(Convert.FromBase64String(basic[6..].Trim())).Split(':', 2);
-        (id, secret) = (Uri.UnescapeDataString(pair[0]), pair.Length > 1 ? Uri.UnescapeDataString(pair[1]) : "");
-    }
     if (!TenantKnown(tenant)) return Error(400, "invalid_request", $"AADSTS90002: Tenant '{tenant}' not found.");
     if (id != clientId) return Error(400, "unauthorized_client", $"AADSTS700016: Application with identifier '{id}' was not found in the directory '{tenant}'.");
     if (secret != clientSecret) return Error(401, "invalid_client", $"AADSTS7000215: Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID, for a secret added to app '{id}'.");

@@ -65,7 +65,7 @@ public sealed partial class Session
 INSERT OR IGNORE INTO __schemas VALUES (1,'dbo'),(3,'INFORMATION_SCHEMA'),(4,'sys');
 CREATE TABLE IF NOT EXISTS __tables(id INTEGER PRIMARY KEY AUTOINCREMENT, schema_name TEXT COLLATE NOCASE, name TEXT COLLATE NOCASE, created TEXT);
 CREATE TABLE IF NOT EXISTS __columns(table_id INTEGER, name TEXT COLLATE NOCASE, ord INTEGER, type TEXT, data_type TEXT COLLATE NOCASE, char_len INTEGER, num_prec INTEGER, num_scale INTEGER,
-  nullable INTEGER, is_identity INTEGER, pk_ord INTEGER, dflt TEXT, max_len INTEGER, type_id INTEGER);
+  nullable INTEGER, is_identity INTEGER, pk_ord INTEGER, dflt TEXT);
 CREATE TABLE IF NOT EXISTS __sequences(schema_name TEXT COLLATE NOCASE, name TEXT COLLATE NOCASE, type TEXT, next INTEGER, inc INTEGER);
 CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.TABLES"" AS SELECT '{_db}' AS TABLE_CATALOG, schema_name AS TABLE_SCHEMA, name AS TABLE_NAME, 'BASE TABLE' AS TABLE_TYPE FROM __tables;
 CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT '{_db}' AS TABLE_CATALOG, t.schema_name AS TABLE_SCHEMA, t.name AS TABLE_NAME, c.name AS COLUMN_NAME,
@@ -78,16 +78,8 @@ CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.TABLE_CONSTRAINTS"" AS SELECT '{_
   FROM __tables t WHERE EXISTS (SELECT 1 FROM __columns c WHERE c.table_id = t.id AND c.pk_ord > 0);
 CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.KEY_COLUMN_USAGE"" AS SELECT '{_db}' AS CONSTRAINT_CATALOG, t.schema_name AS CONSTRAINT_SCHEMA, 'PK_' || t.name AS CONSTRAINT_NAME,
   '{_db}' AS TABLE_CATALOG, t.schema_name AS TABLE_SCHEMA, t.name AS TABLE_NAME, c.name AS COLUMN_NAME, c.pk_ord AS ORDINAL_POSITION FROM __columns c JOIN __tables t ON t.id = c.table_id WHERE c.pk_ord > 0;
-CREATE VIEW IF NOT EXISTS ""INFORMATION_SCHEMA.SCHEMATA"" AS SELECT '{_db}' AS CATALOG_NAME, name AS SCHEMA_NAME, 'dbo' AS SCHEMA_OWNER FROM __schemas;
-CREATE VIEW IF NOT EXISTS ""sys.schemas"" AS SELECT name, id AS schema_id, 1 AS principal_id FROM __schemas;
 CREATE VIEW IF NOT EXISTS ""sys.tables"" AS SELECT t.name AS name, t.id AS object_id, s.id AS schema_id, 'U' AS type, 'USER_TABLE' AS type_desc, t.created AS create_date, t.created AS modify_date, 0 AS is_ms_shipped
-  FROM __tables t JOIN __schemas s ON s.name = t.schema_name;
-CREATE VIEW IF NOT EXISTS ""sys.objects"" AS SELECT name, object_id, schema_id, type, type_desc, create_date, modify_date, is_ms_shipped FROM ""sys.tables"";
-CREATE VIEW IF NOT EXISTS ""sys.columns"" AS SELECT c.table_id AS object_id, c.name AS name, c.ord AS column_id, c.type_id AS system_type_id, c.type_id AS user_type_id, c.max_len AS max_length,
-  ifnull(c.num_prec, 0) AS precision, ifnull(c.num_scale, 0) AS scale, c.nullable AS is_nullable, c.is_identity AS is_identity, 0 AS is_computed FROM __columns c;
-CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS system_type_id, column2 AS user_type_id FROM (VALUES ('bit',104),('tinyint',48),('smallint',52),('int',56),('bigint',127),
-  ('decimal',106),('numeric',108),('money',60),('float',62),('real',59),('nvarchar',231),('varchar',167),('nchar',239),('char',175),('datetime',61),('datetime2',42),('date',40),('time',41),
-  ('datetimeoffset',43),('uniqueidentifier',36),('varbinary',165));");
+  FROM __tables t JOIN __schemas s ON s.name = t.schema_name;");
     }
 
     static readonly Dictionary<string, (string, SqlType)[]> SysViews = new(StringComparer.OrdinalIgnoreCase)
@@ -101,13 +93,8 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
             ("TABLE_SCHEMA", Types.Sysname), ("TABLE_NAME", Types.Sysname), ("CONSTRAINT_TYPE", new(SqlKind.VarChar, 11)), ("IS_DEFERRABLE", new(SqlKind.VarChar, 2)), ("INITIALLY_DEFERRED", new(SqlKind.VarChar, 2))],
         ["INFORMATION_SCHEMA.KEY_COLUMN_USAGE"] = [("CONSTRAINT_CATALOG", Types.Sysname), ("CONSTRAINT_SCHEMA", Types.Sysname), ("CONSTRAINT_NAME", Types.Sysname), ("TABLE_CATALOG", Types.Sysname),
             ("TABLE_SCHEMA", Types.Sysname), ("TABLE_NAME", Types.Sysname), ("COLUMN_NAME", Types.Sysname), ("ORDINAL_POSITION", Types.Int)],
-        ["INFORMATION_SCHEMA.SCHEMATA"] = [("CATALOG_NAME", Types.Sysname), ("SCHEMA_NAME", Types.Sysname), ("SCHEMA_OWNER", Types.Sysname)],
-        ["sys.schemas"] = [("name", Types.Sysname), ("schema_id", Types.Int), ("principal_id", Types.Int)],
         ["sys.tables"] = [("name", Types.Sysname), ("object_id", Types.Int), ("schema_id", Types.Int), ("type", new(SqlKind.Char, 2)), ("type_desc", new(SqlKind.NVarChar, 60)),
             ("create_date", new(SqlKind.DateTime)), ("modify_date", new(SqlKind.DateTime)), ("is_ms_shipped", Types.Bit)],
-        ["sys.columns"] = [("object_id", Types.Int), ("name", Types.Sysname), ("column_id", Types.Int), ("system_type_id", Types.TinyInt), ("user_type_id", Types.Int), ("max_length", Types.SmallInt),
-            ("precision", Types.TinyInt), ("scale", Types.TinyInt), ("is_nullable", Types.Bit), ("is_identity", Types.Bit), ("is_computed", Types.Bit)],
-        ["sys.types"] = [("name", Types.Sysname), ("system_type_id", Types.TinyInt), ("user_type_id", Types.Int)],
     };
 
     void Raw(string sql) { using var cmd = _c.CreateCommand(); cmd.CommandText = sql; cmd.ExecuteNonQuery(); }
@@ -136,31 +123,6 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
             };
             return x.ToString(Types.DtFormat, inv);
         }, true);
-        _c.CreateFunction("__datediff", (string part, object? a, object? b) =>
-        {
-            if (a is null or DBNull || b is null or DBNull) return (long?)null;
-            var x = Types.ParseDate(a); var y = Types.ParseDate(b);
-            return part.ToLowerInvariant() switch
-            {
-                "year" or "yy" or "yyyy" => y.Year - x.Year, "month" or "mm" or "m" => (y.Year - x.Year) * 12 + y.Month - x.Month,
-                "day" or "dd" or "d" => (long)(y.Date - x.Date).TotalDays, "week" or "wk" or "ww" => (long)((y.Date - x.Date).TotalDays / 7),
-                "hour" or "hh" => (long)(new DateTime(y.Year, y.Month, y.Day, y.Hour, 0, 0) - new DateTime(x.Year, x.Month, x.Day, x.Hour, 0, 0)).TotalHours,
-                "minute" or "mi" or "n" => (long)(y.AddTicks(-(y.Ticks % TimeSpan.TicksPerMinute)) - x.AddTicks(-(x.Ticks % TimeSpan.TicksPerMinute))).TotalMinutes,
-                "second" or "ss" or "s" => (long)(y.AddTicks(-(y.Ticks % TimeSpan.TicksPerSecond)) - x.AddTicks(-(x.Ticks % TimeSpan.TicksPerSecond))).TotalSeconds,
-                _ => (long)(y - x).TotalMilliseconds
-            };
-        }, true);
-        _c.CreateFunction("__datepart", (string part, object? d) =>
-        {
-            if (d is null or DBNull) return (long?)null;
-            var x = Types.ParseDate(d);
-            return part.ToLowerInvariant() switch
-            {
-                "year" or "yy" or "yyyy" => x.Year, "month" or "mm" or "m" => x.Month, "day" or "dd" or "d" => x.Day, "hour" or "hh" => x.Hour, "minute" or "mi" or "n" => x.Minute,
-                "second" or "ss" or "s" => x.Second, "quarter" or "qq" or "q" => (x.Month + 2) / 3, "dayofyear" or "dy" or "y" => x.DayOfYear, "weekday" or "dw" => (int)x.DayOfWeek + 1,
-                _ => x.Millisecond
-            };
-        }, true);
         _c.CreateFunction("__objname", (string? n) =>
         {
             if (n == null) return null;
@@ -168,11 +130,6 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
             var p = t.Parts; return p.Length == 1 ? "dbo." + p[0] : p[^2] + "." + p[^1];
         }, true);
         _c.CreateFunction("__newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
-        _c.CreateFunction<double?, double?>("ceiling", x => x == null ? null : Math.Ceiling(x.Value), true);
-        _c.CreateFunction<double?, double?>("floor", x => x == null ? null : Math.Floor(x.Value), true);
-        _c.CreateFunction<double?, double?, double?>("power", (x, y) => x == null || y == null ? null : Math.Pow(x.Value, y.Value), true);
-        _c.CreateFunction<double?, double?>("sqrt", x => x == null ? null : Math.Sqrt(x.Value), true);
-        _c.CreateFunction<double?, double?>("square", x => x == null ? null : x.Value * x.Value, true);
     }
 
     // catalog cache, reloaded whenever any connection changed the SQLite schema
@@ -224,16 +181,10 @@ CREATE VIEW IF NOT EXISTS ""sys.types"" AS SELECT column1 AS name, column2 AS sy
     void SaveColumn(TableInfo t, ColInfo c, int ord)
     {
         var (len, prec, scale) = Types.Info(c.Type);
-        int maxLen = c.Type.Kind switch
-        {
-            SqlKind.NVarChar or SqlKind.NChar => c.Type.Length < 0 ? -1 : c.Type.Length * 2, SqlKind.VarChar or SqlKind.Char or SqlKind.VarBinary => c.Type.Length,
-            SqlKind.Bit or SqlKind.TinyInt => 1, SqlKind.SmallInt => 2, SqlKind.Int or SqlKind.Real => 4, SqlKind.Decimal => 17, SqlKind.UniqueIdentifier => 16, SqlKind.Date => 3,
-            SqlKind.DateTimeOffset => 10, SqlKind.Time => 5, _ => 8
-        };
-        Exec(@"INSERT INTO __columns(table_id, name, ord, type, data_type, char_len, num_prec, num_scale, nullable, is_identity, pk_ord, dflt, max_len, type_id)
-VALUES (@t, @n, @o, @ty, @dt, @cl, @np, @ns, @nu, @id, @pk, @df, @ml, (SELECT system_type_id FROM ""sys.types"" WHERE name = @dt))",
+        Exec(@"INSERT INTO __columns(table_id, name, ord, type, data_type, char_len, num_prec, num_scale, nullable, is_identity, pk_ord, dflt)
+VALUES (@t, @n, @o, @ty, @dt, @cl, @np, @ns, @nu, @id, @pk, @df)",
             ("@t", t.Id), ("@n", c.Name), ("@o", ord), ("@ty", Types.Text(c.Type)), ("@dt", Types.Name(c.Type)), ("@cl", len), ("@np", prec), ("@ns", scale),
-            ("@nu", c.Nullable ? 1 : 0), ("@id", c.Identity ? 1 : 0), ("@pk", c.Pk), ("@df", c.Default), ("@ml", maxLen));
+            ("@nu", c.Nullable ? 1 : 0), ("@id", c.Identity ? 1 : 0), ("@pk", c.Pk), ("@df", c.Default));
     }
 
     int Exec(string sql, params (string, object?)[] ps)

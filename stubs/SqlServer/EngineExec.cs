@@ -28,7 +28,6 @@ public sealed partial class Session
         {
             case "IF": if (Cond(st.Cond!)) { if (st.Then != null) Run(st.Then, res); } else if (st.Else != null) Run(st.Else, res); break;
             case "BLOCK": foreach (var s in st.Block!) Run(s, res); break;
-            case "WHILE": while (Cond(st.Cond!)) if (st.Then != null) Run(st.Then, res); break;
             case "SELECT" or "WITH": res.Add(Select(ts)); break;
             case "INSERT" or "UPDATE" or "DELETE": Dml(ts, res); break;
             case "MERGE": Merge(ts, res); break;

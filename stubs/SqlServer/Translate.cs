@@ -200,7 +200,7 @@ public sealed partial class Session
                 if (f.T.Contains('.')) { var sc = f.T.Length - f.T.IndexOf('.') - 1; var p = f.T.Replace(".", "").TrimStart('0').Length; return new SqlType(SqlKind.Decimal, -1, (byte)Math.Max(Math.Max(p, sc), 1), (byte)sc); }
                 return long.TryParse(f.T, out var lv) && lv <= int.MaxValue ? Types.Int : new SqlType(SqlKind.Decimal, -1, (byte)Math.Min(38, f.T.Length), 0);
             case TK.Param: return _ps.TryGetValue(f.T, out var pp) ? pp.Type : null;
-            case TK.Var2: return f.T.ToUpperInvariant() is "@@IDENTITY" ? new SqlType(SqlKind.Decimal, -1, 38, 0) : f.T.ToUpperInvariant() is "@@VERSION" or "@@SERVERNAME" ? Types.NVarMax : Types.Int;
+            case TK.Var2: return f.T.ToUpperInvariant() is "@@IDENTITY" ? new SqlType(SqlKind.Decimal, -1, 38, 0) : f.T.ToUpperInvariant() is "@@VERSION" ? Types.NVarMax : Types.Int;
             case TK.Name: return ColType(f.Parts, ctx);
         }
         if (f.Is("NULL")) return null;
@@ -229,7 +229,7 @@ public sealed partial class Session
         switch (ts[a].U)
         {
             case "COUNT": return Types.Int;
-            case "COUNT_BIG" or "ROW_NUMBER" or "RANK" or "DENSE_RANK" or "DATEDIFF_BIG": return Types.BigInt;
+            case "COUNT_BIG" or "ROW_NUMBER" or "RANK" or "DENSE_RANK": return Types.BigInt;
             case "SUM":
                 var s = Arg(0);
                 return s?.Kind switch
@@ -244,7 +244,7 @@ public sealed partial class Session
                     SqlKind.Bit or SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Int => Types.Int, SqlKind.Decimal => new SqlType(SqlKind.Decimal, -1, 38, Math.Max((byte)6, v.Scale)),
                     SqlKind.Real => Types.Float, _ => v
                 };
-            case "MIN" or "MAX" or "ABS" or "ROUND" or "CEILING" or "FLOOR" or "NULLIF" or "SIGN": return Arg(0);
+            case "MIN" or "MAX" or "ABS" or "ROUND" or "NULLIF" or "SIGN": return Arg(0);
             case "ISNULL": return Arg(0) ?? Arg(1);
             case "COALESCE": { SqlType? r = null; for (int k = 0; k < args.Count; k++) r = Types.Higher(r, Arg(k)); return r; }
             case "IIF": return Types.Higher(Arg(1), Arg(2));
@@ -256,11 +256,11 @@ public sealed partial class Session
             case "SYSDATETIMEOFFSET": return new SqlType(SqlKind.DateTimeOffset, -1, 0, 7);
             case "DATEADD": return Arg(2);
             case "EOMONTH": return new SqlType(SqlKind.Date);
-            case "DATEDIFF" or "DATEPART" or "YEAR" or "MONTH" or "DAY" or "LEN" or "CHARINDEX" or "DATALENGTH" or "OBJECT_ID" or "SCHEMA_ID" or "PATINDEX" or "ASCII" or "UNICODE": return Types.Int;
+            case "LEN" or "CHARINDEX" or "DATALENGTH" or "OBJECT_ID" or "SCHEMA_ID" or "PATINDEX" or "ASCII" or "UNICODE": return Types.Int;
             case "UPPER" or "LOWER" or "LTRIM" or "RTRIM" or "TRIM" or "REPLACE" or "SUBSTRING" or "LEFT" or "RIGHT" or "REVERSE" or "STUFF" or "REPLICATE":
                 var st = Arg(0); return st != null && Types.IsText(st.Kind) ? st with { Length = -1 } : Types.NVarMax;
             case "CONCAT" or "STRING_AGG" or "FORMAT" or "DATENAME" or "DB_NAME" or "SCHEMA_NAME" or "OBJECT_NAME" or "CHAR" or "NCHAR" or "QUOTENAME": return Types.NVarMax;
-            case "POWER" or "SQRT" or "SQUARE" or "LOG" or "LOG10" or "EXP" or "RAND" or "PI": return Types.Float;
+            case "LOG" or "LOG10" or "EXP" or "RAND" or "PI": return Types.Float;
             case "NEWID": return new SqlType(SqlKind.UniqueIdentifier);
             case "SCOPE_IDENTITY" or "IDENT_CURRENT": return new SqlType(SqlKind.Decimal, -1, 38, 0);
         }
@@ -302,7 +302,7 @@ public sealed partial class Session
                     sb.Append(' ').Append(t.T.ToUpperInvariant() switch
                     {
                         "@@TRANCOUNT" => _tran.ToString(CultureInfo.InvariantCulture), "@@ROWCOUNT" => _rowcount.ToString(CultureInfo.InvariantCulture), "@@IDENTITY" => "last_insert_rowid()",
-                        "@@VERSION" => "'Microsoft SQL Server 2022 (SQL Server stand-in on SQLite)'", "@@SERVERNAME" => "'localhost'", "@@SPID" => "51", _ => "0"
+                        "@@VERSION" => "'Microsoft SQL Server 2022 (SQL Server stand-in on SQLite)'", _ => "0"
                     }); break;
                 case TK.Name: EmitName(ts, i, sb); break;
                 default: // Word
@@ -401,9 +401,6 @@ public sealed partial class Session
             case "GETUTCDATE" or "SYSUTCDATETIME": sb.Append(NowUtc); break;
             case "SYSDATETIMEOFFSET": sb.Append("strftime('%Y-%m-%d %H:%M:%f0000 +00:00','now')"); break;
             case "DATEADD": sb.Append($"__dateadd({Part()}, {A(1)}, {A(2)})"); break;
-            case "DATEDIFF" or "DATEDIFF_BIG": sb.Append($"__datediff({Part()}, {A(1)}, {A(2)})"); break;
-            case "DATEPART": sb.Append($"__datepart({Part()}, {A(1)})"); break;
-            case "YEAR" or "MONTH" or "DAY": sb.Append($"__datepart('{ts[i].U}', {A(0)})"); break;
             case "EOMONTH": sb.Append($"__date(date({A(0)}, 'start of month', '+1 month', '-1 day'))"); break;
             case "CAST" or "TRY_CAST":
                 { int asI = LastAs(ts, i + 2, m); int j = asI + 1; var ty = Types.ReadType(ts, ref j) ?? throw new SqlServerError(243, "Type is not a defined system type."); sb.Append(Cast(Emit(ts, i + 2, asI, ctx), ty, ts, i + 2, asI)); break; }

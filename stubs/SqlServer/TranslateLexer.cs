@@ -100,11 +100,11 @@ static class Lexer
         "WHEN","THEN","ELSE","END","CASE","EXISTS","LIKE","ESCAPE","BETWEEN","CREATE","TABLE","INDEX","ALTER","DROP","ADD","TRUNCATE",
         "IF","BEGIN","DECLARE","EXEC","EXECUTE","OUTPUT","WITH","ASC","DESC","OFFSET","FETCH","NEXT","ROWS","ROW","ONLY","PRIMARY","KEY",
         "IDENTITY","DEFAULT","CONSTRAINT","REFERENCES","FOREIGN","UNIQUE","CLUSTERED","NONCLUSTERED","CAST","CONVERT","COLLATE","PRINT",
-        "EXCEPT","INTERSECT","MATCHED","FOR","GO","USE","COMMIT","ROLLBACK","TRAN","TRANSACTION","SEQUENCE","RETURN","WHILE","PERCENT","TIES","OPTION" };
+        "EXCEPT","INTERSECT","MATCHED","FOR","GO","USE","COMMIT","ROLLBACK","TRAN","TRANSACTION","SEQUENCE","RETURN","PERCENT","TIES","OPTION" };
 
     static readonly HashSet<string> Starters = new(StringComparer.OrdinalIgnoreCase) {
         "SELECT","INSERT","UPDATE","DELETE","MERGE","SET","DECLARE","IF","ELSE","BEGIN","END","CREATE","ALTER","DROP","TRUNCATE","EXEC","EXECUTE",
-        "PRINT","USE","COMMIT","ROLLBACK","WHILE","RETURN","GO","WITH","SAVE" };
+        "PRINT","USE","COMMIT","ROLLBACK","RETURN","GO","WITH","SAVE" };
 
     public static List<Stmt> Parse(List<Tok> ts)
     {
@@ -118,10 +118,9 @@ static class Lexer
         while (i < ts.Count && ts[i].IsOp(";")) i++;
         if (i >= ts.Count) return null;
         var k = ts[i].U;
-        if (k is "IF" or "WHILE")
+        if (k == "IF")
         {
             i++; var st = new Stmt { Kind = k, Cond = Take(ts, ref i, "IF") };
-            if (k == "WHILE") { st.Then = ParseStmt(ts, ref i); return st; }
             st.Then = ParseStmt(ts, ref i);
             while (i < ts.Count && ts[i].IsOp(";")) i++;
             if (i < ts.Count && ts[i].Is("ELSE")) { i++; st.Else = ParseStmt(ts, ref i); }
