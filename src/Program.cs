@@ -102,6 +102,7 @@ public class Program
         {
             options.LoginPath = "/login";
             options.LogoutPath = "/logout";
+            options.AccessDeniedPath = "/access-denied";
             options.ExpireTimeSpan = TimeSpan.FromHours(8);
             options.SlidingExpiration = true;
             options.Cookie.Name = "vd_auth";
@@ -363,6 +364,7 @@ public class Program
             // the like.
             var isPublicPath = path.StartsWith("/login", StringComparison.OrdinalIgnoreCase)
                             || path.StartsWith("/setup", StringComparison.OrdinalIgnoreCase)
+                            || path.StartsWith("/register", StringComparison.OrdinalIgnoreCase)
                             || path.StartsWith("/change-password", StringComparison.OrdinalIgnoreCase)
                             || path.StartsWith("/account/", StringComparison.OrdinalIgnoreCase)
                             || path.StartsWith("/_framework", StringComparison.OrdinalIgnoreCase)
@@ -510,18 +512,21 @@ public class Program
                 }
 
                 audit.Log("LOGIN_FAILED", upn, "Entra login — user not pre-created in VisualNavigator", ipAddress);
+                await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
                 return Results.Redirect("/login?error=entranoaccount");
             }
 
             if (!user.IsEnabled)
             {
                 audit.Log("LOGIN_FAILED", upn, "Entra login — account disabled", ipAddress);
+                await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
                 return Results.Redirect("/login?error=invalid");
             }
 
             if (user.IsLocked)
             {
                 audit.Log("LOGIN_LOCKED", upn, "Entra login — account locked", ipAddress);
+                await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
                 return Results.Redirect("/login?error=locked");
             }
 
@@ -532,6 +537,7 @@ public class Program
                 if (!licenceService.IsInGracePeriod && !user.IsAdmin)
                 {
                     audit.Log("LOGIN_FAILED", upn, "Entra login — licence expired", ipAddress);
+                    await ctx.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme);
                     return Results.Redirect("/login?error=invalid");
                 }
             }
@@ -554,6 +560,7 @@ public class Program
             return Results.Redirect("/");
         }).RequireRateLimiting("AccountEndpoints");
 
+        // The page of the same path takes POSTs too: WithOrder(-1) makes this endpoint win.
         app.MapPost("/account/complete-registration", async (
             HttpContext ctx,
             ConfigService configService,
@@ -614,7 +621,7 @@ public class Program
             await ctx.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal);
             audit.Log("LOGIN_SUCCESS", upn, "Entra ID login (post-registration)", ipAddress);
             return Results.Redirect("/");
-        }).RequireRateLimiting("AccountEndpoints").WithOrder(-1); // the page of the same path takes POSTs too: this endpoint wins
+        }).RequireRateLimiting("AccountEndpoints").WithOrder(-1);
 
         app.MapPost("/account/logout", async (HttpContext ctx, AuditService audit, IAntiforgery antiforgery) =>
         {

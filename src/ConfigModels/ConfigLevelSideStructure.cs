@@ -41,6 +41,9 @@ public class ConfigLevelSideStructure
     /// <summary>Whether the lozenge collapses to header only — default true</summary>
     public bool IsCollapsible { get; set; } = true;
 
+    /// <summary>The text "false" marks a structure that keeps the level's absolute filters</summary>
+    public string? OmitAbsoluteFilters { get; set; }
+
     /// <summary>
     /// Optional table join after the primary ParentLinkField join — fan-out joins
     /// that do not produce a field in this structure but link additional related tables.

@@ -344,7 +344,8 @@ CREATE TABLE dbo.Config_LevelSideStructures (
     [ParentKeyField] nvarchar(max) NOT NULL,
     [ParentSideStructureKey] int NULL,
     [DisplayOrder] int NOT NULL,
-    [IsCollapsible] bit NOT NULL
+    [IsCollapsible] bit NOT NULL,
+    [OmitAbsoluteFilters] nvarchar(max) NULL
 );
 GO
 
@@ -564,6 +565,7 @@ GO
 
 -- One row per help-tip key that the pages ask for; the texts are written on Admin → Tooltip text.
 INSERT INTO dbo.Config_AdminTooltips ([TooltipKey], [PageGroup], [Description], [TooltipText]) VALUES
+(N'AD_ConfigureAggregates', N'AD', N'AD_ConfigureAggregates', N''),
 (N'AD_ConfigureAnalysis', N'AD', N'AD_ConfigureAnalysis', N''),
 (N'AD_ConfigureComputed', N'AD', N'AD_ConfigureComputed', N''),
 (N'AD_ConfigureFilters', N'AD', N'AD_ConfigureFilters', N''),

@@ -268,7 +268,9 @@ public partial class ConfigService
             IsAdmin = false,
             IsPowerUser = false,
             IsEnabled = true,           // Self-registered accounts start as enabled.
-            CreatedDate = DateTime.UtcNow
+            CreatedDate = DateTime.UtcNow,
+            // A password chosen at registration counts as just changed.
+            LastPasswordChanged = string.IsNullOrEmpty(passwordHash) ? null : DateTime.UtcNow
         };
         db.Users.Add(user);
         // The user is saved inside the open transaction so UserKey is assigned before it is used

@@ -21,7 +21,6 @@ public partial class ConfigService
 		return withSideStructures.ToHashSet();
 	}
 
-#if LEGACY_MODEL
 	public async Task<(HashSet<int> WithSideStructures, HashSet<int> WithAbsoluteFilters)> GetLevelSideStructureStatusAsync(IEnumerable<int> levelKeys)
 	{
 		await using var db = CreateContext();
@@ -40,7 +39,6 @@ public partial class ConfigService
 			.ToListAsync();
 		return (withSideStructures.ToHashSet(), withAbsoluteFilters.ToHashSet());
 	}
-#endif
 
 	public async Task<ConfigLevelSideStructure?> GetSideStructureAsync(int sideStructureKey)
 	{

@@ -436,6 +436,7 @@ public class DataLoadService
             var dataset = await _configService.GetDatasetAsync(datasetKey);
             bool isRevision = dataset?.CurrentRevisionKey is not null;
             bool historyEnabled = dataset?.HistoryEnabled ?? true;
+            int currentRevisionNumber = isRevision ? (await _configService.GetRevisionAsync(dataset!.CurrentRevisionKey!.Value))?.RevisionNumber ?? 0 : 0;
 
             // One physical table per reviewed sheet (the schema review is
             // per-logical-group, not per-sheet).
@@ -468,7 +469,7 @@ public class DataLoadService
                             await EnsureHistoryTableExistsAsync(
                                 conn, tx, parsedSheet.PhysicalTableName, historyTable, reviewSheet.Columns);
                             await ArchiveToHistoryAsync(
-                                conn, tx, parsedSheet.PhysicalTableName, historyTable);
+                                conn, tx, parsedSheet.PhysicalTableName, historyTable, currentRevisionNumber);
                             await TruncateTableAsync(conn, tx, parsedSheet.PhysicalTableName);
                         }
                         else
@@ -509,7 +510,7 @@ public class DataLoadService
                             await EnsureHistoryTableExistsAsync(
                                 conn, tx, reviewSheet.SheetName, historyTable, reviewSheet.Columns);
                             await ArchiveToHistoryAsync(
-                                conn, tx, reviewSheet.SheetName, historyTable);
+                                conn, tx, reviewSheet.SheetName, historyTable, currentRevisionNumber);
                             await TruncateTableAsync(conn, tx, reviewSheet.SheetName);
                         }
                         else
@@ -669,24 +670,17 @@ public class DataLoadService
 
     /// <summary>
     /// Archives the current data rows into the history table tagged with the
-    /// next history revision number. Must be called before TruncateTableAsync
+    /// current revision's number, the number the history readers and revision
+    /// delete filter on. Must be called before TruncateTableAsync
     /// for the re-upload / revision path.
     /// </summary>
     private static async Task ArchiveToHistoryAsync(
         SqlConnection conn,
         SqlTransaction tx,
         string physicalTable,
-        string historyTable)
+        string historyTable,
+        int revisionNumber)
     {
-        // Determine the revision number being created: current max in history + 1.
-        // Used an UPDLOCK to prevent a race between the number read and the insert in multi-user scenarios.
-        await using var revCmd = conn.CreateCommand();
-        revCmd.Transaction = tx;
-        revCmd.CommandText =
-            $"SELECT ISNULL(MAX([_RevisionNumber]), 0) FROM dbo.{EscapeIdentifier(historyTable)} WITH (UPDLOCK, HOLDLOCK)";
-        int currentMax = (int)(await revCmd.ExecuteScalarAsync() ?? 0);
-        int revisionNumber = currentMax + 1;
-
         await using var archiveCmd = conn.CreateCommand();
         archiveCmd.Transaction = tx;
 
@@ -1296,7 +1290,7 @@ public class DataLoadService
         _stateFileBytes  = null;
         _stateValidation = null;
         _stateDataPeriodDate = null;
-        LoadWarnings.Clear();
+        // LoadWarnings stay for the review page to show; the next StoreUploadStateAsync clears them.
     }
 
     // ---- Template generation ----

@@ -256,6 +256,8 @@ public partial class DynamicDataService
         parameter.Value = value ?? DBNull.Value;
         // PostgreSQL does not convert text to a column's type as SQL Server and Oracle do; an untyped string lets it infer one.
         if (parameter is Npgsql.NpgsqlParameter pg && value is string) pg.NpgsqlDbType = NpgsqlTypes.NpgsqlDbType.Unknown;
+        // PostgreSQL compares a boolean column only with a boolean; SQL Server and Oracle take 0/1.
+        else if (parameter is not Npgsql.NpgsqlParameter && value is bool b) parameter.Value = b ? 1 : 0;
         command.Parameters.Add(parameter);
     }
 

@@ -45,7 +45,7 @@ public partial class DynamicDataService
                     if (bool.TryParse(f.Value?.ToString(), out var bv))
                     {
                         conditions.Add($"{col} = {pName}");
-                        addParam(pName, bv ? 1 : 0);  // 0/1 works in both MSSQL and Oracle
+                        addParam(pName, bv);  // AddParam binds 0/1 for MSSQL and Oracle
                     }
                     break;
 

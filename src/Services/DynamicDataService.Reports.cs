@@ -136,15 +136,16 @@ public partial class DynamicDataService
             currentLevel.Level.LevelKey, out var rf)
             ? rf : new List<ConfigIndicatorReportField>();
 
+        var textCast = TextCastType(dc.ProviderType);
         var selectList = new StringBuilder();
         selectList.AppendLine(
             $"    {topAlias}.{esc(topPrimaryKey)}                                AS __top_pk,");
         selectList.AppendLine(
-            $"    MAX(CAST({topAlias}.{esc(topNameField)} AS NVARCHAR(500)))     AS __top_name,");
+            $"    MAX(CAST({topAlias}.{esc(topNameField)} AS {textCast}))     AS __top_name,");
         selectList.AppendLine(
             $"    {curAlias}.{esc(currentPrimaryKey)}                            AS __cur_pk,");
         selectList.AppendLine(
-            $"    MAX(CAST({curAlias}.{esc(currentNameField)} AS NVARCHAR(500))) AS __cur_name");
+            $"    MAX(CAST({curAlias}.{esc(currentNameField)} AS {textCast})) AS __cur_name");
 
         foreach (var field in reportFields)
         {
@@ -156,7 +157,7 @@ public partial class DynamicDataService
                 : curAlias;
             var colRef   = $"{srcAlias}.{esc(field.FieldName)}";
             selectList.AppendLine(
-                $"    , MAX(CAST({colRef} AS NVARCHAR(500))) AS {esc($"__rf_{field.IndicatorFieldKey}")}");
+                $"    , MAX(CAST({colRef} AS {textCast})) AS {esc($"__rf_{field.IndicatorFieldKey}")}");
         }
 
         foreach (var (indIdx, indicator) in indicatorsInScope)

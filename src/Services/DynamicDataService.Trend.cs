@@ -4,7 +4,10 @@ using VisualNavigator.ConfigModels;
 
 namespace VisualNavigator.Services;
 
-// Trend Graph and Data Matrices reads of the user-data database: a dataset sheet's or snapshot's live table and its {table}_History sibling.
+/// <summary>
+/// Trend Graph and Data Matrices reads of the user-data database: a dataset sheet's or snapshot's
+/// live table and its {table}_History sibling.
+/// </summary>
 public partial class DynamicDataService
 {
     private async Task<SqlConnection> OpenUserDataConnectionAsync()
@@ -13,11 +16,6 @@ public partial class DynamicDataService
             ?? throw new InvalidOperationException("UserDataConnection is not configured."));
         await conn.OpenAsync();
         return conn;
-    }
-
-    private static void EnsureValidIdentifiers(IEnumerable<string> names)
-    {
-        foreach (var name in names) IdentifierValidator.EnsureValidIdentifier(name, "Column");
     }
 
     // Revisions other than the current one live in the history table under their _RevisionNumber.
@@ -59,7 +57,6 @@ public partial class DynamicDataService
 
     public async Task<List<string>> GetDistinctColumnValuesAsync(string tableName, string columnName)
     {
-        EnsureValidIdentifiers([columnName]);
         await using var conn = await OpenUserDataConnectionAsync();
         await using var cmd = conn.CreateCommand();
         var col = EscId(columnName);
@@ -77,7 +74,6 @@ public partial class DynamicDataService
     {
         var result = new TrendResult();
         if (measures.Count == 0 || revisions.Count == 0) return result;
-        EnsureValidIdentifiers(measures.Select(m => m.MeasureColumn).Concat(filters.Select(f => f.Column)));
         var split = filters.FirstOrDefault(f => f.Split);
         var splitCol = split != null ? EscId(split.Column) : null;
         var off = splitCol != null ? 1 : 0;
@@ -94,12 +90,14 @@ public partial class DynamicDataService
                 cmd.Parameters.AddWithValue("@rev", rev.RevisionNumber);
             }
             foreach (var f in filters.Where(f => f.SelectedValues.Count > 0))
-                where.Add($"{EscId(f.Column)} IN ({string.Join(",", f.SelectedValues.Select(v =>
+            {
+                var ph = new List<string>();
+                foreach (var val in f.SelectedValues)
                 {
-                    var pn = $"@p{cmd.Parameters.Count}";
-                    cmd.Parameters.AddWithValue(pn, v);
-                    return pn;
-                }))})");
+                    var pn = $"@p{cmd.Parameters.Count}"; ph.Add(pn); cmd.Parameters.AddWithValue(pn, val);
+                }
+                where.Add($"{EscId(f.Column)} IN ({string.Join(",", ph)})");
+            }
             cmd.CommandText = $"SELECT {(splitCol != null ? splitCol + ", " : "")}{aggs} FROM {TrendTable(tableName, rev, currentRevision)}"
                 + (where.Count > 0 ? " WHERE " + string.Join(" AND ", where) : "")
                 + (splitCol != null ? $" GROUP BY {splitCol}" : "");
@@ -111,7 +109,8 @@ public partial class DynamicDataService
                     if (!reader.IsDBNull(i + off))
                         result.Points.Add(new TrendDataPoint
                         {
-                            UploadedDate = rev.UploadedDate,
+                            // The data period, where set, labels the revision on the chart.
+                            UploadedDate = rev.DataPeriodDate ?? rev.UploadedDate,
                             RevisionNumber = rev.RevisionNumber,
                             MeasureLabel = TrendLabel(measures[i]),
                             GroupLabel = off == 1 ? TrendText(reader.GetValue(0)) : string.Empty,
@@ -131,7 +130,6 @@ public partial class DynamicDataService
     {
         var result = new TrendResult();
         if (measures.Count == 0 || revisions.Count == 0) return result;
-        EnsureValidIdentifiers(measures.Select(m => m.MeasureColumn).Concat(filters.Select(f => f.Column)).Append(dateColumn));
         var split = filters.FirstOrDefault(f => f.Split);
         var whereFilters = filters.Where(f => f != split && f.SelectedValues.Count > 0).ToList();
 

@@ -389,6 +389,16 @@ public partial class DynamicDataService
     };
 
     /// <summary>
+    /// Text of up to 500 characters, in each provider's own type name.
+    /// </summary>
+    private static string TextCastType(string providerType) => providerType switch
+    {
+        "Oracle"     => "NVARCHAR2(500)",
+        "PostgreSQL" => "VARCHAR(500)",
+        _            => "NVARCHAR(500)",
+    };
+
+    /// <summary>
     /// Count uses COUNT(expr), so rows where the expression is NULL, including unmatched LEFT JOIN
     /// rows, are not counted.
     /// </summary>

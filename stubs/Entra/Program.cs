@@ -39,10 +39,10 @@ app.MapGet("/{tenant}/v2.0/.well-known/openid-configuration", (HttpContext c, st
     return Results.Json(new
     {
         issuer = Issuer(c, tenant), authorization_endpoint = $"{root}/oauth2/v2.0/authorize", token_endpoint = $"{root}/oauth2/v2.0/token",
-        jwks_uri = $"{root}/discovery/v2.0/keys", response_types_supported = new[] { "code", "id_token", "code id_token", "id_token token" },
-        response_modes_supported = new[] { "query", "fragment", "form_post" }, subject_types_supported = new[] { "pairwise" },
+        jwks_uri = $"{root}/discovery/v2.0/keys", response_types_supported = new[] { "code" },
+        response_modes_supported = new[] { "form_post" }, subject_types_supported = new[] { "pairwise" },
         id_token_signing_alg_values_supported = new[] { "RS256" }, scopes_supported = new[] { "openid", "profile", "email", "offline_access" },
-        token_endpoint_auth_methods_supported = new[] { "client_secret_post", "client_secret_basic" },
+        token_endpoint_auth_methods_supported = new[] { "client_secret_post" },
         claims_supported = new[] { "sub", "iss", "aud", "exp", "iat", "nbf", "nonce", "name", "preferred_username", "email", "oid", "tid", "ver" },
     });
 });

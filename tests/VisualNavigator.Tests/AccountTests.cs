@@ -119,16 +119,18 @@ public class AccountTests(AppFixture app)
         };
         var client = app.NewClient();
         await SetSelfRegistrationAsync(app, false);
-        Assert.Equal("/register?error=disabled", (await AppFixture.PostFormAsync(client, "/login", "/account/register", Form(Password))).Location);
+        Assert.Equal("/register?error=disabled", (await AppFixture.PostFormAsync(client, "/register", "/account/register", Form(Password))).Location);
         await SetSelfRegistrationAsync(app, true);
         try
         {
-            Assert.Equal("/register?error=weak", (await AppFixture.PostFormAsync(client, "/login", "/account/register", Form("weakpass"))).Location);
-            Assert.Equal("/", (await AppFixture.PostFormAsync(client, "/login", "/account/register", Form(Password))).Location);
+            Assert.Equal("/register?error=weak", (await AppFixture.PostFormAsync(client, "/register", "/account/register", Form("weakpass"))).Location);
+            Assert.Contains("class=\"login-error\"", await client.GetStringAsync("/register?error=weak"));
+            Assert.Equal("/", (await AppFixture.PostFormAsync(client, "/register", "/account/register", Form(Password))).Location);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/account/preferences")).StatusCode);
             var user = Load(email)!;
             Assert.False(user.IsAdmin || user.IsPowerUser);
             Assert.Equal("Web", await RegistrationMethodAsync(app, user.UserKey));
+            await app.SignInAsync(email, Password);
             Assert.Equal("/register?error=duplicate", (await AppFixture.PostFormAsync(app.NewClient(), "/login", "/account/register", Form(Password))).Location);
         }
         finally { await SetSelfRegistrationAsync(app, false); }

@@ -122,6 +122,8 @@ public class AdminTests(AppFixture app)
         Assert.Contains("Access Denied", page.Markup);
         Assert.Empty(page.FindAll("table"));
         Assert.DoesNotContain("admin-container", page.Markup);
+        var denied = await (await app.SignInAsync(name, Admin.Password)).GetAsync("/admin/appearance");
+        Assert.Equal("/access-denied", denied.Headers.Location?.AbsolutePath);
     }
 
     [Fact]
@@ -326,5 +328,25 @@ public class AdminTests(AppFixture app)
             Assert.Equal(text, (await db.AdminTooltips.AsNoTracking().SingleAsync(t => t.TooltipKey == "Users_AddUser")).TooltipText);
         var users = Admin.Open<Users>(ctx);
         Assert.Equal(text, Admin.Button(users, "+ Add User").GetAttribute("data-tooltip"));
+    }
+}
+
+/// <summary>J24 on a first start, whose settings were loaded before the licence state was stamped.</summary>
+[Collection("fresh")]
+public class FirstStartAppearanceTests(FreshInstallFixture app)
+{
+    [Fact]
+    public async Task Appearance_SaveKeepsTheStoredInstallIdInstallTimeAndGraceState()
+    {
+        using var ctx = new PageContext(app);
+        ConfigAppSetting before, after;
+        await using (var db = Admin.Db(ctx)) before = await db.AppSettings.AsNoTracking().SingleAsync();
+        Assert.NotEqual("", before.InstallId);
+        var page = Admin.Open<Appearance>(ctx);
+        await Admin.Button(page, "Save").ClickAsync(new());
+        page.WaitForAssertion(() => Assert.Contains("Appearance settings saved.", page.Markup), Admin.Wait);
+        await using (var db = Admin.Db(ctx)) after = await db.AppSettings.AsNoTracking().SingleAsync();
+        Assert.Equal((before.InstallId, before.InstalledAtUtc, before.LicenceGraceState, before.SetupCompleted),
+            (after.InstallId, after.InstalledAtUtc, after.LicenceGraceState, after.SetupCompleted));
     }
 }

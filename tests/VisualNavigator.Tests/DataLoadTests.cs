@@ -100,8 +100,8 @@ public class DataLoadTests(AppFixture app)
         page.Find("button.admin-btn").Click();
         page.WaitForAssertion(() => Assert.Contains("Please enter a dataset name.", page.Markup), Wait);
 
-        page.Find("input[type=text]").Change("tdata new dataset");
-        page.Find("button.admin-btn").Click();
+        await page.InvokeAsync(() => page.Find("input[type=text]").Change("tdata new dataset"));
+        await page.InvokeAsync(() => page.Find("button.admin-btn").Click());
         page.WaitForAssertion(() => Assert.Contains("created successfully.", page.Markup), Wait);
 
         var ds = (await ctx.Get<ConfigService>().GetAllDatasetsAsync()).Single(d => d.Name == "tdata new dataset");
@@ -150,6 +150,22 @@ public class DataLoadTests(AppFixture app)
         structure.WaitForAssertion(() => Assert.Contains("dbo." + table, structure.Markup), Wait);
         Assert.Contains("DECIMAL(18,4) NULL", structure.Markup);
         Assert.Contains("DATE NULL", structure.Markup);
+    }
+
+    [Fact]
+    public async Task Review_AColumnSetToInteger_LoadsItsFractionsAsNull_WithADataQualityNotice()
+    {
+        using var ctx = new PageContext(app);
+        var ds = await NewDatasetAsync(ctx, "tdata notices");
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 100.5m), ("C002", 2, 50.25m)]));
+        upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
+        var page = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
+        page.WaitForAssertion(() => Assert.Contains("Confirm &amp; Load Data", page.Markup), Wait);
+        page.FindAll("select.dl-type-select")[2].Change("Integer");
+        page.Find(".dl-review-actions button.admin-btn").Click();
+        page.WaitForAssertion(() => Assert.Contains("1 data quality notice:", page.Markup), Wait);
+        Assert.Contains("value '100.5' is not a valid Integer and was loaded as empty (NULL).", page.Markup);
+        Assert.Equal(DBNull.Value, await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE CustCode = 'C001'"));
     }
 
     [Fact]
@@ -291,6 +307,9 @@ public class DataLoadTests(AppFixture app)
         Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}]"));
         Assert.Equal(2, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RevisionNumber);
 
+        // The next upload archives revision 2's rows under its own number, where the trend and matrix reports read them.
+        await LoadAsync(ds.DatasetKey, Workbook(ds.DatasetCode, [("C009", 9, 9m)]));
+        Assert.Equal(2, await UserDataScalarAsync($"SELECT COUNT(*) FROM dbo.[{table}_History] WHERE _RevisionNumber = 2"));
     }
 
     [Fact]

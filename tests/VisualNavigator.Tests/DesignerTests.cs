@@ -646,8 +646,8 @@ public class DesignerTests(AppFixture app) : IDisposable
         var block = page.FindAll(".admin-behaviour-template").Single(b => b.QuerySelector("h3")!.TextContent == "DZ Overview");
         var storeRow = block.QuerySelectorAll("tbody tr").Single(r => r.QuerySelector("td")!.TextContent == "Store");
         Assert.Equal(["Store", "dbo.Store", "✓ 1", "✓ 2", "—", "—"], storeRow.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).Take(6));
-        await storeRow.QuerySelectorAll("button").Single(b => b.TextContent == "Computed").ClickAsync(new());
-        Assert.EndsWith($"/admin/templates/{t}/levels/{store}/computedfields?returnExpanded={t}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        await storeRow.QuerySelectorAll("button").Single(b => b.TextContent == "Aggregates").ClickAsync(new());
+        Assert.EndsWith($"/admin/templates/{t}/levels/{store}/aggregates?returnExpanded={t}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
     [Fact] // DesignerAccess: a plain user is kept out, and with read-only designer mode sees the pages but saves nothing

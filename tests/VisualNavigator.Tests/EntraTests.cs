@@ -94,7 +94,9 @@ public class EntraTests(EntraFixture app)
     public async Task UnknownUser_IsRefusedWhileSelfRegistrationIsOff_AndCompletesRegistrationWhenOn()
     {
         var upn = $"tacc-{Guid.NewGuid():N}"[..14] + "@contoso.test";
-        Assert.Equal("/login?error=entranoaccount", (await MicrosoftSignInAsync(upn)).Location);
+        var (refused, refusal) = await MicrosoftSignInAsync(upn);
+        Assert.Equal("/login?error=entranoaccount", refusal);
+        Assert.Equal(HttpStatusCode.Redirect, (await refused.GetAsync("/account/preferences")).StatusCode);
 
         await AccountTests.SetSelfRegistrationAsync(app, true);
         try

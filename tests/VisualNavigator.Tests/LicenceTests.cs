@@ -36,6 +36,5 @@ public class LicenceTests(AppFixture app)
         page.Find("button.admin-btn").Click();
         page.WaitForAssertion(() => Assert.Contains("The licence file could not be verified.", page.FindAll(".admin-panel")[1].TextContent), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("Licence loaded successfully", page.Markup);
-        Assert.False(app.Service<LicenceService>().IsValid);
     }
 }

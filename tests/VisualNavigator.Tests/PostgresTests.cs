@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using VisualNavigator.Components.Pages;
 using VisualNavigator.Components.Pages.Admin;
+using VisualNavigator.Components.Pages.Reports;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Services;
 
@@ -18,7 +19,7 @@ public sealed class PgFactAttribute : FactAttribute
     public PgFactAttribute() { if (PostgresTests.Server is null) Skip = "VN_TEST_POSTGRES is not set (no PostgreSQL server)"; }
 }
 
-/// <summary>J22, J31 and J10–J12 on a PostgreSQL data source: database "vn_test_pg", schema shop, quoted mixed-case names.</summary>
+/// <summary>J22, J31, J10–J12 and J15 on a PostgreSQL data source: database "vn_test_pg", schema shop, quoted mixed-case names.</summary>
 [Collection("app")]
 public class PostgresTests(AppFixture app)
 {
@@ -60,11 +61,13 @@ public class PostgresTests(AppFixture app)
         var store = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "shop", TableName = "Store", DisplayName = "Store", LevelOrder = 2, PrimaryKeyField = "StoreId" };
         foreach (var l in new[] { region, store }) Assert.Null(await cfg.SaveTemplateLevelAsync(l));
         var order = 0;
-        foreach (var (l, f) in new[] { (region, "Name"), (store, "Name"), (store, "Sales") })
+        foreach (var (l, f) in new[] { (region, "Name"), (store, "Name"), (store, "Sales"), (store, "OpenedOn") })
             await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = l.LevelKey, FieldName = f, DisplayName = f, ShowOnTile = true, ShowInList = true, FieldOrder = ++order, IsTitleField1 = f == "Name" });
         await cfg.SaveLevelRelationshipAsync(new ConfigTemplateLevelRelationship { LevelKey = store.LevelKey, ParentFieldExpression = "RegionId", ChildFieldExpression = "RegionId", JoinOrder = 1 });
         await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = region.LevelKey, FieldName = "Name", DisplayName = "Region name", FilterType = "Dropdown", FilterOrder = 1 });
         await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "Sales", DisplayName = "Sales", FilterType = "NumericRange", FilterOrder = 1 });
+        await cfg.SaveLevelFilterAsync(new ConfigLevelFilter { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Open", FilterType = "Boolean", FilterOrder = 2 });
+        await cfg.SaveFieldIndicatorAsync(new ConfigFieldIndicator { LevelKey = store.LevelKey, FieldName = "IsOpen", DisplayName = "Closed", IndicatorColor = "#FF0000", FireOnTrue = false });
         return t;
     }
 
@@ -154,11 +157,29 @@ public class PostgresTests(AppFixture app)
         page.WaitUntil(() => Assert.Equal(2, Tiles().Count));
         Assert.Contains("Alpha", Texts());
         Assert.Contains("Bravo", Texts());
+        // The Boolean filter cycles on, off, unset.
+        await page.Find(".bool-toggle").ClickAsync(new());
+        page.WaitUntil(() => Assert.Contains("Alpha", Assert.Single(Tiles()).TextContent));
+        await page.Find(".bool-toggle").ClickAsync(new());
+        page.WaitUntil(() => Assert.Contains("Bravo", Assert.Single(Tiles()).TextContent));
+        await page.Find(".bool-toggle").ClickAsync(new());
+        page.WaitUntil(() => Assert.Equal(2, Tiles().Count));
         await page.Find("input[placeholder=Min]").ChangeAsync(new() { Value = "1000" });
         page.WaitUntil(() => Assert.Contains("Alpha", Assert.Single(Tiles()).TextContent));
 
         var topBar = ctx.Render(ctx.Get<TopBarService>().Controls!);
         await topBar.Find("button[title='Switch to list view']").ClickAsync(new());
         page.WaitUntil(() => Assert.Contains("Alpha", Assert.Single(page.FindAll("tr.report-row")).TextContent));
+        Assert.Contains("15 Jan 2020", page.Find("tr.report-row").TextContent);
+    }
+
+    [PgFact] // J15: the report's text casts in PostgreSQL's type names
+    public async Task IndicatorStatusListsTheClosedPostgreSqlStore()
+    {
+        var t = await SeedAsync();
+        using var ctx = new PageContext(app);
+        ctx.Get<TemplateStateService>().SetTemplate((await ctx.Get<ConfigService>().GetTemplateAsync(t.TemplateKey))!);
+        var page = ctx.Render<IndicatorStatusReport>();
+        page.WaitUntil(() => Assert.Contains("Bravo", Assert.Single(page.FindAll("tr.report-row")).TextContent));
     }
 }

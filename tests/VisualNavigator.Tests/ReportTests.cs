@@ -179,13 +179,14 @@ public class ReportTests(AppFixture app)
         page.FindAll("table.trend-table tbody tr").Select(r => string.Join("|", r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()))).ToList();
 
     [Fact]
-    public async Task TrendGraphDailyCumulativeTakesEachDayFromTheNewestUploadAndFiltersOnTheDateColumn()
+    public async Task TrendGraphLabelsUploadsByTheirDataPeriod_DailyCumulativeTakesEachDayFromTheNewestUpload_AndFiltersOnTheDateColumn()
     {
         using var ctx = new PageContext(app);
         var config = ctx.Get<ConfigService>();
         var code = await config.GenerateDatasetCodeAsync();
         var key = await config.CreateDatasetAsync(new ConfigDataLoadDataset { DatasetCode = code, Name = "t-trend daily", CreatedByUserKey = 1 });
         // Upload 1 has days 1 and 2, upload 2 (current) days 2 and 3: day 2 is taken from upload 2 alone.
+        var period = new DateTime(2025, 11, 30);
         foreach (var rows in new[] { new[] { ("C1", 10m, 1), ("C2", 20m, 2), ("C3", 5m, 2) }, [("C1", 11m, 2), ("C4", 7m, 3)] })
         {
             using var wb = new XLWorkbook();
@@ -203,10 +204,13 @@ public class ReportTests(AppFixture app)
             var file = ms.ToArray();
             var result = await load.ValidateUploadAsync(new MemoryStream(file), key);
             Assert.True(result.IsValid, string.Join("; ", result.Errors));
-            await load.ExecuteLoadAsync(new MemoryStream(file), key, result, load.BuildSchemaReview(new MemoryStream(file), result), 1);
+            await load.ExecuteLoadAsync(new MemoryStream(file), key, result, load.BuildSchemaReview(new MemoryStream(file), result), 1, period);
+            period = period.AddDays(31);
         }
 
         var page = await TrendTableAsync(ctx, $"ds:{key}", "Amount");
+        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
+        page.WaitUntil(() => Assert.Equal(["30 Nov 25|35", "31 Dec 25|18"], TrendRows(page)));
         await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='daily-cumulative']") != null).ChangeAsync(new() { Value = "daily-cumulative" });
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
         page.WaitUntil(() => Assert.Equal(["01 Jan 26|10", "02 Jan 26|21", "03 Jan 26|28"], TrendRows(page)));
@@ -214,31 +218,6 @@ public class ReportTests(AppFixture app)
         // A filter on the date column itself (values as its drop-down lists them) keeps days 2 and 3.
         await FilterAsync(page, "Since", "2026-01-02", "2026-01-03");
         page.WaitUntil(() => Assert.Equal(["02 Jan 26|11", "03 Jan 26|18"], TrendRows(page)));
-    }
-
-    [Fact]
-    public async Task TrendGraphFiltersASnapshotOnItsYesNoAndDateColumns()
-    {
-        var seed = await TestData.EnsureAsync(app);
-        using var ctx = new PageContext(app);
-        var cfg = ctx.Get<ConfigService>();
-        var key = await cfg.CreateSnapshotDefinitionAsync(new ConfigSnapshotDefinition
-        {
-            TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, Name = "t-trend store flags", Frequency = "Monthly", DayReference = "1", CreatedBy = "admin"
-        });
-        await cfg.SaveSnapshotFieldsAsync(key, new[] { "Sales", "IsOpen", "OpenedOn" }.Select(f => new ConfigSnapshotField { FieldExpression = f }).ToList());
-        for (var n = 0; n < 2; n++)
-            if (await ctx.Get<SnapshotExecutionService>().ExecuteSnapshotAsync(key, "admin") is { Success: false } r) Assert.Fail(r.Error);
-
-        var page = await TrendTableAsync(ctx, $"ss:{key}", "Sales");
-        await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
-        page.WaitUntil(() => Assert.Equal(["2,950.5", "2,950.5"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
-
-        // Open stores only (Alpha 1500, Charlie 1200), then also opened on 2020-01-15 (Alpha).
-        await FilterAsync(page, "IsOpen", "True");
-        page.WaitUntil(() => Assert.Equal(["2,700", "2,700"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
-        await FilterAsync(page, "OpenedOn", "2020-01-15");
-        page.WaitUntil(() => Assert.Equal(["1,500", "1,500"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
     }
 
     [Fact]

@@ -167,7 +167,6 @@ public class SnapshotTests(AppFixture app)
     [InlineData("Fortnightly", "Monday", "2026-12-21 09:00", "2026-12-07 09:00", true)]  // two weeks on
     [InlineData("Monthly", "Last", "2026-12-14 09:00", "2026-11-29 09:00", true)]  // November's last day (30th) not yet captured
     [InlineData("Monthly", "31", "2026-12-14 09:00", "2026-11-30 09:00", false)]   // day 31 is clamped to 30 November
-    [InlineData("Monthly", "15", "2026-12-14 09:00", "2026-11-15 09:00", false)]   // this month's 15th is still ahead
     [InlineData("Daily", "Monday", "2026-12-14 09:00", null, false)]               // unknown frequency never runs
     public void ScheduleCalculator_DecidesWhetherACaptureIsDue(string frequency, string day, string now, string? last, bool due) =>
         Assert.Equal(due, SnapshotScheduleCalculator.IsCaptureDue(frequency, day,

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using VisualNavigator.Auth;
+using VisualNavigator.Components.Pages;
 using VisualNavigator.ConfigModels;
 using VisualNavigator.Services;
 
@@ -71,7 +72,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "page");
-        builder.AddAttribute(2, "style", "font-family: " + Appearance.BodyFont + ", sans-serif;");
+        builder.AddAttribute(2, "style", "font-family: '" + Appearance.BodyFont + "', sans-serif; --font-mono: '" + Appearance.MonoFont + "', monospace;");
         builder.AddAttribute(3, ScopeId);
 
         // Top bar
@@ -156,7 +157,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
 
         builder.AddMarkupContent(50, "\r\n\r\n");
         builder.AddMarkupContent(51, ErrorUiMarkup);
-        builder.OpenComponent<VisualNavigator.Components.Pages.SessionTimeoutHandler>(52);
+        builder.OpenComponent<SessionTimeoutHandler>(52);
         builder.CloseComponent();
     }
 

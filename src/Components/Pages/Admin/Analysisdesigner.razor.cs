@@ -351,6 +351,13 @@ namespace VisualNavigator.Components.Pages.Admin
                                 builder.AddAttribute(134, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GoToComputedFields(template.TemplateKey, level.LevelKey)));
                                 builder.AddContent(135, "Computed");
                                 builder.CloseElement();
+                                builder.AddMarkupContent(136, "\n                                                    ");
+                                builder.OpenElement(137, "button");
+                                builder.AddAttribute(138, "class", "admin-btn-small");
+                                builder.AddAttribute(139, "data-tooltip", TooltipTextSvc.Get("AD_ConfigureAggregates"));
+                                builder.AddAttribute(140, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => GoToAggregates(template.TemplateKey, level.LevelKey)));
+                                builder.AddContent(141, "Aggregates");
+                                builder.CloseElement();
                                 builder.CloseElement();
                                 builder.CloseElement();
                             }

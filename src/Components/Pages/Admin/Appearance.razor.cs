@@ -353,10 +353,11 @@ namespace VisualNavigator.Components.Pages.Admin
         {
             isSaving = true;
             saveMessage = string.Empty;
-            var current = AppearanceSvc.Current;
+            var current = await ConfigService.GetAppSettingAsync();
             // A full settings row is rebuilt rather than patched, so the install and licence
             // fields (SettingKey, InstallId, InstalledAtUtc, LicenceGraceState, SetupCompleted)
-            // must be copied from the current settings. Leaving any of them out would overwrite it
+            // must be copied from the stored settings, which startup and setup may have changed
+            // since AppearanceSvc.Current was loaded. Leaving any of them out would overwrite it
             // with its default on save. New columns added to ConfigAppSetting need the same
             // treatment here.
             var setting = new ConfigAppSetting

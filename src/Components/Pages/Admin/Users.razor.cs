@@ -585,8 +585,13 @@ public class Users : ComponentBase
             IsAdmin = user.IsAdmin,
             IsPowerUser = user.IsPowerUser,
             CreatedDate = user.CreatedDate,
-            PasswordHash = user.PasswordHash, IsEnabled = user.IsEnabled, IsLocked = user.IsLocked, LoginAttempts = user.LoginAttempts,
-            MustChangePassword = user.MustChangePassword, LastPasswordChanged = user.LastPasswordChanged, LockoutUntil = user.LockoutUntil
+            PasswordHash = user.PasswordHash,
+            IsEnabled = user.IsEnabled,
+            IsLocked = user.IsLocked,
+            LoginAttempts = user.LoginAttempts,
+            MustChangePassword = user.MustChangePassword,
+            LastPasswordChanged = user.LastPasswordChanged,
+            LockoutUntil = user.LockoutUntil
         };
         formError = "";
         showForm = true;
