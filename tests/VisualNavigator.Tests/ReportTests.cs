@@ -211,6 +211,14 @@ public class ReportTests(AppFixture app)
         var page = await TrendTableAsync(ctx, $"ds:{key}", "Amount");
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
         page.WaitUntil(() => Assert.Equal(["30 Nov 25|35", "31 Dec 25|18"], TrendRows(page)));
+        // The export keeps each revision's upload time beside its data period.
+        await page.FindAll("button.admin-btn").First(b => b.TextContent.Contains("Export Excel")).ClickAsync(new());
+        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
+        using (var book = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload").Arguments[0]!))))
+        {
+            var first = (await config.GetRevisionsForDatasetAsync(key)).Single(r => r.RevisionNumber == 1);
+            Assert.Equal([first.UploadedDate.ToString("dd MMM yyyy HH:mm"), "30 Nov 2025"], new[] { 2, 3 }.Select(c => book.Worksheet("Workbook Trend").Cell(2, c).GetString()));
+        }
         await page.FindAll("select.trend-select").First(x => x.QuerySelector("option[value='daily-cumulative']") != null).ChangeAsync(new() { Value = "daily-cumulative" });
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
         page.WaitUntil(() => Assert.Equal(["01 Jan 26|10", "02 Jan 26|21", "03 Jan 26|28"], TrendRows(page)));

@@ -1538,15 +1538,14 @@ private async Task LoadChartJs()
             }
             else
             {
+                // The upload time and data period are looked up in allRevisions, which was replaced
+                // during the last run (the point's date is the data period where one is set); a
+                // missing data period is shown as "—".
+                var rev = allRevisions.FirstOrDefault(r => r.RevisionNumber == p.RevisionNumber);
                 ws.Cell(row, col++).Value = p.RevisionNumber;
-                ws.Cell(row, col++).Value = p.UploadedDate.ToString("dd MMM yyyy HH:mm");
+                ws.Cell(row, col++).Value = (rev?.UploadedDate ?? p.UploadedDate).ToString("dd MMM yyyy HH:mm");
                 if (datasetHasDataPeriodDates)
-                {
-                    // The data period is looked up in allRevisions, which was replaced during the
-                    // last run; a missing value is shown as "—".
-                    var rev = allRevisions.FirstOrDefault(r => r.RevisionNumber == p.RevisionNumber);
                     ws.Cell(row, col++).Value = rev?.DataPeriodDate?.ToString("dd MMM yyyy") ?? "—";
-                }
             }
             if (!string.IsNullOrEmpty(splitCol))
                 ws.Cell(row, col++).Value = p.GroupLabel;
