@@ -24,10 +24,10 @@ public class ReportTests(AppFixture app)
     static List<string[]> Rows<T>(IRenderedComponent<T> page) where T : IComponent =>
         page.FindAll("table.report-grid tbody tr.report-row").Select(r => r.QuerySelectorAll("td").Select(c => c.TextContent.Trim()).ToArray()).ToList();
 
-    /// <summary>Clicks the export button and opens the workbook handed to triggerFileDownload.</summary>
-    static async Task<(XLWorkbook Book, string FileName)> ExportAsync<T>(PageContext ctx, IRenderedComponent<T> page) where T : IComponent
+    /// <summary>Clicks the export button (or the button with this text) and opens the workbook handed to triggerFileDownload.</summary>
+    static async Task<(XLWorkbook Book, string FileName)> ExportAsync<T>(PageContext ctx, IRenderedComponent<T> page, string? button = null) where T : IComponent
     {
-        await page.Find(".report-export-btn").ClickAsync(new());
+        await (button == null ? page.Find(".report-export-btn") : page.FindAll("button").First(b => b.TextContent.Contains(button))).ClickAsync(new());
         page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
         var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
         return (new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!))), (string)call.Arguments[2]!);
@@ -140,11 +140,9 @@ public class ReportTests(AppFixture app)
         // Sum of Sales per capture: 1500 + 250.50 + 1200, then 1700 + 250.50 + 1200.
         page.WaitUntil(() => Assert.Equal(["2,950.5", "3,150.5"], page.FindAll("table.trend-table tbody td.trend-table-value").Select(c => c.TextContent)));
 
-        await page.FindAll("button.admin-btn").First(b => b.TextContent.Contains("Export Excel")).ClickAsync(new());
-        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
-        var call = ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload");
-        Assert.Equal($"trend-graph-{DateTime.Now:yyyy-MM-dd}.xlsx", call.Arguments[2]);
-        using var book = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)call.Arguments[0]!)));
+        var (book, name) = await ExportAsync(ctx, page, "Export Excel");
+        using var _b = book;
+        Assert.Equal($"trend-graph-{DateTime.Now:yyyy-MM-dd}.xlsx", name);
         var ws = book.Worksheet("Workbook Trend");
         Assert.Equal([1m, 2950.5m, 2m, 3150.5m], new[] { (2, 1), (2, 4), (3, 1), (3, 4) }.Select(rc => ws.Cell(rc.Item1, rc.Item2).GetValue<decimal>()));
         Assert.True(ws.Cell(4, 1).IsEmpty());
@@ -212,9 +210,7 @@ public class ReportTests(AppFixture app)
         await page.FindAll("button.admin-btn").First(b => b.TextContent == "Run").ClickAsync(new());
         page.WaitUntil(() => Assert.Equal(["30 Nov 25|35", "31 Dec 25|18"], TrendRows(page)));
         // The export keeps each revision's upload time beside its data period.
-        await page.FindAll("button.admin-btn").First(b => b.TextContent.Contains("Export Excel")).ClickAsync(new());
-        page.WaitUntil(() => Assert.Single(ctx.JSInterop.Invocations, i => i.Identifier == "triggerFileDownload"));
-        using (var book = new XLWorkbook(new MemoryStream(Convert.FromBase64String((string)ctx.JSInterop.Invocations.Single(i => i.Identifier == "triggerFileDownload").Arguments[0]!))))
+        using (var book = (await ExportAsync(ctx, page, "Export Excel")).Book)
         {
             var first = (await config.GetRevisionsForDatasetAsync(key)).Single(r => r.RevisionNumber == 1);
             Assert.Equal([first.UploadedDate.ToString("dd MMM yyyy HH:mm"), "30 Nov 2025"], new[] { 2, 3 }.Select(c => book.Worksheet("Workbook Trend").Cell(2, c).GetString()));
