@@ -142,7 +142,7 @@ public class AppAuthStateProvider : RevalidatingServerAuthenticationStateProvide
 
     /// <summary>Can the user access the Dashboard Designer at all — either as PowerUser/Admin,
     /// or as a plain User when Read Only Mode is ON?</summary>
-    public bool HasDesignerAccess => IsPowerUserOrAdmin || IsDesignerReadOnly;
+    public bool HasDesignerAccess => IsPowerUserOrAdmin || (IsDesignerReadOnly && GetCachedUser().IsInRole("User"));
 
     /// <summary>
     /// Same mapping as GetCurrentUserAsync, but from the cached principal, so it can lag behind the
