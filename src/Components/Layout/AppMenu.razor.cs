@@ -48,7 +48,7 @@ namespace VisualNavigator.Components.Layout
             builder.AddAttribute(3, "title", "Menu");
             builder.AddAttribute(4, "aria-label", "Toggle navigation menu");
             // Reflects menuOpen on each render, so assistive tech sees the toggle's current state.
-            builder.AddAttribute(5, "aria-expanded", menuOpen);
+            builder.AddAttribute(5, "aria-expanded", menuOpen ? "true" : "false");
             builder.AddMarkupContent(6, "<svg width=\"18\" height=\"18\" viewBox=\"0 0 18 18\" xmlns=\"http://www.w3.org/2000/svg\" aria-hidden=\"true\" focusable=\"false\"><rect y=\"2\" width=\"18\" height=\"2.2\" rx=\"1.1\" fill=\"currentColor\"></rect>\n        <rect y=\"8\" width=\"18\" height=\"2.2\" rx=\"1.1\" fill=\"currentColor\"></rect>\n        <rect y=\"14\" width=\"18\" height=\"2.2\" rx=\"1.1\" fill=\"currentColor\"></rect></svg>");
             builder.CloseElement();
 
@@ -245,7 +245,7 @@ namespace VisualNavigator.Components.Layout
             builder.AddAttribute(3, "tabindex", "0");
             // Mirrors the flag the caller passed, so it is only correct if the caller passes the
             // same field its toggle flips.
-            builder.AddAttribute(4, "aria-expanded", expanded);
+            builder.AddAttribute(4, "aria-expanded", expanded ? "true" : "false");
             builder.AddAttribute(5, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, toggle));
             builder.AddAttribute(6, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => OnItemKey(e, toggle)));
             builder.AddMarkupContent(7, labelMarkup);

@@ -362,7 +362,7 @@ public partial class Home : ComponentBase, IDisposable
         __builder.AddAttribute(162, "title", "Filter options");
         __builder.AddAttribute(163, "aria-label", "Filter options");
         __builder.AddAttribute(164, "aria-haspopup", "true");
-        __builder.AddAttribute(165, "aria-expanded", filterActionsOpen);
+        __builder.AddAttribute(165, "aria-expanded", filterActionsOpen ? "true" : "false");
         __builder.AddMarkupContent(166, "\r\n                    ⚙ Options\r\n                ");
         __builder.CloseElement();
         if (filterActionsOpen)
