@@ -202,8 +202,8 @@ public class DataLoadNew : ComponentBase
         if (currentUser == null)
         { errorMessage = "Session expired — please log in again."; return; }
 
-        // Nothing resets this flag if a later await throws, so the button would stay in its
-        // "Creating..." state.
+        // Nothing resets this flag if code generation or the save throws, so the button would stay
+        // in its "Creating..." state.
         isSaving = true;
 
         // The code is generated before the record exists, and it is used both in the saved record
@@ -223,8 +223,15 @@ public class DataLoadNew : ComponentBase
 
         // The download is recorded only after the browser call returns, so a failed interop call
         // leaves no download record.
-        await TriggerDownload();
-        await ConfigService.RecordTemplateDownloadAsync(createdKey);
+        try
+        {
+            await TriggerDownload();
+            await ConfigService.RecordTemplateDownloadAsync(createdKey);
+        }
+        catch (Exception)
+        {
+            // The dataset is already saved; "Download Template Again" can retry the download.
+        }
 
         isSaving = false;
         created  = true;
