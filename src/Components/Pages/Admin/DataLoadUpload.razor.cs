@@ -72,8 +72,17 @@ public class DataLoadUpload : ComponentBase, IDisposable
 
         fileStream?.Dispose();
         fileStream = new MemoryStream();
-        await selectedFile.OpenReadStream(maxAllowedSize: 52428800)
-            .CopyToAsync(fileStream);
+        try
+        {
+            await selectedFile.OpenReadStream(maxAllowedSize: 52428800)
+                .CopyToAsync(fileStream);
+        }
+        catch (IOException ex)
+        {
+            errorMessage = $"Could not read the selected file: {ex.Message}";
+            isValidating = false;
+            return;
+        }
         fileStream.Position = 0;
 
         // For Active datasets, compare uploaded structure to approved fingerprint first
