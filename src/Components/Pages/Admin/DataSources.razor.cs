@@ -814,10 +814,19 @@ public class DataSources : ComponentBase
 
         // Captured before saving, since the save may assign a key to the record.
         var isNew = editingDataSource.DataSourceKey == 0;
-        // No try/catch surrounds this. If the save throws, isSaving stays true and the form stays
-        // open.
-        await ConfigService.SaveDataSourceAsync(editingDataSource);
-        dataSources = await ConfigService.GetDataSourcesAsync();
+        // If the save throws, the error is shown in the form, isSaving is cleared and the form
+        // stays open.
+        try
+        {
+            await ConfigService.SaveDataSourceAsync(editingDataSource);
+            dataSources = await ConfigService.GetDataSourcesAsync();
+        }
+        catch (Exception ex)
+        {
+            formError = $"Save failed: {ex.Message}";
+            isSaving = false;
+            return;
+        }
 
         AuditService.Log(isNew ? "DATASOURCE_CREATED" : "DATASOURCE_MODIFIED", currentUser.Username,
             $"{editingDataSource.Name} ({editingDataSource.ProviderType}: {editingDataSource.ServerName}/{editingDataSource.DatabaseName})");
