@@ -730,6 +730,7 @@ namespace VisualNavigator.Components.Pages.Admin
             // storage. If the service call below throws, nothing is logged, because the diff runs
             // only after the save and reload finish.
             var before = _panelUserKeysBefore;
+            string groupName = activeGroup.GroupName;
             await ConfigService.SetGroupUsersAsync(activeGroup.GroupKey, panelUserKeys);
             await LoadGroups();
 
@@ -746,12 +747,12 @@ namespace VisualNavigator.Components.Pages.Admin
                 // allUsers is loaded once in OnInitializedAsync. A member key with no match there
                 // is skipped and gets no audit entry.
                 var u = allUsers.FirstOrDefault(x => x.UserKey == uk);
-                if (u != null) AuditService.Log("GROUP_MEMBER_ADDED", actor, $"Group: {activeGroup.GroupName}, User: {u.Username}");
+                if (u != null) AuditService.Log("GROUP_MEMBER_ADDED", actor, $"Group: {groupName}, User: {u.Username}");
             }
             foreach (int uk in removed)
             {
                 var u = allUsers.FirstOrDefault(x => x.UserKey == uk);
-                if (u != null) AuditService.Log("GROUP_MEMBER_REMOVED", actor, $"Group: {activeGroup.GroupName}, User: {u.Username}");
+                if (u != null) AuditService.Log("GROUP_MEMBER_REMOVED", actor, $"Group: {groupName}, User: {u.Username}");
             }
 
             isSaving = false;
