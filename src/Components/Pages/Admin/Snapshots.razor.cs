@@ -946,8 +946,8 @@ namespace VisualNavigator.Components.Pages.Admin
             try
             {
                 var by = AuthState.CurrentUser?.Username ?? "unknown";
-                // Any exception from the capture is not caught here. The finally block still
-                // clears runningKey, but no feedback message is set. A failure reported through
+                // An exception from the capture or the reload is logged and shown as feedback.
+                // The finally block still clears runningKey. A failure reported through
                 // result.Success = false shows result.Error instead.
                 var result = await Execution.ExecuteSnapshotAsync(def.SnapshotKey, by);
                 if (result.Success)
@@ -957,6 +957,11 @@ namespace VisualNavigator.Components.Pages.Admin
                 // The reload refreshes LastCapturedAt in the table after a capture, whether or not
                 // it succeeded.
                 await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.Log("Snapshots", ex, username: AuthState.CurrentUser?.Username);
+                Fail($"{def.SnapshotCode}: snapshot failed: {ex.Message}");
             }
             finally
             {
