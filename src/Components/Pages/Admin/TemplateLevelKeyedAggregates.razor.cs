@@ -625,14 +625,12 @@ public partial class TemplateLevelKeyedAggregates : ComponentBase
         }
 
         listMessage = string.Empty;
-        // The move swaps AggregateOrder with the neighbour whose order is exactly one lower. This
-        // only works if orders run 1..n with no gaps; if there is a gap, no neighbour is found and
-        // nothing moves. The template disables ▲ at order 1 and ▼ at order == count on the same
-        // assumption.
-        var above = aggregates.FirstOrDefault(a => a.AggregateOrder == agg.AggregateOrder - 1);
+        // The move swaps AggregateOrder with the nearest neighbour whose order is lower, so gaps
+        // in the order sequence do not stop the move. The template disables ▲ at order 1 and ▼
+        // at order == count.
+        var above = aggregates.Where(a => a.AggregateOrder < agg.AggregateOrder).OrderByDescending(a => a.AggregateOrder).FirstOrDefault();
         if (above == null) return;
-        above.AggregateOrder++;
-        agg.AggregateOrder--;
+        (above.AggregateOrder, agg.AggregateOrder) = (agg.AggregateOrder, above.AggregateOrder);
         await ConfigService.SaveLevelKeyedAggregateAsync(above);
         await ConfigService.SaveLevelKeyedAggregateAsync(agg);
         aggregates = await ConfigService.GetLevelKeyedAggregatesAsync(LevelKey);
@@ -647,11 +645,10 @@ public partial class TemplateLevelKeyedAggregates : ComponentBase
         }
 
         listMessage = string.Empty;
-        // Same as MoveUp, but the swap is with the neighbour whose order is exactly one higher.
-        var below = aggregates.FirstOrDefault(a => a.AggregateOrder == agg.AggregateOrder + 1);
+        // Same as MoveUp, but the swap is with the nearest neighbour whose order is higher.
+        var below = aggregates.Where(a => a.AggregateOrder > agg.AggregateOrder).OrderBy(a => a.AggregateOrder).FirstOrDefault();
         if (below == null) return;
-        below.AggregateOrder--;
-        agg.AggregateOrder++;
+        (below.AggregateOrder, agg.AggregateOrder) = (agg.AggregateOrder, below.AggregateOrder);
         await ConfigService.SaveLevelKeyedAggregateAsync(below);
         await ConfigService.SaveLevelKeyedAggregateAsync(agg);
         aggregates = await ConfigService.GetLevelKeyedAggregatesAsync(LevelKey);
