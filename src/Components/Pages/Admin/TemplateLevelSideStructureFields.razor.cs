@@ -437,8 +437,14 @@ public class TemplateLevelSideStructureFields : ComponentBase, IDisposable
         // The page re-renders before the schema lookup so that "Loading columns..." shows while
         // the await is in progress.
         StateHasChanged();
+        var join = selectedJoin;
         var columns = await SchemaService.GetColumnsAsync(dataSourceKey,
-            selectedJoin.JoinSchemaName, selectedJoin.JoinTableName);
+            join.JoinSchemaName, join.JoinTableName);
+        if (!ReferenceEquals(selectedJoin, join))
+        {
+            if (selectedJoin == null) isLoadingJoinColumns = false;
+            return;
+        }
         // Unlike the base-table import, only fields whose SourceTableName equals this join's table
         // are checked. A column that has the same name as a base-table field is still offered, so
         // both tables can show a column with the same name. The table-name comparison is exact and
