@@ -643,7 +643,8 @@ public class TemplateLevelAggregates : ComponentBase, IDisposable
             numericColumns = allCols.Where(c => c.DataType == "int" || c.DataType == "decimal" ||
                 c.DataType == "float" || c.DataType == "numeric" ||
                 c.DataType == "money" || c.DataType == "smallmoney" ||
-                c.DataType == "real").ToList();
+                c.DataType == "real" || c.DataType == "bigint" ||
+                c.DataType == "smallint" || c.DataType == "tinyint").ToList();
         }
 
         aggregates = await ConfigService.GetLevelAggregatesAsync(LevelKey);

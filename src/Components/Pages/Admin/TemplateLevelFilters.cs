@@ -506,7 +506,8 @@ namespace VisualNavigator.Components.Pages.Admin
                 {
                     "bit"                                               => "Boolean",
                     "datetime" or "datetime2" or "date"                => "DateRange",
-                    "int" or "real" or "decimal" or "numeric"
+                    "int" or "bigint" or "smallint" or "tinyint"
+                        or "real" or "decimal" or "numeric"
                         or "float" or "money" or "smallmoney"          => "NumericRange",
                     _                                                   => "Dropdown"
                 };

@@ -706,7 +706,8 @@ public class TemplateMeasures : ComponentBase
                 schemaColumnsByLevel[level.LevelKey] = allCols
                     .Where(c => c.DataType == "int" || c.DataType == "decimal" || c.DataType == "float"
                              || c.DataType == "numeric" || c.DataType == "money" || c.DataType == "smallmoney"
-                             || c.DataType == "real" || c.DataType == "bit")
+                             || c.DataType == "real" || c.DataType == "bit"
+                             || c.DataType == "bigint" || c.DataType == "smallint" || c.DataType == "tinyint")
                     .ToList();
             }
 
