@@ -814,9 +814,9 @@ namespace VisualNavigator.Components.Pages
                 occupied[row].Add((colStart, colEnd));
             }
 
-            // Return the leftmost column on this row that no earlier field has reserved. The scan
-            // jumps to the end of any range covering the column and rescans until nothing
-            // conflicts. For example, reserved [1,11) and [11,15) give 15.
+            // Return the leftmost column on this row where colSpan columns fit without touching any
+            // earlier reservation. The scan jumps to the end of any range overlapping the span and
+            // rescans until nothing conflicts. For example, reserved [1,11) and [11,15) give 15.
             int FirstFreeCol(int row, int colSpan)
             {
                 var reserved = occupied.TryGetValue(row, out var r)
@@ -830,7 +830,7 @@ namespace VisualNavigator.Components.Pages
                     {
                         // Ranges are half-open: a field reserved from 1 to 11 covers columns 1
                         // through 10, so column 11 is free.
-                        if (col >= start && col < end)
+                        if (col < end && col + colSpan > start)
                         {
                             col = end;
                             conflict = true;
