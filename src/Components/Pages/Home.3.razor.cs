@@ -21,12 +21,12 @@ namespace VisualNavigator.Components.Pages
 			_textDebounceTimer?.Dispose();
 
 			_textDebounceTimer = new System.Timers.Timer(300);
-			_textDebounceTimer.Elapsed += (_, _) =>
+			_textDebounceTimer.Elapsed += (sender, _) =>
 			{
-				// Elapsed fires on a thread-pool thread; the field is cleared before disposing so
-				// a newer keystroke's timer is not disposed by this handler's cleanup.
-				var debounceTimer = _textDebounceTimer;
-				_textDebounceTimer = null;
+				// Elapsed fires on a thread-pool thread; the field is cleared only while it still
+				// holds this handler's own timer, so a newer keystroke's timer is not disposed.
+				var debounceTimer = sender as System.Timers.Timer;
+				System.Threading.Interlocked.CompareExchange(ref _textDebounceTimer, null, debounceTimer);
 				debounceTimer?.Dispose();
 				// Filter state and rendering must run on the renderer's synchronization context,
 				// not on the timer thread.
