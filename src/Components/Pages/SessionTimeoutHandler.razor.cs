@@ -116,11 +116,18 @@ public class SessionTimeoutHandler : ComponentBase, IAsyncDisposable
         if (secondsRemaining <= 0)
         {
             // session expired — log out
-            await InvokeAsync(async () =>
+            try
             {
-                showWarning = false;
-                await JS.InvokeVoidAsync("sessionTracker.logout");
-            });
+                await InvokeAsync(async () =>
+                {
+                    showWarning = false;
+                    await JS.InvokeVoidAsync("sessionTracker.logout");
+                });
+            }
+            catch
+            {
+                // The circuit may already be gone; the next tick tries again if it is not.
+            }
         }
         else if (secondsRemaining <= WarningSeconds)
         {
