@@ -174,13 +174,13 @@ public partial class ConfigService
             .OrderBy(s => s.SavedSearchName)
             .ToListAsync();
 
-        // A null userKey returns every search, the same as an admin or power user. Only a known
-        // non-admin user gets the access filter below.
-        if (isAdminOrPowerUser || userKey == null)
+        // Only admins and power users get every search. Any other caller, including one with a
+        // null userKey, gets the access filter below.
+        if (isAdminOrPowerUser)
             return all;
 
         var groupKeys = await db.GroupUsers.AsNoTracking()
-            .Where(gu => gu.UserKey == userKey.Value)
+            .Where(gu => gu.UserKey == userKey)
             .Select(gu => gu.GroupKey)
             .ToListAsync();
 
