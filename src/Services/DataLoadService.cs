@@ -22,7 +22,8 @@ public class DataLoadService
 
     // Non-fatal issues found while loading — e.g. measures/dates that could
     // not be parsed and were loaded as NULL. Cleared whenever the stored
-    // upload state is stored or cleared.
+    // upload state is stored or cleared, except that a completed load keeps
+    // the warnings it produced.
     public List<string> LoadWarnings { get; } = [];
 
     public DataLoadService(
@@ -47,10 +48,10 @@ public class DataLoadService
     internal static string ToSqlType(string dataType) => dataType switch
     {
         "Boolean" => "BIT NOT NULL DEFAULT 0",
-        "Integer" => "INT NULL",
+        "Integer" => "BIGINT NULL",
         "Decimal" => "DECIMAL(18,4) NULL",
         "Date"    => "DATE NULL",
-        _         => "NVARCHAR(500) NULL"
+        _         => "NVARCHAR(MAX) NULL"
     };
 
     // The physical table name is the dataset code plus the friendly name
@@ -1811,6 +1812,25 @@ public Task<byte[]> GenerateTemplateAsync(string datasetCode, string datasetName
                 .ToList();
 
             if (storedColNames.Count == 0) continue;
+
+            // A merged group's columns are stored once, against its first
+            // member, with the discriminator first: compare them with the
+            // headers of every member instead.
+            var groupSheets = storedSheets
+                .Where(s => !s.IsRootSheet && s.PhysicalTableName.Equals(storedSheet.PhysicalTableName, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (groupSheets.Count > 1)
+            {
+                storedColNames.RemoveAt(0);
+                foreach (var member in groupSheets)
+                {
+                    var memberWs = workbook.Worksheets.FirstOrDefault(w =>
+                        w.Name.Equals(member.SheetName, StringComparison.OrdinalIgnoreCase));
+                    if (memberWs is not null)
+                        uploadedHeaders = uploadedHeaders
+                            .Union(GetHeaderNames(memberWs), StringComparer.OrdinalIgnoreCase).ToList();
+                }
+            }
 
             var newCols = uploadedHeaders.Except(storedColNames, StringComparer.OrdinalIgnoreCase).ToList();
             var removedCols = storedColNames.Except(uploadedHeaders, StringComparer.OrdinalIgnoreCase).ToList();

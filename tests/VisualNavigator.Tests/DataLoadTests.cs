@@ -157,7 +157,7 @@ public class DataLoadTests(AppFixture app)
     {
         using var ctx = new PageContext(app);
         var ds = await NewDatasetAsync(ctx, "tdata notices");
-        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 100.5m), ("C002", 2, 50.25m)]));
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 100.5m), ("C002", 2, 50.25m), (new string('C', 600), 3, 10000000000m)]));
         upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
         var page = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
         page.WaitForAssertion(() => Assert.Contains("Confirm &amp; Load Data", page.Markup), Wait);
@@ -166,6 +166,9 @@ public class DataLoadTests(AppFixture app)
         page.WaitForAssertion(() => Assert.Contains("1 data quality notice:", page.Markup), Wait);
         Assert.Contains("value '100.5' is not a valid Integer and was loaded as empty (NULL).", page.Markup);
         Assert.Equal(DBNull.Value, await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE CustCode = 'C001'"));
+        // A ten-digit integer and a 600-character text load as they are.
+        Assert.Equal(10000000000L, Convert.ToInt64(await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE Qty = 3")));
+        Assert.Equal(600, Convert.ToInt32(await UserDataScalarAsync($"SELECT LEN(CustCode) FROM dbo.[{ds.DatasetCode}_Customers] WHERE Qty = 3")));
     }
 
     [Fact]
@@ -197,7 +200,7 @@ public class DataLoadTests(AppFixture app)
     {
         using var ctx = new PageContext(app);
         var ds = await NewDatasetAsync(ctx, "tdata types");
-        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 10000000000000000m), ("C002", 2, 2m)]));
+        var upload = Upload(ctx, ds.DatasetKey, Workbook(ds.DatasetCode, [("C001", 1, 100000000000000000000m), ("C002", 2, 2m)]));
         upload.WaitForAssertion(() => Assert.Contains("Workbook validated successfully.", upload.Markup), Wait);
         var page = ctx.Render<DataLoadReview>(p => p.Add(x => x.DatasetKey, ds.DatasetKey));
         page.WaitForAssertion(() => Assert.Equal(4, page.FindAll("select.dl-type-select").Count), Wait);
@@ -215,7 +218,7 @@ public class DataLoadTests(AppFixture app)
         page.FindAll("select.dl-type-select")[2].Change("Text");
         page.Find(".dl-review-actions button.admin-btn").Click();
         page.WaitForAssertion(() => Assert.Contains("Data loaded successfully.", page.Markup), Wait);
-        Assert.Equal("10000000000000000", await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE CustCode = 'C001'"));
+        Assert.Equal("1E+20", await UserDataScalarAsync($"SELECT Amount FROM dbo.[{ds.DatasetCode}_Customers] WHERE CustCode = 'C001'"));
         Assert.Equal("Active", (await ctx.Get<ConfigService>().GetDatasetAsync(ds.DatasetKey))!.Status);
     }
 
@@ -254,6 +257,10 @@ public class DataLoadTests(AppFixture app)
         var sheets = await ctx.Get<ConfigService>().GetSheetsForDatasetAsync(ds.DatasetKey);
         Assert.Equal([$"{ds.DatasetCode}_Customers", table, table], sheets.OrderBy(x => x.SheetOrder).Select(x => x.PhysicalTableName));
         Assert.Equal(5, Assert.Single(await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).RowCount);
+
+        // The same workbook uploads again: the group's stored columns match its members' headers.
+        await LoadAsync(ds.DatasetKey, ms.ToArray());
+        Assert.Equal(2, (await ctx.Get<ConfigService>().GetRevisionsForDatasetAsync(ds.DatasetKey)).Count);
     }
 
     [Fact]
