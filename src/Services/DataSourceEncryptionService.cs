@@ -115,8 +115,11 @@ public class DataSourceEncryptionService
             }
             catch (CryptographicException ex)
             {
-                throw new InvalidOperationException(
-                    "AES-GCM authentication failed — ciphertext may be tampered or the wrong key is in use.", ex);
+                // A legacy CBC value whose random IV begins with 0x01 also reaches this branch;
+                // when the length fits the CBC layout, fall through and try it as legacy.
+                if (combined.Length % 16 != 0)
+                    throw new InvalidOperationException(
+                        "AES-GCM authentication failed — ciphertext may be tampered or the wrong key is in use.", ex);
             }
         }
 
