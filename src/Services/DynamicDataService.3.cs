@@ -435,6 +435,7 @@ public partial class DynamicDataService
                 "Value2ExceedsValue1" => dB > dA,
                 "Value2MeetsOrExceedsValue1" => dB >= dA,
                 "Value2EqualsValue1" => dB == dA,
+                "Value2NotEqualsValue1" => dB != dA,
                 "Value2BelowOrEqualsValue1" => dB <= dA,
                 "Value2BelowValue1" => dB < dA,
                 _ => false
