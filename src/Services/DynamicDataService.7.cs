@@ -97,6 +97,9 @@ public partial class DynamicDataService
             }
 
             var whereField = $"{esc(structure.TableName)}.{esc(structure.ParentLinkField)}";
+            // SQL-side paging is only used when every key fits in a single chunk;
+            // otherwise all rows are read and the page is taken afterwards.
+            bool sqlPaginate = paginate && parentKeyValues.Count <= 2000;
             // Each chunk gets its own commands, so parameter names restart at pk0 in every chunk.
             // With 4500 keys this runs three rounds: 2000, 2000 and 500.
             foreach (var chunk in ChunkList(parentKeyValues, 2000))
@@ -117,21 +120,21 @@ public partial class DynamicDataService
                     totalRows += cRes is null or DBNull ? 0 : Convert.ToInt32(cRes);
                 }
 
-                var paginationClause = paginate
+                var paginationClause = sqlPaginate
                     ? BuildSidePaginationClause(dc.ProviderType, p)
                     : String.Empty;
                 // Offset counts rows to skip before the requested page. For example, page 3 with
                 // pageSize 25 skips 50 rows.
                 var offset = paginate ? (page - 1) * pageSize : 0;
 
-                var sql = paginate
+                var sql = sqlPaginate
                     ? $"SELECT {fieldList} FROM {fromClause}{joinClause} {whereClause} {paginationClause}"
                     : $"SELECT {fieldList} FROM {fromClause}{joinClause} {whereClause}";
                 using var command = dc.Conn.CreateCommand();
                 command.CommandText = sql;
                 for (int i = 0; i < chunk.Count; i++)
                     AddParam(command, paramNames[i], chunk[i] ?? DBNull.Value);
-                if (paginate)
+                if (sqlPaginate)
                 {
                     AddParam(command, p + "ssOffset", offset);
                     AddParam(command, p + "ssPageSize", pageSize);
@@ -149,6 +152,9 @@ public partial class DynamicDataService
                 if (!paginate)
                     totalRows += rows.Count;
             }
+
+            if (paginate && !sqlPaginate)
+                rows = rows.Skip((page - 1) * pageSize).Take(pageSize).ToList();
         }
         catch (Exception ex)
         {
