@@ -161,7 +161,7 @@ public partial class DynamicDataService
 
                 // Stop if a nested level has no relationships.
                 if (jLevel.Relationships.Count == 0)
-                    break;
+                    return result;
 
                 // Multiple relationships form a composite key joined with AND. LEFT JOIN keeps
                 // parents with no children, so they still come back grouped, with a NULL
@@ -331,7 +331,7 @@ public partial class DynamicDataService
                 string childAlias = $"t{i - levelIndex}";
                 string childTable = esc(jLevel.Level.SchemaName) + "." + esc(jLevel.Level.TableName);
 
-                if (jLevel.Relationships.Count == 0) break;
+                if (jLevel.Relationships.Count == 0) return result;
 
                 string relClause = string.Join(" AND ", jLevel.Relationships.Select(r =>
                     $"{parentAlias}.{esc(r.ParentFieldExpression)} = {childAlias}.{esc(r.ChildFieldExpression)}"));
