@@ -545,14 +545,17 @@ public class SnapshotExecutionService
         colCmd.CommandText = "SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS " +
                                "WHERE TABLE_SCHEMA = 'dbo' AND TABLE_NAME = @tn " +
                                "AND COLUMN_NAME NOT IN ('_RowId', '_RevisionNumber') " +
+                               "AND COLUMN_NAME IN (SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.COLUMNS " +
+                               "WHERE TABLE_SCHEMA = 'dbo' AND TABLE_NAME = @hn) " +
                                "ORDER BY ORDINAL_POSITION";
         colCmd.Parameters.AddWithValue("@tn", liveTable);
+        colCmd.Parameters.AddWithValue("@hn", historyTable);
 
         var dataCols = new List<string>();
         await using (var reader = await colCmd.ExecuteReaderAsync())
             while (await reader.ReadAsync()) dataCols.Add(reader.GetString(0));
 
-        // When the live table has no data columns, nothing is archived, and the truncate that
+        // When the live table has no data columns shared with the history table, nothing is archived, and the truncate that
         // follows still discards its rows.
         if (dataCols.Count == 0) return;
 

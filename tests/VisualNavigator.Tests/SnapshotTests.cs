@@ -157,6 +157,28 @@ public class SnapshotTests(AppFixture app)
         await config.DeleteSnapshotDefinitionAsync(def.SnapshotKey);
     }
 
+    [Fact]
+    public async Task HistoryTurnedOnAfterAFieldWasDropped_TheNextCaptureArchivesTheColumnsBothTablesHold()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        using var ctx = new PageContext(app);
+        var config = ctx.Get<ConfigService>();
+        var run = ctx.Get<SnapshotExecutionService>();
+        var def = new ConfigSnapshotDefinition { TemplateKey = seed.TemplateKey, LevelKey = seed.StoreLevelKey, Name = "tdata late history", DayReference = "1", HistoryEnabled = false };
+        await config.CreateSnapshotDefinitionAsync(def);
+        await config.SaveSnapshotFieldsAsync(def.SnapshotKey, [new ConfigSnapshotField { FieldExpression = "Sales" }]);
+        Assert.True((await run.ExecuteSnapshotAsync(def.SnapshotKey, "admin")).Success);
+
+        // The live table keeps Sales; the history table is made from the capture, which lacks it.
+        def.HistoryEnabled = true;
+        await config.UpdateSnapshotDefinitionAsync(def);
+        await config.SaveSnapshotFieldsAsync(def.SnapshotKey, [new ConfigSnapshotField { FieldExpression = "IsOpen" }]);
+        var second = await run.ExecuteSnapshotAsync(def.SnapshotKey, "admin");
+        Assert.True(second.Success, second.Error);
+        Assert.Equal(3, await ScalarAsync(app.UserDataConnection, $"SELECT COUNT(*) FROM dbo.[{def.SnapshotCode}_History] WHERE _RevisionNumber = 1"));
+        await config.DeleteSnapshotDefinitionAsync(def.SnapshotKey);
+    }
+
     // The schedule rules the scheduler rests on (2026-12-14 is a Monday; the earliest capture hour is 2).
     [Theory]
     [InlineData("Weekly", "Monday", "2026-12-14 03:00", null, true)]               // today's occurrence, after the earliest hour
