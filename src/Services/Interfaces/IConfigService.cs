@@ -1,6 +1,6 @@
 namespace VisualNavigator.Services.Interfaces;
 
-/// <summary>Implemented by ConfigService (ConfigService.8.cs); nothing calls through it.</summary>
+/// <summary>Implemented by ConfigService (ConfigService.DashboardTemplates.cs); nothing calls through it.</summary>
 public interface IConfigService
 {
 }
