@@ -8,7 +8,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>Account jobs J02 and J05–J09: sign-in, self-registration, password change, sign-out, preferences, top bar.</summary>
+/// <summary>Account jobs: sign-in, self-registration, password change, sign-out, preferences, top bar.</summary>
 [Collection("app")]
 public class AccountTests(AppFixture app)
 {

@@ -331,7 +331,7 @@ public class AdminTests(AppFixture app)
     }
 }
 
-/// <summary>J24 on a first start, whose settings were loaded before the licence state was stamped.</summary>
+/// <summary>The appearance page on a first start, whose settings were loaded before the licence state was stamped.</summary>
 [Collection("fresh")]
 public class FirstStartAppearanceTests(FreshInstallFixture app)
 {

@@ -8,7 +8,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>J10–J13: dashboard tiles, drill-down, filters, list view with Excel export, record detail with notes.</summary>
+/// <summary>Dashboard tiles, drill-down, filters, list view with Excel export, record detail with notes.</summary>
 [Collection("app")]
 public class DashboardTests(AppFixture app)
 {

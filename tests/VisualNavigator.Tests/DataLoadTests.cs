@@ -9,7 +9,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>J46–J50: datasets, workbook upload, schema review and load, structure, history, delete.</summary>
+/// <summary>Datasets, workbook upload, schema review and load, structure, history, delete.</summary>
 [Collection("app")]
 public class DataLoadTests(AppFixture app)
 {

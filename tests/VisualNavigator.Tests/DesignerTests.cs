@@ -9,7 +9,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>The dashboard designer pages (J31–J45) on templates of their own over the seeded data source.</summary>
+/// <summary>The dashboard designer pages on templates of their own over the seeded data source.</summary>
 [Collection("app")]
 public class DesignerTests(AppFixture app) : IDisposable
 {
@@ -59,7 +59,7 @@ public class DesignerTests(AppFixture app) : IDisposable
 
     static Task Click<T>(IRenderedComponent<T> p, string text) where T : IComponent => Button(p, text).ClickAsync(new());
 
-    [Fact] // J31
+    [Fact]
     public async Task LevelsPageAddsALevelOnATableOfTheSourceWithItsDetectedKey()
     {
         var (t, _, _) = await TemplateAsync("DZ Levels", levels: false);
@@ -79,7 +79,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Regions", page.Find("table").TextContent);
     }
 
-    [Fact] // J31: no primary key in the catalogue → the designer picks one from the columns
+    [Fact] // no primary key in the catalogue → the designer picks one from the columns
     public async Task LevelOnATableWithoutPrimaryKeyTakesTheKeyPickedByHand()
     {
         var seed = await TestData.EnsureAsync(app);
@@ -105,7 +105,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("DzVisit", "VisitId"), (level.TableName, level.PrimaryKeyField));
     }
 
-    [Fact] // J31 → J32: a level on another SQL Server source lists and imports that source's table
+    [Fact] // a level on another SQL Server source lists and imports that source's table
     public async Task LevelOnAnotherDataSourceIsReadFromThatSource()
     {
         await using (var conn = new SqlConnection(app.DataSourceConnection("VnDesignOther")))
@@ -136,7 +136,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("✓ Imported 2 new field(s).", fields.Markup);
     }
 
-    [Fact] // J31: editing a level keeps what its fields page set (the title label)
+    [Fact] // editing a level keeps what its fields page set (the title label)
     public async Task EditingALevelKeepsItsTitleLabelSetting()
     {
         var (t, region, _) = await TemplateAsync("DZ Level edit");
@@ -154,7 +154,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("Regions", "RegionId", true), (saved.DisplayName, saved.PrimaryKeyField, saved.ShowTitleLabel));
     }
 
-    [Fact] // J31: deleting a level takes its fields and joins with it
+    [Fact] // deleting a level takes its fields and joins with it
     public async Task DeletingALevelRemovesItsFieldsAndJoins()
     {
         var (t, region, store) = await TemplateAsync("DZ Delete level");
@@ -170,7 +170,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Single(page.FindAll("tbody tr"));
     }
 
-    [Fact] // J31: levels swap places with the arrows
+    [Fact] // levels swap places with the arrows
     public async Task LevelArrowsSwapTheOrderOfTwoLevels()
     {
         var (t, region, store) = await TemplateAsync("DZ Level order");
@@ -182,7 +182,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal("Store", page.Find("tbody tr td:nth-child(2)").TextContent);
     }
 
-    [Fact] // J31: on a workbook dataset's source the table list keeps to that dataset's tables, history tables on request
+    [Fact] // on a workbook dataset's source the table list keeps to that dataset's tables, history tables on request
     public async Task LevelTablesOnAWorkbookSourceAreThatDatasetsOwn()
     {
         await using (var conn = new SqlConnection(app.DataSourceConnection("VnDesignWorkbook")))
@@ -208,7 +208,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(["dbo.DZQ_Sites", "dbo.DZQ_Sites_History"], Options(Select(page, "dbo.DZQ_Sites")));
     }
 
-    [Fact] // J32
+    [Fact]
     public async Task FieldsPageImportsNewColumnsAndValidationFlagsAFieldTheTableLacksButNotAComputedOne()
     {
         var (t, _, store) = await TemplateAsync("DZ Fields");
@@ -230,7 +230,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.DoesNotContain(await Cfg.GetLevelFieldsAsync(store), f => f.FieldName == "Retired");
     }
 
-    [Fact] // J32: the field dialog renames a field
+    [Fact] // the field dialog renames a field
     public async Task FieldDialogRenamesAFieldButNotToNothing()
     {
         var (t, _, store) = await TemplateAsync("DZ Field edit");
@@ -247,7 +247,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Turnover", page.Find("table").TextContent);
     }
 
-    [Fact] // J32: measures rolling up into the level get visibility rows the designer can switch on
+    [Fact] // measures rolling up into the level get visibility rows the designer can switch on
     public async Task FieldsPageShowsAMeasureOfALowerLevelAndSavesItsTileVisibility()
     {
         var (t, region, store) = await TemplateAsync("DZ Measure visibility");
@@ -262,7 +262,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.True((await Cfg.GetLevelMeasureVisibilityDictAsync(region))[m.MeasureKey].ShowOnTile);
     }
 
-    [Fact] // J33
+    [Fact]
     public async Task JoinsPageSuggestsColumnsOfTheSameNameAndTypeAndSavesTheTickedOnes()
     {
         var (t, _, store) = await TemplateAsync("DZ Joins");
@@ -284,7 +284,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("RegionId", page.Find("table").TextContent);
     }
 
-    [Fact] // J34
+    [Fact]
     public async Task FiltersPageTakesItsTypeFromTheColumnTypeAndRefusesTheSameFieldTwice()
     {
         var (t, _, store) = await TemplateAsync("DZ Filters");
@@ -304,7 +304,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Single(await Cfg.GetLevelFiltersAsync(store));
     }
 
-    [Fact] // J35
+    [Fact]
     public async Task IndicatorsPageOffersOnlyBitColumnsAndSavesTheIndicatorAndAReportField()
     {
         var (t, _, store) = await TemplateAsync("DZ Indicators");
@@ -327,7 +327,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal((store, "Name"), (rf.SourceLevelKey, rf.FieldName));
     }
 
-    [Fact] // J36
+    [Fact]
     public async Task AggregatesPageRefusesASumOfAColumnTheParentLevelAlsoHas()
     {
         var (t, _, store) = await TemplateAsync("DZ Aggregates");
@@ -347,7 +347,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("Sales", "Total sales", "Sum", true), (agg.FieldName, agg.DisplayName, agg.AggregationType, agg.ShowAsFill));
     }
 
-    [Fact] // J37
+    [Fact]
     public async Task AnalysisBuilderSavesAFixedValueCheckOnANumericField()
     {
         var (t, _, store) = await TemplateAsync("DZ Analysis");
@@ -377,7 +377,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal((store, "Name", "Name", 1), (rf.LevelKey, rf.FieldName, rf.DisplayName, rf.FieldOrder));
     }
 
-    [Fact] // J37: Field B on the parent level is stored as that level's field
+    [Fact] // Field B on the parent level is stored as that level's field
     public async Task AnalysisBuilderComparesAFieldWithTheSameKindOfFieldOnTheParentLevel()
     {
         var (t, region, store) = await TemplateAsync("DZ Analysis parent");
@@ -396,7 +396,7 @@ public class DesignerTests(AppFixture app) : IDisposable
             (check.FieldAName, check.FieldALevelKey, check.FieldBName, check.FieldBLevelKey, check.FieldBType, check.AlertCondition));
     }
 
-    [Fact] // J38
+    [Fact]
     public async Task ComputedFieldsPageOffersTheColumnsValuesForAConditionAndChecksAFixedNumber()
     {
         var (t, _, store) = await TemplateAsync("DZ Computed");
@@ -424,7 +424,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("Bravo sales", page.Find("table").TextContent);
     }
 
-    [Fact] // J38: a computed field a measure is built on cannot be deleted
+    [Fact] // a computed field a measure is built on cannot be deleted
     public async Task ComputedFieldUsedByAMeasureIsNotDeleted()
     {
         var (t, _, store) = await TemplateAsync("DZ Computed in use");
@@ -440,7 +440,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Single(await Cfg.GetLevelComputedFieldsAsync(store));
     }
 
-    [Fact] // J39
+    [Fact]
     public async Task SideStructuresPageLinksATableToTheLevelByColumnsFromBothTables()
     {
         var (t, region, _) = await TemplateAsync("DZ Side");
@@ -461,7 +461,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("Stores", "Store", "RegionId", "RegionId"), (ss.DisplayName, ss.TableName, ss.ParentLinkField, ss.ParentKeyField));
     }
 
-    [Fact] // J39: a nested structure matches against its parent structure's table
+    [Fact] // a nested structure matches against its parent structure's table
     public async Task NestedSideStructureMatchesOnItsParentStructuresColumns()
     {
         var (t, region, _) = await TemplateAsync("DZ Side nested");
@@ -481,7 +481,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal(("Region", "RegionId", "RegionId", parent), (child.TableName, child.ParentLinkField, child.ParentKeyField, child.ParentSideStructureKey));
     }
 
-    [Fact] // J39: deleting a side structure takes its nested structures, joins and fields with it
+    [Fact] // deleting a side structure takes its nested structures, joins and fields with it
     public async Task DeletingASideStructureRemovesItsNestedStructures()
     {
         var (t, region, _) = await TemplateAsync("DZ Side delete");
@@ -507,7 +507,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         return ss.SideStructureKey;
     }
 
-    [Fact] // J40
+    [Fact]
     public async Task SideStructureJoinsPageSavesAJoinToAnotherTable()
     {
         var (t, region, _) = await TemplateAsync("DZ Side joins");
@@ -527,7 +527,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("dbo.Region", page.Find("table").TextContent);
     }
 
-    [Fact] // J41
+    [Fact]
     public async Task SideStructureFieldsPageImportsTheTablesColumnsAndThoseOfAJoinedTable()
     {
         var (t, region, _) = await TemplateAsync("DZ Side fields");
@@ -549,7 +549,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal([null, null, null, null, null, null, "Region", "Region"], fields.Select(f => f.SourceTableName));
     }
 
-    [Fact] // J42
+    [Fact]
     public async Task DetailLayoutPageAddsASectionWithAFieldOfTheParentLevel()
     {
         var (t, region, store) = await TemplateAsync("DZ Detail");
@@ -572,7 +572,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Contains("General", page.Markup);
     }
 
-    [Fact] // J42: the layout of a level above replaces this level's layout
+    [Fact] // the layout of a level above replaces this level's layout
     public async Task DetailLayoutIsCopiedFromAParentLevel()
     {
         var (t, region, store) = await TemplateAsync("DZ Detail copy");
@@ -593,7 +593,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Single(await Cfg.GetLevelDetailSectionsAsync(region));
     }
 
-    [Fact] // J43: a second fill measure replaces the first once the designer confirms
+    [Fact] // a second fill measure replaces the first once the designer confirms
     public async Task MeasuresPageReplacesTheFillMeasureOnConfirmation()
     {
         var (t, _, store) = await TemplateAsync("DZ Measures");
@@ -616,7 +616,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.Equal([("Avg sales", false), ("Sales fill", true)], measures.OrderBy(m => m.MeasureKey).Select(m => (m.DisplayName, m.ShowAsFill)));
     }
 
-    [Fact] // J44
+    [Fact]
     public async Task PageDesignerListsTheLevelsSectionCountsAndOpensTheDetailLayout()
     {
         var (t, _, store) = await TemplateAsync("DZ Pages");
@@ -633,7 +633,7 @@ public class DesignerTests(AppFixture app) : IDisposable
         Assert.EndsWith($"/admin/templates/{t}/levels/{store}/detail?returnExpanded={t}", ctx.Services.GetRequiredService<NavigationManager>().Uri);
     }
 
-    [Fact] // J45
+    [Fact]
     public async Task AnalysisDesignerCountsEachLevelsSettingsAndLinksToTheirPages()
     {
         var (t, _, store) = await TemplateAsync("DZ Overview");

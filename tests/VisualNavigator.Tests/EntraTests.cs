@@ -50,7 +50,7 @@ public class EntraFixture : AppFixture, IAsyncLifetime
 [CollectionDefinition("entra")]
 public class EntraCollection : ICollectionFixture<EntraFixture> { }
 
-/// <summary>J03 Microsoft sign-in, J04 complete registration, J30 SSO settings, through the Entra stand-in.</summary>
+/// <summary>Microsoft sign-in, complete registration and SSO settings, through the Entra stand-in.</summary>
 [Collection("entra")]
 public class EntraTests(EntraFixture app)
 {

@@ -4,7 +4,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>J29 and the licence check (issue 5): a new install runs unlicensed inside its grace period.</summary>
+/// <summary>The licence page and the licence check: a new install runs unlicensed inside its grace period.</summary>
 [Collection("app")]
 public class LicenceTests(AppFixture app)
 {

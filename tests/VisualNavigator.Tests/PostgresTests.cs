@@ -19,7 +19,7 @@ public sealed class PgFactAttribute : FactAttribute
     public PgFactAttribute() { if (PostgresTests.Server is null) Skip = "VN_TEST_POSTGRES is not set (no PostgreSQL server)"; }
 }
 
-/// <summary>J22, J31, J10–J12 and J15 on a PostgreSQL data source: database "vn_test_pg", schema shop, quoted mixed-case names.</summary>
+/// <summary>Data sources, the designer's catalogue, dashboards and the Indicator Status report on a PostgreSQL data source: database "vn_test_pg", schema shop, quoted mixed-case names.</summary>
 [Collection("app")]
 public class PostgresTests(AppFixture app)
 {
@@ -82,7 +82,7 @@ public class PostgresTests(AppFixture app)
         return ds;
     }
 
-    [PgFact] // J22
+    [PgFact]
     public async Task DataSourcesPageTestsAndSavesAPostgreSqlSource()
     {
         await SeedAsync();
@@ -108,7 +108,7 @@ public class PostgresTests(AppFixture app)
         page.WaitForAssertion(() => Assert.Contains("✓ Connected", Admin.Row(page, name).TextContent), Admin.Wait);
     }
 
-    [PgFact] // J31: the catalogue of a PostgreSQL source (tables, key, columns in SQL Server's type names)
+    [PgFact] // the catalogue of a PostgreSQL source (tables, key, columns in SQL Server's type names)
     public async Task LevelsPageListsThePostgreSqlTablesAndDetectsTheKey()
     {
         await SeedAsync();
@@ -134,7 +134,7 @@ public class PostgresTests(AppFixture app)
         Assert.Equal(["IsOpen"], (await ctx.Get<SchemaService>().GetBoolColumnsAsync(ds.DataSourceKey, "shop", "Store")).Select(c => c.ColumnName));
     }
 
-    [PgFact] // J10–J12: tiles, drill-down, filters and list view read from PostgreSQL
+    [PgFact] // tiles, drill-down, filters and list view read from PostgreSQL
     public async Task HomeShowsPostgreSqlRowsDrillsDownAndFilters()
     {
         var t = await SeedAsync();
@@ -173,7 +173,7 @@ public class PostgresTests(AppFixture app)
         Assert.Contains("15 Jan 2020", page.Find("tr.report-row").TextContent);
     }
 
-    [PgFact] // J15: the report's text casts in PostgreSQL's type names
+    [PgFact] // the report's text casts in PostgreSQL's type names
     public async Task IndicatorStatusListsTheClosedPostgreSqlStore()
     {
         var t = await SeedAsync();

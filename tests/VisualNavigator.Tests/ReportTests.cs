@@ -8,7 +8,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>J14–J18: Alert Summary, Indicator Status, Trend graph, Data Matrices and Notes List reports on the seeded dashboard.</summary>
+/// <summary>Alert Summary, Indicator Status, Trend graph, Data Matrices and Notes List reports on the seeded dashboard.</summary>
 [Collection("app")]
 public class ReportTests(AppFixture app)
 {

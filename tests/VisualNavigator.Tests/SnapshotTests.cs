@@ -7,7 +7,7 @@ using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
 
-/// <summary>J51 database snapshots on the seeded Region → Store template; §2 the snapshot scheduler and its schedule rules.</summary>
+/// <summary>Database snapshots on the seeded Region → Store template; the snapshot scheduler and its schedule rules.</summary>
 [Collection("app")]
 public class SnapshotTests(AppFixture app)
 {
