@@ -6,7 +6,7 @@ namespace VisualNavigator.Services;
 
 public partial class ConfigService
 {
-    // Config-data cache (#129) — short TTLs with explicit eviction on the
+    // Config-data cache — short TTLs with explicit eviction on the
     // corresponding Save/Delete writes.
     private static readonly TimeSpan SetupPendingTtl = TimeSpan.FromSeconds(10);
     /// <summary>
