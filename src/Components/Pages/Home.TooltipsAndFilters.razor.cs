@@ -175,7 +175,7 @@ public partial class Home : ComponentBase, IDisposable
         return pk?.ToString();
     }
 
-    private List<(int IndicatorKey, string Name, string Color)> GetAllActiveIndicators(DynamicRow row)
+    private List<(int IndicatorKey, string Color, string Name)> GetAllActiveIndicators(DynamicRow row)
     {
         var level = displayLevel;
         if (level == null) return new();
@@ -195,7 +195,7 @@ public partial class Home : ComponentBase, IDisposable
         return rowIndicatorColors.TryGetValue(keyStr, out var color) ? color : null;
     }
 
-    private List<(int IndicatorKey, string Name, string Color)> GetActiveIndicators(DynamicRow row)
+    private List<(int IndicatorKey, string Color, string Name)> GetActiveIndicators(DynamicRow row)
     {
         var level = displayLevel;
         if (level == null) return new();
