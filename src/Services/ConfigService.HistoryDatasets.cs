@@ -71,7 +71,7 @@ namespace VisualNavigator.Services
         // Splits the given levels by their side structures: levels whose side structures all have
         // fields go into the first set, all other levels into the second.
         // The side structures are queried once; grouping per level happens in memory.
-        public async Task<(HashSet<int> fieldlessLevels, HashSet<int> revisionDistinctLevels)> GetFieldlessSideStructureLevelsAsync(IEnumerable<int> levelKeys)
+        public async Task<(HashSet<int> completeLevels, HashSet<int> fieldlessLevels)> SplitSideStructureLevelsByFieldsAsync(IEnumerable<int> levelKeys)
         {
             using var db = CreateContext();
 
@@ -89,8 +89,8 @@ namespace VisualNavigator.Services
                 })
                 .ToListAsync();
 
+            var complete = new HashSet<int>();
             var fieldless = new HashSet<int>();
-            var revisionDistinct = new HashSet<int>();
             // A level with no side structures yields no rows, so it lands in neither returned set.
             foreach (var levelKey in structures.Select(s => s.LevelKey).Distinct())
             {
@@ -98,15 +98,15 @@ namespace VisualNavigator.Services
                 // Any one side structure without fields moves the whole level into the second set.
                 if (levelStructures.All(s => s.HasFields))
                 {
-                    fieldless.Add(levelKey);
+                    complete.Add(levelKey);
                 }
                 else
                 {
-                    revisionDistinct.Add(levelKey);
+                    fieldless.Add(levelKey);
                 }
             }
 
-            return (fieldless, revisionDistinct);
+            return (complete, fieldless);
         }
 
 #if LEGACY_MODEL

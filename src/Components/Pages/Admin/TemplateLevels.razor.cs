@@ -800,7 +800,7 @@ public class TemplateLevels : ComponentBase
         }
         // Side structure status for all levels in one call.
         (sideStructureLevels, incompleteSideStructureLevels) =
-            await ConfigService.GetFieldlessSideStructureLevelsAsync(levels.Select(l => l.LevelKey));
+            await ConfigService.SplitSideStructureLevelsByFieldsAsync(levels.Select(l => l.LevelKey));
     }
 
     /// <summary>The fields that will show on this level's tile, shown as the ✓ indicator's hover text.</summary>
