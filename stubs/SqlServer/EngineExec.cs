@@ -220,9 +220,9 @@ public sealed partial class Session
         if (!name.Equals("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase) || ts.Count < 3 || ts[2].K != TK.Str)
             throw new SqlServerError(2812, $"Could not find stored procedure '{name}'.");
         var t = TableOrThrow(Lexer.Lex(ts[2].T).First().Parts);
-        var rows = t.Cols.Select((c, i) => new object?[] { i + 1, c.Name, Types.IsText(c.Type.Kind) ? new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 } : null,
+        var rows = t.Cols.Select((c, i) => new object?[] { i + 1, c.Name, Types.IsText(c.Type.Kind) ? Ti.Collation : null,
             Types.IsText(c.Type.Kind) ? "SQL_Latin1_General_CP1_CI_AS" : null }).ToList();
-        return new RowSet([new("colid", Types.Int), new("name", Types.Sysname), new("tds_collation_100", new SqlType(SqlKind.VarBinary, 5)), new("collation_100", Types.Sysname)], rows);
+        return new RowSet([new("colid", Types.Int), new("name", Types.Sysname), new("tds_collation_100", new SqlType(SqlKind.VarBinary, Ti.Collation.Length)), new("collation_100", Types.Sysname)], rows);
     }
 
     // ---- DDL ----

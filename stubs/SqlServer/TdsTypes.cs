@@ -75,7 +75,7 @@ sealed class TdsReader(byte[] d, int pos)
             case 0x28: return new(t, 3);
             case 0x29 or 0x2A or 0x2B: return new(t, 0, 0, U8());
             case 0xA5 or 0xAD: return new(t, U16());
-            case 0xA7 or 0xAF or 0xE7 or 0xEF: var ti = new Ti(t, U16()); pos += 5; return ti;
+            case 0xA7 or 0xAF or 0xE7 or 0xEF: var ti = new Ti(t, U16()); pos += Ti.Collation.Length; return ti;
             default: throw new SqlServerError(8009, $"The stand-in does not support TDS type 0x{t:X2}.");
         }
     }

@@ -159,7 +159,7 @@ public sealed partial class Session
         return tab?.Col(p[^1])?.Type;
     }
 
-    static bool OperandEnd(Tok t) => t.K is TK.Name or TK.Num or TK.Str or TK.Param or TK.Var2 || t.IsOp(")") || t.Is("END") || (t.K == TK.Word && !Lexer.Keywords.Contains(t.T));
+    static bool OperandEnd(Tok t) => t.K is TK.Name or TK.Num or TK.Str or TK.Param or TK.GlobalVar || t.IsOp(")") || t.Is("END") || (t.K == TK.Word && !Lexer.Keywords.Contains(t.T));
 
     SqlType? TypeOf(List<Tok> ts, int a, int b, Ctx ctx)
     {
@@ -200,7 +200,7 @@ public sealed partial class Session
                 if (f.T.Contains('.')) { var sc = f.T.Length - f.T.IndexOf('.') - 1; var p = f.T.Replace(".", "").TrimStart('0').Length; return new SqlType(SqlKind.Decimal, -1, (byte)Math.Max(Math.Max(p, sc), 1), (byte)sc); }
                 return long.TryParse(f.T, out var lv) && lv <= int.MaxValue ? Types.Int : new SqlType(SqlKind.Decimal, -1, (byte)Math.Min(38, f.T.Length), 0);
             case TK.Param: return _ps.TryGetValue(f.T, out var pp) ? pp.Type : null;
-            case TK.Var2: return f.T.ToUpperInvariant() is "@@IDENTITY" ? new SqlType(SqlKind.Decimal, -1, 38, 0) : f.T.ToUpperInvariant() is "@@VERSION" ? Types.NVarMax : Types.Int;
+            case TK.GlobalVar: return f.T.ToUpperInvariant() is "@@IDENTITY" ? new SqlType(SqlKind.Decimal, -1, 38, 0) : f.T.ToUpperInvariant() is "@@VERSION" ? Types.NVarMax : Types.Int;
             case TK.Name: return ColType(f.Parts, ctx);
         }
         if (f.Is("NULL")) return null;
@@ -298,7 +298,7 @@ public sealed partial class Session
                 case TK.Param:
                     if (!_ps.TryGetValue(t.T, out var p)) throw new SqlServerError(137, $"Must declare the scalar variable \"{t.T}\".");
                     _used.Add(p.Name); sb.Append(' ').Append(Types.IsText(p.Type.Kind) ? Implicit(ts, i, a, b, ctx, p.Name) : p.Name); break;
-                case TK.Var2:
+                case TK.GlobalVar:
                     sb.Append(' ').Append(t.T.ToUpperInvariant() switch
                     {
                         "@@TRANCOUNT" => _tran.ToString(CultureInfo.InvariantCulture), "@@ROWCOUNT" => _rowcount.ToString(CultureInfo.InvariantCulture), "@@IDENTITY" => "last_insert_rowid()",
@@ -380,7 +380,7 @@ public sealed partial class Session
         int s = p.Length >= 2 && IsSchema(p[0]) ? 0 : p.Length >= 3 && (IsSchema(p[1]) || p[1] == "") ? 1 : p.Length >= 4 && (IsSchema(p[2]) || p[2] == "") ? 2 : -1;
         if (s < 0) { sb.Append(string.Join(".", p.Select(x => x == "*" ? "*" : Q(x)))); return; }
         var schema = p[s] == "" ? "dbo" : p[s]; var name = p[s + 1]; bool dbo = schema.Equals("dbo", StringComparison.OrdinalIgnoreCase);
-        if (p.Length > s + 2) { sb.Append(Q(dbo ? name : name)).Append('.').Append(string.Join(".", p[(s + 2)..].Select(x => x == "*" ? "*" : Q(x)))); return; }
+        if (p.Length > s + 2) { sb.Append(Q(name)).Append('.').Append(string.Join(".", p[(s + 2)..].Select(x => x == "*" ? "*" : Q(x)))); return; }
         sb.Append(Q(dbo ? name : schema + "." + name));
         var prev = i > 0 ? ts[i - 1] : null;
         if (!dbo && prev != null && (prev.Is("FROM") || prev.Is("JOIN") || prev.IsOp(",")) && AliasAt(ts, i + 1) == null) sb.Append(" AS ").Append(Q(name));

@@ -2,7 +2,7 @@
 using System.Text;
 namespace SqlServerStandIn;
 
-enum TK { Word, Name, Str, Num, Param, Var2, Op }
+enum TK { Word, Name, Str, Num, Param, GlobalVar, Op }
 
 sealed class Tok(TK k, string t, string[]? parts = null)
 {
@@ -63,7 +63,7 @@ static class Lexer
                 if (c == '@' && i < n && s[i] == '@') i++;
                 while (i < n && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '@' || s[i] == '$' || s[i] == '#')) i++;
                 var w = s[st..i];
-                r.Add(new Tok(w.StartsWith("@@") ? TK.Var2 : w[0] == '@' ? TK.Param : TK.Word, w)); continue;
+                r.Add(new Tok(w.StartsWith("@@") ? TK.GlobalVar : w[0] == '@' ? TK.Param : TK.Word, w)); continue;
             }
             string two = i + 1 < n ? s.Substring(i, 2) : "";
             if (two is "<>" or "!=" or ">=" or "<=" or "!<" or "!>" or "+=" or "-=" or "*=" or "/=") { r.Add(new Tok(TK.Op, two)); i += 2; continue; }
