@@ -154,7 +154,7 @@ public class AccountTests(AppFixture app)
         using var ctx = new PageContext(app, user.Username);
         var timeout = ctx.Get<AppearanceService>().SessionTimeoutMinutes;
         ctx.Render<MainLayout>().WaitForAssertion(() => Assert.Contains(ctx.JSInterop.Invocations,
-            i => i.Identifier == "sessionTracker.init" && Equals(i.Arguments[0], timeout * 60)), TimeSpan.FromSeconds(10));
+            i => i.Identifier == "sessionTracker.init" && Equals(i.Arguments[0], timeout * 60)), Admin.Wait);
     }
 
     [Fact]
@@ -163,7 +163,7 @@ public class AccountTests(AppFixture app)
         var user = await NewUserAsync(app);
         using var ctx = new PageContext(app, user.Username);
         var page = ctx.Render<Preferences>();
-        page.WaitForAssertion(() => Assert.Contains("Slate", page.Markup), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.Contains("Slate", page.Markup), Admin.Wait);
         await page.FindAll(".palette-swatch").First(e => e.TextContent.Contains("Slate")).ClickAsync(new());
         await page.FindAll("label").First(l => l.TextContent.Contains("Lift tile")).QuerySelector("input")!.ChangeAsync(new() { Value = false });
 

@@ -122,7 +122,7 @@ public class EntraTests(EntraFixture app)
     {
         using var ctx = new PageContext(app);
         var page = ctx.Render<EntraSettings>();
-        page.WaitForAssertion(() => Assert.Contains("A client secret is currently configured", page.Markup), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.Contains("A client secret is currently configured", page.Markup), Admin.Wait);
         var test = () => page.FindAll("button").First(b => b.TextContent.Contains("Test connection")).ClickAsync(new());
         var save = () => page.FindAll("button").First(b => b.TextContent.Trim() == "Save").ClickAsync(new());
 

@@ -17,7 +17,7 @@ public class LicenceTests(AppFixture app)
         using (var ctx = new PageContext(app))
         {
             var page = ctx.Render<Licence>();
-            page.WaitForAssertion(() => Assert.Contains("day(s) remaining to upload a licence", page.Markup), TimeSpan.FromSeconds(10));
+            page.WaitForAssertion(() => Assert.Contains("day(s) remaining to upload a licence", page.Markup), Admin.Wait);
             Assert.Contains("Grace period active. 30 day(s)", page.Markup);
             Assert.Contains("No licence file loaded", page.Markup);
             Assert.Contains(app.Service<LicenceService>().InstallId!, page.Find("code").TextContent);
@@ -32,9 +32,9 @@ public class LicenceTests(AppFixture app)
         using var ctx = new PageContext(app);
         var page = ctx.Render<Licence>();
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("Company=Acme\nUsers=50\nExpiry=2099-12-31\nSignature=AAAA", "acme.vdl"));
-        page.WaitForAssertion(() => Assert.False(page.Find("button.admin-btn").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.False(page.Find("button.admin-btn").HasAttribute("disabled")), Admin.Wait);
         page.Find("button.admin-btn").Click();
-        page.WaitForAssertion(() => Assert.Contains("The licence file could not be verified.", page.FindAll(".admin-panel")[1].TextContent), TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(() => Assert.Contains("The licence file could not be verified.", page.FindAll(".admin-panel")[1].TextContent), Admin.Wait);
         Assert.DoesNotContain("Licence loaded successfully", page.Markup);
     }
 }

@@ -25,7 +25,7 @@ public static class TestData
     /// <summary>Waits for the assertion to pass, then until the page stops rendering (its load has ended), so clicks hit the final markup.</summary>
     public static void WaitUntil<T>(this IRenderedComponent<T> page, Action assertion) where T : Microsoft.AspNetCore.Components.IComponent
     {
-        page.WaitForAssertion(assertion, TimeSpan.FromSeconds(10));
+        page.WaitForAssertion(assertion, Admin.Wait);
         for (var n = -1; n != page.RenderCount;) { n = page.RenderCount; Thread.Sleep(150); }
         assertion();
     }
