@@ -39,7 +39,7 @@ public partial class ConfigService
             // A NoteKey of 0 marks a new note. It expires 90 days after creation, for example
             // created Jan 1 gives expiry Apr 1.
             note.CreatedDate = DateTime.UtcNow;
-            note.ExpiryDate = DateTime.UtcNow.AddDays(90);
+            note.ExpiryDate = DateTime.UtcNow.AddDays(NoteExpiryDays);
             db.TileNotes.Add(note);
         }
         else
@@ -67,7 +67,7 @@ public partial class ConfigService
         {
             // Extends from the current expiry, not from now. A note that expired 10 days ago gets
             // 80 more days, and it stays hidden if that date is still in the past.
-            note.ExpiryDate = note.ExpiryDate.AddDays(90);
+            note.ExpiryDate = note.ExpiryDate.AddDays(NoteExpiryDays);
             await db.SaveChangesAsync();
         }
     }

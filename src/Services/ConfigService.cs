@@ -176,7 +176,7 @@ public partial class ConfigService
             UPDATE dbo.Config_Users
                SET LoginAttempts = LoginAttempts + 1,
                    LockoutUntil  = CASE
-                                       WHEN LoginAttempts + 1 >= {5}
+                                       WHEN LoginAttempts + 1 >= {TempLockoutThreshold}
                                         AND LoginAttempts + 1 <  {PermanentLockoutThreshold}
                                        THEN DATEADD(MINUTE, {TempLockoutMinutes}, SYSUTCDATETIME())
                                        ELSE LockoutUntil

@@ -107,7 +107,7 @@ public class DataSourceEncryptionService
             try
             {
                 var plainBytes = new byte[cipherLen];
-                using var gcm = new AesGcm(_key, 16);
+                using var gcm = new AesGcm(_key, tagSize);
                 // Throws if the tag does not match, so altered data or a different key never
                 // returns partial plaintext.
                 gcm.Decrypt(nonce, ciphertext, tag, plainBytes);

@@ -712,13 +712,13 @@ namespace VisualNavigator.Components.Pages
                         // Side-structure pages hold 20 rows, matching the from/to arithmetic
                         // below. For example, 45 rows give 3 pages, and page 3 shows "41–45 of
                         // 45".
-                        var totalPages = (int)Math.Ceiling(result.TotalRows / 20.0);
+                        var totalPages = (int)Math.Ceiling(result.TotalRows / (double)DynamicDataService.SideStructurePageSize);
                         if (totalPages > 1)
                         {
                             // The row range is 1-based: page 2 of 45 rows gives 21 to 40, and the
                             // last page is clamped to TotalRows.
-                            var from = (currentPage - 1) * 20 + 1;
-                            var to = Math.Min(currentPage * 20, result.TotalRows);
+                            var from = (currentPage - 1) * DynamicDataService.SideStructurePageSize + 1;
+                            var to = Math.Min(currentPage * DynamicDataService.SideStructurePageSize, result.TotalRows);
                             builder.OpenElement(50, "div");
                             builder.AddAttribute(51, "style",
                                 "display:flex; align-items:center; gap:0.75rem; " +

@@ -551,7 +551,7 @@ public partial class TrendGraph
     {
         // At most 8 measure rows are allowed, and the template hides the add button at the same
         // limit. At least one row always remains.
-        if (selectedMeasures.Count < 8)
+        if (selectedMeasures.Count < DynamicDataService.TrendMeasureLimit)
             selectedMeasures.Add(new MeasureRow());
     }
 
