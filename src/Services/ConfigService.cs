@@ -368,7 +368,7 @@ public partial class ConfigService
     public async Task SaveLevelComputedFieldAsync(ConfigLevelComputedField field)
     {
         using var db = CreateContext();
-        var oldAlias = (string?)null;
+        string? oldAlias = null;
 
         // A key of 0 means a new entity. The database assigns the key on the first
         // SaveChangesAsync, and the shadow-row logic below relies on field.LevelKey rather than

@@ -121,9 +121,8 @@ public class DataLoadService
         ConfigDataLoadDataset? dataset = await _configService.GetDatasetAsync(datasetKey);
         if (dataset?.DataSourceKey is null) return null;
 
-        string? blockedReason = await _configService
+        return await _configService
             .DeleteDataSourceWithDependentTemplatesAsync(dataset.DataSourceKey.Value);
-        return blockedReason;
     }
 
     // Parses a standard SQL connection string (key=value pairs separated by
@@ -1128,9 +1127,7 @@ public class DataLoadService
             // The logical merged group name is the physical table name
             // without the dataset-code prefix.
             int underscore = mergedPhysicalTable.IndexOf('_');
-            var labelSuffix = underscore >= 0 ? mergedPhysicalTable[(underscore + 1)..] : mergedPhysicalTable;
-
-            var logicalMergedName = labelSuffix;
+            var logicalMergedName = underscore >= 0 ? mergedPhysicalTable[(underscore + 1)..] : mergedPhysicalTable;
 
             var memberFriendlyNames = members.Select(m => m.FriendlyName)
                 .OrderBy(n => n, StringComparer.OrdinalIgnoreCase)

@@ -521,8 +521,7 @@ public partial class DynamicDataService
         try
         {
             // One connection serves every parent row, and it is disposed when the try block ends.
-            var dc = await CreateConnectionAsync(dataSource);
-            await using var dcDispose = dc;
+            await using var dc = await CreateConnectionAsync(dataSource);
             var esc = dc.Esc;
             var prefix = ParamPrefix(dataSource);
 
@@ -637,8 +636,7 @@ public partial class DynamicDataService
 
         try
         {
-            var dc = await CreateConnectionAsync(dataSource);
-            await using var dcDispose = dc;
+            await using var dc = await CreateConnectionAsync(dataSource);
             var esc = dc.Esc;
             var prefix = ParamPrefix(dataSource);
 

@@ -109,8 +109,7 @@ public partial class DynamicDataService {
                 }
 
                 var selectColumns = string.Join(", ", relationships.Select(r => esc(r.ChildFieldExpression)));
-                var groupColumns = selectColumns;
-                cmd.CommandText = $"\n                    SELECT {selectColumns}, COUNT(*)\n                    FROM {esc(childLevel.Level.SchemaName)}.{esc(childLevel.Level.TableName)}\n                    WHERE {string.Join(" OR ", conditions)}\n                    GROUP BY {groupColumns}";
+                cmd.CommandText = $"\n                    SELECT {selectColumns}, COUNT(*)\n                    FROM {esc(childLevel.Level.SchemaName)}.{esc(childLevel.Level.TableName)}\n                    WHERE {string.Join(" OR ", conditions)}\n                    GROUP BY {selectColumns}";
 
                 using var reader = await cmd.ExecuteReaderAsync();
                 while (await reader.ReadAsync())

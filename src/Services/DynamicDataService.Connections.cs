@@ -61,8 +61,7 @@ public partial class DynamicDataService
                 return 0;
             }
 
-            var resultValue = ResolveOperand(field.FieldAType, field.FieldA, field.FieldAMeasureKey);
-            return resultValue;
+            return ResolveOperand(field.FieldAType, field.FieldA, field.FieldAMeasureKey);
         }
 
         var leftOperand = ResolveOperand(field.FieldAType, field.FieldA, field.FieldAMeasureKey);

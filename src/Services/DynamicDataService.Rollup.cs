@@ -323,7 +323,7 @@ public partial class DynamicDataService
                     // dictionary order.
                     var candidatesByPriority = activeSet.Values
                         .OrderBy(i => i.Priority)
-                        .ToList<ConfigFieldIndicator>();
+                        .ToList();
                     ConfigFieldIndicator winningIndicator = candidatesByPriority.First();
 
                     result[agg].IndicatorColor = winningIndicator.IndicatorColor;

@@ -472,7 +472,7 @@ namespace VisualNavigator.Components.Pages
 
 		private void GoToDetail(DynamicRow row)
 		{
-			var level = displayLevel ?? null;
+			var level = displayLevel;
 			if (level == null) return;
 
 			var pkvalue = row.Fields.TryGetValue(level.PrimaryKeyField, out var pkVal) ? pkVal : null;

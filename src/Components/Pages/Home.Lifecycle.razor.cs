@@ -303,11 +303,9 @@ public partial class Home : ComponentBase, IDisposable
         {
             // JavaScript interop is only available after the first render, so the window height
             // and tooltip setting are read here and the top bar is built afterwards.
-            var h = await JS.InvokeAsync<int>("getWindowHeight");
-            windowHeight = h;
+            windowHeight = await JS.InvokeAsync<int>("getWindowHeight");
             await JS.InvokeVoidAsync("initTooltip");
-            var tileTooltipsOn = await JS.InvokeAsync<bool>("tileTooltips.load");
-            _tileTooltipsEnabled = tileTooltipsOn;
+            _tileTooltipsEnabled = await JS.InvokeAsync<bool>("tileTooltips.load");
             TopBar.Controls = BuildTopBarControls();
             StateHasChanged();
         }
@@ -510,8 +508,7 @@ public partial class Home : ComponentBase, IDisposable
 
         if (_manhattanMode)
         {
-            var h = await JS.InvokeAsync<int>("getWindowHeight");
-            windowHeight = h;
+            windowHeight = await JS.InvokeAsync<int>("getWindowHeight");
             isLoading = true;
             StateHasChanged();
             await LoadCurrentLevel(false);

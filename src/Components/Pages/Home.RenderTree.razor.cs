@@ -753,11 +753,10 @@ public partial class Home : ComponentBase, IDisposable
                     }
                     for (int vi = 0; vi < currentValueAggregates.Count; vi++)
                     {
-                        var _vi = vi;
-                        var agg = currentValueAggregates[_vi];
+                        var agg = currentValueAggregates[vi];
                         if (GetMeasureVis(agg).ShowInList)
                         {
-                            var val = GetAggregateValue(capturedRow, rowValueValuesList[_vi]);
+                            var val = GetAggregateValue(capturedRow, rowValueValuesList[vi]);
                             // Only Sum measures show as plain numbers; every other aggregation
                             // type gets a "%" suffix.
                             var suffix = agg.AggregationType != "Sum" ? "%" : string.Empty;
@@ -1409,7 +1408,7 @@ public partial class Home : ComponentBase, IDisposable
                 __builder.OpenElement(616, "div");
                 // The hovered row is matched by reference, so two equal-looking details are still
                 // highlighted separately.
-                __builder.AddAttribute(617, "class", "adp-row " + ((object)hoveredDetail == (object)capturedDetail ? "adp-row-hovered" : string.Empty));
+                __builder.AddAttribute(617, "class", "adp-row " + (ReferenceEquals(hoveredDetail, capturedDetail) ? "adp-row-hovered" : string.Empty));
                 __builder.AddAttribute(618, "onmouseover", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetPopupRowHover(capturedDetail, true)));
                 __builder.AddAttribute(619, "onmouseout", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => SetPopupRowHover(capturedDetail, false)));
                 __builder.AddAttribute(620, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => NavigateToAlertDetail(capturedDetail)));

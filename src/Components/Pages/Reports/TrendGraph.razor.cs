@@ -664,7 +664,6 @@ public partial class TrendGraph
         try
         {
             string tableName;
-            List<ConfigDataLoadRevision> revisionList;
             if (IsSnapshotSource)
             {
                 if (snapshotRevisions.Count == 0)
