@@ -66,8 +66,8 @@ public partial class ConfigService
             if (levelAggs.Count > 0) db.LevelAggregates.RemoveRange(levelAggs);
             var indicators = await db.FieldIndicators.Where(i => levelKeys.Contains(i.LevelKey)).ToListAsync();
             if (indicators.Count > 0) db.FieldIndicators.RemoveRange(indicators);
-            var reportFields2 = await db.IndicatorReportFields.Where(r => levelKeys.Contains(r.LevelKey)).ToListAsync();
-            if (reportFields2.Count > 0) db.IndicatorReportFields.RemoveRange(reportFields2);
+            var indicatorReportFields = await db.IndicatorReportFields.Where(r => levelKeys.Contains(r.LevelKey)).ToListAsync();
+            if (indicatorReportFields.Count > 0) db.IndicatorReportFields.RemoveRange(indicatorReportFields);
             var relationships = await db.TemplateLevelRelationships.Where(r => levelKeys.Contains(r.LevelKey)).ToListAsync();
             if (relationships.Count > 0) db.TemplateLevelRelationships.RemoveRange(relationships);
             var levelFields = await db.TemplateLevelFields.Where(f => levelKeys.Contains(f.LevelKey)).ToListAsync();

@@ -131,13 +131,13 @@ public partial class DynamicDataService
         ConfigLevelAnalysisCheck check)
     {
         // ---- Determine whether all relevant levels share one datasource ----
-        var allDataSourceKeys = Enumerable.Range(parentLevelIndex, currentLevelIndex - parentLevelIndex + 1)
+        var spanLevels = Enumerable.Range(parentLevelIndex, currentLevelIndex - parentLevelIndex + 1)
             .Select(i => allLevels[i].Level)
             .ToList();
 
         // The span runs from the ancestor index up to the current index, inclusive. A non-null
         // result means every level in it shares one datasource, so one joined query can answer.
-        var commonDataSource = await ResolveCommonDataSourceAsync(template, allDataSourceKeys);
+        var commonDataSource = await ResolveCommonDataSourceAsync(template, spanLevels);
 
         if (commonDataSource != null)
         {

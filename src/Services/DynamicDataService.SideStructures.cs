@@ -304,8 +304,8 @@ public partial class DynamicDataService
             // every level in the chain must resolve to the SAME data source.
             var chainLevels = Enumerable.Range(levelIndex, aggLevelIndex - levelIndex + 1)
                 .Select(i => allLevels[i].Level).ToList();
-            var commonDsKey = await ResolveCommonDataSourceAsync(template, chainLevels);
-            bool chainSameSource = commonDsKey is not null;
+            var commonDataSource = await ResolveCommonDataSourceAsync(template, chainLevels);
+            bool chainSameSource = commonDataSource is not null;
 
             // Build join fragments for each level in the chain (only used
             // when chainSameSource is true). Aliases are positional

@@ -317,13 +317,13 @@ namespace VisualNavigator.Components.Pages
 
 			// The last breadcrumb row is the parent whose children this level shows; null at the
 			// top level.
-			var Parent = breadcrumbRows.Any() ? breadcrumbRows.Last() : null;
-			var currentLevel = currentLevelIndex > 0 ? levels[currentLevelIndex - 1] : null;
+			var parentRow = breadcrumbRows.Any() ? breadcrumbRows.Last() : null;
+			var parentLevel = currentLevelIndex > 0 ? levels[currentLevelIndex - 1] : null;
 			var nextLevel = currentLevelIndex < levels.Count - 1 ? levels[currentLevelIndex + 1] : null;
 
 			try
 			{
-				var allRows = await DynamicDataService.GetRowsAsync(TemplateState.CurrentTemplate.TemplateKey, currentDynamicLevel, currentLevel, Parent, activeFilters.Values.ToList(), nextLevel);
+				var allRows = await DynamicDataService.GetRowsAsync(TemplateState.CurrentTemplate.TemplateKey, currentDynamicLevel, parentLevel, parentRow, activeFilters.Values.ToList(), nextLevel);
 				var allMeasures = await ConfigService.GetTemplateMeasuresAsync(TemplateState.CurrentTemplate.TemplateKey);
 				var allComputedFields = await ConfigService.GetAllLevelComputedFieldsForTemplateAsync(TemplateState.CurrentTemplate.TemplateKey);
 				var levelMeasureVis = await ConfigService.GetLevelMeasureVisibilityDictAsync(currentDynamicLevel.Level.LevelKey);

@@ -74,7 +74,7 @@ public class Home_ManhattanView : ComponentBase
 
     /// <summary>Resolves indicator entries for a row.</summary>
     [Parameter, EditorRequired]
-    public Func<DynamicRow, List<(int sortOrder, string colorHex, string ruleKey)>> GetIndicators { get; set; } = default!;
+    public Func<DynamicRow, List<(int IndicatorKey, string Color, string Label)>> GetIndicators { get; set; } = default!;
 
     /// <summary>Returns the TileState for the specified row.</summary>
     [Parameter, EditorRequired]
@@ -271,7 +271,7 @@ public class Home_ManhattanView : ComponentBase
             {
                 builder.OpenElement(31, "div");
                 builder.AddAttribute(32, "class", "msq-indicator-segment");
-                builder.AddAttribute(33, "style", "background-color:" + indicator.colorHex + ";");
+                builder.AddAttribute(33, "style", "background-color:" + indicator.Color + ";");
                 builder.CloseElement();
             }
             builder.CloseElement();
