@@ -22,7 +22,7 @@ public class ConfigLevelComputedField
     /// </summary>
     public string FieldAType { get; set; } = "column";
 
-    /// <summary>When FieldAType = "measure", references Config_LevelMeasure.MeasureKey</summary>
+    /// <summary>When FieldAType = "measure", references Config_TemplateMeasures.MeasureKey</summary>
     public int? FieldAMeasureKey { get; set; }
 
     /// <summary>"arithmetic" or "conditional"</summary>
@@ -39,7 +39,7 @@ public class ConfigLevelComputedField
     /// </summary>
     public string FieldB { get; set; } = string.Empty;
 
-    /// <summary>When FieldBType = "measure", references Config_LevelMeasure.MeasureKey</summary>
+    /// <summary>When FieldBType = "measure", references Config_TemplateMeasures.MeasureKey</summary>
     public int? FieldBMeasureKey { get; set; }
 
     // Conditional IIF only

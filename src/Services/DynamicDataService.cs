@@ -29,7 +29,7 @@ public partial class DynamicDataService
     private readonly IConfiguration _configuration;
 
     // ---------------------------------
-    // Grid 2 constants
+    // Paging and limit constants
     // ---------------------------------
 
     public const int SideStructurePageSize = 20;
