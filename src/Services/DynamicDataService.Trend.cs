@@ -76,7 +76,7 @@ public partial class DynamicDataService
         if (measures.Count == 0 || revisions.Count == 0) return result;
         var split = filters.FirstOrDefault(f => f.Split);
         var splitCol = split != null ? EscId(split.Column) : null;
-        var off = splitCol != null ? 1 : 0;
+        var valueOffset = splitCol != null ? 1 : 0;
         var aggs = string.Join(", ", measures.Select((m, i) => $"{BuildAggExpression(m.Aggregation, EscId(m.MeasureColumn), "SqlServer")} AS [v{i}]"));
 
         await using var conn = await OpenUserDataConnectionAsync();
@@ -106,15 +106,15 @@ public partial class DynamicDataService
             await using var reader = await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
                 for (var i = 0; i < measures.Count; i++)
-                    if (!reader.IsDBNull(i + off))
+                    if (!reader.IsDBNull(i + valueOffset))
                         result.Points.Add(new TrendDataPoint
                         {
                             // The data period, where set, labels the revision on the chart.
                             UploadedDate = rev.DataPeriodDate ?? rev.UploadedDate,
                             RevisionNumber = rev.RevisionNumber,
                             MeasureLabel = TrendLabel(measures[i]),
-                            GroupLabel = off == 1 ? TrendText(reader.GetValue(0)) : string.Empty,
-                            Value = Convert.ToDecimal(reader.GetValue(i + off)),
+                            GroupLabel = valueOffset == 1 ? TrendText(reader.GetValue(0)) : string.Empty,
+                            Value = Convert.ToDecimal(reader.GetValue(i + valueOffset)),
                         });
         }
         return result;
@@ -133,12 +133,12 @@ public partial class DynamicDataService
         var split = filters.FirstOrDefault(f => f.Split);
         var whereFilters = filters.Where(f => f != split && f.SelectedValues.Count > 0).ToList();
 
-        var cells = new List<(DateTime Day, int M, string G, decimal V)>();
+        var cells = new List<(DateTime Day, int MeasureIndex, string Group, decimal Value)>();
         await using var conn = await OpenUserDataConnectionAsync();
         foreach (var rev in revisions.OrderBy(r => r.RevisionNumber))
         {
             var isCurrent = rev.RevisionNumber == currentRevision.RevisionNumber;
-            var revCells = new List<(DateTime Day, int M, string G, decimal V)>();
+            var revCells = new List<(DateTime Day, int MeasureIndex, string Group, decimal Value)>();
             for (var i = 0; i < measures.Count; i++)
             {
                 var q = BuildDailyQuerySql(TrendTable(tableName, rev, currentRevision), dateColumn,
@@ -161,18 +161,18 @@ public partial class DynamicDataService
         }
 
         var days = cells.Select(c => c.Day).Distinct().Order().ToList();
-        foreach (var series in cells.GroupBy(c => (c.M, c.G)))
+        foreach (var series in cells.GroupBy(c => (c.MeasureIndex, c.Group)))
         {
             decimal running = 0;
             foreach (var c in series.OrderBy(c => c.Day))
             {
-                running = cumulative ? running + c.V : c.V;
+                running = cumulative ? running + c.Value : c.Value;
                 result.Points.Add(new TrendDataPoint
                 {
                     UploadedDate = c.Day,
                     RevisionNumber = days.IndexOf(c.Day) + 1,
-                    MeasureLabel = TrendLabel(measures[c.M]),
-                    GroupLabel = c.G,
+                    MeasureLabel = TrendLabel(measures[c.MeasureIndex]),
+                    GroupLabel = c.Group,
                     Value = running,
                 });
             }
