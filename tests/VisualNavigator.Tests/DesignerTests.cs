@@ -331,8 +331,14 @@ public class DesignerTests(AppFixture app) : IDisposable
     public async Task AggregatesPageRefusesASumOfAColumnTheParentLevelAlsoHas()
     {
         var (t, _, store) = await TemplateAsync("DZ Aggregates");
+        await Cfg.SaveLevelAggregateAsync(new ConfigLevelAggregate { LevelKey = store, FieldName = "RegionId", DisplayName = "Avg region", AggregationType = "Average", ShowAsFill = false });
         using var ctx = new PageContext(app);
         var page = Open<TemplateLevelAggregates>(ctx, ps => ps.Add(p => p.TemplateKey, t).Add(p => p.LevelKey, store));
+        // An Average aggregate switched to Sum is refused like a new one.
+        await Click(page, "Edit");
+        await Select(page, "Sum").ChangeAsync("Sum");
+        Assert.StartsWith("RegionId exists at higher levels in this template", Error(page));
+        await Click(page, "Cancel");
         await Click(page, "+ Add Aggregate");
         Assert.Equal(["", "StoreId", "RegionId", "Sales"], Options(Select(page, "Sales")));
         await Select(page, "RegionId").ChangeAsync("RegionId");
@@ -342,8 +348,11 @@ public class DesignerTests(AppFixture app) : IDisposable
 
         await Select(page, "Sales").ChangeAsync("Sales");
         await Input(page, "e.g. Progress").ChangeAsync("Total sales");
-        await Click(page, "Save");
-        var agg = Assert.Single(await Cfg.GetLevelAggregatesAsync(store));
+        // While the first save awaits, the button is already disabled against a second click.
+        Task? save = null;
+        await page.InvokeAsync(() => { save = Button(page, "Save").ClickAsync(new()); Assert.NotNull(Button(page, "Saving...").GetAttribute("disabled")); });
+        await save!;
+        var agg = Assert.Single(await Cfg.GetLevelAggregatesAsync(store), a => a.FieldName == "Sales");
         Assert.Equal(("Sales", "Total sales", "Sum", true), (agg.FieldName, agg.DisplayName, agg.AggregationType, agg.ShowAsFill));
     }
 
@@ -608,7 +617,10 @@ public class DesignerTests(AppFixture app) : IDisposable
         await Select(page, "Sales").ChangeAsync("Sales");
         await Input(page, "e.g. Total Cost").ChangeAsync("Sales fill");
         await page.Find("#showFill").ChangeAsync(true);
-        await Click(page, "Save");
+        // While the fill lookup awaits, the button is already disabled against a second click.
+        Task? save = null;
+        await page.InvokeAsync(() => { save = Click(page, "Save"); Assert.NotNull(Button(page, "Saving...").GetAttribute("disabled")); });
+        await save!;
         Assert.Contains("\"Store — Avg sales\" is currently set as the fill measure.", page.FindAll(".admin-modal").Last().TextContent);
         await Click(page, "Yes, Replace");
 

@@ -568,8 +568,8 @@ public class TemplateLevelAggregates : ComponentBase, IDisposable
 
     /// <summary>
     /// A field is blocked for Sum when it also exists as a column at a higher level, or when
-    /// another level already sums it. The field the aggregate had when the edit form opened is
-    /// always exempt, so an existing Sum aggregate can be saved again without blocking itself. Both
+    /// another level already sums it. The field of a Sum aggregate opened for editing is exempt,
+    /// so an existing Sum aggregate can be saved again without blocking itself. Both
     /// sets compare case-insensitively, so "Cost" and "cost" count as the same column.
     /// </summary>
     private bool IsBlockedForSum(string columnName)
@@ -756,9 +756,9 @@ public class TemplateLevelAggregates : ComponentBase, IDisposable
             DisplayStyle = aggregate.DisplayStyle,
             PairedFieldName = aggregate.PairedFieldName
         };
-        // This remembers the field the aggregate was saved with, so IsBlockedForSum does not
-        // reject re-saving it unchanged.
-        _originalFieldName = aggregate.FieldName;
+        // This remembers the field a Sum aggregate was saved with, so IsBlockedForSum does not
+        // reject re-saving it unchanged; an aggregate saved as Average exempts nothing.
+        _originalFieldName = aggregate.AggregationType == "Sum" ? aggregate.FieldName : string.Empty;
         formError = "";
         showForm = true;
     }
@@ -865,6 +865,8 @@ public class TemplateLevelAggregates : ComponentBase, IDisposable
             return;
         }
 
+        // The button is disabled before the first await, so a second click cannot start another save.
+        isSaving = true;
         // Only one aggregate per template may drive the fill. A matching AggregateKey means the
         // fill aggregate being edited is this one, so there is nothing to replace. A new aggregate
         // has key 0, so it never matches an existing fill.
@@ -879,6 +881,7 @@ public class TemplateLevelAggregates : ComponentBase, IDisposable
                 var existingLevel = await ConfigService.GetTemplateLevelAsync(existingFill.LevelKey);
                 fillConflictMessage = $"\"{existingLevel?.DisplayName} — {existingFill.DisplayName}\" is currently set as the fill aggregate. Replace it with this one?";
                 showFillConflictConfirm = true;
+                isSaving = false;
                 // The save waits for the user. "Yes, Replace" calls DoSaveAggregate directly and
                 // skips the checks above, which already passed for this edit.
                 return;

@@ -823,6 +823,8 @@ public class TemplateMeasures : ComponentBase
             return;
         }
 
+        // The button is disabled before the first await, so a second click cannot start another save.
+        isSaving = true;
         // Check if setting fill and another measure already has it
         if (editingMeasure.ShowAsFill)
         {
@@ -838,6 +840,7 @@ public class TemplateMeasures : ComponentBase
                 var existingLevel = levels.FirstOrDefault(l => l.LevelKey == existing.SourceLevelKey);
                 fillConflictMessage = $"\"{existingLevel?.DisplayName} — {existing.DisplayName}\" is currently set as the fill measure. Replace it with this one?";
                 showFillConflictConfirm = true;
+                isSaving = false;
                 return;
             }
         }
