@@ -154,12 +154,15 @@ public class AdminTests(AppFixture app)
     }
 
     [Fact]
-    public async Task Users_RenameKeepsThePasswordAndRoles()
+    public async Task Users_RenameToATakenNameIsRefused_ThenTheRenameKeepsThePasswordAndRoles()
     {
         using var ctx = new PageContext(app);
         var user = await Admin.NewUserAsync(ctx, powerUser: true);
         var page = Admin.Open<Users>(ctx);
         Admin.Button(page, "Edit Username", Admin.Row(page, user.Username)).Click();
+        page.Find("input[placeholder='e.g. jsmith']").Change("admin");
+        await Admin.Button(page, "Save").ClickAsync(new());
+        Assert.Contains("That username already exists.", page.Markup);
         var newName = Admin.Name("ren");
         page.Find("input[placeholder='e.g. jsmith']").Change(newName);
         await Admin.Button(page, "Save").ClickAsync(new());

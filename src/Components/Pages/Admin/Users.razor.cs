@@ -765,16 +765,16 @@ public class Users : ComponentBase
 
         // The checks run in this order: duplicate name, then licence cap, then password rules.
         // This way a password is never validated for a user who cannot be added.
+        // Check username doesn't already exist for another user, whether added or renamed
+        var existing = await ConfigService.GetUserAsync(editingUser.Username);
+        if (existing != null && existing.UserKey != editingUser.UserKey)
+        {
+            formError = "That username already exists.";
+            return;
+        }
+
         if (editingUser.UserKey == 0)
         {
-            // Check username doesn't already exist
-            var existing = await ConfigService.GetUserAsync(editingUser.Username);
-            if (existing != null)
-            {
-                formError = "That username already exists.";
-                return;
-            }
-
             // Check the licence cap — adding a new, enabled user could take
             // the total past the licensed limit.
             if (await WouldExceedUserCapAsync(null))
