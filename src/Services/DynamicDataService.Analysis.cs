@@ -452,6 +452,8 @@ public partial class DynamicDataService
                 "Value2AfterValue1" => dtB > dtA,
                 "Value2BeforeValue1" => dtB < dtA,
                 "Value2SameDayAsValue1" => dtB.Date == dtA.Date,
+                "Value2EqualsValue1" => dtB == dtA,
+                "Value2NotEqualsValue1" => dtB != dtA,
                 _ => false
             };
         }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using VisualNavigator.Components.Pages;
+using VisualNavigator.ConfigModels;
 using VisualNavigator.Services;
 
 namespace VisualNavigator.Tests;
@@ -262,7 +263,7 @@ public class DashboardTests(AppFixture app)
         var seed = await TestData.EnsureAsync(app);
         await TestData.UserAsync(app, "t-dash-viewer");
         var cfg = app.Factory.Services.CreateScope().ServiceProvider.GetRequiredService<ConfigService>();
-        var hidden = new VisualNavigator.ConfigModels.ConfigDashboardTemplate { Name = "t-dash private", DataSourceKey = seed.DataSourceKey, IsPublished = true, CreatedDate = DateTime.Now };
+        var hidden = new ConfigDashboardTemplate { Name = "t-dash private", DataSourceKey = seed.DataSourceKey, IsPublished = true, CreatedDate = DateTime.Now };
         await cfg.SaveTemplateAsync(hidden);
         using var ctx = new PageContext(app, "t-dash-viewer");
         var page = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, hidden.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
@@ -271,5 +272,34 @@ public class DashboardTests(AppFixture app)
         // The public seeded template opens for the same user.
         var open = ctx.Render<DetailView>(p => p.Add(x => x.TemplateKey, seed.TemplateKey).Add(x => x.LevelKey, seed.StoreLevelKey).Add(x => x.RecordKey, "1"));
         open.WaitUntil(() => Assert.Contains("Alpha", open.Markup));
+    }
+
+    [Fact] // text columns that hold dates: "B equals A" compares the dates
+    public async Task AnEqualsCheckOnTwoTextDatesAlertsOnTheRecordWhereTheyMatch()
+    {
+        var seed = await TestData.EnsureAsync(app);
+        await using (var conn = new SqlConnection(app.DataSourceConnection(seed.Database)))
+        {
+            await conn.OpenAsync();
+            await new SqlCommand("CREATE TABLE dbo.Inspection (InspectionId INT NOT NULL PRIMARY KEY, Site NVARCHAR(50) NOT NULL, DueOn NVARCHAR(10) NOT NULL, DoneOn NVARCHAR(10) NOT NULL);" +
+                " INSERT INTO dbo.Inspection VALUES (1, 'Depot', '2024-05-01', '2024-05-01'), (2, 'Yard', '2024-05-01', '2024-05-03')", conn).ExecuteNonQueryAsync();
+        }
+        using var ctx = new PageContext(app);
+        var cfg = ctx.Get<ConfigService>();
+        var t = new ConfigDashboardTemplate { Name = "t-dash inspections", DataSourceKey = seed.DataSourceKey, IsPublished = true, IsPublic = true, CreatedDate = DateTime.Now };
+        await cfg.SaveTemplateAsync(t);
+        var level = new ConfigTemplateLevel { TemplateKey = t.TemplateKey, SchemaName = "dbo", TableName = "Inspection", DisplayName = "Inspection", LevelOrder = 1, PrimaryKeyField = "InspectionId" };
+        Assert.Null(await cfg.SaveTemplateLevelAsync(level));
+        await cfg.SaveLevelFieldAsync(new ConfigTemplateLevelField { LevelKey = level.LevelKey, FieldName = "Site", DisplayName = "Site", ShowOnTile = true, FieldOrder = 1, IsTitleField1 = true });
+        var ka = new ConfigLevelKeyedAggregate { LevelKey = level.LevelKey, DisplayName = "Done on the day", KeyFieldName = "InspectionId", Value1FieldName = "DueOn" };
+        await cfg.SaveLevelKeyedAggregateAsync(ka);
+        await cfg.ReplaceAnalysisChecksAsync(ka.KeyedAggregateKey, [new ConfigLevelAnalysisCheck
+        {
+            FieldALevelKey = level.LevelKey, FieldAName = "DueOn", FieldBLevelKey = level.LevelKey, FieldBName = "DoneOn", AlertCondition = "Value2EqualsValue1"
+        }]);
+        ctx.Get<TemplateStateService>().SetTemplate(t);
+        var page = RenderHome(ctx, 2);
+        Assert.NotNull(Tiles(page).First(e => e.TextContent.Contains("Depot")).QuerySelector(".tile-dot-alert"));
+        Assert.Null(Tiles(page).First(e => e.TextContent.Contains("Yard")).QuerySelector(".tile-dot-alert"));
     }
 }
